@@ -1,0 +1,470 @@
+using DataCollector;
+using Opc.Ua;
+using Opc.Ua.Client;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+#pragma warning disable CS8618
+namespace OPCUAClient
+{
+	public class IO
+	{
+		//General Task Parameters
+		int execTagi = new();
+		int complTagi;
+		int errTagi;
+		int errorCode;
+		int exec;
+		int compl;
+		private string TaskName;
+		private int TaskError;
+		//Client Parameters
+		Session session;
+		ConfiguredEndpoint endpoint;
+		string oldUAServer;
+
+		public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, XmlDocument Parameters)
+		{
+			//Инициализация тасктэга
+			object val = null, val2 = null, val3 = null;
+			string? str = null;
+			int d1 = 0, d2 = 0, d3 = 0;
+			DateTime dt = default;
+			TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref val, ref str, ref execTagi, ref d1, ref d2, ref d3, ref dt);
+			if (errorCode == 0)
+				exec = (int)val;
+			TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref val2, ref str, ref complTagi, ref d1, ref d2, ref d3, ref dt);
+			if (errorCode == 0)
+				compl = (int)val2;
+			TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref val3, ref str, ref errTagi, ref d1, ref d2, ref d3, ref dt);
+			//Task initialization
+			Console.WriteLine("Init OPC UA Client");
+			XmlElement? tasklist = Parameters.DocumentElement;
+			string u = "";
+			if (tasklist != null)
+			{
+				//Task name
+				XmlNode? Name = tasklist.SelectSingleNode("name");
+				if (Name != null)
+				{
+					TaskName = Name.InnerText;
+				}
+				else { TaskError = 100; }
+				//Server address
+				XmlNode? Server = tasklist.SelectSingleNode("server");
+				if (Server != null)
+				{
+					u = Server.InnerText;
+					if (u.Contains("$"))
+					{
+						var Ut = u.Split('[');
+						UAServerTag = Ut[0].Replace("$", "");
+						if (Ut.Length > 1)
+						{
+							UAServerTagindex = Convert.ToInt32(Ut[1].Replace("]", ""));
+						}
+					}
+					else
+						UAServer = u;
+				}
+				else { TaskError = 101; }
+				//Request timeout
+				XmlNode? Timeout = tasklist.SelectSingleNode("timeout");
+				if (Timeout != null)
+				{
+					timeout = Convert.ToInt32(Timeout.InnerText);
+				}
+				else { TaskError = 102; }
+				//Session timeout
+				XmlNode? Sessiontimeout = tasklist.SelectSingleNode("sessiontimeout");
+				if (Sessiontimeout != null)
+				{
+					sessiontimeout = Convert.ToUInt32(Sessiontimeout.InnerText);
+				}
+				else { TaskError = 103; }
+				//Command
+				XmlNode? Command = tasklist.SelectSingleNode("command");
+				if (Command != null)
+				{
+					UACommand = Command.InnerText;
+				}
+				else { TaskError = 104; }
+				//ErrorVal
+				XmlNode? errval = tasklist.SelectSingleNode("errorval");
+				if (errval != null)
+				{
+					if (errval.InnerText != "")
+					{
+						errorvalue = Convert.ToInt32(errval.InnerText);
+						enableerrorvalue = true;
+					}
+				}
+				else { TaskError = 105; }
+				//Parameters to write and read
+				XmlNodeList? nodes = tasklist?.SelectNodes("data");
+				string TagName = "";
+				int TagIndex = 0;
+				string TagIndexTag = "";
+				string TagNodeAddress = "";
+				double add = 0, div = 1;
+				foreach (XmlNode node in nodes)
+				{
+					//tag name
+					XmlNode? Tag = node.SelectSingleNode("tag");
+					if (Tag != null)
+					{
+						var Ut = Tag.InnerText.Split('[');
+						TagName = Ut[0].Replace("$", "");
+						TagIndex = 0;
+						TagIndexTag = "";
+						if (Ut.Length>1)
+						{ 
+							if (Ut[1].Contains("$")){
+								TagIndexTag=Ut[1].Replace("]", "");
+								TagIndexTag=TagIndexTag.Replace("$", "");
+							}
+							else
+							TagIndex = Convert.ToInt32(Ut[1].Replace("]", ""));
+						}
+					}
+					else { TaskError = 110; }
+					//node address
+					XmlNode? Node = node.SelectSingleNode("address");
+					if (Node != null)
+					{
+						TagNodeAddress = Node.InnerText;
+					}
+					//divider
+					XmlNode? Div = node.SelectSingleNode("div");
+					if (Div != null)
+					{
+						if (!double.TryParse(Div.InnerText.Replace('.',decSeparator).Replace(',', decSeparator), out div)) div = 1;
+					}
+					//add
+					XmlNode? Add = node.SelectSingleNode("add");
+					if (Add != null)
+					{
+						if (!double.TryParse(Add.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add)) add = 0;
+					}
+					//add new record
+					myTags tag = new() { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = str }; TagList.Add(tag);
+				}
+			}
+			else { errorCode = 101; }
+			//Error check
+			int writeErr = 0;
+			if (TaskError == 0)
+			{
+				Console.WriteLine(TaskName + " готов");
+				Exec();
+			}
+			else
+			{
+				TagBuffer.WriteValue(ref writeErr, ErrorTagName, TaskError, 0);
+				Console.WriteLine(TaskName + " ОШИБКА" + TaskError);
+			}
+		}
+		/// <summary>
+		/// Features block
+		/// </summary>
+
+		//Exec
+		private void Exec()
+		{
+			object execval = null, val = null;
+			while (true)
+			{
+				Thread.Sleep(100);
+				TagBuffer.ReadValueI(ref errorCode, execTagi, ref execval);
+				if ((exec != (int)execval & errorCode == 0))
+				{
+					//Read OPCUA server address
+					if (UAServerTag != "")
+					{
+						TagBuffer.ReadValue(ref errorCode, UAServerTag, UAServerTagindex, ref val);
+						if (errorCode == 0)
+						{
+							UAServer = val.ToString();
+							//Close previous session if address is not consistend
+							if (UAServer != oldUAServer)
+							{
+								CloseSession();
+								oldUAServer = UAServer;
+							}
+						}
+					}
+					//Connect to server
+					if (session == null)
+					{
+						try
+						{
+							var selectedEndpoint = CoreClientUtils.SelectEndpoint(UAServer, haveAppCertificate, timeout);
+							EndpointConfiguration endpointConfiguration = EndpointConfiguration.Create(config);
+							//connection
+							endpoint = new ConfiguredEndpoint(selectedEndpoint.Server, endpointConfiguration);
+							endpoint.Update(selectedEndpoint);
+							CreateSession(endpoint);
+							Console.WriteLine("connecting...");
+							DateTime dt = DateTime.Now.AddMilliseconds(timeout);
+							while (dt > DateTime.Now & session == null)
+								Thread.Sleep(100);
+						}
+						catch (Exception ex)
+						{
+							errorCode = 401;
+							Console.WriteLine(TaskName + " " + ex.ToString());
+						}
+					}
+					//Session exist
+					if (session != null)
+					{
+						Console.WriteLine(TaskName + " connected");
+						//Write
+						if (UACommand.Contains("w"))
+						{ errorCode=(int)WriteUA(); }
+						//Read Analogs
+						if (UACommand.Contains("r"))
+						{ errorCode=(int)ReadUA(); }
+					}
+					else
+						errorCode = 402;
+					Console.WriteLine(TaskName + " Complete with Error" + errorCode);
+					exec = (int)execval;
+					TagBuffer.WriteValueI(ref errorCode, errTagi, errorCode);
+					compl++;
+					TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+				}
+			}
+		}
+		readonly List<myTags> TagList = new();
+		string UAServerTag = "";		//OPC UA server address TAG
+		int UAServerTagindex = 0;		//TAG index
+		string UAServer = "";			//OPC UA server Address
+		string UACommand = "r";         //Command
+		int timeout = 10000;			//Connect Timeout mS
+		uint sessiontimeout = 600000;	//Session timeout mS
+		int errorvalue = 0;				//Error val Tag change
+		bool enableerrorvalue = false;
+		private char decSeparator = CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0];
+		private DataCollector.Buffer TagBuffer = new();
+		//Create UA Session
+		private async void CreateSession(ConfiguredEndpoint endpoint)
+		{
+			try
+			{
+				session = await Session.Create(config, endpoint, false, sessionName, sessiontimeout, new UserIdentity(new AnonymousIdentityToken()), null);
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine(TaskName + " " + ex.Message);
+				errorCode = 401;
+			}
+		}
+		//Close UA session
+		private void CloseSession()
+		{
+			if (session != null)
+			{
+				Console.WriteLine(TaskName + " Disconnect");
+				session.Close();
+				session = null;
+			}
+		}
+		string sessionName = "uasessionname";
+		bool haveAppCertificate = false;
+		struct myTags
+		{
+			myTags(string Name, int Index, string IndexTag, string NodeAddress, double Add, double Div, string TagType)
+			{
+				NAME = Name;
+				INDEX = Index;
+				INDEXTAG = IndexTag;
+				NODEADDRESS = NodeAddress;
+				ADD = Add;
+				DIV = Div;
+				TAGTYPE = TagType;
+			}
+			public string NAME { get; set; }
+			public int INDEX { get; set; }
+			public string INDEXTAG { get; set; }
+			public string NODEADDRESS { get; set; }
+			public double ADD { get; set; }
+			public double DIV { get; set; }
+			public string TAGTYPE { get; set; }
+		}
+		ApplicationConfiguration config = new()
+		{
+			ApplicationName = "OPCUAClient",
+			ApplicationType = ApplicationType.Client,
+
+			SecurityConfiguration = new SecurityConfiguration
+			{
+				ApplicationCertificate = new CertificateIdentifier
+				{
+					StoreType = @"X509Store",
+					StorePath = @"CurrentUser\My",
+					SubjectName = "CN = opcua, DC =localhost"
+				},
+
+				TrustedPeerCertificates = new CertificateTrustList(),
+				TrustedIssuerCertificates = new CertificateTrustList(),
+				RejectedCertificateStore = new CertificateStoreIdentifier(),
+				AutoAcceptUntrustedCertificates = true,
+			},
+
+			TransportQuotas = new TransportQuotas { OperationTimeout = 20000, MaxStringLength = 1048576 },
+			ClientConfiguration = new ClientConfiguration { DefaultSessionTimeout = 600000, MinSubscriptionLifetime = 10000, },
+		};
+
+		/// <summary>
+		/// Функция записи переменных в ОРС UA сервер
+		/// </summary>
+		/// <returns>Код ошибки</returns>
+		private uint WriteUA()
+		{
+			uint Err=0;
+			int err = 0;
+			int index = 0;
+			object val = null, value = null;
+			try
+			{
+				DiagnosticInfoCollection diagnosticInfos = null;
+
+				WriteValueCollection nodesToWrite = new();
+				for (int i = 0; i < TagList.Count; i++)
+				{
+					WriteValue nodeToWrite = new();
+					nodeToWrite.NodeId = new(TagList[i].NODEADDRESS);
+					nodeToWrite.AttributeId = Attributes.Value;
+					//Значение индекса
+					if (TagList[i].INDEXTAG != "")
+					{
+						TagBuffer.ReadValue(ref err, TagList[i].INDEXTAG, 0, ref val);
+						if (err == 0)
+							index = Convert.ToInt32(val);
+					}
+					else
+					{
+						index = TagList[i].INDEX;
+					}
+					//Вычитывание параметра из буферов
+					TagBuffer.ReadValue(ref err, TagList[i].NAME, index, ref value);
+					object myval = 0;
+					if (TagList[i].TAGTYPE=="int")
+					{
+						myval = Convert.ToInt32((Convert.ToInt32(value )- TagList[i].ADD) * TagList[i].DIV);
+					}
+					else if (TagList[i].TAGTYPE == "real")
+					{
+						myval = Convert.ToSingle((Convert.ToSingle(value) - TagList[i].ADD) * TagList[i].DIV);
+					}
+					else if (TagList[i].TAGTYPE == "bool")
+					{
+						if (Convert.ToInt32(value)==0)
+							myval = Convert.ToBoolean(0);
+						else
+							myval = Convert.ToBoolean(1);
+					}
+					else {
+						myval = value;
+					}
+					nodeToWrite.Value.Value = myval;
+					nodeToWrite.Value.StatusCode = StatusCodes.Good;
+					nodeToWrite.Value.ServerTimestamp = DateTime.MinValue;
+					nodeToWrite.Value.SourceTimestamp = DateTime.MinValue;
+
+					//Запись на сервер
+					if (err == 0)
+					{ nodesToWrite.Add(nodeToWrite); }
+					else { Err = (uint)err; }
+				}
+				if (Err == 0)
+				{
+					ResponseHeader responseHeader = session.Write(
+				null,
+				nodesToWrite,
+				out StatusCodeCollection results,
+				out diagnosticInfos);
+					Err = results.MaxBy(x => x.Code).Code;
+				}
+				return Err;
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine(TaskName + " " + ex.ToString());
+				CloseSession();
+				return 400;
+			}
+		}
+		/// <summary>
+		/// Функция чтения ОРС UA сервера
+		/// </summary>
+		/// <returns>ErrorCode</returns>
+		private uint ReadUA()
+		{
+			int index = 0;
+			int err = 0;
+			object val = null;
+			try
+			{
+				DataValueCollection results = null;
+				DiagnosticInfoCollection diagnosticInfos = null;
+
+				ReadValueIdCollection nodesToRead = new();
+				for (int i = 0; i < TagList.Count; i++)
+				{
+					// Формирование запроса
+					ReadValueId nodeToRead = new();
+					nodeToRead.NodeId = new(TagList[i].NODEADDRESS);
+					nodeToRead.AttributeId = Attributes.Value;
+					nodeToRead.IndexRange = null;
+					nodeToRead.DataEncoding = null;
+					nodesToRead.Add(nodeToRead);
+				}
+				// Вычитывание параметров 
+				ResponseHeader responseHeader = session.Read(
+					null,
+					0d,
+					TimestampsToReturn.Both,
+					nodesToRead,
+					out results,
+					out diagnosticInfos);
+				for (int i = 0; i < TagList.Count; i++)
+				{
+					//записываем прочитанное из сервера
+					if (results[i].Value != null)
+					{
+						if (TagList[i].INDEXTAG != "")
+						{
+							TagBuffer.ReadValue(ref err, TagList[i].INDEXTAG, 0, ref val);
+							if (err == 0)
+								index = Convert.ToInt32(val);
+						}
+						else
+						{
+							index = TagList[i].INDEX;
+						}
+						//Значение
+						object V;
+						if (results[i].StatusCode.Code != 0 & enableerrorvalue)
+							V = errorvalue;	
+						else
+							V = Convert.ToDouble(results[i].Value) / TagList[i].DIV + TagList[i].ADD;
+						//Запись буфера
+						TagBuffer.WriteValue(ref err, TagList[i].NAME, V, index);
+					}
+				}
+				return 0;
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine(TaskName + " " + ex.ToString());
+				CloseSession();
+				return 400;
+			}
+		}
+	}
+}
