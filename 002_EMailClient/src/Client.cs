@@ -48,7 +48,7 @@ namespace EMailClient {
 
     private int ResetEnabled = 0;
 
-    private Buffer TagBuffer = new Buffer();
+    private DataCollector.Buffer TagBuffer = new DataCollector.Buffer();
 
     private SmtpClient MailClient = new SmtpClient();
 
@@ -352,7 +352,7 @@ namespace EMailClient {
         if (ErrorTagName != "") {
           // Publishes the code left by parsing and tag reads, so a configuration failure shows
           // before any mail is sent.
-          TagBuffer.WriteValue(ref notused, ErrorTagName, EMError, ErrorTagIndex);
+          TagBuffer.WriteValue(out notused, ErrorTagName, EMError, ErrorTagIndex);
         }
       }
     }
@@ -406,7 +406,7 @@ namespace EMailClient {
 
           int notused = new int();
           if (ErrorTagName != "") {
-            TagBuffer.WriteValue(ref notused, ErrorTagName, EMError, ErrorTagIndex);
+            TagBuffer.WriteValue(out notused, ErrorTagName, EMError, ErrorTagIndex);
           }
         }
 
@@ -424,7 +424,7 @@ namespace EMailClient {
         if (ResetEnabled != 0) {
           ResetEnabled = 0;
           int result = new int();
-          TagBuffer.WriteValue(ref result, ResetTagName, ResetEnabled, ResetTagIndex);
+          TagBuffer.WriteValue(out result, ResetTagName, ResetEnabled, ResetTagIndex);
           start();
         }
       }

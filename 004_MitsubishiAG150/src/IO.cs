@@ -60,16 +60,16 @@ public class IO
 
     // Starts from the exec tag's current value, so a value already present at startup does not
     // fire a command.
-    TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref tobj, ref tstr, ref execTagi, ref tcount, ref titem, ref toffset, ref ttime);
+    TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tobj, out tstr, out execTagi, out tcount, out titem, out toffset, out ttime);
     if (errorCode == 0)
       exec = (int)tobj;
 
     // The completion counter continues from the tag's current value rather than from zero.
-    TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref tobj, ref tstr, ref complTagi, ref tcount, ref titem, ref toffset, ref ttime);
+    TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tobj, out tstr, out complTagi, out tcount, out titem, out toffset, out ttime);
     if (errorCode == 0)
       compl = (int)tobj;
 
-    TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref tobj, ref tstr, ref errTagi, ref tcount, ref titem, ref toffset, ref ttime);
+    TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tobj, out tstr, out errTagi, out tcount, out titem, out toffset, out ttime);
 
 
     Console.WriteLine("Init MitsubishiAG150");
@@ -246,7 +246,7 @@ public class IO
     }
     else
     {
-      TagBuffer.WriteValue(ref terr, ErrorTagName, TaskError, 0);
+      TagBuffer.WriteValue(out terr, ErrorTagName, TaskError, 0);
       Console.WriteLine(TaskName + " ОШИБКА" + TaskError);
     }
   }
@@ -299,7 +299,7 @@ public class IO
       // Poll interval of 100 ms between trigger checks.
       Thread.Sleep(100);
 
-      TagBuffer.ReadValueI(ref errorCode, execTagi, ref texec);
+      TagBuffer.ReadValueI(out errorCode, execTagi, out texec);
       // Runs once per change of the exec tag's value, not while it holds a value. A change made
       // during a run is seen on the next poll, because exec takes the value read before the run.
       if ( exec != (int)texec && errorCode == 0 )
@@ -314,13 +314,13 @@ public class IO
           // An index tag, when given, overrides the fixed index on every run.
           if (IPTagindexTag != "")
           {
-            TagBuffer.ReadValue(ref errorCode, IPTagindexTag, 0, ref tobj);
+            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out tobj);
             if (errorCode == 0)
             {
               IPTagindex = (int)tobj;
             }
           }
-          TagBuffer.ReadValue(ref errorCode, IPTag, IPTagindex, ref tobj);
+          TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out tobj);
           if (errorCode == 0)
           {
             ip = (string)tobj;
@@ -332,13 +332,13 @@ public class IO
         {
           if (unitAddressTagindexTag != "")
           {
-            TagBuffer.ReadValue(ref errorCode, unitAddressTagindexTag, 0, ref tobj);
+            TagBuffer.ReadValue(out errorCode, unitAddressTagindexTag, 0, out tobj);
             if (errorCode == 0)
             {
               unitAddressTagindex = (int)tobj;
             }
           }
-          TagBuffer.ReadValue(ref errorCode, unitAddressTag, unitAddressTagindex, ref tobj);
+          TagBuffer.ReadValue(out errorCode, unitAddressTag, unitAddressTagindex, out tobj);
           if (errorCode == 0)
           {
             unitAddress = Convert.ToByte(tobj);
@@ -350,13 +350,13 @@ public class IO
         {
           if (ecAddressTagindexTag != "")
           {
-            TagBuffer.ReadValue(ref errorCode, ecAddressTagindexTag, 0, ref tobj);
+            TagBuffer.ReadValue(out errorCode, ecAddressTagindexTag, 0, out tobj);
             if (errorCode == 0)
             {
               ecAddressTagindex = (int)tobj;
             }
           }
-          TagBuffer.ReadValue(ref errorCode, ecAddressTag, ecAddressTagindex, ref tobj);
+          TagBuffer.ReadValue(out errorCode, ecAddressTag, ecAddressTagindex, out tobj);
           if (errorCode == 0)
           {
             ecAddress = Convert.ToByte(tobj);
@@ -385,7 +385,7 @@ public class IO
                 {
                   if (tag.INDEXTAG != "")
                   {
-                    TagBuffer.ReadValue(ref errorCode, tag.INDEXTAG, 0, ref tobj);
+                    TagBuffer.ReadValue(out errorCode, tag.INDEXTAG, 0, out tobj);
                     if (errorCode == 0)
                       index = (int)tobj;
                   }
@@ -393,7 +393,7 @@ public class IO
                     index = tag.INDEX;
 
                   // If this read fails, val keeps the previous entry's value.
-                  TagBuffer.ReadValue(ref errorCode, tag.NAME, index, ref tobj);
+                  TagBuffer.ReadValue(out errorCode, tag.NAME, index, out tobj);
                   if (errorCode == 0) 
                     val = (int)tobj;
 
@@ -487,14 +487,14 @@ public class IO
                             int index = 0;
                             if (tag.INDEXTAG != "")
                             {
-                              TagBuffer.ReadValue(ref errorCode, tag.INDEXTAG, 0, ref tobj);
+                              TagBuffer.ReadValue(out errorCode, tag.INDEXTAG, 0, out tobj);
                               if (errorCode == 0)
                                 index = (int)tobj;
                             }
                             else
                               index = tag.INDEX;
 
-                            TagBuffer.WriteValue(ref errorCode, tag.NAME, rxVal, index);
+                            TagBuffer.WriteValue(out errorCode, tag.NAME, rxVal, index);
                           }
                         }
                         else
@@ -531,25 +531,25 @@ public class IO
                               // ReadTag sets tcount to the tag's element count. Each array is then
                               // cut or null-padded to that size, so the whole tag is overwritten
                               // and stale alarms are cleared.
-                              TagBuffer.ReadTag(ref terr, tag.NAME, 0, ref tobj, ref tstr, ref ti, ref tcount, ref titem, ref toffset, ref ttime);
+                              TagBuffer.ReadTag(out terr, tag.NAME, 0, out tobj, out tstr, out ti, out tcount, out titem, out toffset, out ttime);
                               int[] tpos = new int[tcount];
                               if (tag.DATAADDRESS == "Group")
                               {
                                 if (group.Length != tcount)
                                   Array.Resize(ref group, tcount);
-                                TagBuffer.WriteTagArray(ref terr, tag.NAME, group, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, group, tpos, tpos);
                               }
                               if (tag.DATAADDRESS == "GroupNameWeb")
                               {
                                 if (groupNameWeb.Length != tcount)
                                   Array.Resize(ref groupNameWeb, tcount);
-                                TagBuffer.WriteTagArray(ref terr, tag.NAME, groupNameWeb, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, groupNameWeb, tpos, tpos);
                               }
                               if (tag.DATAADDRESS == "AlarmCode")
                               {
                                 if (alarmCode.Length != tcount)
                                   Array.Resize(ref alarmCode, tcount);
-                                TagBuffer.WriteTagArray(ref terr, tag.NAME, alarmCode, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, alarmCode, tpos, tpos);
                               }
 
                             }                            
@@ -590,10 +590,10 @@ public class IO
         
         // The error code is written before the counter, so a reader that sees the counter change
         // finds this run's code already in place.
-        TagBuffer.WriteValueI(ref errorCode, errTagi, errorCode);
+        TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
 
         compl++;
-        TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+        TagBuffer.WriteValueI(out errorCode, complTagi, compl);
       }
     }
   }

@@ -117,15 +117,15 @@ namespace OneWire
             DateTime di = default;
             // The returned index execTagi is what the polling loop uses later. The same applies to
             // complTagi and errTagi.
-            TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref qwe, ref DataType, ref execTagi, ref ai, ref bi, ref ci, ref di);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out qwe, out DataType, out execTagi, out ai, out bi, out ci, out di);
             if (errorCode==0)  exec = (int)qwe;
 
             object? qwe2 = null;
-            TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref qwe2, ref DataType, ref complTagi, ref ai, ref bi, ref ci, ref di);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out qwe2, out DataType, out complTagi, out ai, out bi, out ci, out di);
             if (errorCode == 0) compl = (int)qwe2;
 
             object? qwe3 = null;
-            TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref qwe3, ref DataType, ref errTagi, ref ai, ref bi, ref ci, ref di);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out qwe3, out DataType, out errTagi, out ai, out bi, out ci, out di);
 
             Console.WriteLine("Init OneWire");
             XmlElement? xRoot = Parameters.DocumentElement;
@@ -346,7 +346,7 @@ namespace OneWire
             }
             else
             {
-                TagBuffer.WriteValue(ref val, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out val, ErrorTagName, TaskError, 0);
 
                 Console.WriteLine(TaskName + " ОШИБКА" + Convert.ToString(TaskError));
             }
@@ -371,7 +371,7 @@ namespace OneWire
                 // Polling interval of 100 ms between trigger checks.
                 Thread.Sleep(100);
 
-                TagBuffer.ReadValueI(ref errorCode, execTagi, ref execval);
+                TagBuffer.ReadValueI(out errorCode, execTagi, out execval);
 
                 // A poll runs whenever the trigger tag's value differs from the last value seen,
                 // not only when it rises. Init reads the starting value, so the value already
@@ -385,14 +385,14 @@ namespace OneWire
                         // read fails, the previous address stays in use.
                         if (IPTagindexTag != "") //get index
                         {
-                            TagBuffer.ReadValue(ref errorCode, IPTagindexTag, 0, ref indexval);
+                            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out indexval);
                             if (errorCode == 0)
                             {
                                 IPTagindex = (int)indexval;                                
                             }
                         }
                         
-                        TagBuffer.ReadValue(ref errorCode, IPTag, IPTagindex, ref compltagval);
+                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out compltagval);
                         if (errorCode == 0)
                         {
                             ip = (string)compltagval;                            
@@ -548,7 +548,7 @@ namespace OneWire
                                 int indexkey = 0;
                                 if (elem.INDEXTAG != "")
                                 {
-                                    TagBuffer.ReadValue(ref indexerror, elem.INDEXTAG, 0, ref indexval);
+                                    TagBuffer.ReadValue(out indexerror, elem.INDEXTAG, 0, out indexval);
                                     // The outcome of reading the index tag is ignored. If the read
                                     // leaves indexval null, Convert.ToInt32 gives index 0.
                                     indexkey = Convert.ToInt32(indexval);
@@ -558,7 +558,7 @@ namespace OneWire
                                     indexkey = elem.INDEX;
                                 }
 
-                                TagBuffer.WriteValue(ref ip_addr_buff, elem.NAME, obj, indexkey);
+                                TagBuffer.WriteValue(out ip_addr_buff, elem.NAME, obj, indexkey);
                             }
 
                             TxData = new byte[2]; //testing
@@ -579,9 +579,9 @@ namespace OneWire
                     // The value is saved only after the poll, so a trigger change made during a
                     // poll is not seen as a new trigger.
                     exec = (int)execval;
-                    TagBuffer.WriteValueI(ref errorCode, errTagi, errorCode);
+                    TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
                     compl++;
-                    TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+                    TagBuffer.WriteValueI(out errorCode, complTagi, compl);
 
                 }
 

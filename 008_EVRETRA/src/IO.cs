@@ -94,12 +94,12 @@ namespace EVRETRA
 
             // The returned handle execTagi is kept for the fast indexed reads in Exec. The initial
             // value becomes the baseline, so only a later change of the exec tag starts a run.
-            TagBuffer.ReadTag(ref this.errorCode, ExecTagName, 0, ref tagValue, ref IsCrd, ref execTagi, ref read_quality, ref write_quality, ref tag_mode, ref w_d_tm);
+            TagBuffer.ReadTag(out this.errorCode, ExecTagName, 0, out tagValue, out IsCrd, out execTagi, out read_quality, out write_quality, out tag_mode, out w_d_tm);
 
             if (this.errorCode == 0) this.exec = (int)tagValue;
 
             tagValue = null;
-            TagBuffer.ReadTag(ref this.errorCode, ComplTagName, 0, ref tagValue, ref IsCrd, ref complTagi, ref read_quality, ref write_quality, ref tag_mode, ref w_d_tm);
+            TagBuffer.ReadTag(out this.errorCode, ComplTagName, 0, out tagValue, out IsCrd, out complTagi, out read_quality, out write_quality, out tag_mode, out w_d_tm);
 
             // The counter continues from the tag's current value instead of restarting at zero.
             if (this.errorCode == 0) this.compl = (int)tagValue;
@@ -107,7 +107,7 @@ namespace EVRETRA
 
             tagValue = null;
             // Only the handle errTagi is needed here. The value read is not kept.
-            TagBuffer.ReadTag(ref this.errorCode, ErrorTagName, 0, ref tagValue, ref IsCrd, ref errTagi, ref read_quality, ref write_quality, ref tag_mode, ref w_d_tm);
+            TagBuffer.ReadTag(out this.errorCode, ErrorTagName, 0, out tagValue, out IsCrd, out errTagi, out read_quality, out write_quality, out tag_mode, out w_d_tm);
 
 
             //Обработка задачи: считывание задачи, проверка ее готовности и запуск
@@ -440,7 +440,7 @@ namespace EVRETRA
             else
             {
                 int q_d = 0;
-                TagBuffer.WriteValue(ref q_d, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out q_d, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName+" ОШИБКА" + TaskError);
             }
 
@@ -462,7 +462,7 @@ namespace EVRETRA
 
                 // The fast read by handle relies on execTagi from Init. The cast to int assumes
                 // the tag holds an int.
-                TagBuffer.ReadValueI(ref this.errorCode, this.execTagi, ref execValue);
+                TagBuffer.ReadValueI(out this.errorCode, this.execTagi, out execValue);
 
                 //Если появилась задача
                 if ((exec != (int)execValue) && (this.errorCode == 0))
@@ -474,14 +474,14 @@ namespace EVRETRA
 
                     if (urlTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, urlTagIndexTag , 0, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, urlTagIndexTag , 0, out tagValue);
 
                         if (this.errorCode == 0) tagIndex = (int)tagValue;                        
                     }
                     else tagIndex = urlTagIndex;
                     if (urlTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, urlTag, tagIndex, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, urlTag, tagIndex, out tagValue);
 
                         if (this.errorCode == 0) url = tagValue.ToString();
                     }
@@ -490,14 +490,14 @@ namespace EVRETRA
                     tagIndex = 0;
                     if (prepackidTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, prepackidTagIndexTag, 0, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, prepackidTagIndexTag, 0, out tagValue);
 
                         if (this.errorCode == 0) tagIndex = (int)tagValue;
                     }
                     else tagIndex = prepackidTagIndex;
                     if (prepackidTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, prepackidTag, tagIndex, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, prepackidTag, tagIndex, out tagValue);
 
                         if (this.errorCode == 0) prepackid = tagValue.ToString();
                     }
@@ -506,14 +506,14 @@ namespace EVRETRA
                     tagIndex = 0;
                     if (syscodeTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, syscodeTagIndexTag, 0, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, syscodeTagIndexTag, 0, out tagValue);
 
                         if (this.errorCode == 0) tagIndex = (int)tagValue;
                     }
                     else tagIndex = syscodeTagIndex;
                     if (syscodeTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, syscodeTag, tagIndex, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, syscodeTag, tagIndex, out tagValue);
 
                         if (this.errorCode == 0) syscode = tagValue.ToString();
                     }
@@ -523,13 +523,13 @@ namespace EVRETRA
                     // Username and password are always read at index 0.
                     if (usernameTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, usernameTag, tagIndex, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, usernameTag, tagIndex, out tagValue);
 
                         if (this.errorCode == 0) username = tagValue.ToString();                        
                     }
                     if (userpassTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, userpassTag, tagIndex, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, userpassTag, tagIndex, out tagValue);
 
                         if (this.errorCode == 0) userpass = tagValue.ToString();
                     }
@@ -538,14 +538,14 @@ namespace EVRETRA
                     tagIndex = 0;
                     if (clientidTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, clientidTagIndexTag, 0, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, clientidTagIndexTag, 0, out tagValue);
 
                         if (this.errorCode == 0) tagIndex = (int)tagValue;
                     }
                     else tagIndex = clientidTagIndex;
                     if (clientidTag != "")
                     {
-                        TagBuffer.ReadValue(ref this.errorCode, clientidTag, tagIndex, ref tagValue);
+                        TagBuffer.ReadValue(out this.errorCode, clientidTag, tagIndex, out tagValue);
 
                         if (this.errorCode == 0) clientid = tagValue.ToString();
                     }
@@ -563,13 +563,13 @@ namespace EVRETRA
                         // read fails, the index left over from the previous read is used.
                         if (SMS.MESSAGETAGINDEXTAG != "")
                         {
-                            TagBuffer.ReadValue(ref this.errorCode, SMS.MESSAGETAGINDEXTAG, 0, ref tagValue);
+                            TagBuffer.ReadValue(out this.errorCode, SMS.MESSAGETAGINDEXTAG, 0, out tagValue);
                             if (this.errorCode == 0) tagIndex = (int)tagValue;
                         }
                         else tagIndex = SMS.MESSAGETAGINDEX;
                         if (SMS.MESSAGETAG != "")
                         {
-                            TagBuffer.ReadValue(ref this.errorCode, SMS.MESSAGETAG, tagIndex, ref tagValue);
+                            TagBuffer.ReadValue(out this.errorCode, SMS.MESSAGETAG, tagIndex, out tagValue);
 
                             if (this.errorCode == 0) mymsg = tagValue.ToString();
                         }
@@ -584,14 +584,14 @@ namespace EVRETRA
                             tagIndex = 0;
                             if (SMS.NUMBERTAGINDEXTAG != "")
                             {
-                                TagBuffer.ReadValue(ref this.errorCode, SMS.NUMBERTAGINDEXTAG, 0, ref tagValue);
+                                TagBuffer.ReadValue(out this.errorCode, SMS.NUMBERTAGINDEXTAG, 0, out tagValue);
 
                                 if (this.errorCode == 0) tagIndex = (int)tagValue;
                             }
                             else tagIndex = SMS.NUMBERTAGINDEX;
                             if (SMS.NUMBERTAG != "")
                             {
-                                TagBuffer.ReadValue(ref this.errorCode, SMS.NUMBERTAG, tagIndex, ref tagValue);
+                                TagBuffer.ReadValue(out this.errorCode, SMS.NUMBERTAG, tagIndex, out tagValue);
 
                                 if (this.errorCode == 0) addr = tagValue.ToString();
                             }
@@ -616,12 +616,12 @@ namespace EVRETRA
                     // handled twice, even if the writes fail.
                     exec = (int)execValue;
                     //Записываем код ошибки
-                    TagBuffer.WriteValueI(ref this.errorCode, this.errTagi, this.errorCode);
+                    TagBuffer.WriteValueI(out this.errorCode, this.errTagi, this.errorCode);
                     
 
                     //Фиксация выполнения запроса на exec
                     compl++;
-                    TagBuffer.WriteValueI(ref this.errorCode, complTagi, compl);
+                    TagBuffer.WriteValueI(out this.errorCode, complTagi, compl);
                 }
             }
         }

@@ -35,15 +35,15 @@ namespace SOAPClient
             DateTime time = default(DateTime);
 
 
-            TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref value, ref type, ref execTagi, ref index, ref status, ref status2, ref time);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out type, out execTagi, out index, out status, out status2, out time);
             // This takes the exec tag's current value as the baseline, so a value already present
             // at startup does not trigger a run until it changes.
             if (errorCode == 0) exec = (int)value;
 
-            TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref value, ref type, ref complTagi, ref index, ref status, ref status2, ref time);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value, out type, out complTagi, out index, out status, out status2, out time);
             if (errorCode == 0) compl = (int)value;
 
-            TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref value, ref type, ref errTagi, ref index, ref status, ref status2, ref time);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value, out type, out errTagi, out index, out status, out status2, out time);
             Console.WriteLine("Init SOAP client");
 
             XmlElement settings = Parameters.DocumentElement;
@@ -318,7 +318,7 @@ namespace SOAPClient
             {
                 // A failed configuration is reported through the error tag only, and the worker
                 // does not poll.
-                TagBuffer.WriteValue(ref errTagCode, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out errTagCode, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName + " ОШИБКА" + TaskError.ToString());
             }
         }
@@ -343,7 +343,7 @@ namespace SOAPClient
             while (true)
             {
                 System.Threading.Thread.Sleep(100);
-                TagBuffer.ReadValueI(ref errorCode, execTagi, ref run);
+                TagBuffer.ReadValueI(out errorCode, execTagi, out run);
                 // A run fires on any change of the exec tag value, not on a particular value or
                 // edge. The value seen here is stored in exec only after the whole run finishes,
                 // so each change triggers exactly one run.
@@ -355,46 +355,46 @@ namespace SOAPClient
                     index = urlTagIndex;
                     if (urlTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, urlTagIndexTag, 0, ref b1);
+                        TagBuffer.ReadValue(out errorCode, urlTagIndexTag, 0, out b1);
                         if (errorCode == 0) index = (int)b1;
                     }
                     if (urlTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, urlTag, index, ref b2);
+                        TagBuffer.ReadValue(out errorCode, urlTag, index, out b2);
                         if (errorCode == 0) url = b2.ToString();
                     }
                     if (usernameTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, usernameTag, index, ref b3);
+                        TagBuffer.ReadValue(out errorCode, usernameTag, index, out b3);
                         if (errorCode == 0) username = b3.ToString();
                     }
                     if (userpassTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, userpassTag, index, ref b4);
+                        TagBuffer.ReadValue(out errorCode, userpassTag, index, out b4);
                         if (errorCode == 0) userpass = b4.ToString();
                     }
 
                     index = xmlrequestTagIndex;
                     if (xmlrequestTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, xmlrequestTagIndexTag, 0, ref b5);
+                        TagBuffer.ReadValue(out errorCode, xmlrequestTagIndexTag, 0, out b5);
                         if (errorCode == 0) index = (int)b5;
                     }
                     if (xmlrequestTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, xmlrequestTag, index, ref b6);
+                        TagBuffer.ReadValue(out errorCode, xmlrequestTag, index, out b6);
                         if (errorCode == 0) xmlrequest = b6.ToString();
                     }
 
                     index = soapactionTagIndex;
                     if (soapactionTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, soapactionTagIndexTag, 0, ref b7);
+                        TagBuffer.ReadValue(out errorCode, soapactionTagIndexTag, 0, out b7);
                         if (errorCode == 0) index = (int)b7;
                     }
                     if (soapactionTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, soapactionTag, index, ref b8);
+                        TagBuffer.ReadValue(out errorCode, soapactionTag, index, out b8);
                         if (errorCode == 0) soapaction = b8.ToString();
                     }
 
@@ -434,14 +434,14 @@ namespace SOAPClient
                                         // the previous entry.
                                         if (TagList[i].INDEXTAG != "")
                                         {
-                                            TagBuffer.ReadValue(ref errorCode, TagList[i].INDEXTAG, 0, ref b1);
+                                            TagBuffer.ReadValue(out errorCode, TagList[i].INDEXTAG, 0, out b1);
                                             if (errorCode == 0) index = (int)b1;
                                         }
                                         else
                                         {
                                             index = TagList[i].INDEX;
                                         }
-                                        TagBuffer.WriteValue(ref errorCode, TagList[i].NAME, myNodeList[0].InnerText, index);
+                                        TagBuffer.WriteValue(out errorCode, TagList[i].NAME, myNodeList[0].InnerText, index);
                                     }
                                 }
                             }
@@ -454,12 +454,12 @@ namespace SOAPClient
                     index = xmlresponseTagIndex;
                     if (xmlresponseTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, xmlresponseTagIndexTag, 0, ref b1);
+                        TagBuffer.ReadValue(out errorCode, xmlresponseTagIndexTag, 0, out b1);
                         if (errorCode == 0) index = (int)b1;
                     }
                     if (xmlresponseTag != "")
                     {
-                        TagBuffer.WriteValue(ref errorCode, xmlresponseTag, xmlresponse, index);
+                        TagBuffer.WriteValue(out errorCode, xmlresponseTag, xmlresponse, index);
                     }
                     // This stores the trigger value before reporting, so a change made during the
                     // run is handled on the next poll.
@@ -467,11 +467,11 @@ namespace SOAPClient
                     // The error tag receives whatever errorCode was left by the last read, write
                     // or call in this run. A failed call leaves 1001, but a later tag write in the
                     // same run can overwrite it.
-                    TagBuffer.WriteValueI(ref errorCode, errTagi, errorCode);
+                    TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
                     // compl counts finished runs, whether they succeeded or not. It starts from
                     // the complete tag's value read in Init.
                     compl++;
-                    TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+                    TagBuffer.WriteValueI(out errorCode, complTagi, compl);
                 }
             }
         }

@@ -72,11 +72,11 @@ namespace TaskAlarm  //Класс сигнализаций
         /// before parsing.
         /// </summary>
         char decSeparator = CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0];
-        Buffer TagBuffer = new Buffer();
+        DataCollector.Buffer TagBuffer = new DataCollector.Buffer();
         Storage Storage = new Storage();
         int err = 0;
         int TaskError = 0;
-        bot TLG = new bot();
+        TelegramBot.bot TLG = new TelegramBot.bot();
         Client Email = new Client();
         SMS SMS = new SMS();
         MaxBot.bot MaxB = new MaxBot.bot();
@@ -644,7 +644,7 @@ namespace TaskAlarm  //Класс сигнализаций
             if (SaveAlr != 0 && TaskError == 0)
             {
                 var SaveColNames = new string[1];
-                Storage.CheckStorage("Alarms", SaveColNames, ref TaskError);
+                Storage.CheckStorage("Alarms", SaveColNames, out TaskError);
             }
 
             if (TaskError == 0)

@@ -23,7 +23,7 @@ namespace TaskTimer
 
             // Keeps the tag index in complTagi so every later counter write goes by index rather
             // than by name.
-            TagBuffer.ReadTag(ref Error, ComplTagName, 0, out Exec, out Buildmask, out complTagi, out buildAddr, out buildType, out buildLen, out lastread);
+            TagBuffer.ReadTag(out Error, ComplTagName, 0, out Exec, out Buildmask, out complTagi, out buildAddr, out buildType, out buildLen, out lastread);
             if (Error == 0)
             {
                 compl = (int)Exec;
@@ -57,7 +57,7 @@ namespace TaskTimer
                         intervaltagname = split[0];
                         intervaltagindex = Convert.ToInt32(split[1].Replace("]", ""));
                         object v;
-                        TagBuffer.ReadValue(ref Error, intervaltagname, intervaltagindex, out v);
+                        TagBuffer.ReadValue(out Error, intervaltagname, intervaltagindex, out v);
                         // The tag holds seconds; a value of 5 gives 5000 ms of sleep. The cast
                         // requires the tag value to be a boxed int.
                         if (Error == 0) interval = ((int)v)*1000; else interval = 0;
@@ -73,7 +73,7 @@ namespace TaskTimer
             if (Error != 0)
             {
                 // Error passes both the error code to write and the status of the write itself.
-                TagBuffer.WriteValue(ref Error, ErrorTagName, Error, 0);
+                TagBuffer.WriteValue(out Error, ErrorTagName, Error, 0);
             }
 
 
@@ -87,7 +87,7 @@ namespace TaskTimer
                 object interval1;
                 if (!work)
                 {
-                    TagBuffer.ReadValue(ref Error, ExecTagName, out exec);
+                    TagBuffer.ReadValue(out Error, ExecTagName, 0, out exec);
                     if (Error == 0 && (int)exec != 0) work = true;
                     // Polls the start tag once per second; once set, it is never read again.
                     Thread.Sleep(1000);
@@ -101,20 +101,20 @@ namespace TaskTimer
                         Thread.Sleep(1000);
                     if (intervaltagname != "")
                     {
-                        TagBuffer.ReadValue(ref Error, intervaltagname, intervaltagindex, out interval1);
+                        TagBuffer.ReadValue(out Error, intervaltagname, intervaltagindex, out interval1);
                         // The interval tag is reread after each wait, so a changed period takes
                         // effect from the next cycle.
                         if (Error == 0) interval = ((int)interval1)*1000; else
                         {
                             interval = 0;
-                            TagBuffer.WriteValue(ref Error, ErrorTagName, Error, 0);
+                            TagBuffer.WriteValue(out Error, ErrorTagName, Error, 0);
                         }
                     }
                     // Если период не равен нулю инкрементируем счетчик выполнения
                     if (interval>0)
                     {
                         compl++;
-                        TagBuffer.WriteValueI(ref Error, complTagi, compl);
+                        TagBuffer.WriteValueI(out Error, complTagi, compl);
                     }
                 }
             }

@@ -69,18 +69,18 @@ namespace TxRx
             string timestr = null;
             int TagIndex = 0, BitIndex = 0, AccessLevel = 0;
             DateTime timestamp = default;
-            TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref value, ref timestr, ref execTagi, ref TagIndex, ref BitIndex, ref AccessLevel, ref timestamp);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out timestr, out execTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
             // The trigger's current value is kept so that a value already present at startup does
             // not start an exchange.
             if (errorCode == 0) exec = (int)value; // текущее значение таг запуска
 
             object value1 = null;
-            TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref value1, ref timestr, ref complTagi, ref TagIndex, ref BitIndex, ref AccessLevel, ref timestamp);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value1, out timestr, out complTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
             // Counting continues from the completion tag's stored value.
             if (errorCode == 0) compl = (int)value1; // текущее значение таг выполнения
 
             object value2 = null;
-            TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref value2, ref timestr, ref errTagi, ref TagIndex, ref BitIndex, ref AccessLevel, ref timestamp);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value2, out timestr, out errTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
 
             Console.WriteLine("Init TxRx");
             XmlElement root = Parameters.DocumentElement;
@@ -268,7 +268,7 @@ namespace TxRx
             }
             else
             {
-                TagBuffer.WriteValue(ref err, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out err, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName + " ОШИБКА" + TaskError.ToString());
             }
         }
@@ -285,7 +285,7 @@ namespace TxRx
             {
                 Thread.Sleep(100);
 
-                TagBuffer.ReadValueI(ref errorCode, execTagi, ref exectag);
+                TagBuffer.ReadValueI(out errorCode, execTagi, out exectag);
                 // Any change of the trigger value starts an exchange, not just a rise. The tag is
                 // polled every 100 ms.
                 if ((exec != (int)exectag) && (errorCode == 0))
@@ -299,13 +299,13 @@ namespace TxRx
                         {
                             // The index tag is read on every trigger, so the target address can
                             // change between exchanges.
-                            TagBuffer.ReadValue(ref errorCode, IPTagindexTag, 0, ref value4);
+                            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out value4);
                             if (errorCode == 0)
                             {
                                 IPTagindex = (int)value4;
                             }
                         }
-                        TagBuffer.ReadValue(ref errorCode, IPTag, IPTagindex, ref value2);
+                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out value2);
                         if (errorCode == 0)
                         {
                             ip = (string)value2;
@@ -314,14 +314,14 @@ namespace TxRx
 
                     if (txtagindextag != "")
                     {
-                        TagBuffer.ReadValue(ref errorCode, txtagindextag, 0, ref value3);
+                        TagBuffer.ReadValue(out errorCode, txtagindextag, 0, out value3);
                         if (errorCode == 0)
                         {
                             txtagindex = (int)value3;
                         }
                     }
 
-                    TagBuffer.ReadValue(ref errorCode, txtagname, txtagindex, ref value1);
+                    TagBuffer.ReadValue(out errorCode, txtagname, txtagindex, out value1);
 
                     if (errorCode == 0)
                     {
@@ -395,13 +395,13 @@ namespace TxRx
                         // before the reply is written.
                         if (rxtagindextag != "")
                         {
-                            TagBuffer.ReadValue(ref errorCode, rxtagindextag, 0, ref value4);
+                            TagBuffer.ReadValue(out errorCode, rxtagindextag, 0, out value4);
                             if (errorCode == 0)
                             {
                                 rxtagindex = (int)value4;
                             }
                         }
-                        TagBuffer.WriteValue(ref errorCode, rxtagname, s, rxtagindex);
+                        TagBuffer.WriteValue(out errorCode, rxtagname, s, rxtagindex);
                     }
                     Console.WriteLine(TaskName + " Complete with Error" + errorCode.ToString());
                     // The value just handled is stored, so the same trigger value does not start
@@ -409,11 +409,11 @@ namespace TxRx
                     exec = (int)exectag;
                     // The error tag receives the result of the exchange or tag access. The counter
                     // write after it reuses errorCode only as its status.
-                    TagBuffer.WriteValueI(ref errorCode, errTagi, errorCode);
+                    TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
                     // The completion count goes up on every handled trigger, whether it succeeded
                     // or failed.
                     compl += 1;
-                    TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+                    TagBuffer.WriteValueI(out errorCode, complTagi, compl);
                 }
 
             }
