@@ -1,0 +1,30 @@
+// Stand-in devices and servers for the drivers and senders, all on 127.0.0.1.
+// Each device file registers itself in Devices with a [ModuleInitializer]: name, default port, and
+// the method that serves it. Arguments name=port change a port, e.g. "modbus=1502".
+using System.Collections.Concurrent;
+
+namespace Devices
+{
+    public static class Program
+    {
+        public static readonly ConcurrentDictionary<string, (int Port, Action<int> Serve)> Devices = new();
+
+        public static void Main(string[] args)
+        {
+            var ports = new Dictionary<string, int>();
+            foreach (string a in args)
+            {
+                string[] kv = a.Split('=');
+                if (kv.Length == 2) ports[kv[0]] = int.Parse(kv[1]);
+            }
+            foreach (var d in Devices.OrderBy(x => x.Key))
+            {
+                int port = ports.TryGetValue(d.Key, out int p) ? p : d.Value.Port;
+                var serve = d.Value.Serve;
+                new Thread(() => serve(port)) { IsBackground = true }.Start();
+                Console.WriteLine($"{d.Key} on 127.0.0.1:{port}");
+            }
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
