@@ -724,7 +724,7 @@ public class IO
         tcpClient.Send(write_data, 0, write_data.Length, SocketFlags.None);
         // A single Receive call that reads at most the 2048-byte buffer.
         bytesRead = tcpClient.Receive(tcpBuffer,0, tcpBuffer.Length, SocketFlags.None);
-        data = tcpBuffer;
+        data = tcpBuffer[..bytesRead];
       }
       catch (SystemException)
       {

@@ -340,7 +340,7 @@ namespace ModbusTCPMaster
                     {
                         if (MBCommand.Contains("d")|| MBCommand.Contains("f"))
                         {
-                            regn = (UInt16)(MaxDataAddress - MinDataAddress + 3);
+                            regn = (UInt16)(MaxDataAddress - MinDataAddress + 2);
                         }
                         else
                         {
@@ -357,7 +357,7 @@ namespace ModbusTCPMaster
                     {
                         if (MBCommand.Contains("d")|| MBCommand.Contains("f"))
                         {
-                            regn= (UInt16)(MaxDataAddress- MinDataAddress + 3);
+                            regn= (UInt16)(MaxDataAddress- MinDataAddress + 2);
                         }
                         else
                         {                            
@@ -558,7 +558,7 @@ namespace ModbusTCPMaster
                     }
                 }
                 Array.Copy(tag_bytes, 0, write_data, offset, numBytes);
-                byte[] tcpBuffer = WriteSyncData(write_data, id);
+                if (WriteSyncData(write_data, id) == null) i0 = 255;
             }
             else
             {
@@ -640,10 +640,10 @@ namespace ModbusTCPMaster
                                 byte[] bytes = new byte[4];
                                 if (MBCommand.Contains("s"))
                                 {
-                                    bytes[0] = values[i];
-                                    bytes[1] = values[i+1];
-                                    bytes[2] = values[i + 2];
-                                    bytes[3] = values[i + 3];
+                                    bytes[0] = values[i + 3];
+                                    bytes[1] = values[i + 2];
+                                    bytes[2] = values[i + 1];
+                                    bytes[3] = values[i];
                                 }
                                 else
                                 {
@@ -845,7 +845,7 @@ namespace ModbusTCPMaster
                         }
                     }
                 }
-                byte[] tcpBuffer = WriteSyncData(write_data, id);
+                if (WriteSyncData(write_data, id) == null) i0 = 255;
             }
             else
             {

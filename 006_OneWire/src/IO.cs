@@ -227,8 +227,8 @@ namespace OneWire
                 xnode = xRoot.SelectSingleNode("timeout");
                 if (xnode is not null)
                 {
-                    // The timeout is in milliseconds and applies to socket send and receive. It is
-                    // set after Connect, so it does not limit the connect itself.
+                    // The timeout is in milliseconds and applies to socket send and receive and to
+                    // serial reads. It is set after Connect, so it does not limit the connect itself.
                     timeout = Convert.ToUInt16(xnode.InnerText);
                 }
 
@@ -426,11 +426,11 @@ namespace OneWire
                         byte[] RxBuff = Transmit(TxData, 2);
 
 
-                        int qwe = 0;
 
 
                         foreach (var elem in TagList)
                         {
+                            int qwe = 0;
 
                             byte[] slaveaddress = str2bytes(elem.DATAADDRESS);
 
@@ -571,7 +571,7 @@ namespace OneWire
 
                     }
                    
-                        disconnect();
+                        if (serialtransport) Serialdisconnect(); else disconnect();
 
                     Console.WriteLine(TaskName + " Complete with Error " + Convert.ToString(errorCode));
 
@@ -698,6 +698,7 @@ namespace OneWire
                 // OnePointFive. SerialPort rejects None.
                 comport.StopBits = (System.IO.Ports.StopBits)Enum.ToObject(typeof(System.IO.Ports.StopBits), sstopbits); 
                 comport.Parity = (System.IO.Ports.Parity)Enum.ToObject(typeof(System.IO.Ports.Parity), sparity); 
+                comport.ReadTimeout = timeout;
 
                 
                 comport.Open();
@@ -723,8 +724,9 @@ namespace OneWire
         }
 
         /// <summary>
-        /// Only the socket is used here. When there is no connected socket, or a socket error
-        /// happens, the result is a single zero byte, which fails the 0x38 check on the reply.
+        /// The serial port is used in serial mode, the socket otherwise. When there is no open port or
+        /// connected socket, or an error happens, the result is a single zero byte, which fails the
+        /// 0x38 check on the reply.
         /// </summary>
         private byte[] Transmit(byte[] TxData, int rxlen)
         {
@@ -732,17 +734,17 @@ namespace OneWire
             rxbytes[0] = 0;
 
 
-            if ((tcpClient != null) && (tcpClient.Connected == true))
+            if (serialtransport ? comport.IsOpen : (tcpClient != null) && (tcpClient.Connected == true))
             {
                 try
                 {
                     var buffer = new byte[64];
                     var bufferRX = new byte[64];
-                    tcpClient.Send(TxData, 0, TxData.Length, SocketFlags.None);
+                    if (serialtransport) comport.Write(TxData, 0, TxData.Length); else tcpClient.Send(TxData, 0, TxData.Length, SocketFlags.None);
 
                     // A single Receive call that asks for at most rxlen bytes. It waits up to the
                     // receive timeout and can return a partial reply.
-                    int qwe = tcpClient.Receive(bufferRX, 0, rxlen, SocketFlags.None);
+                    int qwe = serialtransport ? comport.Read(bufferRX, 0, rxlen) : tcpClient.Receive(bufferRX, 0, rxlen, SocketFlags.None);
                     if (qwe > 0)
                     {
                         rxbytes = new byte[qwe];
