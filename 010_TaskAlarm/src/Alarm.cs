@@ -139,11 +139,11 @@ namespace TaskAlarm  //Класс сигнализаций
             // The exec and compl tags are looked up by name here, and only their buffer indices
             // execTagi and complTagi are kept. Exec then reads and writes them by index. The
             // starting exec value is stored so that the first scan waits for the tag to change.
-            TagBuffer.ReadTag(ref err, ExecTagName, 0, ref RetValue, ref RetQuality, ref execTagi, ref q, ref h, ref d, ref RetTimestamp);
+            TagBuffer.ReadTag(out err, ExecTagName, 0, out RetValue, out RetQuality, out execTagi, out q, out h, out d, out RetTimestamp);
             if (err == 0) exec = (int)RetValue;
             else TaskError = err;
 
-            TagBuffer.ReadTag(ref err, ComplTagName, 0, ref RetValue, ref RetQuality, ref complTagi, ref q, ref h, ref d, ref RetTimestamp);
+            TagBuffer.ReadTag(out err, ComplTagName, 0, out RetValue, out RetQuality, out complTagi, out q, out h, out d, out RetTimestamp);
             if (err == 0) compl = (int)RetValue;
             else TaskError = err;
 
@@ -209,7 +209,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         // An enable flag given as a tag is read once here, so it has a starting
                         // value. Exec reads it again on every scan. If the read fails, the flag
                         // stays 0 and that channel is disabled until a later read succeeds.
-                        TagBuffer.ReadValue(ref err, EmailEnTagName, EmailEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, EmailEnTagName, EmailEnTagIndex, out value);
                         if (err == 0)
                             EmailEn = Convert.ToInt32(value);
                     }
@@ -272,7 +272,7 @@ namespace TaskAlarm  //Класс сигнализаций
                             TlgEnTagIndex = Convert.ToInt32(strArr[1].Replace("]", ""));
                         }
                         object value = new object();
-                        TagBuffer.ReadValue(ref err, TlgEnTagName, TlgEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, TlgEnTagName, TlgEnTagIndex, out value);
                         if (err == 0)
                             TlgEn = Convert.ToInt32(value);
                     }
@@ -329,7 +329,7 @@ namespace TaskAlarm  //Класс сигнализаций
                             MaxEnTagIndex = Convert.ToInt32(strArr[1].Replace("]", ""));
                         }
                         object value = new object();
-                        TagBuffer.ReadValue(ref err, MaxEnTagName, MaxEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, MaxEnTagName, MaxEnTagIndex, out value);
                         if (err == 0)
                             MaxEn = Convert.ToInt32(value);
                     }
@@ -386,7 +386,7 @@ namespace TaskAlarm  //Класс сигнализаций
                             SMSEnTagIndex = Convert.ToInt32(strArr[1].Replace("]", ""));
                         }
                         object value = new object();
-                        TagBuffer.ReadValue(ref err, SMSEnTagName, SMSEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, SMSEnTagName, SMSEnTagIndex, out value);
                         if (err == 0)
                             SMSEn = Convert.ToInt32(value);
                     }
@@ -655,7 +655,7 @@ namespace TaskAlarm  //Класс сигнализаций
             }
             else
             {
-                TagBuffer.WriteValue(ref err, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out err, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName + " ОШИБКА" + TaskError);
             }
         }
@@ -688,7 +688,7 @@ namespace TaskAlarm  //Класс сигнализаций
             {
                 System.Threading.Thread.Sleep(100);
 
-                TagBuffer.ReadValueI(ref err, execTagi, ref ExecTagValue);
+                TagBuffer.ReadValueI(out err, execTagi, out ExecTagValue);
 
                 // The comparison is by inequality, not by a rising edge. Any new value, including
                 // a decrease, starts exactly one scan.
@@ -699,28 +699,28 @@ namespace TaskAlarm  //Класс сигнализаций
                     if (TlgEnTagName != "")
                     {
                         object value = new object();
-                        TagBuffer.ReadValue(ref err, TlgEnTagName, TlgEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, TlgEnTagName, TlgEnTagIndex, out value);
                         if (err == 0) TlgEn = Convert.ToInt32(value);
                     }
 
                     if (MaxEnTagName != "")
                     {
                         object value = new object();
-                        TagBuffer.ReadValue(ref err, MaxEnTagName, MaxEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, MaxEnTagName, MaxEnTagIndex, out value);
                         if (err == 0) MaxEn = Convert.ToInt32(value);
                     }
 
                     if (SMSEnTagName != "")
                     {
                         object value = new object();
-                        TagBuffer.ReadValue(ref err, SMSEnTagName, SMSEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, SMSEnTagName, SMSEnTagIndex, out value);
                         if (err == 0) SMSEn = Convert.ToInt32(value);
                     }
 
                     if (EmailEnTagName != "")
                     {
                         object value = new object();
-                        TagBuffer.ReadValue(ref err, EmailEnTagName, EmailEnTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, EmailEnTagName, EmailEnTagIndex, out value);
                         if (err == 0) EmailEn = Convert.ToInt32(value);
                     }
 
@@ -740,7 +740,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         if (TagList[j].INDEXTAG != "")
                         {
                             object value = new object();
-                            TagBuffer.ReadValue(ref err, TagList[j].INDEXTAG, 0, ref value);
+                            TagBuffer.ReadValue(out err, TagList[j].INDEXTAG, 0, out value);
                             TagIndex=Convert.ToInt32(value);
                         }
                         else
@@ -751,12 +751,12 @@ namespace TaskAlarm  //Класс сигнализаций
                         // 0x01, 0x02, 0x04, 0x08 and 0x10. Because the latch lives in the tag
                         // itself, the alarm state lives in the tag buffer rather than in this
                         // task.
-                        TagBuffer.ReadTag(ref err, TagList[j].NAME, TagIndex, ref iValue, ref iTimestamp, ref iTagi, ref iQuality, ref iAux, ref iCommand, ref iTimestamp2);
+                        TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iTimestamp, out iTagi, out iQuality, out iAux, out iCommand, out iTimestamp2);
 
                         if (TagList[j].TAGLIMITINDEXTAG != "")
                         {
                             object value = new object();
-                            TagBuffer.ReadValue(ref err, TagList[j].TAGLIMITINDEXTAG, 0, ref value);
+                            TagBuffer.ReadValue(out err, TagList[j].TAGLIMITINDEXTAG, 0, out value);
                             if (err == 0)
                             {
                                 paramindex = Convert.ToInt32(value);
@@ -772,7 +772,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         if (TagList[j].TAGLIMIT != "")
                         {
                             object value = new object();
-                            TagBuffer.ReadValue(ref err,TagList[j].TAGLIMIT, paramindex, ref value);
+                            TagBuffer.ReadValue(out err,TagList[j].TAGLIMIT, paramindex, out value);
                             if (err == 0)
                             {
                                 paramlimit = Convert.ToDouble(value);
@@ -929,7 +929,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         {
                             // The latch bits are written back with the tag's value. The -1
                             // argument is passed through to WriteTagI as it stands.
-                            TagBuffer.WriteTagI(ref err, iTagi, iValue, -1, newstatus);
+                            TagBuffer.WriteTagI(out err, iTagi, iValue, -1, newstatus);
                             abc = "";
                             // Prefix is read again at each event so the notice carries the current
                             // prefix. If the read fails, the last prefix stays in use, or the
@@ -939,14 +939,14 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (PrefixTagIndexTag != "")
                                 {
                                     object value = new object();
-                                    TagBuffer.ReadValue(ref err, PrefixTagIndexTag, 0, ref value);
+                                    TagBuffer.ReadValue(out err, PrefixTagIndexTag, 0, out value);
                                     if (err == 0)
                                     {
                                         PrefixTagIndex = Convert.ToInt32(value);
                                     }
                                 }
                                 object value1 = new object();
-                                TagBuffer.ReadValue(ref err, PrefixTagName, PrefixTagIndex, ref value1);
+                                TagBuffer.ReadValue(out err, PrefixTagName, PrefixTagIndex, out value1);
                                 if (err == 0)
                                 {
                                     Prefix = Convert.ToString(value1);
@@ -992,7 +992,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (TlgChatTagIndexTag != "")
                                 {
                                     object value = new object();
-                                    TagBuffer.ReadValue(ref err, TlgChatTagIndexTag, 0, ref value);
+                                    TagBuffer.ReadValue(out err, TlgChatTagIndexTag, 0, out value);
                                     if (err == 0)
                                     {
                                         TlgChatTagIndex = Convert.ToInt32(value);
@@ -1001,7 +1001,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (TlgChatTagName != "")
                                 {
                                     object value1 = new object();
-                                    TagBuffer.ReadValue(ref err, TlgChatTagName, TlgChatTagIndex, ref value1);
+                                    TagBuffer.ReadValue(out err, TlgChatTagName, TlgChatTagIndex, out value1);
                                     if (err == 0)
                                     {
                                         TlgChat = Convert.ToString(value1);
@@ -1015,7 +1015,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (MaxChatTagIndexTag != "")
                                 {
                                     object value = new object();
-                                    TagBuffer.ReadValue(ref err, MaxChatTagIndexTag, 0, ref value);
+                                    TagBuffer.ReadValue(out err, MaxChatTagIndexTag, 0, out value);
                                     if (err == 0)
                                     {
                                         MaxChatTagIndex = Convert.ToInt32(value);
@@ -1024,7 +1024,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (MaxChatTagName != "")
                                 {
                                     object value1 = new object();
-                                    TagBuffer.ReadValue(ref err, MaxChatTagName, MaxChatTagIndex, ref value1);
+                                    TagBuffer.ReadValue(out err, MaxChatTagName, MaxChatTagIndex, out value1);
                                     if (err == 0)
                                     {
                                         MaxChat = Convert.ToString(value1);
@@ -1038,7 +1038,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (EmailAddrTagIndexTag != "")
                                 {
                                     object value = new object();
-                                    TagBuffer.ReadValue(ref err, EmailAddrTagIndexTag, 0, ref value);
+                                    TagBuffer.ReadValue(out err, EmailAddrTagIndexTag, 0, out value);
                                     if (err == 0)
                                     {
                                         EmailAddrTagIndex = Convert.ToInt32(value);
@@ -1047,7 +1047,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (EmailAddrTagName != "")
                                 {
                                     object value1 = new object();
-                                    TagBuffer.ReadValue(ref err, EmailAddrTagName, EmailAddrTagIndex, ref value1);
+                                    TagBuffer.ReadValue(out err, EmailAddrTagName, EmailAddrTagIndex, out value1);
                                     if (err == 0)
                                     {
                                         EmailAddr = Convert.ToString(value1);
@@ -1061,7 +1061,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (SMSPhonesTagIndexTag != "")
                                 {
                                     object value = new object();
-                                    TagBuffer.ReadValue(ref err, SMSPhonesTagIndexTag, 0, ref value);
+                                    TagBuffer.ReadValue(out err, SMSPhonesTagIndexTag, 0, out value);
                                     if (err == 0)
                                     {
                                         SMSPhonesTagIndex = Convert.ToInt32(value);
@@ -1070,7 +1070,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (SMSPhonesTagName != "")
                                 {
                                     object value1 = new object();
-                                    TagBuffer.ReadValue(ref err,SMSPhonesTagName, SMSPhonesTagIndex, ref value1);
+                                    TagBuffer.ReadValue(out err,SMSPhonesTagName, SMSPhonesTagIndex, out value1);
                                     if (err == 0)
                                     {
                                         SMSPhones = Convert.ToString(value1);
@@ -1097,7 +1097,7 @@ namespace TaskAlarm  //Класс сигнализаций
                     // matches the latest scan.
                     if (TotalAlrTagName != "")
                     {
-                        TagBuffer.WriteValue(ref err, TotalAlrTagName, TotalAlr, TotalAlrTagIndex);
+                        TagBuffer.WriteValue(out err, TotalAlrTagName, TotalAlr, TotalAlrTagIndex);
                     }
 
                     if (LastEventTagName != "")
@@ -1105,7 +1105,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         if (LastEventTagIndexTag != "")
                         {
                             object value = new object();
-                            TagBuffer.ReadValue(ref err, LastEventTagIndexTag, 0, ref value);
+                            TagBuffer.ReadValue(out err, LastEventTagIndexTag, 0, out value);
                             if (err == 0)
                             {
                                 LastEventTagIndex = Convert.ToInt32(value);
@@ -1113,7 +1113,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         }
                         // This is written on every scan. A scan with no events writes an empty
                         // string and so clears the previous event text.
-                        TagBuffer.WriteValue(ref err, LastEventTagName, LastEvent, LastEventTagIndex);
+                        TagBuffer.WriteValue(out err, LastEventTagName, LastEvent, LastEventTagIndex);
                     }
 
                     // The handled exec value is stored only after all events and writes are done.
@@ -1121,7 +1121,7 @@ namespace TaskAlarm  //Класс сигнализаций
                     // scan has finished.
                     exec = (int)ExecTagValue;
                     compl++;
-                    TagBuffer.WriteValueI(ref err, complTagi, compl);
+                    TagBuffer.WriteValueI(out err, complTagi, compl);
                     Console.WriteLine(TaskName + "Complete");
                 }
             }

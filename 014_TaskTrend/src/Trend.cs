@@ -56,10 +56,10 @@ namespace TaskTrend
             int itimestamp = default;
             int intstamp = default;
             DateTime Timestamp = default;
-            TagBuffer.ReadTag(ref err, ExecTagName, 0, ref value, ref vType, ref execTagi, ref iQual, ref itimestamp, ref intstamp, ref Timestamp);
+            TagBuffer.ReadTag(out err, ExecTagName, 0, out value, out vType, out execTagi, out iQual, out itimestamp, out intstamp, out Timestamp);
             if (err == 0) exec = (int)value;
             else TaskError = err;
-            TagBuffer.ReadTag(ref err, ComplTagName, 0, ref value, ref vType, ref complTagi, ref iQual, ref itimestamp, ref intstamp, ref Timestamp);
+            TagBuffer.ReadTag(out err, ComplTagName, 0, out value, out vType, out complTagi, out iQual, out itimestamp, out intstamp, out Timestamp);
             if (err == 0) compl = (int)value;
             else TaskError = err;
 
@@ -93,7 +93,7 @@ namespace TaskTrend
                             TableNameTagIndex = Convert.ToInt32(strArray[1].Replace("]", ""));
                         }
 
-                        TagBuffer.ReadValue(ref err, TableNameTagName, TableNameTagIndex, ref value);
+                        TagBuffer.ReadValue(out err, TableNameTagName, TableNameTagIndex, out value);
                         if (err == 0) TableName = value.ToString();
 
                     }
@@ -172,7 +172,7 @@ namespace TaskTrend
                 // On failure the error code goes to the error tag: 100 means name or table is
                 // missing, 101 means there is no root element, and any other value is a tag read
                 // error.
-                TagBuffer.WriteValue(ref err, ErrorTagName, TaskError);
+                TagBuffer.WriteValue(out err, ErrorTagName, TaskError);
                 Console.WriteLine(TaskName + " ОШИБКА" + TaskError.ToString());
             }
         }
@@ -190,7 +190,7 @@ namespace TaskTrend
             {
                 // Polls the trigger tag every 100 ms.
                 System.Threading.Thread.Sleep(100);
-                TagBuffer.ReadValueI(ref err, execTagi, ref newExec);
+                TagBuffer.ReadValueI(out err, execTagi, out newExec);
                 if (exec != (int)newExec)
                 {
                     iRecalculate = 0;
@@ -198,13 +198,13 @@ namespace TaskTrend
                     {
                         if (TagList[i].INDEXTAG != "")
                         {
-                            TagBuffer.ReadValue(ref err, TagList[i].INDEXTAG, 0, ref IndexValue);
+                            TagBuffer.ReadValue(out err, TagList[i].INDEXTAG, 0, out IndexValue);
                             Index = Convert.ToInt32(IndexValue);
                         }
                         else
                             Index = TagList[i].INDEX;
 
-                        TagBuffer.ReadValue(ref err, TagList[i].NAME, Index, ref Value);
+                        TagBuffer.ReadValue(out err, TagList[i].NAME, Index, out Value);
                         if (err == 0)
                         {
                             //Проверим, изменились ли данные
@@ -238,7 +238,7 @@ namespace TaskTrend
                         if (TableNameTagName != "")
                         {
                             object val = default;
-                            TagBuffer.ReadValue(ref err, TableNameTagName, TableNameTagIndex, ref val);
+                            TagBuffer.ReadValue(out err, TableNameTagName, TableNameTagIndex, out val);
                             if (err == 0) TableName = val.ToString();
                         }
                         Storage.SaveTrend(TableName, DateTime.Now, TagsNames, TagsValues);
@@ -250,7 +250,7 @@ namespace TaskTrend
                     // The completion counter rises on every trigger, whether or not anything was
                     // saved, so the caller can always see that the trigger was handled.
                     compl++;
-                    TagBuffer.WriteValueI(ref err, complTagi, compl);
+                    TagBuffer.WriteValueI(out err, complTagi, compl);
                     Console.WriteLine(TaskName + "Complete");
                 }
             }

@@ -270,8 +270,8 @@ namespace WebPublisher
                                         {
                                             //проверка типа тега и его размера
                                             //качаем информацию о теге из коллектора
-                                            databuffer.ReadTag(ref err, tagname, 0, ref tagvalue, ref tagtype, ref tagindex,
-                                                ref tagsize, ref tagindexbase, ref tagdecimals, ref tagtimestamp);
+                                            databuffer.ReadTag(out err, tagname, 0, out tagvalue, out tagtype, out tagindex,
+                                                out tagsize, out tagindexbase, out tagdecimals, out tagtimestamp);
 
                                             if (err == 0)
                                             {
@@ -378,7 +378,7 @@ namespace WebPublisher
                                                             newtagvalue = pvno[1];
                                                         }
 
-                                                        databuffer.WriteValue(ref err, TagList[i].NAME, newtagvalue, newtagvalueindex);
+                                                        databuffer.WriteValue(out err, TagList[i].NAME, newtagvalue, newtagvalueindex);
 
                                                     }
                                                     catch
@@ -416,7 +416,7 @@ namespace WebPublisher
 
                                 if (TagList[i].SIZE > 1)
                                 {
-                                    databuffer.ReadValueArrayI(ref err, TagList[i].INDEX, TagList[i].SIZE, ref tagvaluearray);
+                                    databuffer.ReadValueArrayI(out err, TagList[i].INDEX, TagList[i].SIZE, out tagvaluearray);
                                     if (err == 0)
                                     {
                                         datascr += ("let " + TagList[i].NAME + "=[");
@@ -458,7 +458,7 @@ namespace WebPublisher
                                     }
                                     else
                                     {
-                                        databuffer.ReadValueI(ref err, TagList[i].INDEX, ref tagvalue);
+                                        databuffer.ReadValueI(out err, TagList[i].INDEX, out tagvalue);
                                         if (err == 0)
                                         {
 
@@ -515,8 +515,8 @@ namespace WebPublisher
 
                     if (RequestString.Contains("system.alarm.online.json"))
                     {
-                        databuffer.GetAlarmOnline(ref readedtagnames, ref myalarmtagname, ref myalarmvaluestring, ref myalarmstatus, ref myalarmtimestamp,
-                            ref mymsgprefix, ref mymsgtext, ref mymsgssuffix1, ref mymsgsuffix2);
+                        databuffer.GetAlarmOnline(out readedtagnames, out myalarmtagname, out myalarmvaluestring, out myalarmstatus, out myalarmtimestamp,
+                            out mymsgprefix, out mymsgtext, out mymsgssuffix1, out mymsgsuffix2);
 
                         string msa_id = "\"id\":[";
                         string msa_tagname = "\"tagname\":[";
@@ -560,8 +560,8 @@ namespace WebPublisher
                     else if (RequestString.Contains("system.messages.online.json"))
                     {
 
-                        databuffer.GetMessagesOnline(ref mymsgid, ref mymsguser, ref mymsgrecipient, ref mymsgtimestamp,
-                            ref mymsgprefix, ref mymsgtext, ref mymsgssuffix1, ref mymsgsuffix2);
+                        databuffer.GetMessagesOnline(out mymsgid, out mymsguser, out mymsgrecipient, out mymsgtimestamp,
+                            out mymsgprefix, out mymsgtext, out mymsgssuffix1, out mymsgsuffix2);
 
                         string mso_id = "\"id\":[";
                         string mso_user = "\"user\":[";
@@ -764,8 +764,8 @@ namespace WebPublisher
 
                         foreach (string readtag in readtags)
                         {
-                            databuffer.ReadTag(ref err, readtag, 0, ref tagvalue, ref tagtype, ref tagindex,
-                                ref tagsize, ref tagindexbase, ref tagdecimals, ref tagtimestamp);
+                            databuffer.ReadTag(out err, readtag, 0, out tagvalue, out tagtype, out tagindex,
+                                out tagsize, out tagindexbase, out tagdecimals, out tagtimestamp);
 
                             if (err != 0)
                             {
@@ -793,7 +793,7 @@ namespace WebPublisher
                             }
                             else
                             {
-                                databuffer.ReadValueArrayI(ref err, tagindex, tagsize, ref tagvaluearray);
+                                databuffer.ReadValueArrayI(out err, tagindex, tagsize, out tagvaluearray);
                                 outjson += ("\"" + readtag + "\":[");
 
                                 foreach (object iter in tagvaluearray)
