@@ -57,6 +57,11 @@ public class DeviceDriverTests
             RuntimeHost.WaitFor(() => File.Exists(Link));
         }
         public void Dispose() { p.Kill(); p.WaitForExit(); }
+        // Whether a process other than socat holds the terminal open.
+        public bool InUse => Directory.GetDirectories("/proc").Where(d => d != "/proc/" + p.Id).Any(d =>
+        {
+            try { return Directory.GetFiles(d + "/fd").Any(f => new FileInfo(f).LinkTarget == new FileInfo(Link).LinkTarget); } catch { return false; }
+        });
     }
 
     [Fact]
@@ -165,7 +170,7 @@ public class DeviceDriverTests
             ("ow", "OneWire.IO", $"<port>{line.Link}</port><portsettings>9600,8,n,1</portsettings><timeout>500</timeout><errorval>-99</errorval>{Sensors}"));
         Assert.Equal(0, Run(rt, "ow"));
         Assert.Equal([25.0625, -99, 94.9375], Values(rt, "t"));
-        Assert.Equal(0, Run(rt, "ow")); // the port was closed after the poll, so it opens again
+        Assert.False(line.InUse); // the poll closed the port it opened
     }
 
     const string TxRxTags = "<tag name=\"tx\" type=\"string\" value=\"68 69 21\"/><tag name=\"rx\" type=\"string\"/><tag name=\"atx\" type=\"string\" value=\"ok\"/><tag name=\"arx\" type=\"string\"/>";
