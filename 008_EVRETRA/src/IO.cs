@@ -380,6 +380,7 @@ namespace EVRETRA
                         else
                         {
                             msum = temp;
+                            msgTag = "";
                         }
                     }
 
@@ -410,6 +411,7 @@ namespace EVRETRA
                         else //address
                         {
                             adrnum = temp;
+                            adrTag = "";
                         }
                     }
                     mySMS SMS = new mySMS()
@@ -552,6 +554,7 @@ namespace EVRETRA
 
                     
 
+                    int sendError = 0;
                     //Цикл по сообщениям-адресам
                     foreach (mySMS SMS in SMSList)
                     {
@@ -605,7 +608,7 @@ namespace EVRETRA
                                 // it, so one failed entry marks the whole run.
                                 if (result.Contains("Error"))
                                 {
-                                    errorCode = 1001;
+                                    sendError = 1001;
                                 }
                             }                            
                             Console.WriteLine("SOAP result:" + result);
@@ -616,7 +619,7 @@ namespace EVRETRA
                     // handled twice, even if the writes fail.
                     exec = (int)execValue;
                     //Записываем код ошибки
-                    TagBuffer.WriteValueI(out this.errorCode, this.errTagi, this.errorCode);
+                    TagBuffer.WriteValueI(out this.errorCode, this.errTagi, sendError != 0 ? sendError : this.errorCode);
                     
 
                     //Фиксация выполнения запроса на exec

@@ -1,0 +1,93 @@
+// Stand-in for the SOAP web services that 009_SOAPClient posts to, and for the SMS gateway whose
+// mt_sendMessage_Req 008_EVRETRA builds (EVRETRA.IO.SendSMS, also used by SMSSender.SMS).
+// HTTP on 127.0.0.1, default port 15030 ("soap=port" changes it). The first element in the SOAP Body
+// is the operation:
+// - mt_sendMessage_Req: every MSG_LST (MSG_ID, CLIENT_ID, MSG, ADDR) is stored with SYS_CODE and
+//   PACKAGE_ID and printed; the reply counts them. A package without SYS_CODE, PACKAGE_ID or MSG_LST,
+//   or a message with an empty field or an ADDR that is not a phone number, is refused.
+// - any other operation: each child element with text stores its value under its name, each empty
+//   child reads the stored value; the reply <operationResponse> carries every child with its value.
+//   Reading a name never stored is refused.
+// A refused request gets status 500 and a SOAP Fault.
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Security;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+
+namespace Devices
+{
+    public static class SoapServer
+    {
+        static readonly Dictionary<string, string> values = new();
+        static readonly List<string[]> sms = new();
+
+        [ModuleInitializer]
+        internal static void Register() => Program.Devices["soap"] = (15030, Serve);
+
+        static void Serve(int port)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            while (true)
+            {
+                var ctx = listener.GetContext();
+                string reply;
+                try { reply = Answer(new StreamReader(ctx.Request.InputStream).ReadToEnd()); }
+                catch (Exception e)
+                {
+                    ctx.Response.StatusCode = 500;
+                    reply = Envelope("<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + SecurityElement.Escape(e.Message) + "</faultstring></soap:Fault>");
+                    Console.WriteLine("soap: refused: " + e.Message);
+                }
+                byte[] b = Encoding.UTF8.GetBytes(reply);
+                ctx.Response.ContentType = "text/xml; charset=utf-8";
+                ctx.Response.OutputStream.Write(b);
+                ctx.Response.Close();
+            }
+        }
+
+        static string Answer(string request)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml(request);
+            XmlElement op = Children(Children(doc.DocumentElement).FirstOrDefault(e => e.LocalName == "Body")).FirstOrDefault()
+                ?? throw new Exception("no operation in a SOAP Body");
+            if (op.LocalName == "mt_sendMessage_Req")
+            {
+                string sys = Need(op, "SYS_CODE"), pack = Need(op, "PACKAGE_ID");
+                var list = Children(op).Where(e => e.LocalName == "MSG_LST")
+                    .Select(m => new[] { sys, pack, Need(m, "MSG_ID"), Need(m, "CLIENT_ID"), Need(m, "ADDR"), Need(m, "MSG") }).ToList();
+                if (list.Count == 0) throw new Exception("no MSG_LST");
+                foreach (var m in list)
+                    if (!Regex.IsMatch(m[4], @"^\+?\d{5,15}$")) throw new Exception("ADDR " + m[4] + " is not a phone number");
+                foreach (var m in list)
+                {
+                    sms.Add(m);
+                    Console.WriteLine($"soap: SMS {sms.Count} SYS_CODE={m[0]} PACKAGE_ID={m[1]} MSG_ID={m[2]} CLIENT_ID={m[3]} ADDR={m[4]} MSG={m[5]}");
+                }
+                return Envelope($"<mt_sendMessage_Resp><MSG_COUNT>{list.Count}</MSG_COUNT><RESULT>OK</RESULT></mt_sendMessage_Resp>");
+            }
+            var sb = new StringBuilder();
+            foreach (XmlElement c in Children(op))
+            {
+                if (c.InnerText != "") values[c.LocalName] = c.InnerText;
+                else if (!values.ContainsKey(c.LocalName)) throw new Exception(c.LocalName + " is not set");
+                sb.Append($"<{c.LocalName}>{SecurityElement.Escape(values[c.LocalName])}</{c.LocalName}>");
+            }
+            Console.WriteLine($"soap: {op.LocalName} {sb}");
+            return Envelope($"<{op.LocalName}Response>{sb}</{op.LocalName}Response>");
+        }
+
+        static IEnumerable<XmlElement> Children(XmlNode n) => n == null ? [] : n.ChildNodes.OfType<XmlElement>();
+
+        static string Need(XmlElement e, string name) =>
+            Children(e).FirstOrDefault(c => c.LocalName == name)?.InnerText.Trim() is string s && s != "" ? s : throw new Exception("no " + name);
+
+        // Single quotes only, so that the raw reply stays valid inside the publisher's tag JSON.
+        static string Envelope(string body) =>
+            "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>" + body + "</soap:Body></soap:Envelope>";
+    }
+}
