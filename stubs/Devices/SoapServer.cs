@@ -1,7 +1,7 @@
 // Stand-in for the SOAP web services that 009_SOAPClient posts to, and for the SMS gateway whose
 // mt_sendMessage_Req 008_EVRETRA builds (EVRETRA.IO.SendSMS, also used by SMSSender.SMS).
-// HTTP on 127.0.0.1, default port 15030 ("soap=port" changes it). The first element in the SOAP Body
-// is the operation:
+// HTTP on 127.0.0.1, default port 15030 ("soap=port" changes it). The first element in the SOAP
+// Body is the operation:
 // - mt_sendMessage_Req: every MSG_LST (MSG_ID, CLIENT_ID, MSG, ADDR) is stored with SYS_CODE and
 //   PACKAGE_ID and printed; the reply counts them. A package without SYS_CODE, PACKAGE_ID or MSG_LST,
 //   or a message with an empty field or an ADDR that is not a phone number, is refused.
@@ -10,6 +10,7 @@
 //   Reading a name never stored is refused.
 // A refused request gets status 500 and a SOAP Fault.
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security;
 using System.Text;
@@ -28,25 +29,42 @@ namespace Devices
 
         static void Serve(int port)
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             while (true)
-            {
-                var ctx = listener.GetContext();
-                string reply;
-                try { reply = Answer(new StreamReader(ctx.Request.InputStream).ReadToEnd()); }
-                catch (Exception e)
+                using (var client = listener.AcceptTcpClient())
                 {
-                    ctx.Response.StatusCode = 500;
-                    reply = Envelope("<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + SecurityElement.Escape(e.Message) + "</faultstring></soap:Fault>");
-                    Console.WriteLine("soap: refused: " + e.Message);
+                    client.ReceiveTimeout = 5000;
+                    try { Handle(client.GetStream()); }
+                    catch (Exception e) { Console.WriteLine("soap: " + e.Message); }
                 }
-                byte[] b = Encoding.UTF8.GetBytes(reply);
-                ctx.Response.ContentType = "text/xml; charset=utf-8";
-                ctx.Response.OutputStream.Write(b);
-                ctx.Response.Close();
+        }
+
+        // One HTTP request with a Content-Length body, one reply, then the connection is closed.
+        static void Handle(NetworkStream s)
+        {
+            string head = "";
+            while (!head.EndsWith("\r\n\r\n"))
+            {
+                int c = s.ReadByte();
+                if (c < 0) return;
+                head += (char)c;
             }
+            if (head.Contains("100-continue", StringComparison.OrdinalIgnoreCase)) s.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
+            var len = Regex.Match(head, @"Content-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+            byte[] body = new byte[len.Success ? int.Parse(len.Groups[1].Value) : 0];
+            s.ReadExactly(body);
+            string status = "200 OK", reply;
+            try { reply = Answer(Encoding.UTF8.GetString(body).TrimStart('\uFEFF')); }
+            catch (Exception e)
+            {
+                status = "500 Internal Server Error";
+                reply = Envelope("<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + SecurityElement.Escape(e.Message) + "</faultstring></soap:Fault>");
+                Console.WriteLine("soap: refused: " + e.Message);
+            }
+            byte[] b = Encoding.UTF8.GetBytes(reply);
+            s.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: {b.Length}\r\nConnection: close\r\n\r\n"));
+            s.Write(b);
         }
 
         static string Answer(string request)
