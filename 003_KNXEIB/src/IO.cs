@@ -72,11 +72,11 @@ namespace KNXEIB
 
             // The starting exec value is kept, so only a later change of the exec tag triggers a
             // run.
-            TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref readValue, ref tagType, ref execTagi, ref indexListi, ref indexTYPEi, ref indexValuei, ref tagCompilTime);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out readValue, out tagType, out execTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
             if (errorCode == 0) exec = (int)readValue;
-			TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref readValue, ref tagType, ref complTagi, ref indexListi, ref indexTYPEi, ref indexValuei, ref tagCompilTime);
+			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out readValue, out tagType, out complTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
             if (errorCode == 0) compl = (int)readValue;
-			TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref readValue, ref tagType, ref errTagi, ref indexListi, ref indexTYPEi, ref indexValuei, ref tagCompilTime);
+			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out readValue, out tagType, out errTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
 
             Console.WriteLine("Init KNXEIB");
 
@@ -248,7 +248,7 @@ namespace KNXEIB
                     }
                     // Only entries whose tag exists in the buffer are kept. Others are skipped
                     // silently.
-                    TagBuffer.ReadTag(ref errorCode, INname, INindex, ref readValue, ref tagType, ref inputindex, ref indexListi, ref indexTYPEi, ref indexValuei, ref tagCompilTime);
+                    TagBuffer.ReadTag(out errorCode, INname, INindex, out readValue, out tagType, out inputindex, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
                     if (errorCode == 0)
                     {
                         myTags newTag = new myTags
@@ -279,7 +279,7 @@ namespace KNXEIB
             }
             else
             {
-                TagBuffer.WriteValue(ref val, ErrorTagName, (object)(Int32)TaskError, 0);
+                TagBuffer.WriteValue(out val, ErrorTagName, (object)(Int32)TaskError, 0);
                 Console.WriteLine((string)(TaskName+" ОШИБКА"+ TaskError.ToString()));
             }
         }
@@ -598,14 +598,14 @@ namespace KNXEIB
                         if (TagList[index].INDEXTAG != "")
                         {
                             Object tmp = null;
-                            TagBuffer.ReadValue(ref errorCode, TagList[index].INDEXTAG, 0, ref tmp);
+                            TagBuffer.ReadValue(out errorCode, TagList[index].INDEXTAG, 0, out tmp);
                             INdexIndex = Convert.ToInt32(tmp);
                         }
                         else
                         {
                             INdexIndex = TagList[index].INDEX;
                         }
-                        TagBuffer.WriteValue(ref errorCode, TagList[index].NAME, obj, INdexIndex);
+                        TagBuffer.WriteValue(out errorCode, TagList[index].NAME, obj, INdexIndex);
                         compl++;
                     }
                     else
@@ -616,7 +616,7 @@ namespace KNXEIB
                 }
             }
             // Republished on every received telegram, even ones for unknown addresses.
-            TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+            TagBuffer.WriteValueI(out errorCode, complTagi, compl);
         }
 
         /// <summary>
@@ -758,7 +758,7 @@ namespace KNXEIB
             {
                 Thread.Sleep(100);
                 //Читаем comp
-                TagBuffer.ReadValueI(ref errorCode, execTagi, ref tmp);
+                TagBuffer.ReadValueI(out errorCode, execTagi, out tmp);
                 if (exec != (Int32)tmp && errorCode == 0)
                 {
                     // TaskError is cleared at the start of each run, so errors from the receive
@@ -785,7 +785,7 @@ namespace KNXEIB
                             int tagIndex = 0;
                             if (obj.INDEXTAG != "")
                             {
-                                TagBuffer.ReadValue(ref errorCode, obj.INDEXTAG, 0, ref indexValue);
+                                TagBuffer.ReadValue(out errorCode, obj.INDEXTAG, 0, out indexValue);
                                 if (errorCode == 0)
                                     tagIndex = Convert.ToInt32(indexValue);
                             }
@@ -793,7 +793,7 @@ namespace KNXEIB
                             {
                                 tagIndex = obj.INDEX;
                             }
-                            TagBuffer.ReadValue(ref errorCode, obj.NAME, tagIndex, ref TagValue);
+                            TagBuffer.ReadValue(out errorCode, obj.NAME, tagIndex, out TagValue);
                             Byte[] objBytes;
                             try
                             {
@@ -994,9 +994,9 @@ namespace KNXEIB
 					// exec is updated only after the run finishes, so exec changes made during a
 					// run are folded into the next poll.
 					exec = (Int32)tmp;
-                    TagBuffer.WriteValueI(ref errorCode, errTagi, TaskError);
+                    TagBuffer.WriteValueI(out errorCode, errTagi, TaskError);
                     compl++;
-                    TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+                    TagBuffer.WriteValueI(out errorCode, complTagi, compl);
                 }
             }
         }

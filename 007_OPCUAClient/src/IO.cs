@@ -33,13 +33,13 @@ namespace OPCUAClient
 			string? str = null;
 			int d1 = 0, d2 = 0, d3 = 0;
 			DateTime dt = default;
-			TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref val, ref str, ref execTagi, ref d1, ref d2, ref d3, ref dt);
+			TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out val, out str, out execTagi, out d1, out d2, out d3, out dt);
 			if (errorCode == 0)
 				exec = (int)val;
-			TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref val2, ref str, ref complTagi, ref d1, ref d2, ref d3, ref dt);
+			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out val2, out str, out complTagi, out d1, out d2, out d3, out dt);
 			if (errorCode == 0)
 				compl = (int)val2;
-			TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref val3, ref str, ref errTagi, ref d1, ref d2, ref d3, ref dt);
+			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out val3, out str, out errTagi, out d1, out d2, out d3, out dt);
 			//Task initialization
 			Console.WriteLine("Init OPC UA Client");
 			XmlElement? tasklist = Parameters.DocumentElement;
@@ -150,6 +150,7 @@ namespace OPCUAClient
 						if (!double.TryParse(Add.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add)) add = 0;
 					}
 					//add new record
+					TagBuffer.ReadTag(out _, TagName, TagIndex, out _, out str, out _, out _, out _, out _, out _);
 					myTags tag = new() { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = str }; TagList.Add(tag);
 				}
 			}
@@ -163,7 +164,7 @@ namespace OPCUAClient
 			}
 			else
 			{
-				TagBuffer.WriteValue(ref writeErr, ErrorTagName, TaskError, 0);
+				TagBuffer.WriteValue(out writeErr, ErrorTagName, TaskError, 0);
 				Console.WriteLine(TaskName + " ОШИБКА" + TaskError);
 			}
 		}
@@ -178,13 +179,13 @@ namespace OPCUAClient
 			while (true)
 			{
 				Thread.Sleep(100);
-				TagBuffer.ReadValueI(ref errorCode, execTagi, ref execval);
+				TagBuffer.ReadValueI(out errorCode, execTagi, out execval);
 				if ((exec != (int)execval & errorCode == 0))
 				{
 					//Read OPCUA server address
 					if (UAServerTag != "")
 					{
-						TagBuffer.ReadValue(ref errorCode, UAServerTag, UAServerTagindex, ref val);
+						TagBuffer.ReadValue(out errorCode, UAServerTag, UAServerTagindex, out val);
 						if (errorCode == 0)
 						{
 							UAServer = val.ToString();
@@ -233,9 +234,9 @@ namespace OPCUAClient
 						errorCode = 402;
 					Console.WriteLine(TaskName + " Complete with Error" + errorCode);
 					exec = (int)execval;
-					TagBuffer.WriteValueI(ref errorCode, errTagi, errorCode);
+					TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
 					compl++;
-					TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+					TagBuffer.WriteValueI(out errorCode, complTagi, compl);
 				}
 			}
 		}
@@ -342,7 +343,7 @@ namespace OPCUAClient
 					//Значение индекса
 					if (TagList[i].INDEXTAG != "")
 					{
-						TagBuffer.ReadValue(ref err, TagList[i].INDEXTAG, 0, ref val);
+						TagBuffer.ReadValue(out err, TagList[i].INDEXTAG, 0, out val);
 						if (err == 0)
 							index = Convert.ToInt32(val);
 					}
@@ -351,7 +352,7 @@ namespace OPCUAClient
 						index = TagList[i].INDEX;
 					}
 					//Вычитывание параметра из буферов
-					TagBuffer.ReadValue(ref err, TagList[i].NAME, index, ref value);
+					TagBuffer.ReadValue(out err, TagList[i].NAME, index, out value);
 					object myval = 0;
 					if (TagList[i].TAGTYPE=="int")
 					{
@@ -439,7 +440,7 @@ namespace OPCUAClient
 					{
 						if (TagList[i].INDEXTAG != "")
 						{
-							TagBuffer.ReadValue(ref err, TagList[i].INDEXTAG, 0, ref val);
+							TagBuffer.ReadValue(out err, TagList[i].INDEXTAG, 0, out val);
 							if (err == 0)
 								index = Convert.ToInt32(val);
 						}
@@ -454,7 +455,7 @@ namespace OPCUAClient
 						else
 							V = Convert.ToDouble(results[i].Value) / TagList[i].DIV + TagList[i].ADD;
 						//Запись буфера
-						TagBuffer.WriteValue(ref err, TagList[i].NAME, V, index);
+						TagBuffer.WriteValue(out err, TagList[i].NAME, V, index);
 					}
 				}
 				return 0;

@@ -70,15 +70,15 @@ namespace TwinCatADS
             // Each ReadTag fills in the tag's slot index (execTagi, complTagi, errTagi), which
             // Exec uses later for direct indexed access. The starting exec value makes the first
             // cycle wait for a change, not run at startup.
-            TagBuffer.ReadTag(ref errorCode, ExecTagName, 0, ref tagValue, ref tagType, ref execTagi, ref tagInfo1, ref tagInfo2, ref tagInfo3, ref tagTime);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tagValue, out tagType, out execTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
             if (errorCode == 0)
                 exec = (int)tagValue;
-            TagBuffer.ReadTag(ref errorCode, ComplTagName, 0, ref tagValue, ref tagType, ref complTagi, ref tagInfo1, ref tagInfo2, ref tagInfo3, ref tagTime);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tagValue, out tagType, out complTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
             if (errorCode == 0)
                 compl = (int)tagValue;
             // errorCode from this last read is not checked here; Exec overwrites it before any
             // use.
-            TagBuffer.ReadTag(ref errorCode, ErrorTagName, 0, ref tagValue, ref tagType, ref errTagi, ref tagInfo1, ref tagInfo2, ref tagInfo3, ref tagTime);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tagValue, out tagType, out errTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
 
             Console.WriteLine("Init TwinCatADS");
             XmlElement xRoot = Parameters.DocumentElement;
@@ -289,6 +289,7 @@ namespace TwinCatADS
                         if (!Double.TryParse(childnode.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add))
                             add = 0;
                     }
+                    TagBuffer.ReadTag(out _, name, myIndex, out _, out tagType, out _, out _, out _, out _, out _);
                     myTags tagList = new myTags
                     {
                         NAME = name,
@@ -316,7 +317,7 @@ namespace TwinCatADS
             }
             else
             {
-                TagBuffer.WriteValue(ref ErrorTagIndex, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out ErrorTagIndex, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName + " ОШИБКА" + TaskError.ToString());
             }
         }
@@ -334,7 +335,7 @@ namespace TwinCatADS
                 Object tagVar = null;
                 // The cast below unboxes tagVar before errorCode is checked, so a failed read that
                 // leaves it null throws.
-                TagBuffer.ReadValueI(ref errorCode, execTagi, ref tagVar);
+                TagBuffer.ReadValueI(out errorCode, execTagi, out tagVar);
 
 
                 // Acts only when the trigger value differs from the one seen last time; exec is
@@ -347,7 +348,7 @@ namespace TwinCatADS
                         if (IPTagindexTag != "")
                         {
                             Object myIndex = null;
-                            TagBuffer.ReadValue(ref errorCode, IPTagindexTag, 0, ref myIndex);
+                            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out myIndex);
                             if (errorCode == 0)
                                 IPTagindex = (int)myIndex;
                         }
@@ -355,7 +356,7 @@ namespace TwinCatADS
                         // The same errorCode receives these address lookups; a failure just keeps
                         // the earlier address. The value is overwritten to 10 before the
                         // connection opens.
-                        TagBuffer.ReadValue(ref errorCode, IPTag, IPTagindex, ref myipAddress);
+                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out myipAddress);
                         if (errorCode == 0)
                             ip = (string)myipAddress;
                     }
@@ -364,12 +365,12 @@ namespace TwinCatADS
                         if (AMSAddressTagindexTag != "")
                         {
                             Object myIndex = null;
-                            TagBuffer.ReadValue(ref errorCode, AMSAddressTagindexTag, 0, ref myIndex);
+                            TagBuffer.ReadValue(out errorCode, AMSAddressTagindexTag, 0, out myIndex);
                             if (errorCode == 0)
                                 AMSAddressTagindex = (int)myIndex;
                         }
                         Object myipAddress = null;
-                        TagBuffer.ReadValue(ref errorCode, AMSAddressTag, AMSAddressTagindex, ref myipAddress);
+                        TagBuffer.ReadValue(out errorCode, AMSAddressTag, AMSAddressTagindex, out myipAddress);
                         if (errorCode == 0)
                             AMSAddress = (string)myipAddress;
                     }
@@ -378,12 +379,12 @@ namespace TwinCatADS
                         if (LocAMSAddressTagindexTag != "")
                         {
                             Object myIndex = null;
-                            TagBuffer.ReadValue(ref errorCode, LocAMSAddressTagindexTag, 0, ref myIndex);
+                            TagBuffer.ReadValue(out errorCode, LocAMSAddressTagindexTag, 0, out myIndex);
                             if (errorCode == 0)
                                 LocAMSAddressTagindex = (int)myIndex;
                         }
                         Object myipAddress = null;
-                        TagBuffer.ReadValue(ref errorCode, LocAMSAddressTag, LocAMSAddressTagindex, ref myipAddress);
+                        TagBuffer.ReadValue(out errorCode, LocAMSAddressTag, LocAMSAddressTagindex, out myipAddress);
                         if (errorCode == 0)
                             LocAMSAddress = (string)myipAddress;
                     }
@@ -408,7 +409,7 @@ namespace TwinCatADS
                             {
                                 int error = 0;
                                 Object myIndex = null;
-                                TagBuffer.ReadValue(ref error, tag.INDEXTAG, 0, ref myIndex);
+                                TagBuffer.ReadValue(out error, tag.INDEXTAG, 0, out myIndex);
                                 if (error == 0)
                                     myindx = (int)myIndex;
                             }
@@ -436,7 +437,7 @@ namespace TwinCatADS
                                 errorCode = 12;
                                 int error = 0;
                                 Object tagValue = null;
-                                TagBuffer.ReadValue(ref error, tag.NAME, myindx, ref tagValue);
+                                TagBuffer.ReadValue(out error, tag.NAME, myindx, out tagValue);
                                 if (error == 0)
                                 {
                                     if (tag.TAGTYPE != "string")
@@ -490,39 +491,39 @@ namespace TwinCatADS
                                 {
                                     case "bool":
                                         bool rec1 = await client.ReadAsync<bool>(handle);
-                                        TagBuffer.WriteValue(ref error, tag.NAME, rec1, myindx);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec1, myindx);
                                         break;
 
                                     case "byte" or "usint" or "sint":
                                         byte rec2 = await client.ReadAsync<byte>(handle);
-                                        TagBuffer.WriteValue(ref error, tag.NAME, rec2 / tag.DIV + tag.ADD, myindx);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec2 / tag.DIV + tag.ADD, myindx);
                                         break;
 
                                     case "word" or "uint" or "int":
                                         Int16 rec3 = await client.ReadAsync<Int16>(handle);
-                                        TagBuffer.WriteValue(ref error, tag.NAME, rec3 / tag.DIV + tag.ADD, myindx);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec3 / tag.DIV + tag.ADD, myindx);
                                         break;
 
                                     case "dword" or "udint" or "dint":
                                         Int32 rec4 = await client.ReadAsync<Int32>(handle);
-                                        TagBuffer.WriteValue(ref error, tag.NAME, rec4 / tag.DIV + tag.ADD, myindx);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec4 / tag.DIV + tag.ADD, myindx);
                                         break;
 
                                     case "real":
                                         float rec5 = await client.ReadAsync<float>(handle);
-                                        TagBuffer.WriteValue(ref error, tag.NAME, rec5 / tag.DIV + tag.ADD, myindx);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec5 / tag.DIV + tag.ADD, myindx);
                                         break;
 
                                     case "lreal":
                                         double rec6 = await client.ReadAsync<double>(handle);
-                                        TagBuffer.WriteValue(ref error, tag.NAME, rec6 / tag.DIV + tag.ADD, myindx);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec6 / tag.DIV + tag.ADD, myindx);
                                         break;
 
                                     case "string":
                                         string rec7 = await client.ReadAsync<string>(handle);
                                         // Strings are always stored at index 0 and get no scaling,
                                         // whatever index the tag gives.
-                                        TagBuffer.WriteValue(ref error, tag.NAME, rec7, 0);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec7, 0);
                                         break;
                                 }
                             }
@@ -544,11 +545,11 @@ namespace TwinCatADS
                     // errorCode is passed both as the ref status and as the value to write, so
                     // after this call it holds the buffer status, not the cycle result. The
                     // completion write below reuses it as its status.
-                    TagBuffer.WriteValueI(ref errorCode, errTagi, errorCode);
+                    TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
                     // The completion counter rises once per cycle, including failed ones; watchers
                     // use it to see that a cycle finished and read the error tag for the result.
                     compl++;
-                    TagBuffer.WriteValueI(ref errorCode, complTagi, compl);
+                    TagBuffer.WriteValueI(out errorCode, complTagi, compl);
                 }
             }
         }
