@@ -973,7 +973,7 @@ namespace WebPublisher
                     Client.GetStream().Write(bytecontent, 0, bytecontent.Length);
 
                 }
-                else if (RequestString == "/logoff.htm")
+                else if (RequestString.TrimStart('/') == "logoff.htm")
                 {
 
 
@@ -981,13 +981,15 @@ namespace WebPublisher
                     try
                     {
                         content = File.ReadAllText(FilePath);
-                        if (sessionindex >= 0) Server.sessions.RemoveAt(sessionindex);
+                        Server.sessions.RemoveAll(x => reqMatch.Groups[1].Value.Contains("systemuid" + x.CLIENTID + "/"));
                     }
                     catch (Exception)
                     {
                         SendError(Client, 500);
                         return;
                     }
+                    Byte[] bytecontent = Encoding.Default.GetBytes("HTTP/1.1 200 OK\nContent-Type: " + mime + "\nContent-Length: " + Encoding.Default.GetByteCount(content) + "\n\n" + content);
+                    Client.GetStream().Write(bytecontent, 0, bytecontent.Length);
 
                 }
                 else if (RequestString == "system/useraccounts.htm")
