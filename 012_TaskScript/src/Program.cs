@@ -68,7 +68,7 @@ namespace TaskScript
             {
                 
                 scriptsrc = Parameters.ToString();
-                string[] scriptparts = scriptsrc.Split(new char[] { '$' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] scriptparts = scriptsrc.Split(new char[] { '$' }, StringSplitOptions.None);
 
                 int i = 0;
                 // выделяем имена тегов
