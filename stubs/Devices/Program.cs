@@ -1,6 +1,7 @@
 // Stand-in devices and servers for the drivers and senders, all on 127.0.0.1.
 // Each device file registers itself in Devices with a [ModuleInitializer]: name, default port, and
-// the method that serves it. Arguments name=port change a port, e.g. "modbus=1502".
+// the method that serves it. With no arguments every device starts on its default port; arguments
+// name=port start only the devices named, on the ports given, e.g. "modbus=15020".
 using System.Collections.Concurrent;
 
 namespace Devices
@@ -17,7 +18,7 @@ namespace Devices
                 string[] kv = a.Split('=');
                 if (kv.Length == 2) ports[kv[0]] = int.Parse(kv[1]);
             }
-            foreach (var d in Devices.OrderBy(x => x.Key))
+            foreach (var d in Devices.OrderBy(x => x.Key).Where(x => ports.Count == 0 || ports.ContainsKey(x.Key)))
             {
                 int port = ports.TryGetValue(d.Key, out int p) ? p : d.Value.Port;
                 var serve = d.Value.Serve;
