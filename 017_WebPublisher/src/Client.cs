@@ -611,7 +611,7 @@ namespace WebPublisher
                         try
                         {
                             DateOnly firstday = new DateOnly(Convert.ToInt32(filtermask[1]), Convert.ToInt32(filtermask[2]), Convert.ToInt32(filtermask[3]));
-                            DateOnly secondday = new DateOnly(Convert.ToInt32(filtermask[4]), Convert.ToInt32(filtermask[5]), Convert.ToInt32(filtermask[6]));
+                            DateOnly secondday = new DateOnly(Convert.ToInt32(filtermask[4]), Convert.ToInt32(filtermask[5]), Convert.ToInt32(filtermask[6].Replace(".json", "")));
 
                             datastor.GetAlarms(firstday, secondday, ref readedtagnames, ref myalarmdatetime, ref myalarmtagname,
                                 ref myalarmvaluestring, ref myalarmstatus, ref mymsgprefix, ref mymsgtext, ref mymsgssuffix1, ref mymsgsuffix2);
@@ -672,7 +672,7 @@ namespace WebPublisher
                         try
                         {
                             DateOnly firstday = new DateOnly(Convert.ToInt32(filtermask[1]), Convert.ToInt32(filtermask[2]), Convert.ToInt32(filtermask[3]));
-                            DateOnly secondday = new DateOnly(Convert.ToInt32(filtermask[4]), Convert.ToInt32(filtermask[5]), Convert.ToInt32(filtermask[6]));
+                            DateOnly secondday = new DateOnly(Convert.ToInt32(filtermask[4]), Convert.ToInt32(filtermask[5]), Convert.ToInt32(filtermask[6].Replace(".json", "")));
 
                             datastor.GetMessages(firstday, secondday, ref mymsgid, ref mymsgtimestamp, ref mymsguser,
                             ref mymsgrecipient, ref mymsgprefix, ref mymsgtext, ref mymsgssuffix1, ref mymsgsuffix2);

@@ -58,9 +58,11 @@ namespace DataStorage
                 id, timestamp.ToString(TimeFormat, CultureInfo.InvariantCulture), tagname, Convert.ToString(value, CultureInfo.InvariantCulture), prefix, text, suffix1, suffix2, alrstatus);
         }
 
+        // Таблица создается и здесь: TaskMessage может включить сохранение тегом уже после CheckStorage в Init.
         public void SaveMessage(string id, DateTime timestamp, string user, string recipient, string prefix, string text, string suffix1, string suffix2)
         {
             using SqliteConnection con = Open();
+            Execute(con, "CREATE TABLE IF NOT EXISTS Messages (" + Tables["Messages"] + ")");
             Execute(con, "INSERT INTO Messages VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, $p7)",
                 id, timestamp.ToString(TimeFormat, CultureInfo.InvariantCulture), user, recipient, prefix, text, suffix1, suffix2);
         }
