@@ -1,9 +1,7 @@
-global using Xunit;
 using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 
 // The Modbus TCP, AG-150, 1-Wire and TxRx drivers run by the runtime against the stand-in devices
 // (stubs/Devices); serial lines are socat pseudo-terminals joined to a stand-in's port.
@@ -15,16 +13,9 @@ public class DeviceDriverTests
         new(tags + string.Concat(tasks.Select(t => $"<tag name=\"{t.Name}x\" type=\"int\"/><tag name=\"{t.Name}c\" type=\"int\"/><tag name=\"{t.Name}e\" type=\"int\"/>")),
             string.Concat(tasks.Select(t => $"<task class=\"{t.Class}\" exec=\"{t.Name}x\" compl=\"{t.Name}c\" error=\"{t.Name}e\"><name>{t.Name}</name>{t.Xml}</task>")));
 
-    // Writes tags as an HMI page does: a page naming them, posted to the publisher in one write.
-    static void Set(RuntimeHost rt, params (string Tag, object Value)[] values)
-    {
-        File.WriteAllText(Path.Combine(rt.Dir, "www", "set.html"), "<html><head></head><body>" + string.Concat(values.Select(v => " $" + v.Tag.Split('[')[0])) + "</body></html>");
-        string body = string.Join("&", values.Select(v => v.Tag + "=" + Uri.EscapeDataString(Convert.ToString(v.Value, CultureInfo.InvariantCulture))));
-        using var c = new TcpClient("127.0.0.1", rt.WebPort);
-        c.ReceiveTimeout = 10000;
-        c.GetStream().Write(Encoding.ASCII.GetBytes($"POST /set.html HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: {body.Length}\r\n\r\n{body}"));
-        Assert.StartsWith("HTTP/1.1 200", new StreamReader(c.GetStream()).ReadLine());
-    }
+    // Writes tags as an HMI page does (AlarmTests.Post).
+    static void Set(RuntimeHost rt, params (string Tag, object Value)[] values) =>
+        AlarmTests.Post(rt, string.Join("&", values.Select(v => v.Tag + "=" + Convert.ToString(v.Value, CultureInfo.InvariantCulture))));
 
     // Starts a task by changing its exec tag; waits for its compl tag to count up; returns its error tag.
     static int Run(RuntimeHost rt, string task)
