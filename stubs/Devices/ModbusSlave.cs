@@ -20,13 +20,7 @@ namespace Devices
         static void Serve(int port)
         {
             for (int i = 0; i < Size; i++) { inputs[i] = i % 2 == 1; inputRegs[i] = (ushort)(i * 10); }
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            while (true)
-            {
-                var client = listener.AcceptTcpClient();
-                new Thread(() => Session(client)) { IsBackground = true }.Start();
-            }
+            Program.Listen(port, Session);
         }
 
         static void Session(TcpClient client)

@@ -32,13 +32,7 @@ namespace Devices
 
         static void Serve(int port)
         {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            while (true)
-            {
-                var client = listener.AcceptTcpClient();
-                new Thread(() => Session(client)) { IsBackground = true }.Start();
-            }
+            Program.Listen(port, Session);
         }
 
         static void Session(TcpClient client)

@@ -27,5 +27,17 @@ namespace Devices
             }
             Thread.Sleep(Timeout.Infinite);
         }
+
+        // Accepts connections on 127.0.0.1:port and serves each on a thread of its own.
+        public static void Listen(int port, Action<System.Net.Sockets.TcpClient> session)
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+            listener.Start();
+            while (true)
+            {
+                var client = listener.AcceptTcpClient();
+                new Thread(() => session(client)) { IsBackground = true }.Start();
+            }
+        }
     }
 }
