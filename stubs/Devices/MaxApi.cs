@@ -17,50 +17,40 @@ namespace Devices
         [ModuleInitializer]
         internal static void Register() => Program.Devices["max"] = (15032, Serve);
 
-        static void Serve(int port)
+        static void Serve(int port) => Program.ServeHttp(port, Answer);
+
+        static (int, string) Answer(HttpListenerRequest req)
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            while (true)
+            int status = 200;
+            string reply;
+            try
             {
-                var ctx = listener.GetContext();
-                var req = ctx.Request;
-                int status = 200;
-                string reply;
-                try
+                string token = req.Headers["Authorization"] ?? req.QueryString["access_token"];
+                if (req.HttpMethod != "POST" || req.Url.AbsolutePath != "/messages") { status = 404; throw new Exception("not.found"); }
+                if (string.IsNullOrEmpty(token)) { status = 401; throw new Exception("verify.token"); }
+                if (!long.TryParse(req.QueryString["chat_id"], out long chat)) { status = 400; throw new Exception("chat_id is missing"); }
+                string text = (string)JsonNode.Parse(new StreamReader(req.InputStream).ReadToEnd())?["text"];
+                if (string.IsNullOrEmpty(text)) { status = 400; throw new Exception("text is empty"); }
+                int n;
+                lock (messages) { messages.Add((token, chat, text)); n = messages.Count; }
+                Console.WriteLine($"max: message {n} chat={chat} text={text}");
+                reply = new JsonObject
                 {
-                    string token = req.Headers["Authorization"] ?? req.QueryString["access_token"];
-                    if (req.HttpMethod != "POST" || req.Url.AbsolutePath != "/messages") { status = 404; throw new Exception("not.found"); }
-                    if (string.IsNullOrEmpty(token)) { status = 401; throw new Exception("verify.token"); }
-                    if (!long.TryParse(req.QueryString["chat_id"], out long chat)) { status = 400; throw new Exception("chat_id is missing"); }
-                    string text = (string)JsonNode.Parse(new StreamReader(req.InputStream).ReadToEnd())?["text"];
-                    if (string.IsNullOrEmpty(text)) { status = 400; throw new Exception("text is empty"); }
-                    int n;
-                    lock (messages) { messages.Add((token, chat, text)); n = messages.Count; }
-                    Console.WriteLine($"max: message {n} chat={chat} text={text}");
-                    reply = new JsonObject
+                    ["message"] = new JsonObject
                     {
-                        ["message"] = new JsonObject
-                        {
-                            ["recipient"] = new JsonObject { ["chat_id"] = chat, ["chat_type"] = "chat" },
-                            ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                            ["body"] = new JsonObject { ["mid"] = "mid." + n, ["seq"] = n, ["text"] = text }
-                        }
-                    }.ToJsonString();
-                }
-                catch (Exception e)
-                {
-                    if (status == 200) status = 400;
-                    reply = new JsonObject { ["code"] = status, ["message"] = e.Message }.ToJsonString();
-                    Console.WriteLine("max: refused: " + e.Message);
-                }
-                byte[] b = Encoding.UTF8.GetBytes(reply);
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = "application/json";
-                ctx.Response.OutputStream.Write(b);
-                ctx.Response.Close();
+                        ["recipient"] = new JsonObject { ["chat_id"] = chat, ["chat_type"] = "chat" },
+                        ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                        ["body"] = new JsonObject { ["mid"] = "mid." + n, ["seq"] = n, ["text"] = text }
+                    }
+                }.ToJsonString();
             }
+            catch (Exception e)
+            {
+                if (status == 200) status = 400;
+                reply = new JsonObject { ["code"] = status, ["message"] = e.Message }.ToJsonString();
+                Console.WriteLine("max: refused: " + e.Message);
+            }
+            return (status, reply);
         }
     }
 }

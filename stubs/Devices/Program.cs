@@ -28,6 +28,24 @@ namespace Devices
             Thread.Sleep(Timeout.Infinite);
         }
 
+        // Serves HTTP on 127.0.0.1:port, one request at a time; answer gives the status and the JSON reply.
+        public static void ServeHttp(int port, Func<System.Net.HttpListenerRequest, (int Status, string Reply)> answer)
+        {
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            while (true)
+            {
+                var ctx = listener.GetContext();
+                var (status, reply) = answer(ctx.Request);
+                byte[] b = System.Text.Encoding.UTF8.GetBytes(reply);
+                ctx.Response.StatusCode = status;
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.OutputStream.Write(b);
+                ctx.Response.Close();
+            }
+        }
+
         // Accepts connections on 127.0.0.1:port and serves each on a thread of its own.
         public static void Listen(int port, Action<System.Net.Sockets.TcpClient> session)
         {

@@ -19,30 +19,16 @@ namespace Devices
         [ModuleInitializer]
         internal static void Register() => Program.Devices["telegram"] = (15031, Serve);
 
-        static void Serve(int port)
+        static void Serve(int port) => Program.ServeHttp(port, req =>
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            while (true)
+            try { return (200, Answer(req.HttpMethod, req.Url.AbsolutePath, new StreamReader(req.InputStream).ReadToEnd())); }
+            catch (Exception e)
             {
-                var ctx = listener.GetContext();
-                int status = 200;
-                string reply;
-                try { reply = Answer(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, new StreamReader(ctx.Request.InputStream).ReadToEnd()); }
-                catch (Exception e)
-                {
-                    status = e is KeyNotFoundException ? 404 : 400;
-                    reply = new JsonObject { ["ok"] = false, ["error_code"] = status, ["description"] = e.Message }.ToJsonString();
-                    Console.WriteLine("telegram: refused: " + e.Message);
-                }
-                byte[] b = Encoding.UTF8.GetBytes(reply);
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = "application/json";
-                ctx.Response.OutputStream.Write(b);
-                ctx.Response.Close();
+                int status = e is KeyNotFoundException ? 404 : 400;
+                Console.WriteLine("telegram: refused: " + e.Message);
+                return (status, new JsonObject { ["ok"] = false, ["error_code"] = status, ["description"] = e.Message }.ToJsonString());
             }
-        }
+        });
 
         static string Answer(string method, string path, string body)
         {
