@@ -43,13 +43,14 @@ public class SoapSmsTests
         Assert.Equal(0, j.GetProperty("e1").GetInt32() + j.GetProperty("e2").GetInt32());
     }
 
-    // A read of a value never stored is refused by the server; the other task's server does not answer.
+    // A read of a value never stored is refused by the server (that task writes a response tag too);
+    // the other task's server does not answer.
     [Fact]
     public void SoapClientWritesErrorWhenRefusedOrNoAnswer()
     {
         using var dev = new DevicesHost("soap");
-        using var rt = new RuntimeHost(TimerTags + Int("c1") + Int("c2") + Int("e1") + Int("e2"),
-            Timer + Soap("go", "c1", "e1", $"http://127.0.0.1:{dev.Ports["soap"]}/", "<GetValues><Pressure/></GetValues>", "none") +
+        using var rt = new RuntimeHost(TimerTags + Int("c1") + Int("c2") + Int("e1") + Int("e2") + Str("r1"),
+            Timer + Soap("go", "c1", "e1", $"http://127.0.0.1:{dev.Ports["soap"]}/", "<GetValues><Pressure/></GetValues>", "$r1") +
             Soap("go", "c2", "e2", $"http://127.0.0.1:{RuntimeHost.FreePort()}/", "<GetValues><Pressure/></GetValues>", "none"));
         RuntimeHost.WaitFor(() => rt.Json("c1", "c2") is var j && j.GetProperty("c1").GetInt32() > 0 && j.GetProperty("c2").GetInt32() > 0, 15000);
         var e = rt.Json("e1", "e2");

@@ -450,23 +450,24 @@ namespace SOAPClient
                     }
                     // The response tag is written on every run, even after a failed call. In that
                     // case it receives the last successful reply, or "" before any call has
-                    // succeeded.
+                    // succeeded. Its index read and write keep their own status, so they do not
+                    // overwrite the call's error code.
                     index = xmlresponseTagIndex;
                     if (xmlresponseTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, xmlresponseTagIndexTag, 0, out b1);
-                        if (errorCode == 0) index = (int)b1;
+                        TagBuffer.ReadValue(out int indexError, xmlresponseTagIndexTag, 0, out b1);
+                        if (indexError == 0) index = (int)b1;
                     }
                     if (xmlresponseTag != "")
                     {
-                        TagBuffer.WriteValue(out errorCode, xmlresponseTag, xmlresponse, index);
+                        TagBuffer.WriteValue(out int writeError, xmlresponseTag, xmlresponse, index);
+                        if (errorCode == 0) errorCode = writeError;
                     }
                     // This stores the trigger value before reporting, so a change made during the
                     // run is handled on the next poll.
                     exec = (int)run;
-                    // The error tag receives whatever errorCode was left by the last read, write
-                    // or call in this run. A failed call leaves 1001, but a later tag write in the
-                    // same run can overwrite it.
+                    // The error tag receives the call's error code, or else whatever errorCode
+                    // was left by the last read or write in this run.
                     TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
                     // compl counts finished runs, whether they succeeded or not. It starts from
                     // the complete tag's value read in Init.
