@@ -101,22 +101,23 @@ public class KnxOpcAdsTests
         Open("TwinCatADS.IO", p) + $"<port>851</port><ipaddress>127.0.0.1</ipaddress><amsaddress>{ams}</amsaddress>" +
         $"<locamsaddress>127.0.0.1.1.2</locamsaddress><timeout>1000</timeout><action>{action}</action>{data}</task>";
 
-    // The real values go through an index tag ($k).
-    static string AdsData(string p) => Data($"${p}b", "MAIN.b:bool") + Data($"${p}y", "MAIN.y:byte") + Data($"${p}i", "MAIN.i:int", "10") +
+    // The real values go through an index tag ($k); the word item has no div or add of its own.
+    static string AdsData(string p) => Data($"${p}b", "MAIN.b:bool") + Data($"${p}y", "MAIN.y:byte") + Data($"${p}i", "MAIN.i:int", "10", "5") +
+        $"<data><tag>${p}u</tag><address>MAIN.u:word</address></data>" +
         Data($"${p}d", "MAIN.d:dint") + Data($"${p}r[$k]", "MAIN.r:real") + Data($"${p}l", "MAIN.l:lreal") + Data($"${p}s", "MAIN.s:string");
 
     [Fact]
     public void AdsWriteThenReadEachType()
     {
         using var rt = new RuntimeHost(Task("w") + Task("r") + Tag("k", "int", 1) +
-            Tag("wb", "bool", 1) + Tag("wy", "int", 200) + Tag("wi", "real", -123.4) + Tag("wd", "int", 100000) + Tag("wr", "real", 2.5, 3) +
+            Tag("wb", "bool", 1) + Tag("wy", "int", 200) + Tag("wi", "real", -123.4) + Tag("wd", "int", 100000) + Tag("wr", "real", 2.5, 3) + Tag("wu", "int", 40000) +
             Tag("wl", "real", 1234.5678) + Tag("ws", "string", "hello") +
-            Tag("rb", "bool") + Tag("ry", "int") + Tag("ri", "real") + Tag("rd", "int") + Tag("rr", "real", 0, 3) + Tag("rl", "real") + Tag("rs", "string"),
+            Tag("rb", "bool") + Tag("ry", "int") + Tag("ri", "real") + Tag("rd", "int") + Tag("ru", "int") + Tag("rr", "real", 0, 3) + Tag("rl", "real") + Tag("rs", "string"),
             Ads("w", "write", AdsData("w")) + Ads("r", "read", AdsData("r")));
         Run(rt, "w");
         Run(rt, "r");
-        Assert.Equal("{\"rb\":1,\"ry\":200,\"ri\":-123.4,\"rd\":100000,\"rr\":[0,2.5,0],\"rl\":1234.5678,\"rs\":\"hello\",\"we\":0,\"re\":0}",
-            Json(rt, "rb", "ry", "ri", "rd", "rr", "rl", "rs", "we", "re"));
+        Assert.Equal("{\"rb\":1,\"ry\":200,\"ri\":-123.4,\"ru\":40000,\"rd\":100000,\"rr\":[0,2.5,0],\"rl\":1234.5678,\"rs\":\"hello\",\"we\":0,\"re\":0}",
+            Json(rt, "rb", "ry", "ri", "ru", "rd", "rr", "rl", "rs", "we", "re"));
     }
 
     // An AMS net id the client cannot parse: the connect stage (10) is written.

@@ -237,14 +237,16 @@ namespace TwinCatADS
                 int myIndex = 0;
                 string myIndexTag = "";
                 string address = "";
-                // add, div and address are declared outside the loop and are not reset per item,
-                // so a data item missing one of them inherits the previous item's value. The tag
-                // fields are reset each time.
+                // add, div and address are reset for each item, so a data item missing one of
+                // them gets the default, not the previous item's value.
                 double add = 0;
                 double div = 1;
 
                 foreach (XmlNode item in childnodes)
                 {
+                    address = "";
+                    add = 0;
+                    div = 1;
                     childnode = item.SelectSingleNode("tag");
                     if (childnode != null)
                     {
@@ -333,15 +335,14 @@ namespace TwinCatADS
             {
                 Thread.Sleep(100);
                 Object tagVar = null;
-                // The cast below unboxes tagVar before errorCode is checked, so a failed read that
-                // leaves it null throws.
+                // errorCode is checked before the cast unboxes tagVar, so a failed read is skipped.
                 TagBuffer.ReadValueI(out errorCode, execTagi, out tagVar);
 
 
                 // Acts only when the trigger value differs from the one seen last time; exec is
                 // updated after the cycle, so a trigger that changes again during a cycle is
                 // picked up once on the next poll, not once per change.
-                if ((exec != (int)tagVar) && (errorCode == 0))
+                if ((errorCode == 0) && (exec != (int)tagVar))
                 {
                     if (IPTag != "")
                     {
@@ -441,7 +442,7 @@ namespace TwinCatADS
                                 if (error == 0)
                                 {
                                     if (tag.TAGTYPE != "string")
-                                        tagValue = Convert.ToDouble(tagValue) * tag.DIV - tag.ADD;
+                                        tagValue = (Convert.ToDouble(tagValue) - tag.ADD) * tag.DIV;
                                     switch (tagType)
                                     {
                                         case "bool":
@@ -450,19 +451,27 @@ namespace TwinCatADS
                                             await client.WriteAsync(handle, (double)tagValue != 0);
                                             break;
 
-                                        case "byte" or "usint" or "sint":
+                                        case "byte" or "usint":
                                             await client.WriteAsync(handle, Convert.ToByte(tagValue));
                                             break;
 
-                                        case "word" or "uint" or "int":
-                                            // The "word" and "uint" entries are unsigned on the
-                                            // controller, but the value is written and read as
-                                            // Int16, so raw values of 32768 and above read back
-                                            // negative. The same holds for the 32-bit group.
+                                        case "sint":
+                                            await client.WriteAsync(handle, Convert.ToSByte(tagValue));
+                                            break;
+
+                                        case "word" or "uint":
+                                            await client.WriteAsync(handle, Convert.ToUInt16(tagValue));
+                                            break;
+
+                                        case "int":
                                             await client.WriteAsync(handle, Convert.ToInt16(tagValue));
                                             break;
 
-                                        case "dword" or "udint" or "dint":
+                                        case "dword" or "udint":
+                                            await client.WriteAsync(handle, Convert.ToUInt32(tagValue));
+                                            break;
+
+                                        case "dint":
                                             await client.WriteAsync(handle, Convert.ToInt32(tagValue));
                                             break;
 
@@ -494,17 +503,32 @@ namespace TwinCatADS
                                         TagBuffer.WriteValue(out error, tag.NAME, rec1, myindx);
                                         break;
 
-                                    case "byte" or "usint" or "sint":
+                                    case "byte" or "usint":
                                         byte rec2 = await client.ReadAsync<byte>(handle);
                                         TagBuffer.WriteValue(out error, tag.NAME, rec2 / tag.DIV + tag.ADD, myindx);
                                         break;
 
-                                    case "word" or "uint" or "int":
+                                    case "sint":
+                                        sbyte rec2s = await client.ReadAsync<sbyte>(handle);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec2s / tag.DIV + tag.ADD, myindx);
+                                        break;
+
+                                    case "word" or "uint":
+                                        UInt16 rec3u = await client.ReadAsync<UInt16>(handle);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec3u / tag.DIV + tag.ADD, myindx);
+                                        break;
+
+                                    case "int":
                                         Int16 rec3 = await client.ReadAsync<Int16>(handle);
                                         TagBuffer.WriteValue(out error, tag.NAME, rec3 / tag.DIV + tag.ADD, myindx);
                                         break;
 
-                                    case "dword" or "udint" or "dint":
+                                    case "dword" or "udint":
+                                        UInt32 rec4u = await client.ReadAsync<UInt32>(handle);
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec4u / tag.DIV + tag.ADD, myindx);
+                                        break;
+
+                                    case "dint":
                                         Int32 rec4 = await client.ReadAsync<Int32>(handle);
                                         TagBuffer.WriteValue(out error, tag.NAME, rec4 / tag.DIV + tag.ADD, myindx);
                                         break;
@@ -521,9 +545,8 @@ namespace TwinCatADS
 
                                     case "string":
                                         string rec7 = await client.ReadAsync<string>(handle);
-                                        // Strings are always stored at index 0 and get no scaling,
-                                        // whatever index the tag gives.
-                                        TagBuffer.WriteValue(out error, tag.NAME, rec7, 0);
+                                        // Strings get no scaling.
+                                        TagBuffer.WriteValue(out error, tag.NAME, rec7, myindx);
                                         break;
                                 }
                             }
