@@ -141,14 +141,15 @@ public class DeviceDriverTests
         Assert.Equal("""{"g":["3",""],"n":["Group 3",""],"a":["6607",""]}""", rt.Get("/g-n-a.json"));
     }
 
-    // Sensor 1 carries no ROM the adapter knows: it gets errorval, and the sensor after it is still read.
+    // Sensor 1 carries no ROM the adapter knows: it gets errorval and its code (304) goes to the error
+    // tag, and the sensor after it is still read.
     [Fact]
     public void OneWireTemperaturesOverTcp()
     {
         using var dev = new DevicesHost("onewire");
         using var rt = Runtime("<tag name=\"t\" type=\"real\" size=\"3\"/>",
             ("ow", "OneWire.IO", $"<ipaddress>127.0.0.1</ipaddress><port>{dev.Ports["onewire"]}</port><timeout>500</timeout><errorval>-99</errorval>{Sensors}"));
-        Assert.Equal(0, Run(rt, "ow"));
+        Assert.Equal(304, Run(rt, "ow"));
         Assert.Equal([25.0625, -99, 94.9375], Values(rt, "t"));
     }
 
@@ -159,7 +160,7 @@ public class DeviceDriverTests
         using var line = new Socat(dev.Ports["onewire"]);
         using var rt = Runtime("<tag name=\"t\" type=\"real\" size=\"3\"/>",
             ("ow", "OneWire.IO", $"<port>{line.Link}</port><portsettings>9600,8,n,1</portsettings><timeout>500</timeout><errorval>-99</errorval>{Sensors}"));
-        Assert.Equal(0, Run(rt, "ow"));
+        Assert.Equal(304, Run(rt, "ow"));
         Assert.Equal([25.0625, -99, 94.9375], Values(rt, "t"));
         Assert.False(line.InUse); // the poll closed the port it opened
     }
@@ -200,30 +201,37 @@ public class DeviceDriverTests
         using var rt = Runtime("<tag name=\"v\" type=\"int\"/>",
             ("mr", "ModbusTCPMaster.IO", Modbus(dev.Ports["modbus"], "3x", "<tag>v</tag><address>1000</address>")),
             ("mw", "ModbusTCPMaster.IO", Modbus(dev.Ports["modbus"], "16x", "<tag>v</tag><address>1000</address>")),
+            ("mc", "ModbusTCPMaster.IO", Modbus(dev.Ports["modbus"], "15x", "<tag>v</tag><address>1000</address>")),
             ("ag", "MitsubishiAG150.IO", Ag150(dev.Ports["ag150"], "getRequest", 9, "<tag>v</tag><address>Drive</address>")));
         Assert.Equal(255, Run(rt, "mr"));
         Assert.Equal(255, Run(rt, "mw"));
+        Assert.Equal(255, Run(rt, "mc"));
         Assert.Equal(500, Run(rt, "ag"));
     }
 
-    // No device: a port nobody listens on, a serial port that does not exist, and (TxRx) a device
-    // that takes the connection but never answers.
+    // No device: a port nobody listens on, a serial port that does not exist, (Modbus) a device that
+    // reads the request and hangs up, and (TxRx) a device that takes the connection but never answers.
     [Fact]
     public void ErrorCodesWhenNoDeviceAnswers()
     {
         int closed = RuntimeHost.FreePort();
+        var hangup = new TcpListener(IPAddress.Loopback, 0);
+        hangup.Start();
+        _ = Task.Run(() => { while (true) using (var c = hangup.AcceptSocket()) c.Receive(new byte[300]); });
         var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
         string none = Path.Combine(Path.GetTempPath(), "ttynone"), tx = "<timeout>300</timeout><data><tag>v</tag><address>hex</address></data><data><tag>s</tag></data>";
         using var rt = Runtime("<tag name=\"v\" type=\"string\" value=\"01\"/><tag name=\"s\" type=\"string\"/><tag name=\"t\" type=\"real\"/>",
             ("mb", "ModbusTCPMaster.IO", Modbus(closed, "3x", "<tag>t</tag><address>0</address>")),
+            ("mh", "ModbusTCPMaster.IO", Modbus(((IPEndPoint)hangup.LocalEndpoint).Port, "3x", "<tag>t</tag><address>0</address>")),
             ("ag", "MitsubishiAG150.IO", Ag150(closed, "getRequest", 1, "<tag>t</tag><address>Drive</address>")),
             ("ow", "OneWire.IO", $"<ipaddress>127.0.0.1</ipaddress><port>{closed}</port><timeout>300</timeout><data><tag>t</tag><address>28a2d3c40500001f</address></data>"),
             ("ows", "OneWire.IO", $"<port>{none}</port><timeout>300</timeout><data><tag>t</tag><address>28a2d3c40500001f</address></data>"),
             ("tr", "TxRx.IO", $"<ipaddress>127.0.0.1</ipaddress><port>{closed}</port>{tx}"),
             ("trs", "TxRx.IO", $"<ipaddress>127.0.0.1</ipaddress><port>{((IPEndPoint)silent.LocalEndpoint).Port}</port>{tx}"),
             ("trp", "TxRx.IO", $"<port>{none}</port>{tx}"));
-        Assert.Equal(255, Run(rt, "mb"));
+        Assert.Equal(100, Run(rt, "mb"));
+        Assert.Equal(255, Run(rt, "mh"));
         Assert.Equal(501, Run(rt, "ag"));
         Assert.Equal(100, Run(rt, "ow"));
         Assert.Equal(10, Run(rt, "ows"));
@@ -231,5 +239,6 @@ public class DeviceDriverTests
         Assert.Equal(255, Run(rt, "trs"));
         Assert.Equal(252, Run(rt, "trp"));
         silent.Stop();
+        hangup.Stop();
     }
 }

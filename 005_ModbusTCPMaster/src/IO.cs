@@ -396,6 +396,7 @@ namespace ModbusTCPMaster
                 var success = connected.AsyncWaitHandle.WaitOne(10 * 1000, true);
                 if (success)
                 {
+                    tcpClient.EndConnect(connected);
                     ClientConnected = true;
                     return ret;
                 }
@@ -433,9 +434,8 @@ namespace ModbusTCPMaster
                     catch
                     {
                     }
-
-                    tcpClient.Close();
                 }
+                tcpClient.Close();
                 tcpClient = null;
             }
         }        
@@ -446,6 +446,7 @@ namespace ModbusTCPMaster
                 return;
             if (exception == excExceptionConnectionLost)
             {
+                tcpClient.Close();
                 tcpClient = null;
             }
             if (handler != null)
@@ -465,6 +466,7 @@ namespace ModbusTCPMaster
                 if (numInputs > 2000)
                 {
                     i0 = 3;
+                    disconnect();
                     return i0;
                 }
                 values = WriteSyncData(CreateReadHeader(id, unit, startAddress, numInputs, cmd), id);
@@ -522,6 +524,7 @@ namespace ModbusTCPMaster
                 {
                     CallException(id, unit, 15, 3);
                     i0 = 3;
+                    disconnect();
                     return i0;
                 }
                 byte[] write_data = CreateWriteHeader(id, unit, startAddress, numBits, numBytes, cmd);
@@ -576,6 +579,7 @@ namespace ModbusTCPMaster
                 if (numReg >255)
                 {
                     i0 = 3;
+                    disconnect();
                     return i0;
                 }
                 values = WriteSyncData(CreateReadHeader(id, unit, startAddress, numReg, cmd), id);
@@ -717,6 +721,7 @@ namespace ModbusTCPMaster
                 if (numReg > 250)
                 {
                     i0 = 3;
+                    disconnect();
                     return i0;
                 }
                 byte[] write_data = CreateWriteHeader(id, unit, startAddress, numReg, Convert.ToUInt16(numReg * 2), cmd);
@@ -986,10 +991,20 @@ namespace ModbusTCPMaster
                     //--------------
                     //Get response with blocking
                     total = tcpClient.Receive(tcpBuffer, 0, tcpBuffer.Length, SocketFlags.None);
+                    //A reply can arrive in parts: receive until the length its header gives is in
+                    while (total > 0 && (total < 6 || total < 6 + (tcpBuffer[4] << 8 | tcpBuffer[5])))
+                    {
+                        int part = tcpClient.Receive(tcpBuffer, total, tcpBuffer.Length - total, SocketFlags.None);
+                        total = part == 0 ? 0 : total + part;
+                    }
                     byte id_ip = tcpBuffer[6];
                     byte function = tcpBuffer[7];
                     if (total == 0)
+                    {
                         CallException(id, id_ip, write_data[7], 254);
+                        errorCode = 254;
+                        return null;
+                    }
                     //Analice if is a Exception response
                     if (function > excExceptionOffset)
                     {

@@ -211,14 +211,13 @@ namespace OneWire
                             sbaudrate = Convert.ToInt32(portsettings[0]);
                             sdatabits = Convert.ToInt32(portsettings[1]);
                             sstopbits = Convert.ToInt32(portsettings[3]);
-                            // The text is matched by letters it contains, and a later match
-                            // overrides an earlier one. So "none" ends up as Odd because of its
-                            // 'o'.
-                            if (portsettings[2].ToLower().Contains('n')) sparity = (int)Parity.None;
-                            if (portsettings[2].ToLower().Contains('o')) sparity = (int)Parity.Odd;
-                            if (portsettings[2].ToLower().Contains('e')) sparity = (int)Parity.Even;
-                            if (portsettings[2].ToLower().Contains('m')) sparity = (int)Parity.Mark;
-                            if (portsettings[2].ToLower().Contains('s')) sparity = (int)Parity.Space;
+                            // The text is matched by its first letter, so "n" and "none" both
+                            // give None.
+                            if (portsettings[2].ToLower().StartsWith('n')) sparity = (int)Parity.None;
+                            if (portsettings[2].ToLower().StartsWith('o')) sparity = (int)Parity.Odd;
+                            if (portsettings[2].ToLower().StartsWith('e')) sparity = (int)Parity.Even;
+                            if (portsettings[2].ToLower().StartsWith('m')) sparity = (int)Parity.Mark;
+                            if (portsettings[2].ToLower().StartsWith('s')) sparity = (int)Parity.Space;
 
                         }
                     }
@@ -561,6 +560,9 @@ namespace OneWire
                                 TagBuffer.WriteValue(out ip_addr_buff, elem.NAME, obj, indexkey);
                             }
 
+                            // A failed sensor's code goes to the error tag.
+                            if (qwe != 0) errorCode = qwe;
+
                             TxData = new byte[2]; //testing
                             TxData[0] = 0xe3; //reset
                             TxData[1] = 0xc1; //single
@@ -665,8 +667,8 @@ namespace OneWire
         public void Dispose()
         {
 
-            // The socket is shut down and closed only when it is still connected. The reference is
-            // cleared either way, so the next poll opens a new one.
+            // The socket is shut down only when it is still connected, and closed either way. The
+            // reference is cleared, so the next poll opens a new one.
             if (tcpClient != null)
             {
                 if (tcpClient.Connected == true)
@@ -678,8 +680,8 @@ namespace OneWire
                     catch
                     {
                     }
-                    tcpClient.Close();
                 }
+                tcpClient.Close();
                 tcpClient = null;
             }
         }
