@@ -48,7 +48,8 @@ public class AlarmTests
     public void FiveConditionsRaiseOnceAndClearPastHysteresis()
     {
         string data = string.Format(Entry, "V1", 1, 10) + string.Format(Entry, "V2", 2, 10) + string.Format(Entry, "V3", 3, "$Lim") +
-            string.Format(Entry, "V4", 4, 10) + string.Format(Entry, "V5", 5, 10);
+            string.Format(Entry, "V4", 4, 10) + string.Format(Entry, "V5", 5, 10) +
+            string.Format(Entry, "V1[$NoIdx]", 1, 10) + string.Format(Entry, "Nope", 1, 10) + string.Format(Entry, "V4", 3, "$NoLim");   // reads fail: skipped
         using var rt = new RuntimeHost(Int("go") + Int("done") + Int("err") + Int("bad") + Int("berr") + Int("Total") + Str("Last") + Real("Lim", 10) +
             Real("V1", 20) + Real("V2", 20) + Real("V3") + Real("V4") + Real("V5"),
             Alarm("done", "err", NoChannels, data) + Alarm("bad", "berr", NoChannels, data, "<show>1</show>"));

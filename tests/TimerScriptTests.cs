@@ -47,17 +47,21 @@ public class TimerScriptTests
     [Fact]
     public void ScriptRunsOnEachExecChangeAndWritesResults()
     {
-        using var h = new RuntimeHost(Ints("go", "done", "sum", "err") +
+        using var h = new RuntimeHost(Ints("go", "done", "sum", "err", "bdone", "berr", "b") +
             "<tag name=\"a\" type=\"int\" value=\"2\"/><tag name=\"arr\" type=\"int\" value=\"5\" size=\"3\"/><tag name=\"txt\" type=\"string\"/>",
-            "<task class=\"TaskScript.Script\" compl=\"done\" exec=\"go\" error=\"err\">$sum = $a + $arr[0] + $arr[2]; $arr[1] = $a * 10; $txt = \"a=\" + $a;</task>");
+            "<task class=\"TaskScript.Script\" compl=\"done\" exec=\"go\" error=\"err\">$sum = $a + $arr[0] + $arr[2]; $arr[1] = $a * 10; $txt = \"a=\" + $a;</task>" +
+            "<task class=\"TaskScript.Script\" compl=\"bdone\" exec=\"go\" error=\"berr\">if ($a == 2) nosuch(); $b = $a;</task>");
         File.WriteAllText(Path.Combine(h.Dir, "www", "p.html"), "<html><head></head><body>$go $a</body></html>");
         Thread.Sleep(1000);
         Assert.Equal(0, Int(h, "done"));
         Web.Send(h.WebPort, "/p.html", "go=2");
-        RuntimeHost.WaitFor(() => Int(h, "done") == 1);
+        RuntimeHost.WaitFor(() => Int(h, "done") == 1 && Int(h, "bdone") == 1);
+        Assert.Equal(1, Int(h, "berr"));   // the script threw: error 1, no result written
+        Assert.Equal(0, Int(h, "b"));
         Assert.Equal("{\"sum\":12,\"arr\":[5,20,5],\"txt\":\"a=2\"}", h.Json("sum", "arr", "txt").GetRawText());
         Web.Send(h.WebPort, "/p.html", "a=3&go=3");
-        RuntimeHost.WaitFor(() => Int(h, "done") == 2);
+        RuntimeHost.WaitFor(() => Int(h, "done") == 2 && Int(h, "bdone") == 2);
+        Assert.Equal("{\"berr\":0,\"b\":3}", h.Json("berr", "b").GetRawText());
         Assert.Equal("{\"sum\":13,\"arr\":[5,30,5],\"txt\":\"a=3\"}", h.Json("sum", "arr", "txt").GetRawText());
     }
 }

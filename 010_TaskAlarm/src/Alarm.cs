@@ -71,7 +71,7 @@ namespace TaskAlarm  //Класс сигнализаций
         /// written with either '.' or ','. For example, "12.5" on a comma culture becomes "12,5"
         /// before parsing.
         /// </summary>
-        char decSeparator = CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0];
+        char decSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
         DataCollector.Buffer TagBuffer = new DataCollector.Buffer();
         Storage Storage = new Storage();
         int err = 0;
@@ -613,9 +613,9 @@ namespace TaskAlarm  //Класс сигнализаций
                     {
                         try
                         {
-                            // Hysteresis is optional and parsed with the current culture. Text
+                            // Hysteresis is optional and takes '.' or ',' like the limit. Text
                             // that does not parse leaves it at 0, which means no hysteresis.
-                            Hyst= Convert.ToDouble(childnode.InnerText);
+                            Hyst= Convert.ToDouble(childnode.InnerText.Replace('.', decSeparator).Replace(',', decSeparator));
                         }
                         catch
                         {
@@ -735,12 +735,13 @@ namespace TaskAlarm  //Класс сигнализаций
                         alrev = 0;
                         paramlimit = 0;
                         paramindex = 0;
-                        // An index tag read here has its err ignored. A failed read would convert
-                        // whatever value is left behind as the index.
+                        // A failed read of the index tag, the tag, the limit or its index tag
+                        // skips the entry for this scan.
                         if (TagList[j].INDEXTAG != "")
                         {
                             object value = new object();
                             TagBuffer.ReadValue(out err, TagList[j].INDEXTAG, 0, out value);
+                            if (err != 0) continue;
                             TagIndex=Convert.ToInt32(value);
                         }
                         else
@@ -752,6 +753,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         // itself, the alarm state lives in the tag buffer rather than in this
                         // task.
                         TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iTimestamp, out iTagi, out iQuality, out iAux, out iCommand, out iTimestamp2);
+                        if (err != 0) continue;
 
                         if (TagList[j].TAGLIMITINDEXTAG != "")
                         {
@@ -761,14 +763,13 @@ namespace TaskAlarm  //Класс сигнализаций
                             {
                                 paramindex = Convert.ToInt32(value);
                             }
+                            else continue;
                         }
                         else
                         {
                             paramindex = TagList[j].TAGLIMITINDEX;
                         }
 
-                        // If reading the limit tag fails, paramlimit stays 0 for this scan. The
-                        // compare then runs against zero.
                         if (TagList[j].TAGLIMIT != "")
                         {
                             object value = new object();
@@ -777,6 +778,7 @@ namespace TaskAlarm  //Класс сигнализаций
                             {
                                 paramlimit = Convert.ToDouble(value);
                             }
+                            else continue;
                         }
                         else
                         {

@@ -37,7 +37,7 @@ namespace TaskScript
         object x = 0;
         string scrheader = "";
         int exec, compl = 0;
-        string execTag, complTag;
+        string execTag, complTag, errorTag;
         int execTagi, complTagi;
         int buzy = 0; // флаг занятости (0 - свободен)
         object oexec = 0;
@@ -58,6 +58,7 @@ namespace TaskScript
             int size, quality, alrstatus;
             DateTime tstmp;
 
+            errorTag = ErrorTagName;
             TagBuffer.ReadTag(out err, ExecTagName, 0, out value, out ttype, out execTagi, out size, out quality, out alrstatus, out tstmp);
             exec = (int)value;
             TagBuffer.ReadTag(out err, ComplTagName, 0, out value, out ttype, out complTagi, out size, out quality, out alrstatus, out tstmp);
@@ -217,11 +218,18 @@ namespace TaskScript
                     // script body reads it.
                     var check = scrheader + scriptsrc;
                     // The completion value is not used; results are taken from the tag variables
-                    // after the run.
-                    var res = engine.Execute(check).GetCompletionValue();
+                    // after the run. A script that throws writes error 1 and no results; the
+                    // next change of the trigger runs it again.
+                    int scripterr = 0;
+                    try
+                    {
+                        var res = engine.Execute(check).GetCompletionValue();
+                    }
+                    catch { scripterr = 1; Console.WriteLine("Script error"); }
+                    TagBuffer.WriteValue(out err, errorTag, scripterr, 0);
 
                     //   теги
-                    for (int i = 0; i < TagList.Count; i++)
+                    for (int i = 0; scripterr == 0 && i < TagList.Count; i++)
                     {
                         try
                         {

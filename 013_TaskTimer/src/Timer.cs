@@ -72,8 +72,8 @@ namespace TaskTimer
             }
             if (Error != 0)
             {
-                // Error passes both the error code to write and the status of the write itself.
-                TagBuffer.WriteValue(out Error, ErrorTagName, Error, 0);
+                // The write keeps its own status, so Error still stops the loop below.
+                TagBuffer.WriteValue(out int werr, ErrorTagName, Error, 0);
             }
 
 

@@ -36,7 +36,7 @@ namespace TaskTrend
         int TaskError = 0;
         string TaskName;
         string TableName;
-        char decSeparator = CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0];
+        char decSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
         string TableNameTagName = "";
         int TableNameTagIndex;
         string TableNameTagIndexTag;
@@ -199,6 +199,7 @@ namespace TaskTrend
                         if (TagList[i].INDEXTAG != "")
                         {
                             TagBuffer.ReadValue(out err, TagList[i].INDEXTAG, 0, out IndexValue);
+                            if (err != 0) continue;
                             Index = Convert.ToInt32(IndexValue);
                         }
                         else
