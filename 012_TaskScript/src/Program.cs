@@ -225,7 +225,7 @@ namespace TaskScript
                     {
                         var res = engine.Execute(check).GetCompletionValue();
                     }
-                    catch { scripterr = 1; Console.WriteLine("Script error"); }
+                    catch { scripterr = 1; }
                     TagBuffer.WriteValue(out err, errorTag, scripterr, 0);
 
                     //   теги
