@@ -73,7 +73,7 @@ public class BufferTests
     [Fact]
     public void ConditionalActionPicksBranch()
     {
-        foreach (string n in new[] { "trig", "level", "low", "high" }) b.SetTag(out _, n, 0, "int");
+        foreach (string n in new[] { "trig", "trig2", "level", "low", "high" }) b.SetTag(out _, n, 0, "int");
         b.AddTagAction(out int err, "if ($level>5)\tlow\thigh", "trig");
         b.WriteValue(out err, "level", 3);
         b.WriteValue(out err, "trig", 1);
@@ -81,6 +81,15 @@ public class BufferTests
         b.WriteValue(out err, "level", 9);
         b.WriteValue(out err, "trig", 2);
         Assert.Equal((1, 1), (Read("low"), Read("high")));
+        // A real under a decimal-comma culture and a string holding a quote.
+        b.SetTag(out err, "temp", 2.5, "real");
+        b.SetTag(out err, "names", "", "string", 0, 2);
+        b.WriteValue(out err, "names", "5\" pipe", 1);
+        b.AddTagAction(out err, "if ($temp>2 && $temp<3 && $names[1]!=\"\")\tlow\thigh", "trig2");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
+        try { b.WriteValue(out err, "trig2", 1); } finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal((1, 2), (Read("low"), Read("high")));
     }
 
     [Fact]

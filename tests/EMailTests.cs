@@ -30,6 +30,14 @@ public class EMailTests
         Assert.Contains("Op -> Shift P Tank full s1 s2", smtp.Output);
         Assert.DoesNotContain("Pump", smtp.Output);
     }
+
+    // Parameters short of nine fields leave the port empty; the status is still published.
+    [Fact]
+    public void StatusPublishedWhenParametersAreShort()
+    {
+        using var rt = new RuntimeHost(Int("merr", -1), "<task class=\"EMailClient.Client\" error=\"merr\">127.0.0.1</task>");
+        RuntimeHost.WaitFor(() => rt.Json("merr").GetProperty("merr").GetInt32() > 0);
+    }
 }
 
 // Debian's SMTP server (python3-aiosmtpd) on a free port of its own; it prints every message it receives.

@@ -1075,9 +1075,9 @@ namespace DataCollector
                                 {
                                     if (size == 1)
                                     {
-                                        // Scalars are inserted as their plain ToString text, so
-                                        // string values appear unquoted.
-                                        fullscript = fullscript + "let " + tagname + "=" + value + "; ";
+                                        // Strings are inserted as escaped JS string literals,
+                                        // other scalars as their invariant-culture text.
+                                        fullscript = fullscript + "let " + tagname + "=" + (type == "string" ? System.Text.Json.JsonSerializer.Serialize(Convert.ToString(value)) : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)) + "; ";
                                     }
                                     else
                                     {
@@ -1095,7 +1095,7 @@ namespace DataCollector
                                             }
                                             else if (type == "string")
                                             {
-                                                fullscript = fullscript + "\"" + number.ToString() + "\",";
+                                                fullscript = fullscript + System.Text.Json.JsonSerializer.Serialize(number.ToString()) + ",";
                                             }
                                             else
                                             {

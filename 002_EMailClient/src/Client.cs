@@ -75,7 +75,7 @@ namespace EMailClient {
           SUBJ = subj,
           MESSAGE = message
         };
-        EMsgList.Add(tmpEMsg);
+        lock (EMsgList) EMsgList.Add(tmpEMsg);
       }
     }
     public void Init(string ErrTagName, string Parameters) {
@@ -172,7 +172,7 @@ namespace EMailClient {
             PortTagIndex = Convert.ToInt32(sp[1].Replace("]", ""));
           }
         }
-      } else
+      } else if (p1 != "")
         Port = Convert.ToInt32(p1);
       // UserName TagIndex parsing.
       if (p2.Contains('$')) {
@@ -235,7 +235,7 @@ namespace EMailClient {
             SSLenTagIndex = Convert.ToInt32(sp[1].Replace("]", ""));
           }
         }
-      } else
+      } else if (p4 != "")
         SSLen = Convert.ToInt32(p4);
       // From TagIndex parsing.
       if (p5.Contains('$')) {
@@ -370,7 +370,7 @@ namespace EMailClient {
           msg = EMsgList[0].MESSAGE;
           if (MailClient != null) {
             try {
-              MailMessage mail = new MailMessage();
+              using MailMessage mail = new MailMessage();
               MailAddress fromad = new MailAddress(From);
               mail.From = fromad;
               mail.To.Add(addr);
@@ -396,7 +396,7 @@ namespace EMailClient {
           }
           // The message is dropped whatever the result, so a failed send is not retried, and the
           // status tag holds only the code of the latest attempt.
-          EMsgList.RemoveAt(0);
+          lock (EMsgList) EMsgList.RemoveAt(0);
           if (ErrorTagIngexTag != "") {
             int result;
             object val;
