@@ -38,37 +38,46 @@ public class KnxOpcAdsTests
     static string Json(RuntimeHost rt, params string[] tags) => rt.Json(tags).GetRawText();
 
     // 1-bit, 8-bit (type 5), 16-bit float (type 9) and 32-bit (type 13) values, each with its div and add.
-    static string Knx(string p, string command, string to, string ip = "127.0.0.1") =>
+    static string Knx(string p, string command, string to, string ip = "127.0.0.1", string more = "") =>
         Open("KNXEIB.IO", p) + $"<transport>ip</transport><port>3671</port><ipaddress>{ip}</ipaddress><priority>1</priority><command>{command}</command>" +
         Data($"${to}1", "1/1/1", more: "<datatype>1</datatype>") + Data($"${to}8", "1/1/2", "2", "10", "<datatype>5</datatype>") +
-        Data($"${to}16", "1/1/3", "100", more: "<datatype>9</datatype>") + Data($"${to}32", "1/1/4", "1", "6", "<datatype>13</datatype>") + "</task>";
+        Data($"${to}16", "1/1/3", "100", more: "<datatype>9</datatype>") + Data($"${to}32", "1/1/4", "1", "6", "<datatype>13</datatype>") + more + "</task>";
 
     const string KnxSent = "<tag name=\"w1\" type=\"bool\" value=\"1\"/><tag name=\"w8\" type=\"real\" value=\"30\"/>" +
         "<tag name=\"w16\" type=\"real\" value=\"-12.5\"/><tag name=\"w32\" type=\"int\" value=\"123456\"/>";
 
     static string KnxTags(string p) => Tag(p + "1", "bool") + Tag(p + "8", "real") + Tag(p + "16", "real") + Tag(p + "32", "int");
 
+    // 1/1/5 is sent as 8 bits to a listener that expects 16: its tag lx is left as it was.
     [Fact]
     public void KnxWriteHeardByListenerAndAnsweredToReader()
     {
-        using var rt = new RuntimeHost(Task("l") + Task("w") + Task("r") + KnxTags("l") + KnxTags("r") + KnxSent,
-            Knx("l", "listen", "l") + Knx("w", "write", "w") + Knx("r", "read", "r"));
+        using var rt = new RuntimeHost(Task("l") + Task("w") + Task("r") + KnxTags("l") + KnxTags("r") + KnxSent + Tag("lx", "real", 7),
+            Knx("l", "listen", "l", more: Data("$lx", "1/1/5", more: "<datatype>9</datatype>")) +
+            Knx("w", "write", "w", more: Data("$w8", "1/1/5", "2", "10", "<datatype>5</datatype>")) + Knx("r", "read", "r"));
         Run(rt, "l");
         Run(rt, "w");
         RuntimeHost.WaitFor(() => Json(rt, "l1", "l8", "l16", "l32") == "{\"l1\":1,\"l8\":30,\"l16\":-12.5,\"l32\":123456}");
         Run(rt, "r", 5);
         Assert.Equal("{\"r1\":1,\"r8\":30,\"r16\":-12.5,\"r32\":123456}", Json(rt, "r1", "r8", "r16", "r32"));
-        Assert.Equal("{\"le\":0,\"we\":0,\"re\":0,\"lc\":5}", Json(rt, "le", "we", "re", "lc"));
+        Assert.Equal("{\"lx\":7,\"le\":0,\"we\":0,\"re\":0,\"lc\":6}", Json(rt, "lx", "le", "we", "re", "lc"));
     }
 
-    // No host address: the bus does not connect, and both the listener and the writer write 13.
+    // No host address: the bus does not connect, and both the listener and the writer write 13. Then
+    // writer g (its exec tag a real) connects the shared bus, and the listener's next run hears it.
     [Fact]
     public void KnxWithoutHostAddressWritesErrors()
     {
-        using var rt = new RuntimeHost(Task("l") + Task("w") + KnxTags("l") + KnxSent, Knx("l", "listen", "l", "") + Knx("w", "write", "w", ""));
+        using var rt = new RuntimeHost(Task("l") + Task("w") + Tag("gexec", "real") + Tag("gc", "int") + Tag("ge", "int", -1) + KnxTags("l") + KnxSent,
+            Knx("l", "listen", "l", "") + Knx("w", "write", "w", "") + Knx("g", "write", "w"));
         Run(rt, "l");
         Run(rt, "w");
         Assert.Equal("{\"le\":13,\"we\":13}", Json(rt, "le", "we"));
+        Run(rt, "g");
+        Post(rt, "lexec=2");
+        RuntimeHost.WaitFor(() => Json(rt, "lc", "le") == "{\"lc\":2,\"le\":0}");
+        Post(rt, "gexec=2");
+        RuntimeHost.WaitFor(() => Json(rt, "l1", "l8", "l16", "l32") == "{\"l1\":1,\"l8\":30,\"l16\":-12.5,\"l32\":123456}");
     }
 
     static string Opc(string p, string command, string data, string server = "opc.tcp://127.0.0.1:4840") =>
@@ -77,16 +86,19 @@ public class KnxOpcAdsTests
 
     static string OpcData(string p) => Data($"${p}i", "ns=2;s=Plant.Int", "10", "2") + Data($"${p}r", "ns=2;s=Plant.Real", "2") + Data($"${p}b", "ns=2;s=Plant.Bool");
 
-    // Int, real and bool nodes written by one task and read by another; a node never written leaves its tag as it was.
+    // Int, real and bool nodes written by one task and read by another (its exec tag a real); a node never written
+    // reads as the error value, a node without div and add as it is.
     [Fact]
     public void OpcUaWriteThenRead()
     {
-        using var rt = new RuntimeHost(Task("w") + Task("r") + Tag("wi", "int", 42) + Tag("wr", "real", 12.75) + Tag("wb", "bool", 1) +
-            Tag("ri", "int") + Tag("rr", "real") + Tag("rb", "bool") + Tag("rn", "int", 7),
-            Opc("w", "w", OpcData("w")) + Opc("r", "r", OpcData("r") + Data("$rn", "ns=2;s=Plant.Never")));
+        using var rt = new RuntimeHost(Task("w") + Tag("rexec", "real") + Tag("rc", "int") + Tag("re", "int", -1) +
+            Tag("wi", "int", 42) + Tag("wr", "real", 12.75) + Tag("wb", "bool", 1) +
+            Tag("ri", "int") + Tag("rr", "real") + Tag("rb", "bool") + Tag("rn", "int", 7) + Tag("rx", "int"),
+            Opc("w", "w", OpcData("w")) + Opc("r", "r", OpcData("r") + Data("$rn", "ns=2;s=Plant.Never", "2") +
+            "<data><tag>$rx</tag><address>ns=2;s=Plant.Int</address></data>"));
         Run(rt, "w");
         Run(rt, "r");
-        Assert.Equal("{\"ri\":42,\"rr\":12.75,\"rb\":1,\"rn\":7,\"we\":0,\"re\":0}", Json(rt, "ri", "rr", "rb", "rn", "we", "re"));
+        Assert.Equal("{\"ri\":42,\"rr\":12.75,\"rb\":1,\"rn\":-1,\"rx\":400,\"we\":0,\"re\":0}", Json(rt, "ri", "rr", "rb", "rn", "rx", "we", "re"));
     }
 
     [Fact]

@@ -46,12 +46,13 @@ namespace KNXEIB
         static KnxBus? bus;
         static Boolean busConnected = false;
         Boolean busReceive = false;
+        KnxBus? busReceiveOn;
 
         /// <summary>
-        /// CurrencyDecimalSeparator is used so that div and add parse whichever of '.' or ',' the
+        /// NumberDecimalSeparator is used so that div and add parse whichever of '.' or ',' the
         /// config uses, under the current culture.
         /// </summary>
-        char decSeparator = CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0];
+        char decSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
 
         DataCollector.Buffer TagBuffer = new DataCollector.Buffer();
 
@@ -73,9 +74,9 @@ namespace KNXEIB
             // The starting exec value is kept, so only a later change of the exec tag triggers a
             // run.
             TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out readValue, out tagType, out execTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
-            if (errorCode == 0) exec = (int)readValue;
+            if (errorCode == 0) exec = Convert.ToInt32(readValue);
 			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out readValue, out tagType, out complTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
-            if (errorCode == 0) compl = (int)readValue;
+            if (errorCode == 0) compl = Convert.ToInt32(readValue);
 			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out readValue, out tagType, out errTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
 
             Console.WriteLine("Init KNXEIB");
@@ -188,8 +189,9 @@ namespace KNXEIB
                 // Ищем теги
 
                 XmlNodeList? childnodes = xRoot?.SelectNodes("data");
-                // These values carry over from the previous data element when a child node is
-                // missing, so every entry should state its own address, div, add and datatype.
+                // The address and datatype carry over from the previous data element when a child
+                // node is missing, so every entry should state its own address and datatype; div and
+                // add fall back to 1 and 0.
                 int inputindex = 0;
                 string INname = "";
                 int INindex = 0;
@@ -200,6 +202,7 @@ namespace KNXEIB
                 int type = 1;
                 foreach (XmlNode n in childnodes)
                 {
+                    div = 1; add = 0;
                     node = n.SelectSingleNode("tag");
                     if (node != null)
                     {
@@ -363,6 +366,7 @@ namespace KNXEIB
         {
             //register events for new group messages and changed connection state
             bus.GroupMessageReceived += BusOnGroupMessageReceived;
+            busReceiveOn = bus;
             Console.WriteLine((String)(TaskName + " Listen..."));
             return true;
         }
@@ -399,6 +403,9 @@ namespace KNXEIB
                         // side.
                         if (e.Value.Value.Length > 1)
                             Array.Reverse(e.Value.Value);
+                        // obj is set again below only when the payload fits the datatype; otherwise
+                        // the tag is left as it was.
+                        obj = null;
                         switch (TagList[index].DATATYPE)
                         {
                             case 1:
@@ -586,11 +593,11 @@ namespace KNXEIB
                         // DIV and ADD work as the inverse of the write path: the write side sends
                         // (value - ADD) * DIV, and the read side stores raw / DIV + ADD. For
                         // example, raw 123 with DIV 10 and ADD 0 gives 12.3.
-                        if (TagList[index].TAGTYPE != "string")
+                        if (obj != null && TagList[index].TAGTYPE != "string")
                         {
                             obj = Convert.ToDouble(obj) / TagList[index].DIV + TagList[index].ADD;
                         }
-                        else
+                        else if (obj != null)
                         {
                             obj = obj.ToString();
                         }
@@ -605,7 +612,8 @@ namespace KNXEIB
                         {
                             INdexIndex = TagList[index].INDEX;
                         }
-                        TagBuffer.WriteValue(out errorCode, TagList[index].NAME, obj, INdexIndex);
+                        if (obj != null)
+                            TagBuffer.WriteValue(out errorCode, TagList[index].NAME, obj, INdexIndex);
                         compl++;
                     }
                     else
@@ -759,7 +767,7 @@ namespace KNXEIB
                 Thread.Sleep(100);
                 //Читаем comp
                 TagBuffer.ReadValueI(out errorCode, execTagi, out tmp);
-                if (exec != (Int32)tmp && errorCode == 0)
+                if (errorCode == 0 && exec != Convert.ToInt32(tmp))
                 {
                     // TaskError is cleared at the start of each run, so errors from the receive
                     // handler are lost unless a run reports them.
@@ -769,7 +777,7 @@ namespace KNXEIB
                         Connect();
                     if (Command.ToLower().Contains("listen") || Command.ToLower().Contains("read"))
                     {
-                        if (!busReceive)
+                        if (!busReceive || busReceiveOn != bus)
                             busReceive = BusReceive();
                     }
                     // Writes run only when the command is exactly "write", while reads and listens
@@ -993,7 +1001,7 @@ namespace KNXEIB
 
 					// exec is updated only after the run finishes, so exec changes made during a
 					// run are folded into the next poll.
-					exec = (Int32)tmp;
+					exec = Convert.ToInt32(tmp);
                     TagBuffer.WriteValueI(out errorCode, errTagi, TaskError);
                     compl++;
                     TagBuffer.WriteValueI(out errorCode, complTagi, compl);

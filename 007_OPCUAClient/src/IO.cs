@@ -35,10 +35,10 @@ namespace OPCUAClient
 			DateTime dt = default;
 			TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out val, out str, out execTagi, out d1, out d2, out d3, out dt);
 			if (errorCode == 0)
-				exec = (int)val;
+				exec = Convert.ToInt32(val);
 			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out val2, out str, out complTagi, out d1, out d2, out d3, out dt);
 			if (errorCode == 0)
-				compl = (int)val2;
+				compl = Convert.ToInt32(val2);
 			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out val3, out str, out errTagi, out d1, out d2, out d3, out dt);
 			//Task initialization
 			Console.WriteLine("Init OPC UA Client");
@@ -112,6 +112,7 @@ namespace OPCUAClient
 				double add = 0, div = 1;
 				foreach (XmlNode node in nodes)
 				{
+					div = 1; add = 0;
 					//tag name
 					XmlNode? Tag = node.SelectSingleNode("tag");
 					if (Tag != null)
@@ -180,7 +181,7 @@ namespace OPCUAClient
 			{
 				Thread.Sleep(100);
 				TagBuffer.ReadValueI(out errorCode, execTagi, out execval);
-				if ((exec != (int)execval & errorCode == 0))
+				if (errorCode == 0 && exec != Convert.ToInt32(execval))
 				{
 					//Read OPCUA server address
 					if (UAServerTag != "")
@@ -233,7 +234,7 @@ namespace OPCUAClient
 					else
 						errorCode = 402;
 					Console.WriteLine(TaskName + " Complete with Error" + errorCode);
-					exec = (int)execval;
+					exec = Convert.ToInt32(execval);
 					TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
 					compl++;
 					TagBuffer.WriteValueI(out errorCode, complTagi, compl);
@@ -249,7 +250,7 @@ namespace OPCUAClient
 		uint sessiontimeout = 600000;	//Session timeout mS
 		int errorvalue = 0;				//Error val Tag change
 		bool enableerrorvalue = false;
-		private char decSeparator = CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0];
+		private char decSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
 		private DataCollector.Buffer TagBuffer = new();
 		//Create UA Session
 		private async void CreateSession(ConfiguredEndpoint endpoint)
@@ -313,7 +314,7 @@ namespace OPCUAClient
 				TrustedPeerCertificates = new CertificateTrustList(),
 				TrustedIssuerCertificates = new CertificateTrustList(),
 				RejectedCertificateStore = new CertificateStoreIdentifier(),
-				AutoAcceptUntrustedCertificates = true,
+				AutoAcceptUntrustedCertificates = false,
 			},
 
 			TransportQuotas = new TransportQuotas { OperationTimeout = 20000, MaxStringLength = 1048576 },
@@ -436,7 +437,7 @@ namespace OPCUAClient
 				for (int i = 0; i < TagList.Count; i++)
 				{
 					//записываем прочитанное из сервера
-					if (results[i].Value != null)
+					if (results[i].Value != null || (results[i].StatusCode.Code != 0 & enableerrorvalue))
 					{
 						if (TagList[i].INDEXTAG != "")
 						{
