@@ -3,16 +3,16 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 
-// Raw HTTP in one write, as a browser form sends it: the publisher reads the request up to the
-// blank line and takes the body from the same read.
+// Raw HTTP in one write, as a browser form sends it; with late the body follows in a later write.
 public static class Web
 {
-    public static string Send(int port, string path, string body = null)
+    public static string Send(int port, string path, string body = null, bool late = false)
     {
         using var c = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 };
         var s = c.GetStream();
         s.Write(Encoding.UTF8.GetBytes(body == null ? $"GET {path} HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"
-            : $"POST {path} HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: {body.Length}\r\n\r\n{body}"));
+            : $"POST {path} HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: {body.Length}\r\n\r\n" + (late ? "" : body)));
+        if (late) { Thread.Sleep(500); s.Write(Encoding.UTF8.GetBytes(body)); }
         return new StreamReader(s, Encoding.UTF8).ReadToEnd();
     }
 }
@@ -27,7 +27,7 @@ public class WebPublisherTests
         "<user name=\"admin\"><mygroup>admins</mygroup><pass>" + Hash + "</pass></user>" +
         "<user name=\"op\"><mygroup>operators</mygroup><pass>" + Hash + "</pass></user>";
 
-    static RuntimeHost Start(string tags = "", string tasks = "")
+    static RuntimeHost Start(string tags = "", string tasks = "", string security = Security)
     {
         string dir = Directory.CreateTempSubdirectory("web").FullName, www = Path.Combine(RuntimeHost.Root, "project", "www");
         foreach (string f in Directory.GetFiles(www, "*", SearchOption.AllDirectories))
@@ -37,7 +37,7 @@ public class WebPublisherTests
             File.Copy(f, to);
         }
         return new RuntimeHost("<tag name=\"tick\" type=\"int\" value=\"5\"/><tag name=\"setpoint\" type=\"real\" value=\"20\"/>" +
-            "<tag name=\"level\" type=\"real\" value=\"1.5\"/>" + tags, tasks, Security, dir);
+            "<tag name=\"level\" type=\"real\" value=\"1.5\"/>" + tags, tasks, security, dir);
     }
 
     static string Logon(RuntimeHost h, string user, string pass = "admin") =>
@@ -59,13 +59,20 @@ public class WebPublisherTests
     [Fact]
     public void HmiPageShowsLiveValuesAndPostWritesTag()
     {
-        using var h = Start();
+        using var h = Start("<tag name=\"note\" type=\"string\" value=\"a&quot;b\\c\"/>");
         string s = Logon(h, "admin");
         string page = Web.Send(h.WebPort, $"/{s}/hmi.html");
         Assert.Contains("let system_username=\"admin\";let tick=5;let setpoint=20;let level=1.5;</script>", page);
         Assert.Contains("textContent = tick;", page);
         Assert.Contains("let setpoint=42.5;", Web.Send(h.WebPort, $"/{s}/hmi.html", "setpoint=42.5"));
         Assert.EndsWith("\n\n{\"tick\":5,\"setpoint\":42.5,\"level\":1.5}", Web.Send(h.WebPort, $"/{s}/tick-setpoint-level.json"));
+        Assert.Contains("let setpoint=7;", Web.Send(h.WebPort, $"/{s}/hmi.html", "setpoint=7", late: true));
+        string note = Web.Send(h.WebPort, $"/{s}/note.json");
+        Assert.Equal("a\"b\\c", System.Text.Json.JsonDocument.Parse(note[(note.IndexOf("\n\n") + 2)..]).RootElement.GetProperty("note").GetString());
+        File.WriteAllText(Path.Combine(h.Dir, "www", "hmi.css"), "p { margin: 0 }");
+        Assert.Contains("Content-Type: text/css\n", Web.Send(h.WebPort, "/hmi.css"));
+        using var open = Start(security: "");
+        Assert.Contains("let system_username=\"\";let tick=5;", Web.Send(open.WebPort, "/hmi.html"));
     }
 
     [Fact]
@@ -93,6 +100,8 @@ public class WebPublisherTests
         Assert.StartsWith("HTTP/1.1 403", Web.Send(h.WebPort, "/tick.json"));
         Assert.StartsWith("HTTP/1.1 403", Web.Send(h.WebPort, "/system/useraccounts.htm"));
         Assert.StartsWith("HTTP/1.1 403", Web.Send(h.WebPort, "/systemuid1234567890123456/hmi.html"));
+        Assert.StartsWith("HTTP/1.1 403", Web.Send(h.WebPort, "/systemuidlogon/system/useraccountedit.htm"));
+        Assert.Equal("", Web.Send(h.WebPort, "/hmi"));
         string op = Logon(h, "op");
         Assert.StartsWith("HTTP/1.1 200", Web.Send(h.WebPort, $"/{op}/hmi.html"));
         Assert.StartsWith("HTTP/1.1 401", Web.Send(h.WebPort, $"/{op}/system/useraccounts.htm"));
@@ -113,6 +122,7 @@ public class WebPublisherTests
 
         Web.Send(h.WebPort, a + "useraccountedit.htm", "name=bob&mygroup=admins&pass=&contact=&fullname=Robert");
         Assert.Contains("value=\"Robert\"", Web.Send(h.WebPort, a + "useraccountedit.htm?&bob&"));
+        Assert.Contains("value=\"Robert\"", Web.Send(h.WebPort, a + "useraccountedit.htm?&bob"));
         Assert.NotEmpty(Logon(h, "bob", "pw"));
 
         Assert.DoesNotContain("<td>bob</td>", Web.Send(h.WebPort, a + "useraccounts.htm", "deluser=bob"));

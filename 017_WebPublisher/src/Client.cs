@@ -78,14 +78,16 @@ namespace WebPublisher
                 while ((bytesread = Client.GetStream().Read(Buffer, 0, Buffer.Length)) > 0)
                 {
                     HttpRequest += Encoding.ASCII.GetString(Buffer, 0, bytesread);
-                    if ((HttpRequest.IndexOf("\r\n\r\n") >= 0) || (HttpRequest.Length > (Buffer.Length >> 3)))
+                    int headend = HttpRequest.IndexOf("\r\n\r\n");
+                    Match lenMatch = Regex.Match(HttpRequest.Substring(0, Math.Max(headend, 0)), @"\nContent-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+                    if (((headend >= 0) && (HttpRequest.Length - headend - 4 >= (lenMatch.Success ? Convert.ToInt32(lenMatch.Groups[1].Value) : 0))) || (HttpRequest.Length > (Buffer.Length >> 3)))
                     {
                         break;
                     }
                 }
 
                 //Pars request head
-                Match reqMatch = Regex.Match(HttpRequest, @"^\w+\s+([^\s\?]+)[^\s]*\s+HTTP/.*|");
+                Match reqMatch = Regex.Match(HttpRequest, @"^\w+\s+([^\s\?]+)([^\s]*)\s+HTTP/.*|");
                 if (reqMatch == Match.Empty)
                 {
                     SendError(Client, 400);
@@ -140,7 +142,7 @@ namespace WebPublisher
                     }
 
 
-                    if (fileext == ".html" | fileext == ".json" | ((fileext == ".htm") && !RequestString.Contains("default") && !RequestString.Contains("logon") && !RequestString.Contains("logoff")))
+                    if (fileext == ".html" | fileext == ".json" | ((fileext == ".htm") && !urlrequest[urlrequest.Length - 1].Contains("default") && !urlrequest[urlrequest.Length - 1].Contains("logon") && !urlrequest[urlrequest.Length - 1].Contains("logoff")))
                     {
 
                         sessionindex = Server.sessions.FindIndex(x => x.CLIENTID == cursession.Replace("systemuid", ""));
@@ -178,7 +180,7 @@ namespace WebPublisher
                     case ".json": mime = "application/json"; break;
                     case ".html": mime = "text/html"; break;
                     case ".htm": mime = "text/html"; break;
-                    case ".css": mime = "text/stylesheet"; break;
+                    case ".css": mime = "text/css"; break;
                     case ".js": mime = "text/javascript"; break;
                     case ".jpg": mime = "image/jpeg"; break;
                     case ".jpeg": mime = "image/jpeg"; break;
@@ -447,7 +449,7 @@ namespace WebPublisher
 
                                     if (TagList[i].NAME.ToLower() == "system_username")
                                     {
-                                        if (Server.sessions[sessionindex].CLIENTNAME != null)
+                                        if ((sessionindex >= 0) && (Server.sessions[sessionindex].CLIENTNAME != null))
                                         {
                                             datascr += "let system_username=\"" + JavaScriptEncoder.Default.Encode(Server.sessions[sessionindex].CLIENTNAME) + "\";";
                                         }
@@ -783,7 +785,7 @@ namespace WebPublisher
                                 {
                                     if (tagtype == "string")
                                     {
-                                        outjson += ("\"" + readtag + "\":\"" + tagvalue.ToString() + "\",");
+                                        outjson += ("\"" + readtag + "\":\"" + JavaScriptEncoder.Default.Encode(tagvalue.ToString()) + "\",");
                                     }
                                     else
                                     {
@@ -806,7 +808,7 @@ namespace WebPublisher
                                     {
                                         if (tagtype == "string")
                                         {
-                                            outjson += ("\"" + iter.ToString() + "\",");
+                                            outjson += ("\"" + JavaScriptEncoder.Default.Encode(iter.ToString()) + "\",");
                                         }
                                         else
                                         {
@@ -1284,7 +1286,7 @@ namespace WebPublisher
                             string pfullname = "";
                             string pmygroup = "";
 
-                            string[] sourcevar = HttpRequest.Split("&");
+                            string[] sourcevar = Uri.UnescapeDataString(reqMatch.Groups[2].Value).Split("&");
                             if (sourcevar.Length > 1)
                             {
                                 XmlNode? userattr = SelectNodeByName(runtime, "user", sourcevar[1]);
@@ -1550,6 +1552,7 @@ namespace WebPublisher
             catch
             {
                 Console.WriteLine("WebServer Internal Error");
+                Client.Close();
                 return;
             }
             Client.Close();
