@@ -648,6 +648,7 @@ public class IO
         ip = ipHost.AddressList[0].ToString();
       }
 
+      tcpClient?.Close();
       tcpClient = new Socket(IPAddress.Parse(ip).AddressFamily, SocketType.Stream, ProtocolType.Tcp);
       // SendTimeout and ReceiveTimeout take milliseconds.
       tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
@@ -722,9 +723,12 @@ public class IO
       {
         bytesRead = 0;
         tcpClient.Send(write_data, 0, write_data.Length, SocketFlags.None);
-        // A single Receive call that reads at most the 2048-byte buffer.
-        bytesRead = tcpClient.Receive(tcpBuffer,0, tcpBuffer.Length, SocketFlags.None);
-        data = tcpBuffer[..bytesRead];
+        // The request asks for "Connection: close", so the reply is read until the controller
+        // closes the connection, whatever the segments and however long.
+        var rx = new System.IO.MemoryStream();
+        while ((bytesRead = tcpClient.Receive(tcpBuffer,0, tcpBuffer.Length, SocketFlags.None)) > 0)
+          rx.Write(tcpBuffer, 0, bytesRead);
+        data = rx.ToArray();
       }
       catch (SystemException)
       {

@@ -3,7 +3,8 @@
 // Drive, Mode, SetTemp, Temp (room temperature in tenths of a degree), AirDirection, FanSpeed, Filter
 // and Alarm (an alarm code, 0 for none; group 3 starts with 6607). getRequest answers the group's Bulk
 // string, setRequest changes the group (all but Temp), an AlarmStatusList request lists the groups in
-// alarm. Every reply carries "NO ERROR" unless the group is unknown, and goes out in one write.
+// alarm. Every reply carries "NO ERROR" unless the group is unknown; its body follows the headers in
+// a write of its own, a moment later.
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -82,7 +83,9 @@ namespace Devices
             string reply = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<Packet><Command>" + command.Replace("Request", "Response") +
                 "</Command><DatabaseManager>" + answer + "</DatabaseManager><Result>" + result + "</Result></Packet>\r\n";
             s.Write(Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nConnection: close\r\nContent-Length: " +
-                Encoding.UTF8.GetByteCount(reply) + "\r\n\r\n" + reply));
+                Encoding.UTF8.GetByteCount(reply) + "\r\n\r\n"));
+            Thread.Sleep(50);
+            s.Write(Encoding.UTF8.GetBytes(reply));
         }
     }
 }
