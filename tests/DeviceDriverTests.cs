@@ -168,15 +168,27 @@ public class DeviceDriverTests
     const string HexToAscii = "<timeout>1000</timeout><data><tag>tx</tag><address>hex</address></data><data><tag>rx</tag><address>ascii</address></data>";
     const string AsciiToHex = "<timeout>1000</timeout><data><tag>atx</tag><address>ascii</address></data><data><tag>arx</tag><address>hex</address></data>";
 
+    // Also: transmits longer than 128 bytes go out whole, and a transmit tag that cannot be read
+    // (index tag ti past the tag) sends nothing and reports the read's error.
     [Fact]
     public void TxRxOverTcp()
     {
         using var dev = new DevicesHost("raw");
         string at = $"<ipaddress>127.0.0.1</ipaddress><port>{dev.Ports["raw"]}</port>";
-        using var rt = Runtime(TxRxTags, ("hex", "TxRx.IO", at + HexToAscii), ("ascii", "TxRx.IO", at + AsciiToHex));
+        string digits = string.Concat(Enumerable.Repeat("0123456789", 13)), letters = string.Concat(Enumerable.Repeat("abcdefghij", 13));
+        using var rt = Runtime(TxRxTags + $"<tag name=\"ltx\" type=\"string\" value=\"{digits}\"/><tag name=\"htx\" type=\"string\" value=\"{string.Join(" ", letters.Select(c => ((int)c).ToString("X2")))}\"/><tag name=\"ti\" type=\"int\"/>",
+            ("hex", "TxRx.IO", at + HexToAscii), ("ascii", "TxRx.IO", at + AsciiToHex), ("long", "TxRx.IO", at + AsciiToHex.Replace(">atx<", ">ltx<")),
+            ("longhex", "TxRx.IO", at + HexToAscii.Replace(">tx<", ">htx<")), ("idx", "TxRx.IO", at + HexToAscii.Replace(">tx<", ">tx[$ti]<")));
         Assert.Equal(0, Run(rt, "hex"));
         Assert.Equal(0, Run(rt, "ascii"));
         Assert.Equal("""{"rx":"hi!","arx":"6F 6B"}""", rt.Get("/rx-arx.json"));
+        Assert.Equal(0, Run(rt, "long"));
+        Assert.Equal(0, Run(rt, "longhex"));
+        Assert.Contains(digits, dev.Output);
+        Assert.Contains(letters, dev.Output);
+        Assert.Equal(0, Run(rt, "idx"));
+        Set(rt, ("ti", 1));
+        Assert.Equal(404, Run(rt, "idx"));
     }
 
     [Fact]

@@ -52,7 +52,7 @@ namespace TxRx
 
         /// <summary>
         /// These codes end up in the error tag. Init itself uses 100 when the name element is
-        /// absent.
+        /// absent and 101 when the parameters have no root element.
         /// </summary>
         public const byte
              excExceptionSerialPortError = 0xfc,
@@ -164,13 +164,13 @@ namespace TxRx
                             sbaudrate = Convert.ToInt32(s[0]);
                             sdatabits = Convert.ToInt32(s[1]);
                             sstopbits = Convert.ToInt32(s[3]);
-                            // The checks run in sequence, so a later matching letter wins. Values
-                            // 0 to 4 line up with the Parity enum: None, Odd, Even, Mark, Space.
-                            if (s[2].ToLower().Contains('n')) sparity = 0;
-                            if (s[2].ToLower().Contains('o')) sparity = 1;
-                            if (s[2].ToLower().Contains('e')) sparity = 2;
-                            if (s[2].ToLower().Contains('m')) sparity = 3;
-                            if (s[2].ToLower().Contains('s')) sparity = 4;
+                            // The first letter picks the parity, so "n" and "none" both give None.
+                            // Values 0 to 4 line up with the Parity enum: None, Odd, Even, Mark, Space.
+                            if (s[2].ToLower().Trim().StartsWith('n')) sparity = 0;
+                            if (s[2].ToLower().Trim().StartsWith('o')) sparity = 1;
+                            if (s[2].ToLower().Trim().StartsWith('e')) sparity = 2;
+                            if (s[2].ToLower().Trim().StartsWith('m')) sparity = 3;
+                            if (s[2].ToLower().Trim().StartsWith('s')) sparity = 4;
                         }
 
                     }
@@ -256,7 +256,7 @@ namespace TxRx
             }
             else
             {
-                errorCode = 101;
+                TaskError = 101;
             }
 
             int err = 0;
@@ -328,8 +328,8 @@ namespace TxRx
                         if (txformat == "ascii")
                         {
                             byte[] b = System.Text.Encoding.ASCII.GetBytes(value1.ToString());
-                            Array.Copy(b, Txbuff, Math.Min(b.Length, Txbuff.Length));
-                            TxLen = value1.ToString().Length;
+                            Txbuff = b;
+                            TxLen = b.Length;
                         }
                         else
                         {
@@ -337,6 +337,7 @@ namespace TxRx
                             // example, "01 03 0A" gives the three bytes 0x01, 0x03 and 0x0A.
                             // Repeated spaces produce empty tokens, which are skipped.
                             string[] cmd = value1.ToString().Split(' ');
+                            Txbuff = new byte[cmd.Length];
                             int k = 0;
                             foreach (string s1 in cmd)
                             {
@@ -349,7 +350,8 @@ namespace TxRx
                             TxLen = k;
                         }
                     }
-                    if (serialtransport)
+                    // Nothing is sent when the transmit tag could not be read; its error is reported.
+                    if (errorCode == 0 && serialtransport)
                     {
                         errorCode = ConnectSerial();
                         if (errorCode == 0)
@@ -363,14 +365,21 @@ namespace TxRx
                         // settings apply afresh each time.
                         DisconnectSerial();
                     }
-                    else
+                    else if (errorCode == 0)
                     {
                         // A new connection is opened for each trigger and closed afterwards, even
                         // when the exchange failed.
                         errorCode = Connect(ip, port);
                         if (errorCode == 0)
                         {
-                            errorCode = SendReceive(TxLen, out RxLen);
+                            try
+                            {
+                                errorCode = SendReceive(TxLen, out RxLen);
+                            }
+                            catch (SocketException)
+                            {
+                                errorCode = excExceptionConnectionLost;
+                            }
 
                         }
                         Disconnect();
@@ -494,9 +503,9 @@ namespace TxRx
                     catch
                     {
                     }
-                    tcpClient.Close();
 
                 }
+                tcpClient.Close();
                 tcpClient = null;
 
             }
