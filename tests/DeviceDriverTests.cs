@@ -244,7 +244,7 @@ public class DeviceDriverTests
             ("trp", "TxRx.IO", $"<port>{none}</port>{tx}"));
         Assert.Equal(100, Run(rt, "mb"));
         Assert.Equal(255, Run(rt, "mh"));
-        Assert.Equal(501, Run(rt, "ag"));
+        Assert.Equal(502, Run(rt, "ag"));
         Assert.Equal(100, Run(rt, "ow"));
         Assert.Equal(10, Run(rt, "ows"));
         Assert.Equal(253, Run(rt, "tr"));

@@ -661,6 +661,7 @@ public class IO
       bool result = asyncResult.AsyncWaitHandle.WaitOne(10000, true);
       if (result)
       {
+        tcpClient.EndConnect(asyncResult);
         ClientConnected = true;
         return ret;
       }
