@@ -562,8 +562,9 @@ namespace EVRETRA
                         addr = "";
                         string result = "";
 
-                        // tagIndex is not reset before the message side. If the message index tag
-                        // read fails, the index left over from the previous read is used.
+                        // tagIndex is reset before the message side as before every other one, so a
+                        // failed message index tag read gives index 0, not the previous read's index.
+                        tagIndex = 0;
                         if (SMS.MESSAGETAGINDEXTAG != "")
                         {
                             TagBuffer.ReadValue(out this.errorCode, SMS.MESSAGETAGINDEXTAG, 0, out tagValue);
@@ -606,7 +607,7 @@ namespace EVRETRA
                                 // SendSMS marks failures by starting its result with "Error:". Any
                                 // such failure sets 1001. A later successful read does not clear
                                 // it, so one failed entry marks the whole run.
-                                if (result.Contains("Error"))
+                                if (result.StartsWith("Error:"))
                                 {
                                     sendError = 1001;
                                 }
@@ -645,15 +646,15 @@ namespace EVRETRA
             string soap_result = "";
 
             // PACKAGE_ID is the prefix followed by the date text. For example, prefix "P" with
-            // "01.02.2023 10:00:00" gives "P01.02.2023 10:00:00". SysCode and PackID are inserted
-            // without escaping. Only the message text is escaped.
+            // "01.02.2023 10:00:00" gives "P01.02.2023 10:00:00". Every value is escaped, so text
+            // such as "R&D" is sent as it is.
             XMLT = @"<?xml version=""1.0""?>
             <soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:urn=""urn:smsgate.example:Common"">
             <soapenv:Header/>
             <soapenv:Body>
             <urn:mt_sendMessage_Req>
-            <SYS_CODE>" + SysCode + @"</SYS_CODE>
-            <PACKAGE_ID>" + PackID + DateTime + @"</PACKAGE_ID>
+            <SYS_CODE>" + System.Security.SecurityElement.Escape(SysCode) + @"</SYS_CODE>
+            <PACKAGE_ID>" + System.Security.SecurityElement.Escape(PackID + DateTime) + @"</PACKAGE_ID>
             <SND_DATE_TIME/>
             <ENCODING>4102</ENCODING>
             <LANG>R</LANG>
@@ -672,10 +673,10 @@ namespace EVRETRA
                 // followed by "M ". For example, the second number with prefix "P" gives
                 // "P2<date>M ". Message IDs within one package therefore differ only by position.
                 XMLT = XMLT + "<MSG_LST>" +
-                "<MSG_ID>" + PackID + phn_cnt + DateTime + "M </MSG_ID> " +
-                "<CLIENT_ID>" + ClientID + "</CLIENT_ID>" +
+                "<MSG_ID>" + System.Security.SecurityElement.Escape(PackID + phn_cnt + DateTime) + "M </MSG_ID> " +
+                "<CLIENT_ID>" + System.Security.SecurityElement.Escape(ClientID) + "</CLIENT_ID>" +
                 "<MSG>" + System.Security.SecurityElement.Escape(MsgTxt) + "</MSG>" +
-                "<ADDR>" + phn.Replace(" ", "") + "</ADDR>" + "</MSG_LST>";
+                "<ADDR>" + System.Security.SecurityElement.Escape(phn.Replace(" ", "")) + "</ADDR>" + "</MSG_LST>";
             }
 
             XMLT += @"</urn:mt_sendMessage_Req>
@@ -684,10 +685,6 @@ namespace EVRETRA
 
             //Инициализация параметров и отправка XML
             string url = SoapURL;
-            // LoadXml parses the text before the try block. Malformed XML, for example from
-            // unescaped values, throws out of SendSMS instead of being turned into an "Error:"
-            // result.
-            XmlDocument soapEnvelopeXml = CreateSoapEnvelopeX();
             
             if (TLSen != 0)
             {
@@ -699,7 +696,9 @@ namespace EVRETRA
             try
             {
                 // soap_result is advanced before each stage. Any of these stages can throw, and
-                // the catch then builds an "Error:" result from the exception.
+                // the catch then builds an "Error:" result from the exception. That includes
+                // LoadXml, should the text still not be well-formed XML.
+                XmlDocument soapEnvelopeXml = CreateSoapEnvelopeX();
                 soap_result = "Create Web Request " + url;
                 HttpWebRequest webRequest = CreateWebRequestX(url);
 
@@ -722,9 +721,10 @@ namespace EVRETRA
                 IAsyncResult asyncResult = webRequest.BeginGetResponse(null, null);
 
                 soap_result = "Wait answear from server...";
-                // This blocks until the response arrives, so the call is synchronous in effect.
-                // EndGetResponse then returns the response or throws.
-                asyncResult.AsyncWaitHandle.WaitOne();
+                // This blocks until the response arrives, so the call is synchronous in effect. The
+                // request's Timeout bounds the wait: when it runs out the request is aborted, and
+                // EndGetResponse then throws instead of returning the response.
+                if (!asyncResult.AsyncWaitHandle.WaitOne(webRequest.Timeout)) webRequest.Abort();
 
                 string soapResult;
                 using (WebResponse webResponse = webRequest.EndGetResponse(asyncResult))

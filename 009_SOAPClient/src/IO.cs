@@ -402,10 +402,10 @@ namespace SOAPClient
                     if ((url != "") && (xmlrequest != ""))
                     {
                         resp = SendSOAPRequest(url, soapaction, xmlrequest, username, userpass, tls);
-                        // A reply counts as failed if the text "Error" appears anywhere in it.
-                        // That includes the "Error:" prefix that SendSOAPRequest adds on an
-                        // exception, and also any server body that happens to contain that word.
-                        if (resp.Contains("Error"))
+                        // A reply counts as failed when it starts with the "Error:" prefix that
+                        // SendSOAPRequest adds on an exception. A SOAP Fault comes with an error
+                        // status, which makes GetResponse throw, so it is one of these.
+                        if (resp.StartsWith("Error:"))
                         {
                             errorCode = 1001;
                             Console.WriteLine(TaskName + "Ошибка " + resp);
@@ -417,12 +417,19 @@ namespace SOAPClient
                             {
                                 XmlDocument xmlResponse = new XmlDocument();
                                 // Any reply that is not an error is parsed here. Non-XML text
-                                // makes LoadXml throw, and this call is not caught inside the
-                                // polling loop.
-                                xmlResponse.LoadXml(xmlresponse);
+                                // is reported as a failed call, and no data tag is written.
+                                try
+                                {
+                                    xmlResponse.LoadXml(xmlresponse);
+                                }
+                                catch (XmlException e)
+                                {
+                                    errorCode = 1001;
+                                    Console.WriteLine(TaskName + "Ошибка " + e.Message);
+                                }
                                 XmlElement resElement = xmlResponse.DocumentElement;
                                 index = 0;
-                                for (int i = 0; i < TagList.Count; i++)
+                                for (int i = 0; resElement != null && i < TagList.Count; i++)
                                 {
                                     // Element names are matched by their qualified name anywhere
                                     // in the reply, and only the first match is written.
@@ -441,7 +448,13 @@ namespace SOAPClient
                                         {
                                             index = TagList[i].INDEX;
                                         }
-                                        TagBuffer.WriteValue(out errorCode, TagList[i].NAME, myNodeList[0].InnerText, index);
+                                        // An entry with div or add gets a numeric reply as value / div + add;
+                                        // any other reply text is written as it is.
+                                        object val = myNodeList[0].InnerText;
+                                        double num;
+                                        if ((TagList[i].DIV != 1 || TagList[i].ADD != 0) && Double.TryParse(myNodeList[0].InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out num))
+                                            val = num / TagList[i].DIV + TagList[i].ADD;
+                                        TagBuffer.WriteValue(out errorCode, TagList[i].NAME, val, index);
                                     }
                                 }
                             }
@@ -484,7 +497,6 @@ namespace SOAPClient
         {
             string result = "";
             string url = SoapURL;
-            XmlDocument soapEnvelopeXml = CreateSoapEnvelope(xmlrequest);
             if (TLSen != 0)
             {
                 // This sets a process-wide setting, so it also affects every other request in the
@@ -493,6 +505,7 @@ namespace SOAPClient
             }
             try
             {
+                XmlDocument soapEnvelopeXml = CreateSoapEnvelope(xmlrequest);
                 result = "Create Web Request " + url;
                 HttpWebRequest webRequest = CreateWebRequest(url, SoapAction);
                 if (UserName != "")
@@ -532,8 +545,8 @@ namespace SOAPClient
         {
             XmlDocument soapEnvelop = new XmlDocument();
             // The request text must be a complete SOAP envelope, because it is posted exactly as
-            // loaded. LoadXml throws on malformed text, and this runs outside the try block in
-            // SendSOAPRequest.
+            // loaded. LoadXml throws on malformed text, and the try block in SendSOAPRequest turns
+            // that into an "Error:" result.
             soapEnvelop.LoadXml(xmlt);
             return soapEnvelop;
         }
