@@ -49,7 +49,7 @@ namespace SMSSender
                     {
                         string result = Gate.SendSMS(Settings[0], Settings[1], DateTime.Now.ToString(), msg.TEXT, msg.PHONES,
                             Settings[2], Settings[4], Settings[5], Settings[3], Convert.ToInt32(Settings[6]));
-                        SMSError = result.Contains("Error") ? 1001 : 0;
+                        SMSError = result.StartsWith("Error:") ? 1001 : 0;
                     }
                     catch
                     {
