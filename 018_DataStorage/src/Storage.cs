@@ -51,9 +51,12 @@ namespace DataStorage
             }
         }
 
+        // Таблица создается и здесь: соединение из пула, открытое до CheckStorage другой задачи, может не видеть ее
+        // в своей схеме, пока база занята записью; CREATE берет блокировку и перечитывает схему.
         public void SaveAlarm(string id, DateTime timestamp, string tagname, object value, string prefix, string text, string suffix1, string suffix2, int alrstatus)
         {
             using SqliteConnection con = Open();
+            Execute(con, "CREATE TABLE IF NOT EXISTS Alarms (" + Tables["Alarms"] + ")");
             Execute(con, "INSERT INTO Alarms VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, $p7, $p8)",
                 id, timestamp.ToString(TimeFormat, CultureInfo.InvariantCulture), tagname, Convert.ToString(value, CultureInfo.InvariantCulture), prefix, text, suffix1, suffix2, alrstatus);
         }
