@@ -302,7 +302,7 @@ public class IO
       TagBuffer.ReadValueI(out errorCode, execTagi, out texec);
       // Runs once per change of the exec tag's value, not while it holds a value. A change made
       // during a run is seen on the next poll, because exec takes the value read before the run.
-      if ( exec != (int)texec && errorCode == 0 )
+      if ( errorCode == 0 && exec != (int)texec )
       {
         // выполняем комманду 
         try

@@ -301,7 +301,7 @@ namespace ModbusTCPMaster
                 Thread.Sleep(100);
                 TagBuffer.ReadValueI(out errorCode, execTagi, out object exec_valo);
 
-                if (exec != (int)exec_valo && errorCode == 0)
+                if (errorCode == 0 && exec != (int)exec_valo)
                 {
                     if (IPTag != "")
                     {

@@ -375,7 +375,7 @@ namespace OneWire
                 // A poll runs whenever the trigger tag's value differs from the last value seen,
                 // not only when it rises. Init reads the starting value, so the value already
                 // present at startup does not start a poll.
-                if ((exec != (int)execval) && (errorCode == 0))
+                if ((errorCode == 0) && (exec != (int)execval))
                 {
 
                     if ((serialtransport == false) && (IPTag != ""))

@@ -467,7 +467,7 @@ namespace EVRETRA
                 TagBuffer.ReadValueI(out this.errorCode, this.execTagi, out execValue);
 
                 //Если появилась задача
-                if ((exec != (int)execValue) && (this.errorCode == 0))
+                if ((this.errorCode == 0) && (exec != (int)execValue))
                 {
                     // Every tag-backed parameter is read again on each run, so edits to those tags
                     // apply to the next send without a restart. When a read fails, the field keeps

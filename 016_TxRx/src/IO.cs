@@ -288,7 +288,7 @@ namespace TxRx
                 TagBuffer.ReadValueI(out errorCode, execTagi, out exectag);
                 // Any change of the trigger value starts an exchange, not just a rise. The tag is
                 // polled every 100 ms.
-                if ((exec != (int)exectag) && (errorCode == 0))
+                if ((errorCode == 0) && (exec != (int)exectag))
                 {
                     s = "";
                     //Now Read Data
