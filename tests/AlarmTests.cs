@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Xunit;
 
-// 010_TaskAlarm in the running program. Each scan is started by a POST of the HMI page that writes
+// TaskAlarm in the running program. Each scan is started by a POST of the HMI page that writes
 // the tag values and the exec tag, as an operator's page does; the scan is done when compl counts up.
 public class AlarmTests
 {

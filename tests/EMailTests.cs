@@ -4,7 +4,7 @@ using System.Text;
 using Xunit;
 using static AlarmTests;
 
-// 002_EMailClient started by the runtime from its own task entry, fed by a TaskMessage, against Debian's
+// EMailClient started by the runtime from its own task entry, fed by a TaskMessage, against Debian's
 // SMTP server (python3-aiosmtpd). Each pass of the client waits 10 s and a send another 10 s.
 public class EMailTests
 {

@@ -2,7 +2,7 @@ using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
-// 003_KNXEIB, 007_OPCUAClient and 015_TwinCatADS in the running program, through their replacement
+// KNXEIB, OPCUAClient and TwinCatADS in the running program, through their replacement
 // libraries in stubs/ (the bus, server and PLC live in the runtime's process): one task writes, others
 // listen or read, each started by its own exec tag.
 public class KnxOpcAdsTests

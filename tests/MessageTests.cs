@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 using static AlarmTests;
 
-// 011_TaskMessage in the running program, its text from the tag Msg, sent through the four senders.
+// TaskMessage in the running program, its text from the tag Msg, sent through the four senders.
 public class MessageTests
 {
     public static string Message(string compl, string error, string channels, string suffix1 = "<suffix1>s1</suffix1>") =>

@@ -6,7 +6,7 @@ using System.Text.Json;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Runs the built runtime (022_Runtime) on a project folder of the test's own, as the README's start
+// Runs the built runtime (Runtime) on a project folder of the test's own, as the README's start
 // command does, and reads the tags back through the web publisher's tag JSON.
 public sealed class RuntimeHost : IDisposable
 {
@@ -26,7 +26,7 @@ public sealed class RuntimeHost : IDisposable
         File.WriteAllText(Path.Combine(Dir, "project.xml"),
             $"<project><runtime>{runtime}</runtime><tags>{tags}</tags><tasks>{tasks}" +
             $"<task class=\"WebPublisher.Publisher\">www/,{WebPort}</task></tasks></project>");
-        process = Start(output, "022_Runtime", "Runtime", Dir);
+        process = Start(output, "Runtime", "Runtime", Dir);
         WaitFor(() => { try { using var c = new TcpClient("127.0.0.1", WebPort); return true; } catch { return false; } }, 20000);
     }
 

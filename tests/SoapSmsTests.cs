@@ -1,6 +1,6 @@
 using Xunit;
 
-// 009_SOAPClient and 008_EVRETRA against the stand-in SOAP server (stubs/Devices/SoapServer.cs).
+// SOAPClient and EVRETRA against the stand-in SOAP server (stubs/Devices/SoapServer.cs).
 // A timer counts "go" up every second; each count is one run of the task whose exec tag it is.
 public class SoapSmsTests
 {

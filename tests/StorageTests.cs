@@ -1,7 +1,7 @@
 using DataStorage;
 using Xunit;
 
-// 018_DataStorage: what is saved comes back for the days asked for only, oldest first.
+// DataStorage: what is saved comes back for the days asked for only, oldest first.
 public class StorageTests
 {
     readonly Storage s = new();

@@ -2,7 +2,7 @@ using System.Text.Json;
 using Xunit;
 using static AlarmTests;
 
-// 014_TaskTrend in the running program: Level with deviation 1 and Flow with deviation 10, maxinterval 3 s.
+// TaskTrend in the running program: Level with deviation 1 and Flow with deviation 10, maxinterval 3 s.
 public class TrendTests
 {
     static string Trend(string compl, string error, string table) =>

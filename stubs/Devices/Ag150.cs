@@ -1,4 +1,4 @@
-// Stands in for a Mitsubishi AG-150 air-conditioning controller, the device 004_MitsubishiAG150 talks to
+// Stands in for a Mitsubishi AG-150 air-conditioning controller, the device MitsubishiAG150 talks to
 // (default port 15021): HTTP POST of XML packets to /servlet/MIMEReceiveServlet. Groups 1-4 each keep
 // Drive, Mode, SetTemp, Temp (room temperature in tenths of a degree), AirDirection, FanSpeed, Filter
 // and Alarm (an alarm code, 0 for none; group 3 starts with 6607). getRequest answers the group's Bulk

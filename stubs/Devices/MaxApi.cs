@@ -1,4 +1,4 @@
-// Stand-in for the MAX messenger bot API server that 019_MaxBot (MaxBot.bot) posts to. HTTP on
+// Stand-in for the MAX messenger bot API server that MaxBot (MaxBot.bot) posts to. HTTP on
 // 127.0.0.1, default port 15032 ("max=port" changes it).
 // POST /messages?chat_id=<id> with the bot token in the Authorization header and a JSON body {text}:
 // the message is numbered, kept and printed, and the reply {"message":{...}} is built from the

@@ -1,4 +1,4 @@
-// Stands in for a Modbus TCP slave, the device 005_ModbusTCPMaster talks to (default port 15020).
+// Stands in for a Modbus TCP slave, the device ModbusTCPMaster talks to (default port 15020).
 // Coils, discrete inputs, holding and input registers at addresses 0-999 in memory; function codes
 // 1, 2, 3, 4, 5, 6, 15 and 16; exception 2 for an address past the tables, 1 for another function.
 // Discrete input n reads n % 2 and input register n reads n * 10; coils and holding registers start at 0.

@@ -1,4 +1,4 @@
-// Stands in for the serial 1-Wire adapter with DS18B20 sensors that 006_OneWire talks to, over TCP or,
+// Stands in for the serial 1-Wire adapter with DS18B20 sensors that OneWire talks to, over TCP or,
 // through socat, a serial line (default port 15022). Sensors: ROM 28a2d3c40500001f at 25.0625 °C and
 // ROM 28b1e4f50600002e at -10.125 °C. Command mode (0xE3): 0xC1 resets the line and answers 0xCD
 // (presence), a configuration byte is answered with bit 0 cleared (0x39 -> 0x38), 0xE1 goes to data

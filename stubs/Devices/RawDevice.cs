@@ -1,4 +1,4 @@
-// Stands in for the raw byte device 016_TxRx talks to, over TCP or, through socat, a serial line
+// Stands in for the raw byte device TxRx talks to, over TCP or, through socat, a serial line
 // (default port 15023): it answers each request with the bytes it received.
 using System.Net;
 using System.Net.Sockets;

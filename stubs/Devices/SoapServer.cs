@@ -1,5 +1,5 @@
-// Stand-in for the SOAP web services that 009_SOAPClient posts to, and for the SMS gateway whose
-// mt_sendMessage_Req 008_EVRETRA builds (EVRETRA.IO.SendSMS, also used by SMSSender.SMS).
+// Stand-in for the SOAP web services that SOAPClient posts to, and for the SMS gateway whose
+// mt_sendMessage_Req EVRETRA builds (EVRETRA.IO.SendSMS, also used by SMSSender.SMS).
 // HTTP on 127.0.0.1, default port 15030 ("soap=port" changes it). The first element in the SOAP
 // Body is the operation:
 // - mt_sendMessage_Req: every MSG_LST (MSG_ID, CLIENT_ID, MSG, ADDR) is stored with SYS_CODE and

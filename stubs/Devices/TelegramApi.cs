@@ -1,4 +1,4 @@
-// Stand-in for the Telegram Bot API server that 021_TelegramBot (TelegramBot.bot, through the
+// Stand-in for the Telegram Bot API server that TelegramBot (TelegramBot.bot, through the
 // Telegram.Bot package) sends to. HTTP on 127.0.0.1, default port 15031 ("telegram=port" changes it).
 // POST /bot<token>/sendMessage with a JSON body {chat_id, text}: the message is numbered, kept and
 // printed, and the reply is the sent Message built from the request, as the real API gives it.

@@ -1,6 +1,6 @@
 // Stands in for the KNX Falcon SDK (Knx.Falcon, Knx.Falcon.Configuration, Knx.Falcon.Discovery,
 // Knx.Falcon.Sdk) and for the KNX bus behind it: one process-wide table of group values is the bus.
-// Only the members 003_KNXEIB calls.
+// Only the members KNXEIB calls.
 using System;
 using System.Collections.Generic;
 using Knx.Falcon.Configuration;

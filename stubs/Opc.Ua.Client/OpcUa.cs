@@ -1,5 +1,5 @@
 // Stands in for the OPC UA client SDK (Opc.Ua, Opc.Ua.Client) and for the OPC UA server behind it:
-// one process-wide table of node values. Only the members 007_OPCUAClient calls; the configuration
+// one process-wide table of node values. Only the members OPCUAClient calls; the configuration
 // types keep what is set on them and do nothing more.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stands in for Viscon.Communication.Ads (the TwinCAT ADS client) and for the TwinCAT PLC behind it:
-// one process-wide symbol table. Only the members 015_TwinCatADS calls.
+// one process-wide symbol table. Only the members TwinCatADS calls.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
