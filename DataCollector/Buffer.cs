@@ -144,22 +144,22 @@ namespace DataCollector
         {
             string lName = sName.ToLower();
             err = 0;
-            int z = TagList.FindIndex(x => x.NAME == lName && x.INDEX == Index);
+            int ind = TagList.FindIndex(x => x.NAME == lName && x.INDEX == Index);
 
-            if (z >= 0)
+            if (ind >= 0)
             {
                 
-                 TagList[z] = new Tags()
+                 TagList[ind] = new Tags()
                  {
-                        NAME = TagList[z].NAME,
-                        VALUE = TagList[z].VALUE,
-                        TYPE = TagList[z].TYPE,
-                        INDEX = TagList[z].INDEX,
-                        SIZE = TagList[z].SIZE,
-                        RETAIN = TagList[z].RETAIN,
-                        QUALITY = TagList[z].QUALITY,
-                        ALRSTATUS = TagList[z].ALRSTATUS,
-                        TIMESTAMP = TagList[z].TIMESTAMP,
+                        NAME = TagList[ind].NAME,
+                        VALUE = TagList[ind].VALUE,
+                        TYPE = TagList[ind].TYPE,
+                        INDEX = TagList[ind].INDEX,
+                        SIZE = TagList[ind].SIZE,
+                        RETAIN = TagList[ind].RETAIN,
+                        QUALITY = TagList[ind].QUALITY,
+                        ALRSTATUS = TagList[ind].ALRSTATUS,
+                        TIMESTAMP = TagList[ind].TIMESTAMP,
                         ACT = act
            };
             }
