@@ -980,38 +980,38 @@ namespace DataCollector
         /// </summary>
         private object convert(object value, string type)
         {
-            object X=0;
+            object result=0;
             switch(type)
             {
                 case "bool":
                     if (Convert.ToBoolean(Convert.ToInt32(value)))
                     {
-                        X = 1;
+                        result = 1;
                     }
                     else
                     {
-                        X = 0;
+                        result = 0;
                     }
                     break;
 
                 case "int":
-                    X = Convert.ToInt32(value);
+                    result = Convert.ToInt32(value);
                     break;
 
                 case "real":
-                    X = Convert.ToDouble(value);
+                    result = Convert.ToDouble(value);
                     break;
 
                 case "string":
-                    X = Convert.ToString(value);
+                    result = Convert.ToString(value);
                     break;
 
                 case "datetime":
-                    X = Convert.ToDateTime(value);
+                    result = Convert.ToDateTime(value);
                     break;
 
             }
-            return X;
+            return result;
         }
 
 
