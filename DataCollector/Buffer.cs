@@ -1016,8 +1016,8 @@ namespace DataCollector
 
 
         /// <summary>
-        /// An action string holding "(" is condition, tab, a1, tab, a2. The result is a2 when the
-        /// condition is true, otherwise a1. Any other string, or that result, is a '+'-separated
+        /// An action string holding "(" is condition, tab, elseAction, tab, thenAction. The result is thenAction when the
+        /// condition is true, otherwise elseAction. Any other string, or that result, is a '+'-separated
         /// list of tag names whose values are each raised by 1.
         /// </summary>
         private void DoAction(string actname)
@@ -1026,13 +1026,13 @@ namespace DataCollector
             {
                 try
                 {
-                    string[] sav = new string[3];
-                    sav = actname.Split(Convert.ToChar(9));                    
+                    string[] parts = new string[3];
+                    parts = actname.Split(Convert.ToChar(9));                    
 
-                    string condition = sav[0];
+                    string condition = parts[0];
                     string fullscript = "";
-                    string a1 = sav[1];
-                    string a2 = sav[2];
+                    string elseAction = parts[1];
+                    string thenAction = parts[2];
 
                     // Tag references are marked with '$'. The text before the first '$' is skipped
                     // (s > 0). Example: "if ($level>5)" gives segments "if (" and "level>5)", and
@@ -1122,9 +1122,9 @@ namespace DataCollector
                     // lowercases any literals in the condition.
                     condition = condition.ToLower();
                     // The condition is placed directly before "{return", so it must be a complete
-                    // "if (...)" header. Example: "if (level>5)" with a1 "x" and a2 "y" returns
+                    // "if (...)" header. Example: "if (level>5)" with elseAction "x" and thenAction "y" returns
                     // "y" when level is 6.
-                    string script = "function SystemConditionIf() {" + fullscript + condition + " {return \"" + a2 + "\";} else{return \"" + a1 + "\";} }";
+                    string script = "function SystemConditionIf() {" + fullscript + condition + " {return \"" + thenAction + "\";} else{return \"" + elseAction + "\";} }";
                     var e = new Engine();
                     
                         e.Execute(script).GetValue("SystemConditionIf");
