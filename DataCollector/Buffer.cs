@@ -1040,11 +1040,11 @@ namespace DataCollector
                     string[] segments = condition.Split(new char[] { '$' }, StringSplitOptions.RemoveEmptyEntries);
                     int s = 0;
 
-                    string brackets = "~/\\+- <>=!*&?:;,'''()[]\r\n\t";
-                    char[] brackarr = brackets.ToCharArray();
+                    string delimiters = "~/\\+- <>=!*&?:;,'''()[]\r\n\t";
+                    char[] delimiterChars = delimiters.ToCharArray();
                     // The first character is replaced with a double quote, so '~' is never a
                     // delimiter.
-                    brackarr[0] = '\"';
+                    delimiterChars[0] = '\"';
                     foreach (string segment in segments)
                     {
                         // The name ends at the earliest delimiter after position 0. With none, 200
@@ -1053,9 +1053,9 @@ namespace DataCollector
                         if (s > 0)
                         {
                             string tagname = segment.TrimEnd(' ');
-                            for (int j = 0; j < brackarr.Length; j++)
+                            for (int j = 0; j < delimiterChars.Length; j++)
                             {
-                                int tempind = tagname.IndexOf(brackarr[j]);
+                                int tempind = tagname.IndexOf(delimiterChars[j]);
                                 if (tempind < index && tempind > 0) index = tempind;
                             }
                             if (index < tagname.Length) tagname = tagname.Substring(0, index);
