@@ -1082,9 +1082,9 @@ namespace DataCollector
                                     else
                                     {
                                         fullscript = fullscript + "let " + tagname + "=[";
-                                        object[] value1;
-                                        ReadValueArrayI(out Err1, tagIndex, size, out value1);
-                                        foreach (object number in value1)
+                                        object[] arrayValues;
+                                        ReadValueArrayI(out Err1, tagIndex, size, out arrayValues);
+                                        foreach (object number in arrayValues)
                                         {
                                             // A decimal comma from the current culture would split
                                             // one number into two array items in JS, so it is
