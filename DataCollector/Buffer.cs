@@ -1151,9 +1151,9 @@ namespace DataCollector
                 string[] ActList = actname.ToLower().Split('+');
                 foreach (string act in ActList)
                 {
-                    string A1Name = act.Replace(" ", "");
-                    A1Name = A1Name.Replace("$", "");
-                    int ind = TagList.FindIndex(x => x.NAME == A1Name);
+                    string counterName = act.Replace(" ", "");
+                    counterName = counterName.Replace("$", "");
+                    int ind = TagList.FindIndex(x => x.NAME == counterName);
 
 
                     if (ind >= 0)
