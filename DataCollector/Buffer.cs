@@ -695,14 +695,12 @@ namespace DataCollector
             err = 0;
             string lName = sName.ToLower();
             value = "";          
-            Tags tempTag = new Tags();
 
             int ind = TagList.FindIndex(x => x.NAME == lName && x.INDEX == Index);
 
             if (ind >= 0)
             {
-                tempTag = TagList[ind];
-                value = tempTag.VALUE;
+                value = TagList[ind].VALUE;
             }
             else
                 err = 404;//tag not exists
@@ -719,8 +717,7 @@ namespace DataCollector
 
             if (TagIndex >= 0)
             {
-                Tags tempTag = TagList[TagIndex];
-                value = tempTag.VALUE;
+                value = TagList[TagIndex].VALUE;
             }
             else
                 err = 404;//tag not exists
@@ -734,15 +731,13 @@ namespace DataCollector
         {
             err = 0;
             value = new object[ArrSize];
-            Tags tempTag = new Tags();
             int q = 0;
             if (TagIndex >= 0 && (TagList[TagIndex].SIZE <= ArrSize))
             {
 
                 for (int ind = TagIndex; ind < TagIndex + ArrSize; ind++)
                 {
-                    tempTag = TagList[ind];
-                    value[q] = tempTag.VALUE;
+                    value[q] = TagList[ind].VALUE;
                     q++;
                 }
             }
