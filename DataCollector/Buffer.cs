@@ -846,8 +846,7 @@ namespace DataCollector
 
         public void AddAlr(string id, string Tagname, object Value, int AlrStatus, int AlrType, string Pref = "", string Txt = "", string Suff1 = "", string Suff2 = "")
         {
-            Alr tempAlr = new Alr(id, Tagname, Value, AlrStatus, AlrType, DateTime.Now, Pref, Txt, Suff1, Suff2);
-            AlrBuffer.Add(tempAlr);
+            AlrBuffer.Add(new Alr(id, Tagname, Value, AlrStatus, AlrType, DateTime.Now, Pref, Txt, Suff1, Suff2));
         }
 
         /// <summary>
