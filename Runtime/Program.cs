@@ -51,11 +51,11 @@ namespace Runtime
                     doc.LoadXml(task.OuterXml);
                     parameters = doc;
                 }
-                object[] a = ps.Length == 4 ? new object[] { task.GetAttribute("compl"), task.GetAttribute("exec"), task.GetAttribute("error"), parameters }
+                object[] initArgs = ps.Length == 4 ? new object[] { task.GetAttribute("compl"), task.GetAttribute("exec"), task.GetAttribute("error"), parameters }
                     : ps.Length == 2 ? new object[] { task.GetAttribute("error"), parameters } : new object[] { parameters };
                 new Thread(() =>
                 {
-                    try { init.Invoke(instance, a); }
+                    try { init.Invoke(instance, initArgs); }
                     catch (Exception e) { Console.WriteLine(cls + ": " + (e.InnerException ?? e).Message); }
                 }) { IsBackground = true }.Start();
                 Console.WriteLine(cls + " started");
