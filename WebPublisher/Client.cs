@@ -47,8 +47,8 @@ namespace WebPublisher
             string tagtype = null;
             int tagindex = 0;
             int tagsize = 0;
-            int tagindexbase = 0;
-            int tagdecimals = 0;
+            int tagquality = 0;
+            int tagalrstatus = 0;
             DateTime tagtimestamp = default;
             int err = 0;
 
@@ -273,7 +273,7 @@ namespace WebPublisher
                                             //проверка типа тега и его размера
                                             //качаем информацию о теге из коллектора
                                             databuffer.ReadTag(out err, tagname, 0, out tagvalue, out tagtype, out tagindex,
-                                                out tagsize, out tagindexbase, out tagdecimals, out tagtimestamp);
+                                                out tagsize, out tagquality, out tagalrstatus, out tagtimestamp);
 
                                             if (err == 0)
                                             {
@@ -767,7 +767,7 @@ namespace WebPublisher
                         foreach (string readtag in readtags)
                         {
                             databuffer.ReadTag(out err, readtag, 0, out tagvalue, out tagtype, out tagindex,
-                                out tagsize, out tagindexbase, out tagdecimals, out tagtimestamp);
+                                out tagsize, out tagquality, out tagalrstatus, out tagtimestamp);
 
                             if (err != 0)
                             {
