@@ -52,7 +52,7 @@ namespace WebPublisher
             DateTime tagtimestamp = default;
             int err = 0;
 
-            string[] readedtagnames = null;
+            string[] myalarmid = null;
             string[] myalarmtagname = null;
             string[] myalarmvaluestring = null;
             int[] myalarmstatus = null;
@@ -517,7 +517,7 @@ namespace WebPublisher
 
                     if (RequestString.Contains("system.alarm.online.json"))
                     {
-                        databuffer.GetAlarmOnline(out readedtagnames, out myalarmtagname, out myalarmvaluestring, out myalarmstatus, out myalarmtimestamp,
+                        databuffer.GetAlarmOnline(out myalarmid, out myalarmtagname, out myalarmvaluestring, out myalarmstatus, out myalarmtimestamp,
                             out mymsgprefix, out mymsgtext, out mymsgssuffix1, out mymsgsuffix2);
 
                         string msa_id = "\"id\":[";
@@ -530,9 +530,9 @@ namespace WebPublisher
                         string msa_suffix1 = "\"suffix1\":[";
                         string msa_suffix2 = "\"suffix2\":[";
 
-                        for (int acti = 0; acti < readedtagnames.Length; acti++)
+                        for (int acti = 0; acti < myalarmid.Length; acti++)
                         {
-                            msa_id += ("\"" + readedtagnames[acti] + "\",");
+                            msa_id += ("\"" + myalarmid[acti] + "\",");
                             msa_tagname += ("\"" + myalarmtagname[acti] + "\",");
                             msa_value += ("\"" + myalarmvaluestring[acti] + "\",");
                             msa_alrstatus += ("\"" + myalarmstatus[acti].ToString() + "\",");
@@ -543,7 +543,7 @@ namespace WebPublisher
                             msa_suffix2 += ("\"" + mymsgsuffix2[acti] + "\",");
                         }
 
-                        if (readedtagnames.Length > 0)
+                        if (myalarmid.Length > 0)
                         {
                             msa_id = msa_id.Remove(msa_id.Length - 1, 1);
                             msa_tagname = msa_tagname.Remove(msa_tagname.Length - 1, 1);
@@ -615,7 +615,7 @@ namespace WebPublisher
                             DateOnly firstday = new DateOnly(Convert.ToInt32(filtermask[1]), Convert.ToInt32(filtermask[2]), Convert.ToInt32(filtermask[3]));
                             DateOnly secondday = new DateOnly(Convert.ToInt32(filtermask[4]), Convert.ToInt32(filtermask[5]), Convert.ToInt32(filtermask[6].Replace(".json", "")));
 
-                            datastor.GetAlarms(firstday, secondday, ref readedtagnames, ref myalarmdatetime, ref myalarmtagname,
+                            datastor.GetAlarms(firstday, secondday, ref myalarmid, ref myalarmdatetime, ref myalarmtagname,
                                 ref myalarmvaluestring, ref myalarmstatus, ref mymsgprefix, ref mymsgtext, ref mymsgssuffix1, ref mymsgsuffix2);
 
                             string msh_id = "\"id\":[";
@@ -628,9 +628,9 @@ namespace WebPublisher
                             string msh_suffix1 = "\"suffix1\":[";
                             string msh_suffix2 = "\"suffix2\":[";
 
-                            for (int acti = 0; acti < readedtagnames.Length; acti++)
+                            for (int acti = 0; acti < myalarmid.Length; acti++)
                             {
-                                msh_id += ("\"" + readedtagnames[acti] + "\",");
+                                msh_id += ("\"" + myalarmid[acti] + "\",");
                                 msh_tagname += ("\"" + myalarmtagname[acti] + "\",");
                                 msh_value += ("\"" + myalarmvaluestring[acti] + "\",");
                                 msh_alrstatus += ("\"" + myalarmstatus[acti].ToString() + "\",");
@@ -641,7 +641,7 @@ namespace WebPublisher
                                 msh_suffix2 += ("\"" + mymsgsuffix2[acti] + "\",");
                             }
 
-                            if (readedtagnames.Length > 0)
+                            if (myalarmid.Length > 0)
                             {
                                 msh_id = msh_id.Remove(msh_id.Length - 1, 1);
                                 msh_tagname = msh_tagname.Remove(msh_tagname.Length - 1, 1);
