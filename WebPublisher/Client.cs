@@ -1064,8 +1064,8 @@ namespace WebPublisher
                             }
 
                             XmlNode? runtime = xRoot.SelectSingleNode("runtime");
-                            XmlNode? mximgenabled = runtime?.SelectSingleNode("secenabled");
-                            string secenabled = mximgenabled.InnerText;
+                            XmlNode? secenablednode = runtime?.SelectSingleNode("secenabled");
+                            string secenabled = secenablednode.InnerText;
 
                             XmlNodeList? useraccsnodelist = runtime?.SelectNodes("user");
 
