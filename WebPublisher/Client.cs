@@ -1699,15 +1699,15 @@ namespace WebPublisher
                 throw new ArgumentNullException("password");
             }
             byte[] salt;
-            byte[] buffer2;
+            byte[] subkey;
             using (var bytes = new Rfc2898DeriveBytes(password, 16, 1000))
             {
                 salt = bytes.Salt;
-                buffer2 = bytes.GetBytes(32);
+                subkey = bytes.GetBytes(32);
             }
             var dst = new byte[49];
             System.Buffer.BlockCopy(salt, 0, dst, 1, 16);
-            System.Buffer.BlockCopy(buffer2, 0, dst, 17, 32);
+            System.Buffer.BlockCopy(subkey, 0, dst, 17, 32);
             return Convert.ToBase64String(dst);
         }
 
@@ -1724,22 +1724,22 @@ namespace WebPublisher
                 throw new ArgumentNullException("password");
             }
 
-            byte[] buffer4;
+            byte[] generatedSubkey;
             byte[] src = Convert.FromBase64String(hashedPassword);
 
             if ((src.Length != 49) || (src[0] != 0x00))
             {
                 return false;
             }
-            byte[] dst = new byte[16];
-            System.Buffer.BlockCopy(src, 1, dst, 0, 0x10);
-            byte[] buffer3 = new byte[32];
-            System.Buffer.BlockCopy(src, 0x11, buffer3, 0, 0x20);
-            using (var bytes = new Rfc2898DeriveBytes(password, dst, 1000))
+            byte[] salt = new byte[16];
+            System.Buffer.BlockCopy(src, 1, salt, 0, 0x10);
+            byte[] storedSubkey = new byte[32];
+            System.Buffer.BlockCopy(src, 0x11, storedSubkey, 0, 0x20);
+            using (var bytes = new Rfc2898DeriveBytes(password, salt, 1000))
             {
-                buffer4 = bytes.GetBytes(0x20);
+                generatedSubkey = bytes.GetBytes(0x20);
             }
-            return buffer3.SequenceEqual(buffer4);
+            return storedSubkey.SequenceEqual(generatedSubkey);
         }
 
     }
