@@ -96,8 +96,7 @@ namespace WebPublisher
                 
                 string RequestString = reqMatch.Groups[1].Value;
 
-                string[] httpmsg = HttpRequest.Split("/");
-                string httpmsgtype = httpmsg[0];
+                string httpmsgtype = HttpRequest.Split("/")[0];
 
                 RequestString = Uri.UnescapeDataString(RequestString);
                 if (RequestString.IndexOf("..") >= 0)
@@ -881,8 +880,7 @@ namespace WebPublisher
 
                         XmlDocument xDoc = new XmlDocument();
 
-                        string pathpr = FilePath.Replace("www/logon.htm", "");
-                        xDoc.Load(pathpr + "project.xml");
+                        xDoc.Load(FilePath.Replace("www/logon.htm", "") + "project.xml");
 
                         XmlElement? xRoot = xDoc.DocumentElement;
                         if (xRoot != null)
@@ -1681,9 +1679,7 @@ namespace WebPublisher
             urlquery = urlquery.Replace("%D0%AF", "Я");
 
 
-            string urlqueryrtn = urlquery.Replace("%25", "%");
-
-            return urlqueryrtn;
+            return urlquery.Replace("%25", "%");
             
         }
 
