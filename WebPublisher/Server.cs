@@ -46,7 +46,7 @@ namespace WebPublisher
                 System.Threading.Thread.Sleep(100); //; Allow other threads to execute
                 TcpClient Client = Listener.AcceptTcpClient();
                 Thread Thread = new Thread(new ParameterizedThreadStart(ClientThread));
-                Thread.Start((object)Client);
+                Thread.Start(Client);
 
                 try
                 {
