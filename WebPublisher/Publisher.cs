@@ -27,21 +27,21 @@ namespace WebPublisher
                     i++;
                 }
             }
-            XmlDocument? d = new XmlDocument();
+            XmlDocument? xDoc = new XmlDocument();
             // The project file sits in the parent of the content folder: with wwwpath "site/www/"
             // this loads "site/project.xml". Every occurrence of "www/" is removed.
-            d.Load(wwwpath.Replace("www/","")+"project.xml");
-            XmlElement? r = d.DocumentElement;
-            if(r != null)
+            xDoc.Load(wwwpath.Replace("www/","")+"project.xml");
+            XmlElement? xRoot = xDoc.DocumentElement;
+            if(xRoot != null)
             {
-                XmlNode? n = r.SelectSingleNode("runtime");
-                XmlNode? s = n?.SelectSingleNode("secenabled");
+                XmlNode? runtime = xRoot.SelectSingleNode("runtime");
+                XmlNode? secnode = runtime?.SelectSingleNode("secenabled");
                 // Security stays on only when a secenabled element exists and is not "0".
-                if(s == null || s.InnerText == "0")
+                if(secnode == null || secnode.InnerText == "0")
                     secenabled = 0;
-                s = n?.SelectSingleNode("sectimeout");
-                if(s != null)
-                    sectimeout = Convert.ToInt32(s.InnerText);
+                secnode = runtime?.SelectSingleNode("sectimeout");
+                if(secnode != null)
+                    sectimeout = Convert.ToInt32(secnode.InnerText);
             }
             // The constructor never returns, so Init blocks on the accept loop.
             _ = new Server(port);
