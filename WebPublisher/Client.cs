@@ -47,12 +47,12 @@ namespace WebPublisher
             string tagtype = null;
             int tagindex = 0;
             int tagsize = 0;
-            int tagindexbase = 0;
-            int tagdecimals = 0;
+            int tagquality = 0;
+            int tagalrstatus = 0;
             DateTime tagtimestamp = default;
             int err = 0;
 
-            string[] readedtagnames = null;
+            string[] myalarmid = null;
             string[] myalarmtagname = null;
             string[] myalarmvaluestring = null;
             int[] myalarmstatus = null;
@@ -96,8 +96,7 @@ namespace WebPublisher
                 
                 string RequestString = reqMatch.Groups[1].Value;
 
-                string[] httpmsg = HttpRequest.Split("/");
-                string httpmsgtype = httpmsg[0];
+                string httpmsgtype = HttpRequest.Split("/")[0];
 
                 RequestString = Uri.UnescapeDataString(RequestString);
                 if (RequestString.IndexOf("..") >= 0)
@@ -273,7 +272,7 @@ namespace WebPublisher
                                             //проверка типа тега и его размера
                                             //качаем информацию о теге из коллектора
                                             databuffer.ReadTag(out err, tagname, 0, out tagvalue, out tagtype, out tagindex,
-                                                out tagsize, out tagindexbase, out tagdecimals, out tagtimestamp);
+                                                out tagsize, out tagquality, out tagalrstatus, out tagtimestamp);
 
                                             if (err == 0)
                                             {
@@ -517,7 +516,7 @@ namespace WebPublisher
 
                     if (RequestString.Contains("system.alarm.online.json"))
                     {
-                        databuffer.GetAlarmOnline(out readedtagnames, out myalarmtagname, out myalarmvaluestring, out myalarmstatus, out myalarmtimestamp,
+                        databuffer.GetAlarmOnline(out myalarmid, out myalarmtagname, out myalarmvaluestring, out myalarmstatus, out myalarmtimestamp,
                             out mymsgprefix, out mymsgtext, out mymsgssuffix1, out mymsgsuffix2);
 
                         string msa_id = "\"id\":[";
@@ -530,9 +529,9 @@ namespace WebPublisher
                         string msa_suffix1 = "\"suffix1\":[";
                         string msa_suffix2 = "\"suffix2\":[";
 
-                        for (int acti = 0; acti < readedtagnames.Length; acti++)
+                        for (int acti = 0; acti < myalarmid.Length; acti++)
                         {
-                            msa_id += ("\"" + readedtagnames[acti] + "\",");
+                            msa_id += ("\"" + myalarmid[acti] + "\",");
                             msa_tagname += ("\"" + myalarmtagname[acti] + "\",");
                             msa_value += ("\"" + myalarmvaluestring[acti] + "\",");
                             msa_alrstatus += ("\"" + myalarmstatus[acti].ToString() + "\",");
@@ -543,7 +542,7 @@ namespace WebPublisher
                             msa_suffix2 += ("\"" + mymsgsuffix2[acti] + "\",");
                         }
 
-                        if (readedtagnames.Length > 0)
+                        if (myalarmid.Length > 0)
                         {
                             msa_id = msa_id.Remove(msa_id.Length - 1, 1);
                             msa_tagname = msa_tagname.Remove(msa_tagname.Length - 1, 1);
@@ -615,7 +614,7 @@ namespace WebPublisher
                             DateOnly firstday = new DateOnly(Convert.ToInt32(filtermask[1]), Convert.ToInt32(filtermask[2]), Convert.ToInt32(filtermask[3]));
                             DateOnly secondday = new DateOnly(Convert.ToInt32(filtermask[4]), Convert.ToInt32(filtermask[5]), Convert.ToInt32(filtermask[6].Replace(".json", "")));
 
-                            datastor.GetAlarms(firstday, secondday, ref readedtagnames, ref myalarmdatetime, ref myalarmtagname,
+                            datastor.GetAlarms(firstday, secondday, ref myalarmid, ref myalarmdatetime, ref myalarmtagname,
                                 ref myalarmvaluestring, ref myalarmstatus, ref mymsgprefix, ref mymsgtext, ref mymsgssuffix1, ref mymsgsuffix2);
 
                             string msh_id = "\"id\":[";
@@ -628,9 +627,9 @@ namespace WebPublisher
                             string msh_suffix1 = "\"suffix1\":[";
                             string msh_suffix2 = "\"suffix2\":[";
 
-                            for (int acti = 0; acti < readedtagnames.Length; acti++)
+                            for (int acti = 0; acti < myalarmid.Length; acti++)
                             {
-                                msh_id += ("\"" + readedtagnames[acti] + "\",");
+                                msh_id += ("\"" + myalarmid[acti] + "\",");
                                 msh_tagname += ("\"" + myalarmtagname[acti] + "\",");
                                 msh_value += ("\"" + myalarmvaluestring[acti] + "\",");
                                 msh_alrstatus += ("\"" + myalarmstatus[acti].ToString() + "\",");
@@ -641,7 +640,7 @@ namespace WebPublisher
                                 msh_suffix2 += ("\"" + mymsgsuffix2[acti] + "\",");
                             }
 
-                            if (readedtagnames.Length > 0)
+                            if (myalarmid.Length > 0)
                             {
                                 msh_id = msh_id.Remove(msh_id.Length - 1, 1);
                                 msh_tagname = msh_tagname.Remove(msh_tagname.Length - 1, 1);
@@ -767,7 +766,7 @@ namespace WebPublisher
                         foreach (string readtag in readtags)
                         {
                             databuffer.ReadTag(out err, readtag, 0, out tagvalue, out tagtype, out tagindex,
-                                out tagsize, out tagindexbase, out tagdecimals, out tagtimestamp);
+                                out tagsize, out tagquality, out tagalrstatus, out tagtimestamp);
 
                             if (err != 0)
                             {
@@ -881,8 +880,7 @@ namespace WebPublisher
 
                         XmlDocument xDoc = new XmlDocument();
 
-                        string pathpr = FilePath.Replace("www/logon.htm", "");
-                        xDoc.Load(pathpr + "project.xml");
+                        xDoc.Load(FilePath.Replace("www/logon.htm", "") + "project.xml");
 
                         XmlElement? xRoot = xDoc.DocumentElement;
                         if (xRoot != null)
@@ -1064,8 +1062,8 @@ namespace WebPublisher
                             }
 
                             XmlNode? runtime = xRoot.SelectSingleNode("runtime");
-                            XmlNode? mximgenabled = runtime?.SelectSingleNode("secenabled");
-                            string secenabled = mximgenabled.InnerText;
+                            XmlNode? secenablednode = runtime?.SelectSingleNode("secenabled");
+                            string secenabled = secenablednode.InnerText;
 
                             XmlNodeList? useraccsnodelist = runtime?.SelectNodes("user");
 
@@ -1681,9 +1679,7 @@ namespace WebPublisher
             urlquery = urlquery.Replace("%D0%AF", "Я");
 
 
-            string urlqueryrtn = urlquery.Replace("%25", "%");
-
-            return urlqueryrtn;
+            return urlquery.Replace("%25", "%");
             
         }
 
@@ -1699,15 +1695,15 @@ namespace WebPublisher
                 throw new ArgumentNullException("password");
             }
             byte[] salt;
-            byte[] buffer2;
+            byte[] subkey;
             using (var bytes = new Rfc2898DeriveBytes(password, 16, 1000))
             {
                 salt = bytes.Salt;
-                buffer2 = bytes.GetBytes(32);
+                subkey = bytes.GetBytes(32);
             }
             var dst = new byte[49];
             System.Buffer.BlockCopy(salt, 0, dst, 1, 16);
-            System.Buffer.BlockCopy(buffer2, 0, dst, 17, 32);
+            System.Buffer.BlockCopy(subkey, 0, dst, 17, 32);
             return Convert.ToBase64String(dst);
         }
 
@@ -1724,22 +1720,22 @@ namespace WebPublisher
                 throw new ArgumentNullException("password");
             }
 
-            byte[] buffer4;
+            byte[] generatedSubkey;
             byte[] src = Convert.FromBase64String(hashedPassword);
 
             if ((src.Length != 49) || (src[0] != 0x00))
             {
                 return false;
             }
-            byte[] dst = new byte[16];
-            System.Buffer.BlockCopy(src, 1, dst, 0, 0x10);
-            byte[] buffer3 = new byte[32];
-            System.Buffer.BlockCopy(src, 0x11, buffer3, 0, 0x20);
-            using (var bytes = new Rfc2898DeriveBytes(password, dst, 1000))
+            byte[] salt = new byte[16];
+            System.Buffer.BlockCopy(src, 1, salt, 0, 0x10);
+            byte[] storedSubkey = new byte[32];
+            System.Buffer.BlockCopy(src, 0x11, storedSubkey, 0, 0x20);
+            using (var bytes = new Rfc2898DeriveBytes(password, salt, 1000))
             {
-                buffer4 = bytes.GetBytes(0x20);
+                generatedSubkey = bytes.GetBytes(0x20);
             }
-            return buffer3.SequenceEqual(buffer4);
+            return storedSubkey.SequenceEqual(generatedSubkey);
         }
 
     }
