@@ -14,19 +14,19 @@ namespace TaskTimer
         public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, XmlDocument Parameters)
         {
             int Error = 0;
-            object Exec;
-            string Buildmask;
-            int buildAddr;
-            int buildType;
-            int buildLen;
-            DateTime lastread;
+            object value;
+            string type;
+            int size;
+            int quality;
+            int alrstatus;
+            DateTime timestamp;
 
             // Keeps the tag index in complTagi so every later counter write goes by index rather
             // than by name.
-            TagBuffer.ReadTag(out Error, ComplTagName, 0, out Exec, out Buildmask, out complTagi, out buildAddr, out buildType, out buildLen, out lastread);
+            TagBuffer.ReadTag(out Error, ComplTagName, 0, out value, out type, out complTagi, out size, out quality, out alrstatus, out timestamp);
             if (Error == 0)
             {
-                compl = (int)Exec;
+                compl = (int)value;
             }
             XmlElement root = Parameters.DocumentElement;
             if (root != null)
