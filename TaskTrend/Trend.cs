@@ -52,14 +52,14 @@ namespace TaskTrend
             //получить начальное состояние
             object value = default;
             string vType = default;
+            int iSize = default;
             int iQual = default;
-            int itimestamp = default;
-            int intstamp = default;
+            int iAlrStatus = default;
             DateTime Timestamp = default;
-            TagBuffer.ReadTag(out err, ExecTagName, 0, out value, out vType, out execTagi, out iQual, out itimestamp, out intstamp, out Timestamp);
+            TagBuffer.ReadTag(out err, ExecTagName, 0, out value, out vType, out execTagi, out iSize, out iQual, out iAlrStatus, out Timestamp);
             if (err == 0) exec = (int)value;
             else TaskError = err;
-            TagBuffer.ReadTag(out err, ComplTagName, 0, out value, out vType, out complTagi, out iQual, out itimestamp, out intstamp, out Timestamp);
+            TagBuffer.ReadTag(out err, ComplTagName, 0, out value, out vType, out complTagi, out iSize, out iQual, out iAlrStatus, out Timestamp);
             if (err == 0) compl = (int)value;
             else TaskError = err;
 
