@@ -131,19 +131,19 @@ namespace TaskAlarm  //Класс сигнализаций
         {
             object RetValue = new object();
             DateTime RetTimestamp = new DateTime();
-            string RetQuality = "";
-            int q = 0;
-            int h = 0;
-            int d = 0;
+            string RetType = "";
+            int RetSize = 0;
+            int RetQuality = 0;
+            int RetAlrStatus = 0;
 
             // The exec and compl tags are looked up by name here, and only their buffer indices
             // execTagi and complTagi are kept. Exec then reads and writes them by index. The
             // starting exec value is stored so that the first scan waits for the tag to change.
-            TagBuffer.ReadTag(out err, ExecTagName, 0, out RetValue, out RetQuality, out execTagi, out q, out h, out d, out RetTimestamp);
+            TagBuffer.ReadTag(out err, ExecTagName, 0, out RetValue, out RetType, out execTagi, out RetSize, out RetQuality, out RetAlrStatus, out RetTimestamp);
             if (err == 0) exec = (int)RetValue;
             else TaskError = err;
 
-            TagBuffer.ReadTag(out err, ComplTagName, 0, out RetValue, out RetQuality, out complTagi, out q, out h, out d, out RetTimestamp);
+            TagBuffer.ReadTag(out err, ComplTagName, 0, out RetValue, out RetType, out complTagi, out RetSize, out RetQuality, out RetAlrStatus, out RetTimestamp);
             if (err == 0) compl = (int)RetValue;
             else TaskError = err;
 
