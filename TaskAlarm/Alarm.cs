@@ -673,16 +673,16 @@ namespace TaskAlarm  //Класс сигнализаций
             int newstatus = 0;
             object ExecTagValue = new object();
 
-            string iTimestamp = "";
+            string iType = "";
             object iValue = new object();
             double paramlimit;
             string abc;
             string LastEvent;
             int paramindex;
+            int iSize = 0;
             int iQuality = 0;
-            int iAux = 0;
             int iCommand = 0;
-            DateTime iTimestamp2 = new DateTime();
+            DateTime iTimestamp = new DateTime();
 
             while (true)
             {
@@ -752,7 +752,7 @@ namespace TaskAlarm  //Класс сигнализаций
                         // 0x01, 0x02, 0x04, 0x08 and 0x10. Because the latch lives in the tag
                         // itself, the alarm state lives in the tag buffer rather than in this
                         // task.
-                        TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iTimestamp, out iTagi, out iQuality, out iAux, out iCommand, out iTimestamp2);
+                        TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iType, out iTagi, out iSize, out iQuality, out iCommand, out iTimestamp);
                         if (err != 0) continue;
 
                         if (TagList[j].TAGLIMITINDEXTAG != "")
