@@ -681,7 +681,7 @@ namespace TaskAlarm  //Класс сигнализаций
             int paramindex;
             int iSize = 0;
             int iQuality = 0;
-            int iCommand = 0;
+            int iAlrStatus = 0;
             DateTime iTimestamp = new DateTime();
 
             while (true)
@@ -748,11 +748,11 @@ namespace TaskAlarm  //Класс сигнализаций
                         {
                             TagIndex = TagList[j].INDEX;
                         }
-                        // The tag's command word iCommand holds the latch bits, one per condition:
+                        // The tag's alarm status word iAlrStatus holds the latch bits, one per condition:
                         // 0x01, 0x02, 0x04, 0x08 and 0x10. Because the latch lives in the tag
                         // itself, the alarm state lives in the tag buffer rather than in this
                         // task.
-                        TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iType, out iTagi, out iSize, out iQuality, out iCommand, out iTimestamp);
+                        TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iType, out iTagi, out iSize, out iQuality, out iAlrStatus, out iTimestamp);
                         if (err != 0) continue;
 
                         if (TagList[j].TAGLIMITINDEXTAG != "")
@@ -797,22 +797,22 @@ namespace TaskAlarm  //Класс сигнализаций
                                     TotalAlr++;
                                     // The bit is set only when it was clear, so a standing alarm
                                     // raises one event and not one every scan.
-                                    if ((iCommand & 0x01) != 0x01)
+                                    if ((iAlrStatus & 0x01) != 0x01)
                                     {
-                                        newstatus = iCommand | 0x01;
+                                        newstatus = iAlrStatus | 0x01;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x01) == 0x01)
+                                    if (((iAlrStatus) & 0x01) == 0x01)
                                     {
                                         if (Convert.ToDouble(iValue) >= paramlimit + TagList[j].HYSTERESIS)
                                         {
                                             // The mask clears bit 0 and keeps the other bits.
                                             // Because it is a 16-bit mask, it also drops any bits
-                                            // above 0xFFFF in iCommand.
-                                            newstatus = iCommand & 0xFFFE;
+                                            // above 0xFFFF in iAlrStatus.
+                                            newstatus = iAlrStatus & 0xFFFE;
                                             alrev--;
                                         }
                                     }
@@ -826,19 +826,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) <= paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x02) != 0x02)
+                                    if ((iAlrStatus & 0x02) != 0x02)
                                     {
-                                        newstatus = iCommand | 0x02;
+                                        newstatus = iAlrStatus | 0x02;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x02) == 0x02)
+                                    if (((iAlrStatus) & 0x02) == 0x02)
                                     {
                                         if (Convert.ToDouble(iValue) > paramlimit + TagList[j].HYSTERESIS)
                                         {
-                                            newstatus = iCommand & 0xFFFD;
+                                            newstatus = iAlrStatus & 0xFFFD;
                                             alrev--;
                                         }
                                     }
@@ -852,19 +852,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) >= paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x04) != 0x04)
+                                    if ((iAlrStatus & 0x04) != 0x04)
                                     {
-                                        newstatus = iCommand | 0x04;
+                                        newstatus = iAlrStatus | 0x04;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x04) == 0x04)
+                                    if (((iAlrStatus) & 0x04) == 0x04)
                                     {
                                         if (Convert.ToDouble(iValue) < paramlimit - TagList[j].HYSTERESIS)
                                         {
-                                            newstatus = iCommand & 0xFFFB;
+                                            newstatus = iAlrStatus & 0xFFFB;
                                             alrev--;
                                         }
                                     }
@@ -877,19 +877,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) > paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x08) != 0x08)
+                                    if ((iAlrStatus & 0x08) != 0x08)
                                     {
-                                        newstatus = iCommand | 0x08;
+                                        newstatus = iAlrStatus | 0x08;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x08) == 0x08)
+                                    if (((iAlrStatus) & 0x08) == 0x08)
                                     {
                                         if (Convert.ToDouble(iValue) <= paramlimit - TagList[j].HYSTERESIS)
                                         {
-                                            newstatus = iCommand & 0xFFF7;
+                                            newstatus = iAlrStatus & 0xFFF7;
                                             alrev--;
                                         }
                                     }
@@ -903,19 +903,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) == paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x10) != 0x10)
+                                    if ((iAlrStatus & 0x10) != 0x10)
                                     {
-                                        newstatus = iCommand | 0x10;
+                                        newstatus = iAlrStatus | 0x10;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x10) == 0x10)
+                                    if (((iAlrStatus) & 0x10) == 0x10)
                                     {
                                         if ((Convert.ToDouble(iValue) > paramlimit + TagList[j].HYSTERESIS) || ((Convert.ToDouble(iValue) < paramlimit - TagList[j].HYSTERESIS)))
                                         {
-                                            newstatus = iCommand & 0xFFEF;
+                                            newstatus = iAlrStatus & 0xFFEF;
                                             alrev--;
                                         }
                                     }
