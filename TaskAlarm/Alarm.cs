@@ -676,7 +676,7 @@ namespace TaskAlarm  //Класс сигнализаций
             string iType = "";
             object iValue = new object();
             double paramlimit;
-            string abc;
+            string alrtext;
             string LastEvent;
             int paramindex;
             int iSize = 0;
@@ -932,7 +932,7 @@ namespace TaskAlarm  //Класс сигнализаций
                             // The latch bits are written back with the tag's value. The -1
                             // argument is passed through to WriteTagI as it stands.
                             TagBuffer.WriteTagI(out err, iTagi, iValue, -1, newstatus);
-                            abc = "";
+                            alrtext = "";
                             // Prefix is read again at each event so the notice carries the current
                             // prefix. If the read fails, the last prefix stays in use, or the
                             // literal one from the XML.
@@ -957,18 +957,18 @@ namespace TaskAlarm  //Класс сигнализаций
                             
                             if (alrev > 0) //авария
                             {
-                                abc = TagList[j].ACTIVETXT;
+                                alrtext = TagList[j].ACTIVETXT;
                                 // The alarm is shown only when it has active text. An empty
                                 // activetext suppresses display and every notice for this entry,
-                                // since each later step checks abc.
-                                if ((ShowAlr != 0) && (abc != ""))
+                                // since each later step checks alrtext.
+                                if ((ShowAlr != 0) && (alrtext != ""))
                                 {
-                                    TagBuffer.AddAlr(TagList[j].ID + "." + TagIndex.ToString(), TagList[j].NAME, iValue, newstatus, 4, Prefix, abc, TagList[j].SUFF1, TagList[j].SUFF2);
+                                    TagBuffer.AddAlr(TagList[j].ID + "." + TagIndex.ToString(), TagList[j].NAME, iValue, newstatus, 4, Prefix, alrtext, TagList[j].SUFF1, TagList[j].SUFF2);
                                 }
                             }
                             else //сброс аварии или квитирование
                             {
-                                abc = TagList[j].NORMTXT;
+                                alrtext = TagList[j].NORMTXT;
                                 // Removal runs even when normtext is empty, so a shown alarm is
                                 // always taken down on clear.
                                 if (ShowAlr != 0)
@@ -980,12 +980,12 @@ namespace TaskAlarm  //Класс сигнализаций
                                 }
                             }
 
-                            if ((SaveAlr != 0) && (abc != ""))
+                            if ((SaveAlr != 0) && (alrtext != ""))
                             {
-                                Storage.SaveAlarm(TagList[j].ID + "." + TagIndex.ToString(), DateTime.Now, TagList[j].NAME, iValue, Prefix, abc, TagList[j].SUFF1, TagList[j].SUFF2, newstatus);
+                                Storage.SaveAlarm(TagList[j].ID + "." + TagIndex.ToString(), DateTime.Now, TagList[j].NAME, iValue, Prefix, alrtext, TagList[j].SUFF1, TagList[j].SUFF2, newstatus);
                             }
 
-                            if ((TlgEn != 0) && (abc != ""))   //если разрешена телеграмм отправка
+                            if ((TlgEn != 0) && (alrtext != ""))   //если разрешена телеграмм отправка
                             {
                                 // Chat ID and recipient lists follow the same rule: when a
                                 // "$tag[$idx]" form is used, the index tag is read first, then the
@@ -1009,10 +1009,10 @@ namespace TaskAlarm  //Класс сигнализаций
                                         TlgChat = Convert.ToString(value1);
                                     }
                                 }
-                                TLG.sendmessage(TlgChat, DateTime.Now.ToString() + " " + Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                TLG.sendmessage(TlgChat, DateTime.Now.ToString() + " " + Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
-                            if ((MaxEn != 0) && (abc != ""))   //если разрешена max отправка
+                            if ((MaxEn != 0) && (alrtext != ""))   //если разрешена max отправка
                             {
                                 if (MaxChatTagIndexTag != "")
                                 {
@@ -1032,10 +1032,10 @@ namespace TaskAlarm  //Класс сигнализаций
                                         MaxChat = Convert.ToString(value1);
                                     }
                                 }
-                                MaxB.sendmessage(MaxChat, DateTime.Now.ToString() + " " + Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                MaxB.sendmessage(MaxChat, DateTime.Now.ToString() + " " + Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
-                            if ((EmailEn != 0) && (abc != "")) //если разрешена email отправка
+                            if ((EmailEn != 0) && (alrtext != "")) //если разрешена email отправка
                             {
                                 if (EmailAddrTagIndexTag != "")
                                 {
@@ -1055,10 +1055,10 @@ namespace TaskAlarm  //Класс сигнализаций
                                         EmailAddr = Convert.ToString(value1);
                                     }
                                 }
-                                Email.sendmessage(EmailAddr, Prefix, DateTime.Now.ToString() + " " + Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                Email.sendmessage(EmailAddr, Prefix, DateTime.Now.ToString() + " " + Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
-                            if ((SMSEn != 0) && (abc != "")) //если разрешена SMS отправка
+                            if ((SMSEn != 0) && (alrtext != "")) //если разрешена SMS отправка
                             {
                                 if (SMSPhonesTagIndexTag != "")
                                 {
@@ -1080,7 +1080,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 }
                                 // The SMS text has no timestamp, unlike the other channels, which
                                 // keeps the message shorter.
-                                SMS.sendmessage(SMSPhones, Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                SMS.sendmessage(SMSPhones, Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
                             if (LastEventTagName != "") //последнее событие в строковую переменную
@@ -1089,7 +1089,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 // timestamp goes only at the start of the first line.
                                 if (LastEvent != "") LastEvent += "\n";
                                 else LastEvent = DateTime.Now.ToString() + " ";
-                                LastEvent += Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2;
+                                LastEvent += Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2;
                             }
 
                         }
