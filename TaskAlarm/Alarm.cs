@@ -131,19 +131,19 @@ namespace TaskAlarm  //Класс сигнализаций
         {
             object RetValue = new object();
             DateTime RetTimestamp = new DateTime();
-            string RetQuality = "";
-            int q = 0;
-            int h = 0;
-            int d = 0;
+            string RetType = "";
+            int RetSize = 0;
+            int RetQuality = 0;
+            int RetAlrStatus = 0;
 
             // The exec and compl tags are looked up by name here, and only their buffer indices
             // execTagi and complTagi are kept. Exec then reads and writes them by index. The
             // starting exec value is stored so that the first scan waits for the tag to change.
-            TagBuffer.ReadTag(out err, ExecTagName, 0, out RetValue, out RetQuality, out execTagi, out q, out h, out d, out RetTimestamp);
+            TagBuffer.ReadTag(out err, ExecTagName, 0, out RetValue, out RetType, out execTagi, out RetSize, out RetQuality, out RetAlrStatus, out RetTimestamp);
             if (err == 0) exec = (int)RetValue;
             else TaskError = err;
 
-            TagBuffer.ReadTag(out err, ComplTagName, 0, out RetValue, out RetQuality, out complTagi, out q, out h, out d, out RetTimestamp);
+            TagBuffer.ReadTag(out err, ComplTagName, 0, out RetValue, out RetType, out complTagi, out RetSize, out RetQuality, out RetAlrStatus, out RetTimestamp);
             if (err == 0) compl = (int)RetValue;
             else TaskError = err;
 
@@ -673,16 +673,16 @@ namespace TaskAlarm  //Класс сигнализаций
             int newstatus = 0;
             object ExecTagValue = new object();
 
-            string iTimestamp = "";
+            string iType = "";
             object iValue = new object();
             double paramlimit;
-            string abc;
+            string alrtext;
             string LastEvent;
             int paramindex;
+            int iSize = 0;
             int iQuality = 0;
-            int iAux = 0;
-            int iCommand = 0;
-            DateTime iTimestamp2 = new DateTime();
+            int iAlrStatus = 0;
+            DateTime iTimestamp = new DateTime();
 
             while (true)
             {
@@ -748,11 +748,11 @@ namespace TaskAlarm  //Класс сигнализаций
                         {
                             TagIndex = TagList[j].INDEX;
                         }
-                        // The tag's command word iCommand holds the latch bits, one per condition:
+                        // The tag's alarm status word iAlrStatus holds the latch bits, one per condition:
                         // 0x01, 0x02, 0x04, 0x08 and 0x10. Because the latch lives in the tag
                         // itself, the alarm state lives in the tag buffer rather than in this
                         // task.
-                        TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iTimestamp, out iTagi, out iQuality, out iAux, out iCommand, out iTimestamp2);
+                        TagBuffer.ReadTag(out err, TagList[j].NAME, TagIndex, out iValue, out iType, out iTagi, out iSize, out iQuality, out iAlrStatus, out iTimestamp);
                         if (err != 0) continue;
 
                         if (TagList[j].TAGLIMITINDEXTAG != "")
@@ -797,22 +797,22 @@ namespace TaskAlarm  //Класс сигнализаций
                                     TotalAlr++;
                                     // The bit is set only when it was clear, so a standing alarm
                                     // raises one event and not one every scan.
-                                    if ((iCommand & 0x01) != 0x01)
+                                    if ((iAlrStatus & 0x01) != 0x01)
                                     {
-                                        newstatus = iCommand | 0x01;
+                                        newstatus = iAlrStatus | 0x01;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x01) == 0x01)
+                                    if (((iAlrStatus) & 0x01) == 0x01)
                                     {
                                         if (Convert.ToDouble(iValue) >= paramlimit + TagList[j].HYSTERESIS)
                                         {
                                             // The mask clears bit 0 and keeps the other bits.
                                             // Because it is a 16-bit mask, it also drops any bits
-                                            // above 0xFFFF in iCommand.
-                                            newstatus = iCommand & 0xFFFE;
+                                            // above 0xFFFF in iAlrStatus.
+                                            newstatus = iAlrStatus & 0xFFFE;
                                             alrev--;
                                         }
                                     }
@@ -826,19 +826,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) <= paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x02) != 0x02)
+                                    if ((iAlrStatus & 0x02) != 0x02)
                                     {
-                                        newstatus = iCommand | 0x02;
+                                        newstatus = iAlrStatus | 0x02;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x02) == 0x02)
+                                    if (((iAlrStatus) & 0x02) == 0x02)
                                     {
                                         if (Convert.ToDouble(iValue) > paramlimit + TagList[j].HYSTERESIS)
                                         {
-                                            newstatus = iCommand & 0xFFFD;
+                                            newstatus = iAlrStatus & 0xFFFD;
                                             alrev--;
                                         }
                                     }
@@ -852,19 +852,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) >= paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x04) != 0x04)
+                                    if ((iAlrStatus & 0x04) != 0x04)
                                     {
-                                        newstatus = iCommand | 0x04;
+                                        newstatus = iAlrStatus | 0x04;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x04) == 0x04)
+                                    if (((iAlrStatus) & 0x04) == 0x04)
                                     {
                                         if (Convert.ToDouble(iValue) < paramlimit - TagList[j].HYSTERESIS)
                                         {
-                                            newstatus = iCommand & 0xFFFB;
+                                            newstatus = iAlrStatus & 0xFFFB;
                                             alrev--;
                                         }
                                     }
@@ -877,19 +877,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) > paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x08) != 0x08)
+                                    if ((iAlrStatus & 0x08) != 0x08)
                                     {
-                                        newstatus = iCommand | 0x08;
+                                        newstatus = iAlrStatus | 0x08;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x08) == 0x08)
+                                    if (((iAlrStatus) & 0x08) == 0x08)
                                     {
                                         if (Convert.ToDouble(iValue) <= paramlimit - TagList[j].HYSTERESIS)
                                         {
-                                            newstatus = iCommand & 0xFFF7;
+                                            newstatus = iAlrStatus & 0xFFF7;
                                             alrev--;
                                         }
                                     }
@@ -903,19 +903,19 @@ namespace TaskAlarm  //Класс сигнализаций
                                 if (Convert.ToDouble(iValue) == paramlimit)
                                 {
                                     TotalAlr++;
-                                    if ((iCommand & 0x10) != 0x10)
+                                    if ((iAlrStatus & 0x10) != 0x10)
                                     {
-                                        newstatus = iCommand | 0x10;
+                                        newstatus = iAlrStatus | 0x10;
                                         alrev++;
                                     }
                                 }
                                 else
                                 {
-                                    if (((iCommand) & 0x10) == 0x10)
+                                    if (((iAlrStatus) & 0x10) == 0x10)
                                     {
                                         if ((Convert.ToDouble(iValue) > paramlimit + TagList[j].HYSTERESIS) || ((Convert.ToDouble(iValue) < paramlimit - TagList[j].HYSTERESIS)))
                                         {
-                                            newstatus = iCommand & 0xFFEF;
+                                            newstatus = iAlrStatus & 0xFFEF;
                                             alrev--;
                                         }
                                     }
@@ -932,7 +932,7 @@ namespace TaskAlarm  //Класс сигнализаций
                             // The latch bits are written back with the tag's value. The -1
                             // argument is passed through to WriteTagI as it stands.
                             TagBuffer.WriteTagI(out err, iTagi, iValue, -1, newstatus);
-                            abc = "";
+                            alrtext = "";
                             // Prefix is read again at each event so the notice carries the current
                             // prefix. If the read fails, the last prefix stays in use, or the
                             // literal one from the XML.
@@ -957,18 +957,18 @@ namespace TaskAlarm  //Класс сигнализаций
                             
                             if (alrev > 0) //авария
                             {
-                                abc = TagList[j].ACTIVETXT;
+                                alrtext = TagList[j].ACTIVETXT;
                                 // The alarm is shown only when it has active text. An empty
                                 // activetext suppresses display and every notice for this entry,
-                                // since each later step checks abc.
-                                if ((ShowAlr != 0) && (abc != ""))
+                                // since each later step checks alrtext.
+                                if ((ShowAlr != 0) && (alrtext != ""))
                                 {
-                                    TagBuffer.AddAlr(TagList[j].ID + "." + TagIndex.ToString(), TagList[j].NAME, iValue, newstatus, 4, Prefix, abc, TagList[j].SUFF1, TagList[j].SUFF2);
+                                    TagBuffer.AddAlr(TagList[j].ID + "." + TagIndex.ToString(), TagList[j].NAME, iValue, newstatus, 4, Prefix, alrtext, TagList[j].SUFF1, TagList[j].SUFF2);
                                 }
                             }
                             else //сброс аварии или квитирование
                             {
-                                abc = TagList[j].NORMTXT;
+                                alrtext = TagList[j].NORMTXT;
                                 // Removal runs even when normtext is empty, so a shown alarm is
                                 // always taken down on clear.
                                 if (ShowAlr != 0)
@@ -980,12 +980,12 @@ namespace TaskAlarm  //Класс сигнализаций
                                 }
                             }
 
-                            if ((SaveAlr != 0) && (abc != ""))
+                            if ((SaveAlr != 0) && (alrtext != ""))
                             {
-                                Storage.SaveAlarm(TagList[j].ID + "." + TagIndex.ToString(), DateTime.Now, TagList[j].NAME, iValue, Prefix, abc, TagList[j].SUFF1, TagList[j].SUFF2, newstatus);
+                                Storage.SaveAlarm(TagList[j].ID + "." + TagIndex.ToString(), DateTime.Now, TagList[j].NAME, iValue, Prefix, alrtext, TagList[j].SUFF1, TagList[j].SUFF2, newstatus);
                             }
 
-                            if ((TlgEn != 0) && (abc != ""))   //если разрешена телеграмм отправка
+                            if ((TlgEn != 0) && (alrtext != ""))   //если разрешена телеграмм отправка
                             {
                                 // Chat ID and recipient lists follow the same rule: when a
                                 // "$tag[$idx]" form is used, the index tag is read first, then the
@@ -1009,10 +1009,10 @@ namespace TaskAlarm  //Класс сигнализаций
                                         TlgChat = Convert.ToString(value1);
                                     }
                                 }
-                                TLG.sendmessage(TlgChat, DateTime.Now.ToString() + " " + Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                TLG.sendmessage(TlgChat, DateTime.Now.ToString() + " " + Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
-                            if ((MaxEn != 0) && (abc != ""))   //если разрешена max отправка
+                            if ((MaxEn != 0) && (alrtext != ""))   //если разрешена max отправка
                             {
                                 if (MaxChatTagIndexTag != "")
                                 {
@@ -1032,10 +1032,10 @@ namespace TaskAlarm  //Класс сигнализаций
                                         MaxChat = Convert.ToString(value1);
                                     }
                                 }
-                                MaxB.sendmessage(MaxChat, DateTime.Now.ToString() + " " + Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                MaxB.sendmessage(MaxChat, DateTime.Now.ToString() + " " + Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
-                            if ((EmailEn != 0) && (abc != "")) //если разрешена email отправка
+                            if ((EmailEn != 0) && (alrtext != "")) //если разрешена email отправка
                             {
                                 if (EmailAddrTagIndexTag != "")
                                 {
@@ -1055,10 +1055,10 @@ namespace TaskAlarm  //Класс сигнализаций
                                         EmailAddr = Convert.ToString(value1);
                                     }
                                 }
-                                Email.sendmessage(EmailAddr, Prefix, DateTime.Now.ToString() + " " + Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                Email.sendmessage(EmailAddr, Prefix, DateTime.Now.ToString() + " " + Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
-                            if ((SMSEn != 0) && (abc != "")) //если разрешена SMS отправка
+                            if ((SMSEn != 0) && (alrtext != "")) //если разрешена SMS отправка
                             {
                                 if (SMSPhonesTagIndexTag != "")
                                 {
@@ -1080,7 +1080,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 }
                                 // The SMS text has no timestamp, unlike the other channels, which
                                 // keeps the message shorter.
-                                SMS.sendmessage(SMSPhones, Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
+                                SMS.sendmessage(SMSPhones, Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2);
                             }
 
                             if (LastEventTagName != "") //последнее событие в строковую переменную
@@ -1089,7 +1089,7 @@ namespace TaskAlarm  //Класс сигнализаций
                                 // timestamp goes only at the start of the first line.
                                 if (LastEvent != "") LastEvent += "\n";
                                 else LastEvent = DateTime.Now.ToString() + " ";
-                                LastEvent += Prefix + " " + abc + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2;
+                                LastEvent += Prefix + " " + alrtext + " " + TagList[j].SUFF1 + " " + TagList[j].SUFF2;
                             }
 
                         }
