@@ -90,15 +90,15 @@ namespace TaskMessage
         {   // Параметлы задачи
 
             errtag = ErrorTagName;
-            object o; string tn; int ti, tr, tg, tf;
+            object o; string type; int size, quality, alrstatus;
             DateTime dt;
             // The slot index returned here is kept in execTagi, and Exec polls by that index
             // instead of by name. If this read fails, execTagi keeps its default of zero.
-            TagBuffer.ReadTag(out err, ExecTagName, 0, out o, out tn, out execTagi, out ti, out tr, out tg, out dt);
+            TagBuffer.ReadTag(out err, ExecTagName, 0, out o, out type, out execTagi, out size, out quality, out alrstatus, out dt);
             // The starting exec value is the baseline for change detection. If this read fails,
             // the baseline stays zero and a nonzero exec value triggers a run at once.
             if (err == 0) exec = (int)o; else TaskError = err;
-            TagBuffer.ReadTag(out err, ComplTagName, 0, out o, out tn, out complTagi, out ti, out tr, out tg, out dt);
+            TagBuffer.ReadTag(out err, ComplTagName, 0, out o, out type, out complTagi, out size, out quality, out alrstatus, out dt);
             if (err == 0) compl = (int)o; else TaskError = err;
             // XML parse
             XmlElement root = Parameters.DocumentElement;
