@@ -532,8 +532,7 @@ namespace TaskMessage
             // saving on later, SaveMessage runs without this step.
             if ((SaveMsg != 0) && (TaskError == 0))
             {
-                string[] scat = new string[1];
-                Storage.CheckStorage("Messages", scat, out err); //создать таблицу Messages
+                Storage.CheckStorage("Messages", new string[1], out err); //создать таблицу Messages
             }
             // On a configuration error the task writes the code and returns without polling, so
             // its exec tag is never answered.
