@@ -123,14 +123,14 @@ namespace TaskMessage
                     // index 3. Without brackets, index 0 is used.
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        ShowMsgTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        ShowMsgTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
                             // A non-numeric index such as "$A[x]" makes Convert.ToInt32 throw, and
                             // that throw escapes Init, because the parse has no error handling
                             // around it.
-                            ShowMsgTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                            ShowMsgTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                         // The flag is read once here to decide the Init checks. It is read again
@@ -156,11 +156,11 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        SaveMsgTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        SaveMsgTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            SaveMsgTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                            SaveMsgTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                         TagBuffer.ReadValue(out err, SaveMsgTagName, SaveMsgTagIndex, out ob);
@@ -181,11 +181,11 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        EmailEnTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        EmailEnTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            EmailEnTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                            EmailEnTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
                         }
                         TagBuffer.ReadValue(out err, EmailEnTagName, EmailEnTagIndex, out ob);
                         if (err == 0)
@@ -205,21 +205,21 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        EmailAddrTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        EmailAddrTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
                             // Address-like settings also allow the index itself to come from a
                             // tag, as in $Addr[$Idx]. Then only the index tag name is kept here.
                             // The current value of Idx is read at send time, from index 0 of that
                             // tag.
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                EmailAddrTagIndexTag = snm1[1].Replace("]", "");
+                                EmailAddrTagIndexTag = parts[1].Replace("]", "");
                                 EmailAddrTagIndexTag = EmailAddrTagIndexTag.Replace("$", "");
                             }
                             else
-                                EmailAddrTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                EmailAddrTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                     }
@@ -239,11 +239,11 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        TlgEnTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        TlgEnTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            TlgEnTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                            TlgEnTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                         TagBuffer.ReadValue(out err, TlgEnTagName, TlgEnTagIndex, out ob);
@@ -264,17 +264,17 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        TlgChatTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        TlgChatTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                TlgChatTagIndexTag = snm1[1].Replace("]", "");
+                                TlgChatTagIndexTag = parts[1].Replace("]", "");
                                 TlgChatTagIndexTag = TlgChatTagIndexTag.Replace("$", "");
                             }
                             else
-                                TlgChatTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                TlgChatTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                     }
@@ -292,11 +292,11 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        MaxEnTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        MaxEnTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            MaxEnTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                            MaxEnTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                         TagBuffer.ReadValue(out err, MaxEnTagName, MaxEnTagIndex, out ob);
@@ -317,17 +317,17 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        MaxChatTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        MaxChatTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                MaxChatTagIndexTag = snm1[1].Replace("]", "");
+                                MaxChatTagIndexTag = parts[1].Replace("]", "");
                                 MaxChatTagIndexTag = MaxChatTagIndexTag.Replace("$", "");
                             }
                             else
-                                MaxChatTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                MaxChatTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
                         }
                     }
                     else
@@ -344,11 +344,11 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        SMSEnTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        SMSEnTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            SMSEnTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                            SMSEnTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
                         }
                         TagBuffer.ReadValue(out err, SMSEnTagName, SMSEnTagIndex, out ob);
                         if (err == 0)
@@ -368,17 +368,17 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        SMSPhonesTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        SMSPhonesTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                SMSPhonesTagIndexTag = snm1[1].Replace("]", "");
+                                SMSPhonesTagIndexTag = parts[1].Replace("]", "");
                                 SMSPhonesTagIndexTag = SMSPhonesTagIndexTag.Replace("$", "");
                             }
                             else
-                                SMSPhonesTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                SMSPhonesTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
                         }
                     }
                     else
@@ -395,17 +395,17 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        MsgTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        MsgTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                MsgTagIndexTag = snm1[1].Replace("]", "");
+                                MsgTagIndexTag = parts[1].Replace("]", "");
                                 MsgTagIndexTag = MsgTagIndexTag.Replace("$", "");
                             }
                             else
-                                MsgTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                MsgTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
                         }
                         // The message text is read here so that Init holds a value. It is read
                         // again on every trigger.
@@ -427,17 +427,17 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        PrefixTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        PrefixTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                PrefixTagIndexTag = snm1[1].Replace("]", "");
+                                PrefixTagIndexTag = parts[1].Replace("]", "");
                                 PrefixTagIndexTag = PrefixTagIndexTag.Replace("$", "");
                             }
                             else
-                                PrefixTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                PrefixTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                     }
@@ -472,17 +472,17 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        MsgUserTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        MsgUserTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                MsgUserTagIndexTag = snm1[1].Replace("]", "");
+                                MsgUserTagIndexTag = parts[1].Replace("]", "");
                                 MsgUserTagIndexTag = MsgUserTagIndexTag.Replace("$", "");
                             }
                             else
-                                MsgUserTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                MsgUserTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                     }
@@ -500,17 +500,17 @@ namespace TaskMessage
                 {
                     if (node.InnerText.Contains('$'))
                     {
-                        string[] snm1 = node.InnerText.Split('[');
-                        MsgRecipientTagName = snm1[0].Replace("$", "");
-                        if (snm1.Length > 1)
+                        string[] parts = node.InnerText.Split('[');
+                        MsgRecipientTagName = parts[0].Replace("$", "");
+                        if (parts.Length > 1)
                         {
-                            if (snm1[1].Contains('$'))
+                            if (parts[1].Contains('$'))
                             {
-                                MsgRecipientTagIndexTag = snm1[1].Replace("]", "");
+                                MsgRecipientTagIndexTag = parts[1].Replace("]", "");
                                 MsgRecipientTagIndexTag = MsgRecipientTagIndexTag.Replace("$", "");
                             }
                             else
-                                MsgRecipientTagIndex = Convert.ToInt32(snm1[1].Replace("]", ""));
+                                MsgRecipientTagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 
                         }
                     }
