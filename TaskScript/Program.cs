@@ -192,24 +192,24 @@ namespace TaskScript
                         else
 
                         {
-                            Object meta;
-                            TagBuffer.ReadValueI(out err, TagList[i].INDEX, out meta);
+                            Object svalue;
+                            TagBuffer.ReadValueI(out err, TagList[i].INDEX, out svalue);
                             if (err != 0)
                             {
                                 Console.WriteLine("Tag ERROR " + err.ToString());
                             }
 
-                            if (meta.ToString().Contains(",") && TagList[i].TAGTYPE != "string")
+                            if (svalue.ToString().Contains(",") && TagList[i].TAGTYPE != "string")
                             {
-                                scrheader += "let " + TagList[i].NAME + "=" + meta.ToString().Replace(",", ".") + ";";
+                                scrheader += "let " + TagList[i].NAME + "=" + svalue.ToString().Replace(",", ".") + ";";
                             }
                             else if (TagList[i].TAGTYPE == "string")
                             {
-                                scrheader += "let " + TagList[i].NAME + "=" + JsString(meta.ToString()) + ";";
+                                scrheader += "let " + TagList[i].NAME + "=" + JsString(svalue.ToString()) + ";";
                             }
                             else
                             {
-                                scrheader += "let " + TagList[i].NAME + "=" + meta.ToString() + ";";
+                                scrheader += "let " + TagList[i].NAME + "=" + svalue.ToString() + ";";
                             }
                         }
                     }
