@@ -223,7 +223,7 @@ namespace TaskScript
                     int scripterr = 0;
                     try
                     {
-                        var res = engine.Execute(check).GetCompletionValue();
+                        engine.Execute(check).GetCompletionValue();
                     }
                     catch { scripterr = 1; }
                     TagBuffer.WriteValue(out err, errorTag, scripterr, 0);
