@@ -216,14 +216,14 @@ namespace TaskScript
 
                     // The header of let declarations comes first so every tag is bound before the
                     // script body reads it.
-                    var check = scrheader + scriptsrc;
+                    var script = scrheader + scriptsrc;
                     // The completion value is not used; results are taken from the tag variables
                     // after the run. A script that throws writes error 1 and no results; the
                     // next change of the trigger runs it again.
                     int scripterr = 0;
                     try
                     {
-                        engine.Execute(check).GetCompletionValue();
+                        engine.Execute(script).GetCompletionValue();
                     }
                     catch { scripterr = 1; }
                     TagBuffer.WriteValue(out err, errorTag, scripterr, 0);
