@@ -371,8 +371,7 @@ namespace EMailClient {
           if (MailClient != null) {
             try {
               using MailMessage mail = new MailMessage();
-              MailAddress fromad = new MailAddress(From);
-              mail.From = fromad;
+              mail.From = new MailAddress(From);
               mail.To.Add(addr);
               mail.Subject = subj;
               mail.Body = msg;
