@@ -192,38 +192,38 @@ namespace TaskScript
                         else
 
                         {
-                            Object meta;
-                            TagBuffer.ReadValueI(out err, TagList[i].INDEX, out meta);
+                            Object svalue;
+                            TagBuffer.ReadValueI(out err, TagList[i].INDEX, out svalue);
                             if (err != 0)
                             {
                                 Console.WriteLine("Tag ERROR " + err.ToString());
                             }
 
-                            if (meta.ToString().Contains(",") && TagList[i].TAGTYPE != "string")
+                            if (svalue.ToString().Contains(",") && TagList[i].TAGTYPE != "string")
                             {
-                                scrheader += "let " + TagList[i].NAME + "=" + meta.ToString().Replace(",", ".") + ";";
+                                scrheader += "let " + TagList[i].NAME + "=" + svalue.ToString().Replace(",", ".") + ";";
                             }
                             else if (TagList[i].TAGTYPE == "string")
                             {
-                                scrheader += "let " + TagList[i].NAME + "=" + JsString(meta.ToString()) + ";";
+                                scrheader += "let " + TagList[i].NAME + "=" + JsString(svalue.ToString()) + ";";
                             }
                             else
                             {
-                                scrheader += "let " + TagList[i].NAME + "=" + meta.ToString() + ";";
+                                scrheader += "let " + TagList[i].NAME + "=" + svalue.ToString() + ";";
                             }
                         }
                     }
 
                     // The header of let declarations comes first so every tag is bound before the
                     // script body reads it.
-                    var check = scrheader + scriptsrc;
+                    var script = scrheader + scriptsrc;
                     // The completion value is not used; results are taken from the tag variables
                     // after the run. A script that throws writes error 1 and no results; the
                     // next change of the trigger runs it again.
                     int scripterr = 0;
                     try
                     {
-                        var res = engine.Execute(check).GetCompletionValue();
+                        engine.Execute(script).GetCompletionValue();
                     }
                     catch { scripterr = 1; }
                     TagBuffer.WriteValue(out err, errorTag, scripterr, 0);
