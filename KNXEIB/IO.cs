@@ -66,18 +66,18 @@ namespace KNXEIB
             // Привязка тегов
 			object readValue = null;
 			string tagType = null;
-			int indexListi = 0;
-			int indexTYPEi = 0;
-			int indexValuei = 0;
-			DateTime tagCompilTime = new DateTime();
+			int size = 0;
+			int quality = 0;
+			int alrstatus = 0;
+			DateTime timestamp = new DateTime();
 
             // The starting exec value is kept, so only a later change of the exec tag triggers a
             // run.
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out readValue, out tagType, out execTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out readValue, out tagType, out execTagi, out size, out quality, out alrstatus, out timestamp);
             if (errorCode == 0) exec = Convert.ToInt32(readValue);
-			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out readValue, out tagType, out complTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
+			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out readValue, out tagType, out complTagi, out size, out quality, out alrstatus, out timestamp);
             if (errorCode == 0) compl = Convert.ToInt32(readValue);
-			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out readValue, out tagType, out errTagi, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
+			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out readValue, out tagType, out errTagi, out size, out quality, out alrstatus, out timestamp);
 
             Console.WriteLine("Init KNXEIB");
 
@@ -251,7 +251,7 @@ namespace KNXEIB
                     }
                     // Only entries whose tag exists in the buffer are kept. Others are skipped
                     // silently.
-                    TagBuffer.ReadTag(out errorCode, INname, INindex, out readValue, out tagType, out inputindex, out indexListi, out indexTYPEi, out indexValuei, out tagCompilTime);
+                    TagBuffer.ReadTag(out errorCode, INname, INindex, out readValue, out tagType, out inputindex, out size, out quality, out alrstatus, out timestamp);
                     if (errorCode == 0)
                     {
                         myTags newTag = new myTags
