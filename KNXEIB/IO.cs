@@ -277,13 +277,13 @@ namespace KNXEIB
             int val = 0;
             if (TaskError == 0)
             {
-                Console.WriteLine((string)TaskName + " готов");
+                Console.WriteLine(TaskName + " готов");
                 Exec();
             }
             else
             {
-                TagBuffer.WriteValue(out val, ErrorTagName, (object)(Int32)TaskError, 0);
-                Console.WriteLine((string)(TaskName+" ОШИБКА"+ TaskError.ToString()));
+                TagBuffer.WriteValue(out val, ErrorTagName, TaskError, 0);
+                Console.WriteLine(TaskName+" ОШИБКА"+ TaskError.ToString());
             }
         }
 
@@ -310,7 +310,7 @@ namespace KNXEIB
                 // then skips creating a bus.
                 if (usbDevice.Length == 0)
                 {
-                    Console.WriteLine((String)(TaskName + " NO USB DEVICES"));
+                    Console.WriteLine(TaskName + " NO USB DEVICES");
                     TaskError = 11;
                     connectorParameters = ConnectorParameters.FromConnectionString("Type=IpTunneling;HostAddress=" + IP + ";ProtocolType=Udp;IpPort=" + port.ToString());
                 }
@@ -337,7 +337,7 @@ namespace KNXEIB
                 catch (Exception)
                 {
                     TaskError = 12;
-                    Console.WriteLine((String)(TaskName + " NO KNX BUS"));
+                    Console.WriteLine(TaskName + " NO KNX BUS");
                 }
                 // Connect failures are not rethrown. The outcome is judged only by
                 // ConnectionState, and error 12 is overwritten by 0 or 13 here.
@@ -350,7 +350,7 @@ namespace KNXEIB
                 {
                     busConnected = false;
                     TaskError = 13;
-                    Console.WriteLine((String)(TaskName + " DISCONNECTED KNX BUS"));
+                    Console.WriteLine(TaskName + " DISCONNECTED KNX BUS");
                 }
                 bus.ConnectionStateChanged += BusOnConnectionStateChanged;
                 if (Command.ToLower().Contains("listen") || Command.ToLower().Contains("read"))
@@ -367,12 +367,12 @@ namespace KNXEIB
             //register events for new group messages and changed connection state
             bus.GroupMessageReceived += BusOnGroupMessageReceived;
             busReceiveOn = bus;
-            Console.WriteLine((String)(TaskName + " Listen..."));
+            Console.WriteLine(TaskName + " Listen...");
             return true;
         }
         void BusOnConnectionStateChanged(object sender, EventArgs e)
         {
-            Console.WriteLine((String)(TaskName + " Connection " + ((KnxBus)sender).ConnectionState.ToString()));
+            Console.WriteLine(TaskName + " Connection " + ((KnxBus)sender).ConnectionState.ToString());
             if (bus.ConnectionState == Knx.Falcon.BusConnectionState.Connected)
                 busConnected = true;
             else
@@ -431,7 +431,7 @@ namespace KNXEIB
                                 if (e.Value.Value.Length == 1)
                                 {
                                     if (e.Value.Value[0] > 127)
-                                        obj = (Int32)(e.Value.Value[0] - 256);
+                                        obj = e.Value.Value[0] - 256;
                                     else
                                         obj = e.Value.Value[0];
                                 }
@@ -639,21 +639,21 @@ namespace KNXEIB
             {
                 // Exponent bits sit at bits 3 to 6 of the high byte.
                 for (int i = 0; i < 4; i++)
-                    if (getbit(bytes[1], (Int32)(i + 3)))
+                    if (getbit(bytes[1], i + 3))
                         intExp |= 1 << i;
 
                 for (int i = 0; i < 8; i++)
-                    if (getbit(bytes[0], (Int32)i))
+                    if (getbit(bytes[0], i))
                         intMan |= (1 << i);
 
                 // Bits 0 to 2 of the high byte become mantissa bits 8 to 10.
                 for (int i = 8; i < 11; i++)
-                    if (getbit(bytes[1], (Int32)(i - 8)))
+                    if (getbit(bytes[1], i - 8))
                         intMan |= (1 << i);
 
                 // The top bit of the high byte is the sign, placed at mantissa bit 11 so the
                 // 12-bit value can be sign-corrected below.
-                if (getbit(bytes[1], (Int32)7))
+                if (getbit(bytes[1], 7))
                     intMan |= (1 << 11);
 
                 // Maps the 12-bit two's-complement mantissa to a signed int: 4095 becomes -1, 2048
@@ -664,7 +664,7 @@ namespace KNXEIB
 
                 // No scaling factor is applied to the result. For example, mantissa 100 with
                 // exponent 2 gives 400.
-                return (Double)intMan * Math.Pow(2, intExp);
+                return intMan * Math.Pow(2, intExp);
             }
             else
             {
@@ -772,7 +772,7 @@ namespace KNXEIB
                     // TaskError is cleared at the start of each run, so errors from the receive
                     // handler are lost unless a run reports them.
                     TaskError = 0;
-                    Console.WriteLine((String)(TaskName + " Exec - Connected=" + busConnected.ToString()));
+                    Console.WriteLine(TaskName + " Exec - Connected=" + busConnected.ToString());
                     if (!busConnected)
                         Connect();
                     if (Command.ToLower().Contains("listen") || Command.ToLower().Contains("read"))
@@ -937,7 +937,7 @@ namespace KNXEIB
                                         dt = 64;
                                         break;
                                     default:
-                                        objBytes = (Byte[])new Byte[0];
+                                        objBytes = new Byte[0];
                                         TaskError = 24;
                                         break;
                                 }
@@ -995,7 +995,7 @@ namespace KNXEIB
                     }
 
                     //Пишем выполнен
-                    Console.WriteLine((String)(TaskName + " выполнен "));
+                    Console.WriteLine(TaskName + " выполнен ");
                     if(TaskError != 0)
 						Console.Write($"с ошибкой {TaskError}");
 
