@@ -601,19 +601,19 @@ namespace KNXEIB
                         {
                             obj = obj.ToString();
                         }
-                        Int32 INdexIndex;
+                        Int32 tagIndex;
                         if (TagList[index].INDEXTAG != "")
                         {
                             Object tmp = null;
                             TagBuffer.ReadValue(out errorCode, TagList[index].INDEXTAG, 0, out tmp);
-                            INdexIndex = Convert.ToInt32(tmp);
+                            tagIndex = Convert.ToInt32(tmp);
                         }
                         else
                         {
-                            INdexIndex = TagList[index].INDEX;
+                            tagIndex = TagList[index].INDEX;
                         }
                         if (obj != null)
-                            TagBuffer.WriteValue(out errorCode, TagList[index].NAME, obj, INdexIndex);
+                            TagBuffer.WriteValue(out errorCode, TagList[index].NAME, obj, tagIndex);
                         compl++;
                     }
                     else
