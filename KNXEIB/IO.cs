@@ -316,8 +316,7 @@ namespace KNXEIB
                 }
                 else
                 {
-                    string ConnStr = usbDevice[0].ToConnectionString();
-                    connectorParameters = ConnectorParameters.FromConnectionString(ConnStr);
+                    connectorParameters = ConnectorParameters.FromConnectionString(usbDevice[0].ToConnectionString());
                 }
             }
             else
@@ -967,7 +966,7 @@ namespace KNXEIB
                                     if (dt <= 8)
                                         res = new GroupValue(objBytes[0], dt);
 
-                                    bool ret = bus.WriteGroupValue(GroupAddress.Parse(obj.DATAADDRESS), res, (MessagePriority)priority);
+                                    bus.WriteGroupValue(GroupAddress.Parse(obj.DATAADDRESS), res, (MessagePriority)priority);
                                 }
                                 catch
                                 {
@@ -985,7 +984,7 @@ namespace KNXEIB
                                 // Only sends a request. The values arrive later through
                                 // BusOnGroupMessageReceived, which increments compl once per
                                 // response.
-                                bool ret = bus.RequestGroupValue(GroupAddress.Parse(obj.DATAADDRESS), MessagePriority.High);
+                                bus.RequestGroupValue(GroupAddress.Parse(obj.DATAADDRESS), MessagePriority.High);
                             }
                             catch
                             {
