@@ -274,7 +274,7 @@ namespace KNXEIB
                 TaskError = 110; // Ошибка структуры файла
             }
             
-            int val = 0;
+            int writeErr = 0;
             if (TaskError == 0)
             {
                 Console.WriteLine(TaskName + " готов");
@@ -282,7 +282,7 @@ namespace KNXEIB
             }
             else
             {
-                TagBuffer.WriteValue(out val, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out writeErr, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName+" ОШИБКА"+ TaskError.ToString());
             }
         }
