@@ -29,17 +29,17 @@ namespace OPCUAClient
 		public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, XmlDocument Parameters)
 		{
 			//Инициализация тасктэга
-			object val = null, val2 = null, val3 = null;
-			string? str = null;
-			int d1 = 0, d2 = 0, d3 = 0;
-			DateTime dt = default;
-			TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out val, out str, out execTagi, out d1, out d2, out d3, out dt);
+			object execValue = null, complValue = null, errorTagValue = null;
+			string? tagType = null;
+			int size = 0, quality = 0, alrstatus = 0;
+			DateTime timestamp = default;
+			TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out execValue, out tagType, out execTagi, out size, out quality, out alrstatus, out timestamp);
 			if (errorCode == 0)
-				exec = Convert.ToInt32(val);
-			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out val2, out str, out complTagi, out d1, out d2, out d3, out dt);
+				exec = Convert.ToInt32(execValue);
+			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out complValue, out tagType, out complTagi, out size, out quality, out alrstatus, out timestamp);
 			if (errorCode == 0)
-				compl = Convert.ToInt32(val2);
-			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out val3, out str, out errTagi, out d1, out d2, out d3, out dt);
+				compl = Convert.ToInt32(complValue);
+			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out errorTagValue, out tagType, out errTagi, out size, out quality, out alrstatus, out timestamp);
 			//Task initialization
 			Console.WriteLine("Init OPC UA Client");
 			XmlElement? tasklist = Parameters.DocumentElement;
@@ -151,8 +151,8 @@ namespace OPCUAClient
 						if (!double.TryParse(Add.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add)) add = 0;
 					}
 					//add new record
-					TagBuffer.ReadTag(out _, TagName, TagIndex, out _, out str, out _, out _, out _, out _, out _);
-					myTags tag = new() { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = str }; TagList.Add(tag);
+					TagBuffer.ReadTag(out _, TagName, TagIndex, out _, out tagType, out _, out _, out _, out _, out _);
+					myTags tag = new() { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = tagType }; TagList.Add(tag);
 				}
 			}
 			else { errorCode = 101; }
