@@ -43,7 +43,7 @@ namespace OPCUAClient
 			//Task initialization
 			Console.WriteLine("Init OPC UA Client");
 			XmlElement? tasklist = Parameters.DocumentElement;
-			string u = "";
+			string serverAddress = "";
 			if (tasklist != null)
 			{
 				//Task name
@@ -57,18 +57,18 @@ namespace OPCUAClient
 				XmlNode? Server = tasklist.SelectSingleNode("server");
 				if (Server != null)
 				{
-					u = Server.InnerText;
-					if (u.Contains("$"))
+					serverAddress = Server.InnerText;
+					if (serverAddress.Contains("$"))
 					{
-						var Ut = u.Split('[');
-						UAServerTag = Ut[0].Replace("$", "");
-						if (Ut.Length > 1)
+						var parts = serverAddress.Split('[');
+						UAServerTag = parts[0].Replace("$", "");
+						if (parts.Length > 1)
 						{
-							UAServerTagindex = Convert.ToInt32(Ut[1].Replace("]", ""));
+							UAServerTagindex = Convert.ToInt32(parts[1].Replace("]", ""));
 						}
 					}
 					else
-						UAServer = u;
+						UAServer = serverAddress;
 				}
 				else { TaskError = 101; }
 				//Request timeout
@@ -117,18 +117,18 @@ namespace OPCUAClient
 					XmlNode? Tag = node.SelectSingleNode("tag");
 					if (Tag != null)
 					{
-						var Ut = Tag.InnerText.Split('[');
-						TagName = Ut[0].Replace("$", "");
+						var parts = Tag.InnerText.Split('[');
+						TagName = parts[0].Replace("$", "");
 						TagIndex = 0;
 						TagIndexTag = "";
-						if (Ut.Length>1)
+						if (parts.Length>1)
 						{ 
-							if (Ut[1].Contains("$")){
-								TagIndexTag=Ut[1].Replace("]", "");
+							if (parts[1].Contains("$")){
+								TagIndexTag=parts[1].Replace("]", "");
 								TagIndexTag=TagIndexTag.Replace("$", "");
 							}
 							else
-							TagIndex = Convert.ToInt32(Ut[1].Replace("]", ""));
+							TagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 						}
 					}
 					else { TaskError = 110; }
