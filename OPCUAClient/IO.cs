@@ -450,13 +450,13 @@ namespace OPCUAClient
 							index = TagList[i].INDEX;
 						}
 						//Значение
-						object V;
+						object value;
 						if (results[i].StatusCode.Code != 0 & enableerrorvalue)
-							V = errorvalue;	
+							value = errorvalue;	
 						else
-							V = Convert.ToDouble(results[i].Value) / TagList[i].DIV + TagList[i].ADD;
+							value = Convert.ToDouble(results[i].Value) / TagList[i].DIV + TagList[i].ADD;
 						//Запись буфера
-						TagBuffer.WriteValue(out err, TagList[i].NAME, V, index);
+						TagBuffer.WriteValue(out err, TagList[i].NAME, value, index);
 					}
 				}
 				return 0;
