@@ -437,7 +437,7 @@ namespace OPCUAClient
 				for (int i = 0; i < TagList.Count; i++)
 				{
 					//записываем прочитанное из сервера
-					if (results[i].Value != null || (results[i].StatusCode.Code != 0 & enableerrorvalue))
+					if (results[i].Value != null || (results[i].StatusCode.Code != StatusCodes.Good & enableerrorvalue))
 					{
 						if (TagList[i].INDEXTAG != "")
 						{
@@ -451,7 +451,7 @@ namespace OPCUAClient
 						}
 						//Значение
 						object value;
-						if (results[i].StatusCode.Code != 0 & enableerrorvalue)
+						if (results[i].StatusCode.Code != StatusCodes.Good & enableerrorvalue)
 							value = errorvalue;	
 						else
 							value = Convert.ToDouble(results[i].Value) / TagList[i].DIV + TagList[i].ADD;
