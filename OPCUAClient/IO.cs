@@ -152,7 +152,7 @@ namespace OPCUAClient
 					}
 					//add new record
 					TagBuffer.ReadTag(out _, TagName, TagIndex, out _, out tagType, out _, out _, out _, out _, out _);
-					myTags tag = new() { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = tagType }; TagList.Add(tag);
+					TagList.Add(new myTags { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = tagType });
 				}
 			}
 			else { errorCode = 101; }
@@ -385,7 +385,7 @@ namespace OPCUAClient
 				}
 				if (Err == 0)
 				{
-					ResponseHeader responseHeader = session.Write(
+					session.Write(
 				null,
 				nodesToWrite,
 				out StatusCodeCollection results,
@@ -427,7 +427,7 @@ namespace OPCUAClient
 					nodesToRead.Add(nodeToRead);
 				}
 				// Вычитывание параметров 
-				ResponseHeader responseHeader = session.Read(
+				session.Read(
 					null,
 					0d,
 					TimestampsToReturn.Both,
