@@ -29,21 +29,21 @@ namespace OPCUAClient
 		public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, XmlDocument Parameters)
 		{
 			//Инициализация тасктэга
-			object val = null, val2 = null, val3 = null;
-			string? str = null;
-			int d1 = 0, d2 = 0, d3 = 0;
-			DateTime dt = default;
-			TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out val, out str, out execTagi, out d1, out d2, out d3, out dt);
+			object execValue = null, complValue = null, errorTagValue = null;
+			string? tagType = null;
+			int size = 0, quality = 0, alrstatus = 0;
+			DateTime timestamp = default;
+			TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out execValue, out tagType, out execTagi, out size, out quality, out alrstatus, out timestamp);
 			if (errorCode == 0)
-				exec = Convert.ToInt32(val);
-			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out val2, out str, out complTagi, out d1, out d2, out d3, out dt);
+				exec = Convert.ToInt32(execValue);
+			TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out complValue, out tagType, out complTagi, out size, out quality, out alrstatus, out timestamp);
 			if (errorCode == 0)
-				compl = Convert.ToInt32(val2);
-			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out val3, out str, out errTagi, out d1, out d2, out d3, out dt);
+				compl = Convert.ToInt32(complValue);
+			TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out errorTagValue, out tagType, out errTagi, out size, out quality, out alrstatus, out timestamp);
 			//Task initialization
 			Console.WriteLine("Init OPC UA Client");
 			XmlElement? tasklist = Parameters.DocumentElement;
-			string u = "";
+			string serverAddress = "";
 			if (tasklist != null)
 			{
 				//Task name
@@ -57,18 +57,18 @@ namespace OPCUAClient
 				XmlNode? Server = tasklist.SelectSingleNode("server");
 				if (Server != null)
 				{
-					u = Server.InnerText;
-					if (u.Contains("$"))
+					serverAddress = Server.InnerText;
+					if (serverAddress.Contains("$"))
 					{
-						var Ut = u.Split('[');
-						UAServerTag = Ut[0].Replace("$", "");
-						if (Ut.Length > 1)
+						var parts = serverAddress.Split('[');
+						UAServerTag = parts[0].Replace("$", "");
+						if (parts.Length > 1)
 						{
-							UAServerTagindex = Convert.ToInt32(Ut[1].Replace("]", ""));
+							UAServerTagindex = Convert.ToInt32(parts[1].Replace("]", ""));
 						}
 					}
 					else
-						UAServer = u;
+						UAServer = serverAddress;
 				}
 				else { TaskError = 101; }
 				//Request timeout
@@ -117,18 +117,18 @@ namespace OPCUAClient
 					XmlNode? Tag = node.SelectSingleNode("tag");
 					if (Tag != null)
 					{
-						var Ut = Tag.InnerText.Split('[');
-						TagName = Ut[0].Replace("$", "");
+						var parts = Tag.InnerText.Split('[');
+						TagName = parts[0].Replace("$", "");
 						TagIndex = 0;
 						TagIndexTag = "";
-						if (Ut.Length>1)
+						if (parts.Length>1)
 						{ 
-							if (Ut[1].Contains("$")){
-								TagIndexTag=Ut[1].Replace("]", "");
+							if (parts[1].Contains("$")){
+								TagIndexTag=parts[1].Replace("]", "");
 								TagIndexTag=TagIndexTag.Replace("$", "");
 							}
 							else
-							TagIndex = Convert.ToInt32(Ut[1].Replace("]", ""));
+							TagIndex = Convert.ToInt32(parts[1].Replace("]", ""));
 						}
 					}
 					else { TaskError = 110; }
@@ -151,8 +151,8 @@ namespace OPCUAClient
 						if (!double.TryParse(Add.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add)) add = 0;
 					}
 					//add new record
-					TagBuffer.ReadTag(out _, TagName, TagIndex, out _, out str, out _, out _, out _, out _, out _);
-					myTags tag = new() { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = str }; TagList.Add(tag);
+					TagBuffer.ReadTag(out _, TagName, TagIndex, out _, out tagType, out _, out _, out _, out _, out _);
+					TagList.Add(new myTags { NAME = TagName, INDEX = TagIndex, INDEXTAG= TagIndexTag, NODEADDRESS = TagNodeAddress, DIV = div, ADD = add, TAGTYPE = tagType });
 				}
 			}
 			else { errorCode = 101; }
@@ -385,7 +385,7 @@ namespace OPCUAClient
 				}
 				if (Err == 0)
 				{
-					ResponseHeader responseHeader = session.Write(
+					session.Write(
 				null,
 				nodesToWrite,
 				out StatusCodeCollection results,
@@ -427,7 +427,7 @@ namespace OPCUAClient
 					nodesToRead.Add(nodeToRead);
 				}
 				// Вычитывание параметров 
-				ResponseHeader responseHeader = session.Read(
+				session.Read(
 					null,
 					0d,
 					TimestampsToReturn.Both,
@@ -437,7 +437,7 @@ namespace OPCUAClient
 				for (int i = 0; i < TagList.Count; i++)
 				{
 					//записываем прочитанное из сервера
-					if (results[i].Value != null || (results[i].StatusCode.Code != 0 & enableerrorvalue))
+					if (results[i].Value != null || (results[i].StatusCode.Code != StatusCodes.Good & enableerrorvalue))
 					{
 						if (TagList[i].INDEXTAG != "")
 						{
@@ -450,13 +450,13 @@ namespace OPCUAClient
 							index = TagList[i].INDEX;
 						}
 						//Значение
-						object V;
-						if (results[i].StatusCode.Code != 0 & enableerrorvalue)
-							V = errorvalue;	
+						object value;
+						if (results[i].StatusCode.Code != StatusCodes.Good & enableerrorvalue)
+							value = errorvalue;	
 						else
-							V = Convert.ToDouble(results[i].Value) / TagList[i].DIV + TagList[i].ADD;
+							value = Convert.ToDouble(results[i].Value) / TagList[i].DIV + TagList[i].ADD;
 						//Запись буфера
-						TagBuffer.WriteValue(out err, TagList[i].NAME, V, index);
+						TagBuffer.WriteValue(out err, TagList[i].NAME, value, index);
 					}
 				}
 				return 0;
