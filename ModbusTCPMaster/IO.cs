@@ -102,14 +102,14 @@ namespace ModbusTCPMaster
         {
             object exec_tagValc;
             string tagType;
-            int tagIndexi, indexi, invalidData, invalidQuality; 
+            int size, quality, alrstatus; 
             DateTime timeStamp;
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out exec_tagValc, out tagType, out execTagi, out indexi, out invalidData, out invalidQuality, out timeStamp);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out exec_tagValc, out tagType, out execTagi, out size, out quality, out alrstatus, out timeStamp);
             if (errorCode == 0) exec = (int)exec_tagValc;
             object compl_tagValc;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out compl_tagValc, out tagType,out complTagi, out indexi, out invalidData, out invalidQuality, out timeStamp);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out compl_tagValc, out tagType,out complTagi, out size, out quality, out alrstatus, out timeStamp);
             if (errorCode == 0) compl = (int)compl_tagValc;
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out object error_tagValc,out tagType,out errTagi,out indexi, out invalidData, out invalidQuality, out timeStamp);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out object error_tagValc,out tagType,out errTagi,out size, out quality, out alrstatus, out timeStamp);
             Console.WriteLine("Init ModbusTCPMaster");
             XmlElement root = Parameters.DocumentElement;
             if (root != null)
