@@ -213,8 +213,8 @@ namespace ModbusTCPMaster
                 int tagIndex = 0;
                 string tagIndexTag = "";
                 UInt16 address = 0;
-                double div = 0;
-                double add = 1;
+                double add = 0;
+                double div = 1;
                 foreach (XmlNode node_ in data)
                 {
                     node = node_.SelectSingleNode("tag");
@@ -253,14 +253,14 @@ namespace ModbusTCPMaster
                     node = node_.SelectSingleNode("div");
                     if (node != null)
                     {
-                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add))
-                            add = 1;
+                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out div))
+                            div = 1;
                     }
                     node = node_.SelectSingleNode("add");
                     if (node != null)
                     {
-                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out div))
-                            div = 0;
+                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add))
+                            add = 0;
                     }
                     myTags newtag = new myTags();
                     {
@@ -268,8 +268,8 @@ namespace ModbusTCPMaster
                         newtag.INDEX = tagIndex;
                         newtag.INDEXTAG = tagIndexTag;
                         newtag.DATAADDRESS = address;
-                        newtag.DIV = add;
-                        newtag.ADD = div;
+                        newtag.DIV = div;
+                        newtag.ADD = add;
                         newtag.TAGTYPE = tagType;
                     }
                     ;
