@@ -240,8 +240,8 @@ namespace ModbusTCPMaster
                         address = Convert.ToUInt16(node.InnerText);
                         if (i0 == 0)
                         {
-                            MinDataAddress = (UInt16)address;
-                            MaxDataAddress = (UInt16)address;
+                            MinDataAddress = address;
+                            MaxDataAddress = address;
                             i0++;
                         }
                         else
@@ -346,12 +346,12 @@ namespace ModbusTCPMaster
                         {
                             regn= (UInt16)(MaxDataAddress- MinDataAddress + 1);
                         }
-                        errorCode = ReadRegisters(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), regn);
+                        errorCode = ReadRegisters(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, regn);
                     }
                     if (cmd[0] == "1" || cmd[0] == "2")
                     {
                         arrlength= (UInt16)(MaxDataAddress - MinDataAddress + 1);
-                        errorCode = ReadCoils(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), arrlength);
+                        errorCode = ReadCoils(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, arrlength);
                     }
                     if (cmd[0] == "6" || cmd[0] == "16")
                     {
@@ -363,12 +363,12 @@ namespace ModbusTCPMaster
                         {                            
                             regn= (UInt16)(MaxDataAddress - MinDataAddress + 1);
                         }
-                        errorCode = WriteRegisters(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), regn);
+                        errorCode = WriteRegisters(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, regn);
                     }
                     if (cmd[0] == "5" || cmd[0] == "15")
                     {
                         arrlength= (UInt16)(MaxDataAddress - MinDataAddress + 1);
-                        errorCode = WriteCoils(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), arrlength);
+                        errorCode = WriteCoils(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, arrlength);
                     }
                     exec = (int)exec_valo;
                     TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
@@ -389,10 +389,10 @@ namespace ModbusTCPMaster
                 }
                 Console.WriteLine(Thread.CurrentThread.Name + " connection " + ip);
                 tcpClient = new Socket(IPAddress.Parse(ip).AddressFamily, SocketType.Stream,ProtocolType.Tcp);
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, (int)timeout);
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, (int)timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
                 tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, 1);
-                var connected = tcpClient.BeginConnect(IPAddress.Parse(ip), port, (AsyncCallback)null, null);
+                var connected = tcpClient.BeginConnect(IPAddress.Parse(ip), port, null, null);
                 var success = connected.AsyncWaitHandle.WaitOne(10 * 1000, true);
                 if (success)
                 {
