@@ -726,8 +726,8 @@ namespace ModbusTCPMaster
                 }
                 byte[] write_data = CreateWriteHeader(id, unit, startAddress, numReg, Convert.ToUInt16(numReg * 2), cmd);
                 int count = startAddress;
-                int ffs = 10;
-                if (MBCommand.Contains("16")) ffs = 13;
+                int offset = 10;
+                if (MBCommand.Contains("16")) offset = 13;
                 byte[] bytes = new byte[4];
                 for (int j = 0; j < TagList.Count; j++)
                 {
@@ -751,7 +751,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs + count, 2);
+                            Array.Copy(bytes, 0, write_data, offset + count, 2);
 
                         }
                         if (MBCommand == "6x")
@@ -760,7 +760,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs, 2);
+                            Array.Copy(bytes, 0, write_data, offset, 2);
 
                         }
                         if (MBCommand == "16xu")
@@ -770,7 +770,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs + count, 2);
+                            Array.Copy(bytes, 0, write_data, offset + count, 2);
 
                         }
                         if (MBCommand == "6xu")
@@ -779,7 +779,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs, 2);
+                            Array.Copy(bytes, 0, write_data, offset, 2);
 
                         }
                         if (MBCommand.Contains("16xd"))
@@ -801,7 +801,7 @@ namespace ModbusTCPMaster
                                 bytes[2] = bytess[3];
                                 bytes[3] = bytess[2];
                             }
-                            Array.Copy(bytes, 0, write_data, ffs + count, 4);
+                            Array.Copy(bytes, 0, write_data, offset + count, 4);
 
                         }
                         if (MBCommand.Contains("16xud"))
@@ -823,7 +823,7 @@ namespace ModbusTCPMaster
                                 bytes[2] = bytess[3];
                                 bytes[3] = bytess[2];
                             }
-                            Array.Copy(bytes, 0, write_data, ffs + count, 4);
+                            Array.Copy(bytes, 0, write_data, offset + count, 4);
 
                         }
                         if (MBCommand.Contains("16xf"))
@@ -845,7 +845,7 @@ namespace ModbusTCPMaster
                                 bytes[2] = bytess[3];
                                 bytes[3] = bytess[2];
                             }
-                            Array.Copy(bytes, 0, write_data, ffs + count, 4);
+                            Array.Copy(bytes, 0, write_data, offset + count, 4);
 
                         }
                     }
