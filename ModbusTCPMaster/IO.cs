@@ -208,7 +208,7 @@ namespace ModbusTCPMaster
                     TaskError = 105;
                 }
                 XmlNodeList data = root?.SelectNodes("data");
-                int i0 = 0;
+                int addressSeen = 0;
                 string tag = "";
                 int tagIndex = 0;
                 string tagIndexTag = "";
@@ -238,11 +238,11 @@ namespace ModbusTCPMaster
                     if (node != null)
                     {
                         address = Convert.ToUInt16(node.InnerText);
-                        if (i0 == 0)
+                        if (addressSeen == 0)
                         {
                             MinDataAddress = address;
                             MaxDataAddress = address;
-                            i0++;
+                            addressSeen++;
                         }
                         else
                         {
@@ -459,15 +459,15 @@ namespace ModbusTCPMaster
         }
         public int ReadCoils(UInt16 id, byte unit, byte cmd, UInt16 startAddress, UInt16 numInputs)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {
                 //Length
                 if (numInputs > 2000)
                 {
-                    i0 = 3;
+                    ret = 3;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 values = WriteSyncData(CreateReadHeader(id, unit, startAddress, numInputs, cmd), id);
                 if (values != null)
@@ -497,18 +497,18 @@ namespace ModbusTCPMaster
                         }
                     }
                 }
-                else i0 = 255;
+                else ret = 255;
             }
             else
             {
-                i0 = 100;
+                ret = 100;
             }
             disconnect();
-            return i0;
+            return ret;
         }
         public int WriteCoils(UInt16 id, byte unit,byte cmd, UInt16 startAddress, UInt16 numBits)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {
                 UInt16 numBytes = Convert.ToUInt16(numBits / 8);
@@ -523,9 +523,9 @@ namespace ModbusTCPMaster
                 if (numBytes >250 || numBits>2000)
                 {
                     CallException(id, unit, 15, 3);
-                    i0 = 3;
+                    ret = 3;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 byte[] write_data = CreateWriteHeader(id, unit, startAddress, numBits, numBytes, cmd);
                 int index = 0, ndx = 0, ndx2 = 0;
@@ -537,15 +537,15 @@ namespace ModbusTCPMaster
                     int index_out;
                     if (TagList[j].INDEXTAG != "")
                     {
-                        TagBuffer.ReadValue(out i0, TagList[j].INDEXTAG, 0, out object indexVal_out);
+                        TagBuffer.ReadValue(out ret, TagList[j].INDEXTAG, 0, out object indexVal_out);
                         index_out = Convert.ToInt32(indexVal_out);
                     }
                     else
                     {
                         index_out = TagList[j].INDEX;
                     }
-                    TagBuffer.ReadValue(out i0, TagList[j].NAME, index_out, out object tag_val);
-                    if (i0 == 0)
+                    TagBuffer.ReadValue(out ret, TagList[j].NAME, index_out, out object tag_val);
+                    if (ret == 0)
                     {
                         index = TagList[j].DATAADDRESS - startAddress;
                         ndx = index / 8;
@@ -561,26 +561,26 @@ namespace ModbusTCPMaster
                     }
                 }
                 Array.Copy(tag_bytes, 0, write_data, offset, numBytes);
-                if (WriteSyncData(write_data, id) == null) i0 = 255;
+                if (WriteSyncData(write_data, id) == null) ret = 255;
             }
             else
             {
-                i0 = 100;
+                ret = 100;
             }
             disconnect();           
-            return i0;
+            return ret;
         }
         private int ReadRegisters(UInt16 id, byte unit, byte cmd, UInt16 startAddress, UInt16 numReg)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {
                 //Length
                 if (numReg >255)
                 {
-                    i0 = 3;
+                    ret = 3;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 values = WriteSyncData(CreateReadHeader(id, unit, startAddress, numReg, cmd), id);
                 if (values != null)
@@ -613,14 +613,14 @@ namespace ModbusTCPMaster
                                     int index_out;
                                     if (TagList[tagn].INDEXTAG != "")
                                     {
-                                        TagBuffer.ReadValue(out i0, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
+                                        TagBuffer.ReadValue(out ret, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
                                         index_out = Convert.ToInt32(indexVal_out);
                                     }
                                     else
                                     {
                                         index_out = TagList[tagn].INDEX;
                                     }
-                                    TagBuffer.WriteValue(out i0, TagList[tagn].NAME, val_out, index_out);                                    
+                                    TagBuffer.WriteValue(out ret, TagList[tagn].NAME, val_out, index_out);                                    
                                     val16 = 0;
                                 }                                
                                 count++;
@@ -679,14 +679,14 @@ namespace ModbusTCPMaster
                                     int index_out;
                                     if (TagList[tagn].INDEXTAG != "")
                                     {
-                                        TagBuffer.ReadValue(out i0, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
+                                        TagBuffer.ReadValue(out ret, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
                                         index_out = Convert.ToInt32(indexVal_out);
                                     }
                                     else
                                     {
                                         index_out = TagList[tagn].INDEX;
                                     }
-                                    TagBuffer.WriteValue(out i0, TagList[tagn].NAME, val_out, index_out);                                    
+                                    TagBuffer.WriteValue(out ret, TagList[tagn].NAME, val_out, index_out);                                    
                                     val32 = 0;
                                 }
                                 count +=2;
@@ -701,28 +701,28 @@ namespace ModbusTCPMaster
                 }
                 else
                 {
-                    i0 = 255;
+                    ret = 255;
                     Console.WriteLine("TIMEOUT");
                 }
             }
             else
             {
-                i0 = 100;
+                ret = 100;
             }
             disconnect();
-            return i0;
+            return ret;
         }
 
         public int WriteRegisters(UInt16 id, byte unit, byte cmd, UInt16 startAddress, UInt16 numReg)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {               
                 if (numReg > 250)
                 {
-                    i0 = 3;
+                    ret = 3;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 byte[] write_data = CreateWriteHeader(id, unit, startAddress, numReg, Convert.ToUInt16(numReg * 2), cmd);
                 int count = startAddress;
@@ -734,15 +734,15 @@ namespace ModbusTCPMaster
                     int index_out;
                     if (TagList[j].INDEXTAG != "")
                     {
-                        TagBuffer.ReadValue(out i0, TagList[j].INDEXTAG, 0, out object indexVal_out);
+                        TagBuffer.ReadValue(out ret, TagList[j].INDEXTAG, 0, out object indexVal_out);
                         index_out = Convert.ToInt32(indexVal_out);
                     }
                     else
                     {
                         index_out = TagList[j].INDEX;
                     }
-                    TagBuffer.ReadValue(out i0, TagList[j].NAME, index_out, out object tag_val);
-                    if (i0 == 0)
+                    TagBuffer.ReadValue(out ret, TagList[j].NAME, index_out, out object tag_val);
+                    if (ret == 0)
                     {
                         if (MBCommand == "16x")
                         {
@@ -850,14 +850,14 @@ namespace ModbusTCPMaster
                         }
                     }
                 }
-                if (WriteSyncData(write_data, id) == null) i0 = 255;
+                if (WriteSyncData(write_data, id) == null) ret = 255;
             }
             else
             {
-                i0 = 100;
+                ret = 100;
             }
             disconnect();
-            return i0;
+            return ret;
         }
 
         private byte[] CreateReadHeader(UInt16 id, byte unit, UInt16 startAddress, UInt16 length, byte function)
