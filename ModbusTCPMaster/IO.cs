@@ -465,7 +465,7 @@ namespace ModbusTCPMaster
                 //Length
                 if (numInputs > 2000)
                 {
-                    ret = 3;
+                    ret = excIllegalDataVal;
                     disconnect();
                     return ret;
                 }
@@ -497,11 +497,11 @@ namespace ModbusTCPMaster
                         }
                     }
                 }
-                else ret = 255;
+                else ret = excExceptionTimeout;
             }
             else
             {
-                ret = 100;
+                ret = excSendFailt;
             }
             disconnect();
             return ret;
@@ -522,8 +522,8 @@ namespace ModbusTCPMaster
                 }
                 if (numBytes >250 || numBits>2000)
                 {
-                    CallException(id, unit, 15, 3);
-                    ret = 3;
+                    CallException(id, unit, 15, excIllegalDataVal);
+                    ret = excIllegalDataVal;
                     disconnect();
                     return ret;
                 }
@@ -561,11 +561,11 @@ namespace ModbusTCPMaster
                     }
                 }
                 Array.Copy(tag_bytes, 0, write_data, offset, numBytes);
-                if (WriteSyncData(write_data, id) == null) ret = 255;
+                if (WriteSyncData(write_data, id) == null) ret = excExceptionTimeout;
             }
             else
             {
-                ret = 100;
+                ret = excSendFailt;
             }
             disconnect();           
             return ret;
@@ -578,7 +578,7 @@ namespace ModbusTCPMaster
                 //Length
                 if (numReg >255)
                 {
-                    ret = 3;
+                    ret = excIllegalDataVal;
                     disconnect();
                     return ret;
                 }
@@ -701,13 +701,13 @@ namespace ModbusTCPMaster
                 }
                 else
                 {
-                    ret = 255;
+                    ret = excExceptionTimeout;
                     Console.WriteLine("TIMEOUT");
                 }
             }
             else
             {
-                ret = 100;
+                ret = excSendFailt;
             }
             disconnect();
             return ret;
@@ -720,7 +720,7 @@ namespace ModbusTCPMaster
             {               
                 if (numReg > 250)
                 {
-                    ret = 3;
+                    ret = excIllegalDataVal;
                     disconnect();
                     return ret;
                 }
@@ -850,11 +850,11 @@ namespace ModbusTCPMaster
                         }
                     }
                 }
-                if (WriteSyncData(write_data, id) == null) ret = 255;
+                if (WriteSyncData(write_data, id) == null) ret = excExceptionTimeout;
             }
             else
             {
-                ret = 100;
+                ret = excSendFailt;
             }
             disconnect();
             return ret;
@@ -1001,8 +1001,8 @@ namespace ModbusTCPMaster
                     byte function = tcpBuffer[7];
                     if (total == 0)
                     {
-                        CallException(id, id_ip, write_data[7], 254);
-                        errorCode = 254;
+                        CallException(id, id_ip, write_data[7], excExceptionConnectionLost);
+                        errorCode = excExceptionConnectionLost;
                         return null;
                     }
                     //Analice if is a Exception response
