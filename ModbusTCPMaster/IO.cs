@@ -522,7 +522,7 @@ namespace ModbusTCPMaster
                 }
                 if (numBytes >250 || numBits>2000)
                 {
-                    CallException(id, unit, 15, excIllegalDataVal);
+                    CallException(id, unit, fctWriteMultipleCoils, excIllegalDataVal);
                     ret = excIllegalDataVal;
                     disconnect();
                     return ret;
@@ -894,7 +894,7 @@ namespace ModbusTCPMaster
         private byte[] CreateWriteHeader(UInt16 id, byte unit, UInt16 startAddress, UInt16 numData, UInt16 numBytes, byte function)
         {
             int addCount = 0;
-            if (function >= 15)
+            if (function >= fctWriteMultipleCoils)
                 addCount = 3;
             byte[] data = new byte[numBytes + 10 + addCount];
 
@@ -919,7 +919,7 @@ namespace ModbusTCPMaster
             data[8] = value[0];
             data[9] = value[1];
 
-            if (function >= 15)
+            if (function >= fctWriteMultipleCoils)
             {
                 //Quantity of outputs
                 value = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)numData));
@@ -1016,7 +1016,7 @@ namespace ModbusTCPMaster
                     else
                     {
                         //Write response
-                        if ((function >= 5) && (function != fctReadWriteMultipleRegister))
+                        if ((function >= fctWriteSingleCoil) && (function != fctReadWriteMultipleRegister))
                         {
                             bytes2 = new byte[2];
                             Array.Copy(tcpBuffer, 10, bytes2, 0, 2);
