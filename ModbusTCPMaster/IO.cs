@@ -997,11 +997,11 @@ namespace ModbusTCPMaster
                         int part = tcpClient.Receive(tcpBuffer, total, tcpBuffer.Length - total, SocketFlags.None);
                         total = part == 0 ? 0 : total + part;
                     }
-                    byte id_ip = tcpBuffer[6];
+                    byte unit = tcpBuffer[6];
                     byte function = tcpBuffer[7];
                     if (total == 0)
                     {
-                        CallException(id, id_ip, write_data[7], excExceptionConnectionLost);
+                        CallException(id, unit, write_data[7], excExceptionConnectionLost);
                         errorCode = excExceptionConnectionLost;
                         return null;
                     }
