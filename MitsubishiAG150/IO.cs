@@ -55,21 +55,21 @@ public class IO
   {
     object tobj = null;
     string tstr = "";
-    int tcount = 0, titem = 0, toffset = 0;
+    int tcount = 0, tquality = 0, talrstatus = 0;
     DateTime ttime = DateTime.Now;
 
     // Starts from the exec tag's current value, so a value already present at startup does not
     // fire a command.
-    TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tobj, out tstr, out execTagi, out tcount, out titem, out toffset, out ttime);
+    TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tobj, out tstr, out execTagi, out tcount, out tquality, out talrstatus, out ttime);
     if (errorCode == 0)
       exec = (int)tobj;
 
     // The completion counter continues from the tag's current value rather than from zero.
-    TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tobj, out tstr, out complTagi, out tcount, out titem, out toffset, out ttime);
+    TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tobj, out tstr, out complTagi, out tcount, out tquality, out talrstatus, out ttime);
     if (errorCode == 0)
       compl = (int)tobj;
 
-    TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tobj, out tstr, out errTagi, out tcount, out titem, out toffset, out ttime);
+    TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tobj, out tstr, out errTagi, out tcount, out tquality, out talrstatus, out ttime);
 
 
     Console.WriteLine("Init MitsubishiAG150");
@@ -292,7 +292,7 @@ public class IO
     object texec = null;
     int terr = 0;
     string tstr = "";
-    int ti = 0, tcount = 0, titem = 0, toffset = 0;
+    int ti = 0, tcount = 0, tquality = 0, talrstatus = 0;
     DateTime ttime = DateTime.Now;
     while (true)
     {
@@ -531,7 +531,7 @@ public class IO
                               // ReadTag sets tcount to the tag's element count. Each array is then
                               // cut or null-padded to that size, so the whole tag is overwritten
                               // and stale alarms are cleared.
-                              TagBuffer.ReadTag(out terr, tag.NAME, 0, out tobj, out tstr, out ti, out tcount, out titem, out toffset, out ttime);
+                              TagBuffer.ReadTag(out terr, tag.NAME, 0, out tobj, out tstr, out ti, out tcount, out tquality, out talrstatus, out ttime);
                               int[] tpos = new int[tcount];
                               if (tag.DATAADDRESS == "Group")
                               {
