@@ -532,24 +532,24 @@ public class IO
                               // cut or null-padded to that size, so the whole tag is overwritten
                               // and stale alarms are cleared.
                               TagBuffer.ReadTag(out terr, tag.NAME, 0, out tobj, out tstr, out ti, out tcount, out tquality, out talrstatus, out ttime);
-                              int[] tpos = new int[tcount];
+                              int[] tstatus = new int[tcount];
                               if (tag.DATAADDRESS == "Group")
                               {
                                 if (group.Length != tcount)
                                   Array.Resize(ref group, tcount);
-                                TagBuffer.WriteTagArray(out terr, tag.NAME, group, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, group, tstatus, tstatus);
                               }
                               if (tag.DATAADDRESS == "GroupNameWeb")
                               {
                                 if (groupNameWeb.Length != tcount)
                                   Array.Resize(ref groupNameWeb, tcount);
-                                TagBuffer.WriteTagArray(out terr, tag.NAME, groupNameWeb, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, groupNameWeb, tstatus, tstatus);
                               }
                               if (tag.DATAADDRESS == "AlarmCode")
                               {
                                 if (alarmCode.Length != tcount)
                                   Array.Resize(ref alarmCode, tcount);
-                                TagBuffer.WriteTagArray(out terr, tag.NAME, alarmCode, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, alarmCode, tstatus, tstatus);
                               }
 
                             }                            
