@@ -55,21 +55,21 @@ public class IO
   {
     object tobj = null;
     string tstr = "";
-    int tcount = 0, titem = 0, toffset = 0;
+    int tcount = 0, tquality = 0, talrstatus = 0;
     DateTime ttime = DateTime.Now;
 
     // Starts from the exec tag's current value, so a value already present at startup does not
     // fire a command.
-    TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tobj, out tstr, out execTagi, out tcount, out titem, out toffset, out ttime);
+    TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tobj, out tstr, out execTagi, out tcount, out tquality, out talrstatus, out ttime);
     if (errorCode == 0)
       exec = (int)tobj;
 
     // The completion counter continues from the tag's current value rather than from zero.
-    TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tobj, out tstr, out complTagi, out tcount, out titem, out toffset, out ttime);
+    TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tobj, out tstr, out complTagi, out tcount, out tquality, out talrstatus, out ttime);
     if (errorCode == 0)
       compl = (int)tobj;
 
-    TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tobj, out tstr, out errTagi, out tcount, out titem, out toffset, out ttime);
+    TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tobj, out tstr, out errTagi, out tcount, out tquality, out talrstatus, out ttime);
 
 
     Console.WriteLine("Init MitsubishiAG150");
@@ -292,7 +292,7 @@ public class IO
     object texec = null;
     int terr = 0;
     string tstr = "";
-    int ti = 0, tcount = 0, titem = 0, toffset = 0;
+    int ti = 0, tcount = 0, tquality = 0, talrstatus = 0;
     DateTime ttime = DateTime.Now;
     while (true)
     {
@@ -531,25 +531,25 @@ public class IO
                               // ReadTag sets tcount to the tag's element count. Each array is then
                               // cut or null-padded to that size, so the whole tag is overwritten
                               // and stale alarms are cleared.
-                              TagBuffer.ReadTag(out terr, tag.NAME, 0, out tobj, out tstr, out ti, out tcount, out titem, out toffset, out ttime);
-                              int[] tpos = new int[tcount];
+                              TagBuffer.ReadTag(out terr, tag.NAME, 0, out tobj, out tstr, out ti, out tcount, out tquality, out talrstatus, out ttime);
+                              int[] tstatus = new int[tcount];
                               if (tag.DATAADDRESS == "Group")
                               {
                                 if (group.Length != tcount)
                                   Array.Resize(ref group, tcount);
-                                TagBuffer.WriteTagArray(out terr, tag.NAME, group, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, group, tstatus, tstatus);
                               }
                               if (tag.DATAADDRESS == "GroupNameWeb")
                               {
                                 if (groupNameWeb.Length != tcount)
                                   Array.Resize(ref groupNameWeb, tcount);
-                                TagBuffer.WriteTagArray(out terr, tag.NAME, groupNameWeb, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, groupNameWeb, tstatus, tstatus);
                               }
                               if (tag.DATAADDRESS == "AlarmCode")
                               {
                                 if (alarmCode.Length != tcount)
                                   Array.Resize(ref alarmCode, tcount);
-                                TagBuffer.WriteTagArray(out terr, tag.NAME, alarmCode, tpos, tpos);
+                                TagBuffer.WriteTagArray(out terr, tag.NAME, alarmCode, tstatus, tstatus);
                               }
 
                             }                            

@@ -102,14 +102,14 @@ namespace ModbusTCPMaster
         {
             object exec_tagValc;
             string tagType;
-            int tagIndexi, indexi, invalidData, invalidQuality; 
+            int size, quality, alrstatus; 
             DateTime timeStamp;
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out exec_tagValc, out tagType, out execTagi, out indexi, out invalidData, out invalidQuality, out timeStamp);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out exec_tagValc, out tagType, out execTagi, out size, out quality, out alrstatus, out timeStamp);
             if (errorCode == 0) exec = (int)exec_tagValc;
             object compl_tagValc;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out compl_tagValc, out tagType,out complTagi, out indexi, out invalidData, out invalidQuality, out timeStamp);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out compl_tagValc, out tagType,out complTagi, out size, out quality, out alrstatus, out timeStamp);
             if (errorCode == 0) compl = (int)compl_tagValc;
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out object error_tagValc,out tagType,out errTagi,out indexi, out invalidData, out invalidQuality, out timeStamp);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out object error_tagValc,out tagType,out errTagi,out size, out quality, out alrstatus, out timeStamp);
             Console.WriteLine("Init ModbusTCPMaster");
             XmlElement root = Parameters.DocumentElement;
             if (root != null)
@@ -208,13 +208,13 @@ namespace ModbusTCPMaster
                     TaskError = 105;
                 }
                 XmlNodeList data = root?.SelectNodes("data");
-                int i0 = 0;
+                int addressSeen = 0;
                 string tag = "";
                 int tagIndex = 0;
                 string tagIndexTag = "";
                 UInt16 address = 0;
-                double div = 0;
-                double add = 1;
+                double add = 0;
+                double div = 1;
                 foreach (XmlNode node_ in data)
                 {
                     node = node_.SelectSingleNode("tag");
@@ -238,11 +238,11 @@ namespace ModbusTCPMaster
                     if (node != null)
                     {
                         address = Convert.ToUInt16(node.InnerText);
-                        if (i0 == 0)
+                        if (addressSeen == 0)
                         {
-                            MinDataAddress = (UInt16)address;
-                            MaxDataAddress = (UInt16)address;
-                            i0++;
+                            MinDataAddress = address;
+                            MaxDataAddress = address;
+                            addressSeen++;
                         }
                         else
                         {
@@ -253,14 +253,14 @@ namespace ModbusTCPMaster
                     node = node_.SelectSingleNode("div");
                     if (node != null)
                     {
-                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add))
-                            add = 1;
+                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out div))
+                            div = 1;
                     }
                     node = node_.SelectSingleNode("add");
                     if (node != null)
                     {
-                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out div))
-                            div = 0;
+                        if (!double.TryParse(node.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add))
+                            add = 0;
                     }
                     myTags newtag = new myTags();
                     {
@@ -268,8 +268,8 @@ namespace ModbusTCPMaster
                         newtag.INDEX = tagIndex;
                         newtag.INDEXTAG = tagIndexTag;
                         newtag.DATAADDRESS = address;
-                        newtag.DIV = add;
-                        newtag.ADD = div;
+                        newtag.DIV = div;
+                        newtag.ADD = add;
                         newtag.TAGTYPE = tagType;
                     }
                     ;
@@ -346,12 +346,12 @@ namespace ModbusTCPMaster
                         {
                             regn= (UInt16)(MaxDataAddress- MinDataAddress + 1);
                         }
-                        errorCode = ReadRegisters(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), regn);
+                        errorCode = ReadRegisters(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, regn);
                     }
                     if (cmd[0] == "1" || cmd[0] == "2")
                     {
                         arrlength= (UInt16)(MaxDataAddress - MinDataAddress + 1);
-                        errorCode = ReadCoils(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), arrlength);
+                        errorCode = ReadCoils(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, arrlength);
                     }
                     if (cmd[0] == "6" || cmd[0] == "16")
                     {
@@ -363,12 +363,12 @@ namespace ModbusTCPMaster
                         {                            
                             regn= (UInt16)(MaxDataAddress - MinDataAddress + 1);
                         }
-                        errorCode = WriteRegisters(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), regn);
+                        errorCode = WriteRegisters(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, regn);
                     }
                     if (cmd[0] == "5" || cmd[0] == "15")
                     {
                         arrlength= (UInt16)(MaxDataAddress - MinDataAddress + 1);
-                        errorCode = WriteCoils(id, unitAddress, Convert.ToByte(cmd[0]), (UInt16)(MinDataAddress), arrlength);
+                        errorCode = WriteCoils(id, unitAddress, Convert.ToByte(cmd[0]), MinDataAddress, arrlength);
                     }
                     exec = (int)exec_valo;
                     TagBuffer.WriteValueI(out errorCode, errTagi, errorCode);
@@ -389,10 +389,10 @@ namespace ModbusTCPMaster
                 }
                 Console.WriteLine(Thread.CurrentThread.Name + " connection " + ip);
                 tcpClient = new Socket(IPAddress.Parse(ip).AddressFamily, SocketType.Stream,ProtocolType.Tcp);
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, (int)timeout);
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, (int)timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
                 tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, 1);
-                var connected = tcpClient.BeginConnect(IPAddress.Parse(ip), port, (AsyncCallback)null, null);
+                var connected = tcpClient.BeginConnect(IPAddress.Parse(ip), port, null, null);
                 var success = connected.AsyncWaitHandle.WaitOne(10 * 1000, true);
                 if (success)
                 {
@@ -459,15 +459,15 @@ namespace ModbusTCPMaster
         }
         public int ReadCoils(UInt16 id, byte unit, byte cmd, UInt16 startAddress, UInt16 numInputs)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {
                 //Length
                 if (numInputs > 2000)
                 {
-                    i0 = 3;
+                    ret = excIllegalDataVal;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 values = WriteSyncData(CreateReadHeader(id, unit, startAddress, numInputs, cmd), id);
                 if (values != null)
@@ -497,18 +497,18 @@ namespace ModbusTCPMaster
                         }
                     }
                 }
-                else i0 = 255;
+                else ret = excExceptionTimeout;
             }
             else
             {
-                i0 = 100;
+                ret = excSendFailt;
             }
             disconnect();
-            return i0;
+            return ret;
         }
         public int WriteCoils(UInt16 id, byte unit,byte cmd, UInt16 startAddress, UInt16 numBits)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {
                 UInt16 numBytes = Convert.ToUInt16(numBits / 8);
@@ -522,10 +522,10 @@ namespace ModbusTCPMaster
                 }
                 if (numBytes >250 || numBits>2000)
                 {
-                    CallException(id, unit, 15, 3);
-                    i0 = 3;
+                    CallException(id, unit, fctWriteMultipleCoils, excIllegalDataVal);
+                    ret = excIllegalDataVal;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 byte[] write_data = CreateWriteHeader(id, unit, startAddress, numBits, numBytes, cmd);
                 int index = 0, ndx = 0, ndx2 = 0;
@@ -537,15 +537,15 @@ namespace ModbusTCPMaster
                     int index_out;
                     if (TagList[j].INDEXTAG != "")
                     {
-                        TagBuffer.ReadValue(out i0, TagList[j].INDEXTAG, 0, out object indexVal_out);
+                        TagBuffer.ReadValue(out ret, TagList[j].INDEXTAG, 0, out object indexVal_out);
                         index_out = Convert.ToInt32(indexVal_out);
                     }
                     else
                     {
                         index_out = TagList[j].INDEX;
                     }
-                    TagBuffer.ReadValue(out i0, TagList[j].NAME, index_out, out object tag_val);
-                    if (i0 == 0)
+                    TagBuffer.ReadValue(out ret, TagList[j].NAME, index_out, out object tag_val);
+                    if (ret == 0)
                     {
                         index = TagList[j].DATAADDRESS - startAddress;
                         ndx = index / 8;
@@ -561,26 +561,26 @@ namespace ModbusTCPMaster
                     }
                 }
                 Array.Copy(tag_bytes, 0, write_data, offset, numBytes);
-                if (WriteSyncData(write_data, id) == null) i0 = 255;
+                if (WriteSyncData(write_data, id) == null) ret = excExceptionTimeout;
             }
             else
             {
-                i0 = 100;
+                ret = excSendFailt;
             }
             disconnect();           
-            return i0;
+            return ret;
         }
         private int ReadRegisters(UInt16 id, byte unit, byte cmd, UInt16 startAddress, UInt16 numReg)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {
                 //Length
                 if (numReg >255)
                 {
-                    i0 = 3;
+                    ret = excIllegalDataVal;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 values = WriteSyncData(CreateReadHeader(id, unit, startAddress, numReg, cmd), id);
                 if (values != null)
@@ -613,14 +613,14 @@ namespace ModbusTCPMaster
                                     int index_out;
                                     if (TagList[tagn].INDEXTAG != "")
                                     {
-                                        TagBuffer.ReadValue(out i0, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
+                                        TagBuffer.ReadValue(out ret, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
                                         index_out = Convert.ToInt32(indexVal_out);
                                     }
                                     else
                                     {
                                         index_out = TagList[tagn].INDEX;
                                     }
-                                    TagBuffer.WriteValue(out i0, TagList[tagn].NAME, val_out, index_out);                                    
+                                    TagBuffer.WriteValue(out ret, TagList[tagn].NAME, val_out, index_out);                                    
                                     val16 = 0;
                                 }                                
                                 count++;
@@ -679,14 +679,14 @@ namespace ModbusTCPMaster
                                     int index_out;
                                     if (TagList[tagn].INDEXTAG != "")
                                     {
-                                        TagBuffer.ReadValue(out i0, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
+                                        TagBuffer.ReadValue(out ret, TagList[tagn].INDEXTAG, 0, out object indexVal_out);
                                         index_out = Convert.ToInt32(indexVal_out);
                                     }
                                     else
                                     {
                                         index_out = TagList[tagn].INDEX;
                                     }
-                                    TagBuffer.WriteValue(out i0, TagList[tagn].NAME, val_out, index_out);                                    
+                                    TagBuffer.WriteValue(out ret, TagList[tagn].NAME, val_out, index_out);                                    
                                     val32 = 0;
                                 }
                                 count +=2;
@@ -701,48 +701,48 @@ namespace ModbusTCPMaster
                 }
                 else
                 {
-                    i0 = 255;
+                    ret = excExceptionTimeout;
                     Console.WriteLine("TIMEOUT");
                 }
             }
             else
             {
-                i0 = 100;
+                ret = excSendFailt;
             }
             disconnect();
-            return i0;
+            return ret;
         }
 
         public int WriteRegisters(UInt16 id, byte unit, byte cmd, UInt16 startAddress, UInt16 numReg)
         {
-            int i0 = 0;
+            int ret = 0;
             if (connect(ip, port) == 0)
             {               
                 if (numReg > 250)
                 {
-                    i0 = 3;
+                    ret = excIllegalDataVal;
                     disconnect();
-                    return i0;
+                    return ret;
                 }
                 byte[] write_data = CreateWriteHeader(id, unit, startAddress, numReg, Convert.ToUInt16(numReg * 2), cmd);
                 int count = startAddress;
-                int ffs = 10;
-                if (MBCommand.Contains("16")) ffs = 13;
+                int offset = 10;
+                if (MBCommand.Contains("16")) offset = 13;
                 byte[] bytes = new byte[4];
                 for (int j = 0; j < TagList.Count; j++)
                 {
                     int index_out;
                     if (TagList[j].INDEXTAG != "")
                     {
-                        TagBuffer.ReadValue(out i0, TagList[j].INDEXTAG, 0, out object indexVal_out);
+                        TagBuffer.ReadValue(out ret, TagList[j].INDEXTAG, 0, out object indexVal_out);
                         index_out = Convert.ToInt32(indexVal_out);
                     }
                     else
                     {
                         index_out = TagList[j].INDEX;
                     }
-                    TagBuffer.ReadValue(out i0, TagList[j].NAME, index_out, out object tag_val);
-                    if (i0 == 0)
+                    TagBuffer.ReadValue(out ret, TagList[j].NAME, index_out, out object tag_val);
+                    if (ret == 0)
                     {
                         if (MBCommand == "16x")
                         {
@@ -751,7 +751,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs + count, 2);
+                            Array.Copy(bytes, 0, write_data, offset + count, 2);
 
                         }
                         if (MBCommand == "6x")
@@ -760,7 +760,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs, 2);
+                            Array.Copy(bytes, 0, write_data, offset, 2);
 
                         }
                         if (MBCommand == "16xu")
@@ -770,7 +770,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs + count, 2);
+                            Array.Copy(bytes, 0, write_data, offset + count, 2);
 
                         }
                         if (MBCommand == "6xu")
@@ -779,7 +779,7 @@ namespace ModbusTCPMaster
                             byte[] bytess = BitConverter.GetBytes(data);
                             bytes[0] = bytess[1];
                             bytes[1] = bytess[0];
-                            Array.Copy(bytes, 0, write_data, ffs, 2);
+                            Array.Copy(bytes, 0, write_data, offset, 2);
 
                         }
                         if (MBCommand.Contains("16xd"))
@@ -801,7 +801,7 @@ namespace ModbusTCPMaster
                                 bytes[2] = bytess[3];
                                 bytes[3] = bytess[2];
                             }
-                            Array.Copy(bytes, 0, write_data, ffs + count, 4);
+                            Array.Copy(bytes, 0, write_data, offset + count, 4);
 
                         }
                         if (MBCommand.Contains("16xud"))
@@ -823,7 +823,7 @@ namespace ModbusTCPMaster
                                 bytes[2] = bytess[3];
                                 bytes[3] = bytess[2];
                             }
-                            Array.Copy(bytes, 0, write_data, ffs + count, 4);
+                            Array.Copy(bytes, 0, write_data, offset + count, 4);
 
                         }
                         if (MBCommand.Contains("16xf"))
@@ -845,19 +845,19 @@ namespace ModbusTCPMaster
                                 bytes[2] = bytess[3];
                                 bytes[3] = bytess[2];
                             }
-                            Array.Copy(bytes, 0, write_data, ffs + count, 4);
+                            Array.Copy(bytes, 0, write_data, offset + count, 4);
 
                         }
                     }
                 }
-                if (WriteSyncData(write_data, id) == null) i0 = 255;
+                if (WriteSyncData(write_data, id) == null) ret = excExceptionTimeout;
             }
             else
             {
-                i0 = 100;
+                ret = excSendFailt;
             }
             disconnect();
-            return i0;
+            return ret;
         }
 
         private byte[] CreateReadHeader(UInt16 id, byte unit, UInt16 startAddress, UInt16 length, byte function)
@@ -894,7 +894,7 @@ namespace ModbusTCPMaster
         private byte[] CreateWriteHeader(UInt16 id, byte unit, UInt16 startAddress, UInt16 numData, UInt16 numBytes, byte function)
         {
             int addCount = 0;
-            if (function >= 15)
+            if (function >= fctWriteMultipleCoils)
                 addCount = 3;
             byte[] data = new byte[numBytes + 10 + addCount];
 
@@ -919,7 +919,7 @@ namespace ModbusTCPMaster
             data[8] = value[0];
             data[9] = value[1];
 
-            if (function >= 15)
+            if (function >= fctWriteMultipleCoils)
             {
                 //Quantity of outputs
                 value = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)numData));
@@ -997,12 +997,12 @@ namespace ModbusTCPMaster
                         int part = tcpClient.Receive(tcpBuffer, total, tcpBuffer.Length - total, SocketFlags.None);
                         total = part == 0 ? 0 : total + part;
                     }
-                    byte id_ip = tcpBuffer[6];
+                    byte unit = tcpBuffer[6];
                     byte function = tcpBuffer[7];
                     if (total == 0)
                     {
-                        CallException(id, id_ip, write_data[7], 254);
-                        errorCode = 254;
+                        CallException(id, unit, write_data[7], excExceptionConnectionLost);
+                        errorCode = excExceptionConnectionLost;
                         return null;
                     }
                     //Analice if is a Exception response
@@ -1016,7 +1016,7 @@ namespace ModbusTCPMaster
                     else
                     {
                         //Write response
-                        if ((function >= 5) && (function != fctReadWriteMultipleRegister))
+                        if ((function >= fctWriteSingleCoil) && (function != fctReadWriteMultipleRegister))
                         {
                             bytes2 = new byte[2];
                             Array.Copy(tcpBuffer, 10, bytes2, 0, 2);
