@@ -111,21 +111,21 @@ namespace OneWire
         //####################################################
         public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, XmlDocument Parameters)
         {
-            object? qwe = null;
+            object? execvalue = null;
             string? DataType = null;
-            int ai = 0, bi = 0, ci = 0;
-            DateTime di = default;
+            int size = 0, quality = 0, alrstatus = 0;
+            DateTime timestamp = default;
             // The returned index execTagi is what the polling loop uses later. The same applies to
             // complTagi and errTagi.
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out qwe, out DataType, out execTagi, out ai, out bi, out ci, out di);
-            if (errorCode==0)  exec = (int)qwe;
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out execvalue, out DataType, out execTagi, out size, out quality, out alrstatus, out timestamp);
+            if (errorCode==0)  exec = (int)execvalue;
 
-            object? qwe2 = null;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out qwe2, out DataType, out complTagi, out ai, out bi, out ci, out di);
-            if (errorCode == 0) compl = (int)qwe2;
+            object? complvalue = null;
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out complvalue, out DataType, out complTagi, out size, out quality, out alrstatus, out timestamp);
+            if (errorCode == 0) compl = (int)complvalue;
 
-            object? qwe3 = null;
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out qwe3, out DataType, out errTagi, out ai, out bi, out ci, out di);
+            object? errvalue = null;
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out errvalue, out DataType, out errTagi, out size, out quality, out alrstatus, out timestamp);
 
             Console.WriteLine("Init OneWire");
             XmlElement? xRoot = Parameters.DocumentElement;
