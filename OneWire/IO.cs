@@ -129,7 +129,7 @@ namespace OneWire
 
             Console.WriteLine("Init OneWire");
             XmlElement? xRoot = Parameters.DocumentElement;
-            string xPath = "";
+            string xText = "";
 
 
             if (xRoot != null)
@@ -150,7 +150,7 @@ namespace OneWire
                     // A numeric port value means TCP to that port. Any other text is taken as a
                     // serial port name and switches to serial transport. Convert.ToUInt16 throws
                     // for numbers outside 0 to 65535.
-                    if (int.TryParse(xnode.InnerText, out int pp))
+                    if (int.TryParse(xnode.InnerText, out _))
                     {
                         port = Convert.ToUInt16(xnode.InnerText);
                     }
@@ -166,14 +166,14 @@ namespace OneWire
                     xnode = xRoot.SelectSingleNode("ipaddress");
                     if (xnode is not null)
                     {
-                        xPath = xnode.InnerText;
+                        xText = xnode.InnerText;
                         //ip tag processing
 
-                        if (xPath.Contains("$"))
+                        if (xText.Contains("$"))
                         {
                             // "$name[3]" reads the address from element 3 of tag name.
                             // "$name[$idx]" reads the element number from tag idx at each poll.
-                            string[] parr = xPath.Split('[');
+                            string[] parr = xText.Split('[');
                             IPTag = (parr[0]).Replace("$", "");
                             
                             if (parr.Length > 1)
@@ -192,7 +192,7 @@ namespace OneWire
                         }
                         else
                         {
-                            ip = xPath;
+                            ip = xText;
                         }
                     }
                 }
@@ -201,11 +201,11 @@ namespace OneWire
                     xnode = xRoot.SelectSingleNode("portsettings");
                     if (xnode is not null)
                     {
-                        xPath = ((string)xnode.InnerText).ToLower();
+                        xText = ((string)xnode.InnerText).ToLower();
                         // Expected order is baud,databits,parity,stopbits, for example
                         // "9600,8,n,1". Settings are applied only when exactly four fields are
                         // present.
-                        string[] portsettings = xPath.Split(',');
+                        string[] portsettings = xText.Split(',');
                         if (portsettings.Length == 4)
                         {
                             sbaudrate = Convert.ToInt32(portsettings[0]);
