@@ -201,7 +201,7 @@ namespace OneWire
                     xnode = xRoot.SelectSingleNode("portsettings");
                     if (xnode is not null)
                     {
-                        xText = ((string)xnode.InnerText).ToLower();
+                        xText = xnode.InnerText.ToLower();
                         // Expected order is baud,databits,parity,stopbits, for example
                         // "9600,8,n,1". Settings are applied only when exactly four fields are
                         // present.
@@ -267,7 +267,7 @@ namespace OneWire
                 double div = 1;
                 double add = 0;
 
-                foreach (XmlNode node in (XmlNodeList)nodes)
+                foreach (XmlNode node in nodes)
                 {
 
                     xnode = node.SelectSingleNode("tag");
@@ -309,14 +309,14 @@ namespace OneWire
                         // "0.5" and "0,5" parse the same in any culture. Text that fails to parse
                         // falls back to the neutral value.
                         if (double.TryParse(xnode.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out div) ==
-                            false) div = (float)1;
+                            false) div = 1;
                     }
 
                     xnode = node.SelectSingleNode("add");
                     if (xnode is not null)
                     {
                         if (double.TryParse(xnode.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add) ==
-                            false) add = (float)0;
+                            false) add = 0;
                     }
 
 
@@ -513,7 +513,7 @@ namespace OneWire
                                     if ((RxBuff[10] & 0x04) != 0) result += 1024;
 
                                     if ((RxBuff[10] >> 3) > 0) result -= 2048;
-                                    result = (double)(result / 16.0);
+                                    result = result / 16.0;
                                 }
                                 else
                                 {
