@@ -335,7 +335,7 @@ namespace OneWire
 
 
 
-            int val = 0;
+            int err = 0;
             // Exec never returns, so Init blocks from here on. When the name element is missing,
             // only the error is written to the error tag and no polling happens.
             if (TaskError == 0) //если инициализация до этого момента была удачной, то выполняем задачу
@@ -345,7 +345,7 @@ namespace OneWire
             }
             else
             {
-                TagBuffer.WriteValue(out val, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out err, ErrorTagName, TaskError, 0);
 
                 Console.WriteLine(TaskName + " ОШИБКА" + Convert.ToString(TaskError));
             }
@@ -356,11 +356,11 @@ namespace OneWire
 
         private void Exec()
         {
-            int ip_addr_buff = 0;
+            int writeerror = 0;
             int indexerror = 0;
 
             object? execval = null;
-            object? compltagval = null;
+            object? ipval = null;
             object? indexval = null;
             
 
@@ -391,10 +391,10 @@ namespace OneWire
                             }
                         }
                         
-                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out compltagval);
+                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out ipval);
                         if (errorCode == 0)
                         {
-                            ip = (string)compltagval;                            
+                            ip = (string)ipval;                            
                         }
                     }
 
@@ -429,7 +429,7 @@ namespace OneWire
 
                         foreach (var elem in TagList)
                         {
-                            int qwe = 0;
+                            int sensorerror = 0;
 
                             byte[] slaveaddress = str2bytes(elem.DATAADDRESS);
 
@@ -444,16 +444,16 @@ namespace OneWire
                             TxData[0] = 0x39; //skip
                             RxBuff = Transmit(TxData, 2);
                             //B8 E3 C1** 
-                            if (RxBuff[0] != 0x38) qwe = 301;
+                            if (RxBuff[0] != 0x38) sensorerror = 301;
 
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData[0] = 0xc1; //single drop
                                 RxBuff = Transmit(TxData, 2);
                             }
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData = new byte[11];
                                 TxData[0] = 0xe1;
@@ -467,7 +467,7 @@ namespace OneWire
                                 RxBuff = Transmit(TxData, 9);
                             }
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData = new byte[2];
                                 TxData[0] = 0xe3; //reset
@@ -476,7 +476,7 @@ namespace OneWire
                             }
 
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData = new byte[20];
                                 TxData[0] = 0xe1;
@@ -517,7 +517,7 @@ namespace OneWire
                                 }
                                 else
                                 {
-                                    qwe = 304;
+                                    sensorerror = 304;
                                 }
                             }
                             object obj = 0;
@@ -532,7 +532,7 @@ namespace OneWire
                                 obj = errorval; //если не смогли считать - записываем значение ошибки
                             }
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 // Scaling divides first and then adds. With div 10 and add -100, a
                                 // reading of 25.0625 is written as -97.49375. A div of 0 gives
@@ -542,7 +542,7 @@ namespace OneWire
 
                             // The tag is written only when the read succeeded or an error value is
                             // configured.
-                            if ((qwe == 0) || (enableerrorval == true))
+                            if ((sensorerror == 0) || (enableerrorval == true))
                             {
                                 int indexkey = 0;
                                 if (elem.INDEXTAG != "")
@@ -557,11 +557,11 @@ namespace OneWire
                                     indexkey = elem.INDEX;
                                 }
 
-                                TagBuffer.WriteValue(out ip_addr_buff, elem.NAME, obj, indexkey);
+                                TagBuffer.WriteValue(out writeerror, elem.NAME, obj, indexkey);
                             }
 
                             // A failed sensor's code goes to the error tag.
-                            if (qwe != 0) errorCode = qwe;
+                            if (sensorerror != 0) errorCode = sensorerror;
 
                             TxData = new byte[2]; //testing
                             TxData[0] = 0xe3; //reset
@@ -746,11 +746,11 @@ namespace OneWire
 
                     // A single Receive call that asks for at most rxlen bytes. It waits up to the
                     // receive timeout and can return a partial reply.
-                    int qwe = serialtransport ? comport.Read(bufferRX, 0, rxlen) : tcpClient.Receive(bufferRX, 0, rxlen, SocketFlags.None);
-                    if (qwe > 0)
+                    int rxcount = serialtransport ? comport.Read(bufferRX, 0, rxlen) : tcpClient.Receive(bufferRX, 0, rxlen, SocketFlags.None);
+                    if (rxcount > 0)
                     {
-                        rxbytes = new byte[qwe];
-                        Array.Copy(bufferRX, rxbytes, qwe);
+                        rxbytes = new byte[rxcount];
+                        Array.Copy(bufferRX, rxbytes, rxcount);
                     }
                 }
                 catch (SystemException)
