@@ -65,22 +65,22 @@ namespace TxRx
 
         public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, System.Xml.XmlDocument Parameters)
         {
-            object value = null;
-            string timestr = null;
-            int TagIndex = 0, BitIndex = 0, AccessLevel = 0;
+            object execvalue = null;
+            string tagtype = null;
+            int size = 0, quality = 0, alrstatus = 0;
             DateTime timestamp = default;
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out timestr, out execTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out execvalue, out tagtype, out execTagi, out size, out quality, out alrstatus, out timestamp);
             // The trigger's current value is kept so that a value already present at startup does
             // not start an exchange.
-            if (errorCode == 0) exec = (int)value; // текущее значение таг запуска
+            if (errorCode == 0) exec = (int)execvalue; // текущее значение таг запуска
 
-            object value1 = null;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value1, out timestr, out complTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
+            object complvalue = null;
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out complvalue, out tagtype, out complTagi, out size, out quality, out alrstatus, out timestamp);
             // Counting continues from the completion tag's stored value.
-            if (errorCode == 0) compl = (int)value1; // текущее значение таг выполнения
+            if (errorCode == 0) compl = (int)complvalue; // текущее значение таг выполнения
 
-            object value2 = null;
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value2, out timestr, out errTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
+            object errvalue = null;
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out errvalue, out tagtype, out errTagi, out size, out quality, out alrstatus, out timestamp);
 
             Console.WriteLine("Init TxRx");
             XmlElement root = Parameters.DocumentElement;
