@@ -277,10 +277,10 @@ namespace TxRx
         {
             object exectag = null;
             string s;
-            object value1 = null;
-            object value2 = null;
-            object value3 = null;
-            object value4 = null;
+            object txvalue = null;
+            object ipvalue = null;
+            object txindexvalue = null;
+            object indexvalue = null;
             while (true)
             {
                 Thread.Sleep(100);
@@ -299,35 +299,35 @@ namespace TxRx
                         {
                             // The index tag is read on every trigger, so the target address can
                             // change between exchanges.
-                            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out value4);
+                            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out indexvalue);
                             if (errorCode == 0)
                             {
-                                IPTagindex = (int)value4;
+                                IPTagindex = (int)indexvalue;
                             }
                         }
-                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out value2);
+                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out ipvalue);
                         if (errorCode == 0)
                         {
-                            ip = (string)value2;
+                            ip = (string)ipvalue;
                         }
                     }
 
                     if (txtagindextag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, txtagindextag, 0, out value3);
+                        TagBuffer.ReadValue(out errorCode, txtagindextag, 0, out txindexvalue);
                         if (errorCode == 0)
                         {
-                            txtagindex = (int)value3;
+                            txtagindex = (int)txindexvalue;
                         }
                     }
 
-                    TagBuffer.ReadValue(out errorCode, txtagname, txtagindex, out value1);
+                    TagBuffer.ReadValue(out errorCode, txtagname, txtagindex, out txvalue);
 
                     if (errorCode == 0)
                     {
                         if (txformat == "ascii")
                         {
-                            byte[] b = System.Text.Encoding.ASCII.GetBytes(value1.ToString());
+                            byte[] b = System.Text.Encoding.ASCII.GetBytes(txvalue.ToString());
                             Txbuff = b;
                             TxLen = b.Length;
                         }
@@ -336,7 +336,7 @@ namespace TxRx
                             // Hex text is split on spaces and each token is parsed in base 16. For
                             // example, "01 03 0A" gives the three bytes 0x01, 0x03 and 0x0A.
                             // Repeated spaces produce empty tokens, which are skipped.
-                            string[] cmd = value1.ToString().Split(' ');
+                            string[] cmd = txvalue.ToString().Split(' ');
                             Txbuff = new byte[cmd.Length];
                             int k = 0;
                             foreach (string s1 in cmd)
@@ -404,10 +404,10 @@ namespace TxRx
                         // before the reply is written.
                         if (rxtagindextag != "")
                         {
-                            TagBuffer.ReadValue(out errorCode, rxtagindextag, 0, out value4);
+                            TagBuffer.ReadValue(out errorCode, rxtagindextag, 0, out indexvalue);
                             if (errorCode == 0)
                             {
-                                rxtagindex = (int)value4;
+                                rxtagindex = (int)indexvalue;
                             }
                         }
                         TagBuffer.WriteValue(out errorCode, rxtagname, s, rxtagindex);
