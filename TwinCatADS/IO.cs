@@ -65,20 +65,20 @@ namespace TwinCatADS
         {
             Object tagValue = null;
             string tagType = null;
-            int tagInfo1 = 0, tagInfo2 = 0, tagInfo3 = 0;
+            int tagSize = 0, tagQuality = 0, tagAlrStatus = 0;
             DateTime tagTime = default;
             // Each ReadTag fills in the tag's slot index (execTagi, complTagi, errTagi), which
             // Exec uses later for direct indexed access. The starting exec value makes the first
             // cycle wait for a change, not run at startup.
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tagValue, out tagType, out execTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tagValue, out tagType, out execTagi, out tagSize, out tagQuality, out tagAlrStatus, out tagTime);
             if (errorCode == 0)
                 exec = (int)tagValue;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tagValue, out tagType, out complTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tagValue, out tagType, out complTagi, out tagSize, out tagQuality, out tagAlrStatus, out tagTime);
             if (errorCode == 0)
                 compl = (int)tagValue;
             // errorCode from this last read is not checked here; Exec overwrites it before any
             // use.
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tagValue, out tagType, out errTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tagValue, out tagType, out errTagi, out tagSize, out tagQuality, out tagAlrStatus, out tagTime);
 
             Console.WriteLine("Init TwinCatADS");
             XmlElement xRoot = Parameters.DocumentElement;
