@@ -82,7 +82,7 @@ namespace TwinCatADS
 
             Console.WriteLine("Init TwinCatADS");
             XmlElement xRoot = Parameters.DocumentElement;
-            string ParName = "";
+            string ParValue = "";
             if (xRoot != null)
             {
                 XmlNode childnode = xRoot.SelectSingleNode("name");
@@ -119,12 +119,12 @@ namespace TwinCatADS
                 childnode = xRoot.SelectSingleNode("ipaddress");
                 if (childnode != null)
                 {
-                    ParName = childnode.InnerText;
+                    ParValue = childnode.InnerText;
                     // A value with '$' names a buffer tag that holds the address; it is read again
                     // before each cycle in Exec. A plain value is used as given.
-                    if (ParName.Contains("$"))
+                    if (ParValue.Contains("$"))
                     {
-                        string[] ipAddress = ParName.Split(('['));
+                        string[] ipAddress = ParValue.Split(('['));
                         IPTag = ipAddress[0].Replace("$", "");
                         if (ipAddress.Length > 1)
                         {
@@ -141,7 +141,7 @@ namespace TwinCatADS
                     }
                     else
                     {
-                        ip = ParName;
+                        ip = ParValue;
                     }
                 }
                 else
@@ -153,10 +153,10 @@ namespace TwinCatADS
                 childnode = xRoot.SelectSingleNode("amsaddress");
                 if (childnode != null)
                 {
-                    ParName = childnode.InnerText;
-                    if (ParName.Contains("$"))
+                    ParValue = childnode.InnerText;
+                    if (ParValue.Contains("$"))
                     {
-                        string[] amsAddress = ParName.Split(('['));
+                        string[] amsAddress = ParValue.Split(('['));
                         AMSAddressTag = amsAddress[0].Replace("$", "");
                         if (amsAddress.Length > 1)
                         {
@@ -173,7 +173,7 @@ namespace TwinCatADS
                     }
                     else
                     {
-                        AMSAddress = ParName;
+                        AMSAddress = ParValue;
                     }
                 }
                 else
@@ -185,10 +185,10 @@ namespace TwinCatADS
                 childnode = xRoot.SelectSingleNode("locamsaddress");
                 if (childnode != null)
                 {
-                    ParName = childnode.InnerText;
-                    if (ParName.Contains("$"))
+                    ParValue = childnode.InnerText;
+                    if (ParValue.Contains("$"))
                     {
-                        string[] locamsAddress = ParName.Split(('['));
+                        string[] locamsAddress = ParValue.Split(('['));
                         LocAMSAddressTag = locamsAddress[0].Replace("$", "");
                         if (locamsAddress.Length > 1)
                         {
@@ -205,7 +205,7 @@ namespace TwinCatADS
                     }
                     else
                     {
-                        LocAMSAddress = ParName;
+                        LocAMSAddress = ParValue;
                     }
                 }
                 else
@@ -292,7 +292,7 @@ namespace TwinCatADS
                             add = 0;
                     }
                     TagBuffer.ReadTag(out _, name, myIndex, out _, out tagType, out _, out _, out _, out _, out _);
-                    myTags tagList = new myTags
+                    myTags newTag = new myTags
                     {
                         NAME = name,
                         INDEX = myIndex,
@@ -302,14 +302,14 @@ namespace TwinCatADS
                         ADD = add,
                         TAGTYPE = tagType
                     };
-                    TagList.Add(tagList);
+                    TagList.Add(newTag);
                 }
             }
             else
             {
                 TaskError = 100;
             }
-            int ErrorTagIndex = 0;
+            int err = 0;
             // Exec never returns, so on success Init does not return to its caller either; the
             // error tag is written only on a configuration error.
             if (TaskError == 0)
@@ -319,7 +319,7 @@ namespace TwinCatADS
             }
             else
             {
-                TagBuffer.WriteValue(out ErrorTagIndex, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out err, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName + " ОШИБКА" + TaskError.ToString());
             }
         }
