@@ -370,10 +370,10 @@ namespace TwinCatADS
                             if (errorCode == 0)
                                 AMSAddressTagindex = (int)myIndex;
                         }
-                        Object myipAddress = null;
-                        TagBuffer.ReadValue(out errorCode, AMSAddressTag, AMSAddressTagindex, out myipAddress);
+                        Object myAmsAddress = null;
+                        TagBuffer.ReadValue(out errorCode, AMSAddressTag, AMSAddressTagindex, out myAmsAddress);
                         if (errorCode == 0)
-                            AMSAddress = (string)myipAddress;
+                            AMSAddress = (string)myAmsAddress;
                     }
                     if (LocAMSAddressTag != "")
                     {
@@ -384,10 +384,10 @@ namespace TwinCatADS
                             if (errorCode == 0)
                                 LocAMSAddressTagindex = (int)myIndex;
                         }
-                        Object myipAddress = null;
-                        TagBuffer.ReadValue(out errorCode, LocAMSAddressTag, LocAMSAddressTagindex, out myipAddress);
+                        Object myAmsAddress = null;
+                        TagBuffer.ReadValue(out errorCode, LocAMSAddressTag, LocAMSAddressTagindex, out myAmsAddress);
                         if (errorCode == 0)
-                            LocAMSAddress = (string)myipAddress;
+                            LocAMSAddress = (string)myAmsAddress;
                     }
                     try
                     {
