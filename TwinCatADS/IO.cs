@@ -432,7 +432,7 @@ namespace TwinCatADS
                             }
 
                             errorCode = 11;
-                            uint handle = await client.GetSymhandleByNameAsync(Name.ToString());
+                            uint handle = await client.GetSymhandleByNameAsync(Name);
                             if (action == write)
                             {
                                 errorCode = 12;
@@ -494,9 +494,8 @@ namespace TwinCatADS
                             {
 
                                 errorCode = 13;
-                                String myType = tagType;
                                 int error = 0;
-                                switch (myType)
+                                switch (tagType)
                                 {
                                     case "bool":
                                         bool rec1 = await client.ReadAsync<bool>(handle);
