@@ -443,8 +443,8 @@ namespace TxRx
                 tcpClient.Connect(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ip), port));
                 // The timeouts are set after Connect, so they do not limit the connect attempt
                 // itself.
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, (int)timeout);
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, (int)timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
                 tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, 1);
             }
             catch
