@@ -166,11 +166,11 @@ namespace TxRx
                             sstopbits = Convert.ToInt32(s[3]);
                             // The first letter picks the parity, so "n" and "none" both give None.
                             // Values 0 to 4 line up with the Parity enum: None, Odd, Even, Mark, Space.
-                            if (s[2].ToLower().Trim().StartsWith('n')) sparity = 0;
-                            if (s[2].ToLower().Trim().StartsWith('o')) sparity = 1;
-                            if (s[2].ToLower().Trim().StartsWith('e')) sparity = 2;
-                            if (s[2].ToLower().Trim().StartsWith('m')) sparity = 3;
-                            if (s[2].ToLower().Trim().StartsWith('s')) sparity = 4;
+                            if (s[2].ToLower().Trim().StartsWith('n')) sparity = (int)Parity.None;
+                            if (s[2].ToLower().Trim().StartsWith('o')) sparity = (int)Parity.Odd;
+                            if (s[2].ToLower().Trim().StartsWith('e')) sparity = (int)Parity.Even;
+                            if (s[2].ToLower().Trim().StartsWith('m')) sparity = (int)Parity.Mark;
+                            if (s[2].ToLower().Trim().StartsWith('s')) sparity = (int)Parity.Space;
                         }
 
                     }
