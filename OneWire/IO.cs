@@ -111,25 +111,25 @@ namespace OneWire
         //####################################################
         public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, XmlDocument Parameters)
         {
-            object? qwe = null;
+            object? execvalue = null;
             string? DataType = null;
-            int ai = 0, bi = 0, ci = 0;
-            DateTime di = default;
+            int size = 0, quality = 0, alrstatus = 0;
+            DateTime timestamp = default;
             // The returned index execTagi is what the polling loop uses later. The same applies to
             // complTagi and errTagi.
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out qwe, out DataType, out execTagi, out ai, out bi, out ci, out di);
-            if (errorCode==0)  exec = (int)qwe;
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out execvalue, out DataType, out execTagi, out size, out quality, out alrstatus, out timestamp);
+            if (errorCode==0)  exec = (int)execvalue;
 
-            object? qwe2 = null;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out qwe2, out DataType, out complTagi, out ai, out bi, out ci, out di);
-            if (errorCode == 0) compl = (int)qwe2;
+            object? complvalue = null;
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out complvalue, out DataType, out complTagi, out size, out quality, out alrstatus, out timestamp);
+            if (errorCode == 0) compl = (int)complvalue;
 
-            object? qwe3 = null;
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out qwe3, out DataType, out errTagi, out ai, out bi, out ci, out di);
+            object? errvalue = null;
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out errvalue, out DataType, out errTagi, out size, out quality, out alrstatus, out timestamp);
 
             Console.WriteLine("Init OneWire");
             XmlElement? xRoot = Parameters.DocumentElement;
-            string xPath = "";
+            string xText = "";
 
 
             if (xRoot != null)
@@ -150,7 +150,7 @@ namespace OneWire
                     // A numeric port value means TCP to that port. Any other text is taken as a
                     // serial port name and switches to serial transport. Convert.ToUInt16 throws
                     // for numbers outside 0 to 65535.
-                    if (int.TryParse(xnode.InnerText, out int pp))
+                    if (int.TryParse(xnode.InnerText, out _))
                     {
                         port = Convert.ToUInt16(xnode.InnerText);
                     }
@@ -166,14 +166,14 @@ namespace OneWire
                     xnode = xRoot.SelectSingleNode("ipaddress");
                     if (xnode is not null)
                     {
-                        xPath = xnode.InnerText;
+                        xText = xnode.InnerText;
                         //ip tag processing
 
-                        if (xPath.Contains("$"))
+                        if (xText.Contains("$"))
                         {
                             // "$name[3]" reads the address from element 3 of tag name.
                             // "$name[$idx]" reads the element number from tag idx at each poll.
-                            string[] parr = xPath.Split('[');
+                            string[] parr = xText.Split('[');
                             IPTag = (parr[0]).Replace("$", "");
                             
                             if (parr.Length > 1)
@@ -192,7 +192,7 @@ namespace OneWire
                         }
                         else
                         {
-                            ip = xPath;
+                            ip = xText;
                         }
                     }
                 }
@@ -201,11 +201,11 @@ namespace OneWire
                     xnode = xRoot.SelectSingleNode("portsettings");
                     if (xnode is not null)
                     {
-                        xPath = ((string)xnode.InnerText).ToLower();
+                        xText = xnode.InnerText.ToLower();
                         // Expected order is baud,databits,parity,stopbits, for example
                         // "9600,8,n,1". Settings are applied only when exactly four fields are
                         // present.
-                        string[] portsettings = xPath.Split(',');
+                        string[] portsettings = xText.Split(',');
                         if (portsettings.Length == 4)
                         {
                             sbaudrate = Convert.ToInt32(portsettings[0]);
@@ -267,7 +267,7 @@ namespace OneWire
                 double div = 1;
                 double add = 0;
 
-                foreach (XmlNode node in (XmlNodeList)nodes)
+                foreach (XmlNode node in nodes)
                 {
 
                     xnode = node.SelectSingleNode("tag");
@@ -309,14 +309,14 @@ namespace OneWire
                         // "0.5" and "0,5" parse the same in any culture. Text that fails to parse
                         // falls back to the neutral value.
                         if (double.TryParse(xnode.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out div) ==
-                            false) div = (float)1;
+                            false) div = 1;
                     }
 
                     xnode = node.SelectSingleNode("add");
                     if (xnode is not null)
                     {
                         if (double.TryParse(xnode.InnerText.Replace('.', decSeparator).Replace(',', decSeparator), out add) ==
-                            false) add = (float)0;
+                            false) add = 0;
                     }
 
 
@@ -335,7 +335,7 @@ namespace OneWire
 
 
 
-            int val = 0;
+            int err = 0;
             // Exec never returns, so Init blocks from here on. When the name element is missing,
             // only the error is written to the error tag and no polling happens.
             if (TaskError == 0) //если инициализация до этого момента была удачной, то выполняем задачу
@@ -345,7 +345,7 @@ namespace OneWire
             }
             else
             {
-                TagBuffer.WriteValue(out val, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out err, ErrorTagName, TaskError, 0);
 
                 Console.WriteLine(TaskName + " ОШИБКА" + Convert.ToString(TaskError));
             }
@@ -356,11 +356,11 @@ namespace OneWire
 
         private void Exec()
         {
-            int ip_addr_buff = 0;
+            int writeerror = 0;
             int indexerror = 0;
 
             object? execval = null;
-            object? compltagval = null;
+            object? ipval = null;
             object? indexval = null;
             
 
@@ -391,10 +391,10 @@ namespace OneWire
                             }
                         }
                         
-                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out compltagval);
+                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out ipval);
                         if (errorCode == 0)
                         {
-                            ip = (string)compltagval;                            
+                            ip = (string)ipval;                            
                         }
                     }
 
@@ -429,7 +429,7 @@ namespace OneWire
 
                         foreach (var elem in TagList)
                         {
-                            int qwe = 0;
+                            int sensorerror = 0;
 
                             byte[] slaveaddress = str2bytes(elem.DATAADDRESS);
 
@@ -444,16 +444,16 @@ namespace OneWire
                             TxData[0] = 0x39; //skip
                             RxBuff = Transmit(TxData, 2);
                             //B8 E3 C1** 
-                            if (RxBuff[0] != 0x38) qwe = 301;
+                            if (RxBuff[0] != 0x38) sensorerror = 301;
 
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData[0] = 0xc1; //single drop
                                 RxBuff = Transmit(TxData, 2);
                             }
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData = new byte[11];
                                 TxData[0] = 0xe1;
@@ -467,7 +467,7 @@ namespace OneWire
                                 RxBuff = Transmit(TxData, 9);
                             }
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData = new byte[2];
                                 TxData[0] = 0xe3; //reset
@@ -476,7 +476,7 @@ namespace OneWire
                             }
 
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 TxData = new byte[20];
                                 TxData[0] = 0xe1;
@@ -513,11 +513,11 @@ namespace OneWire
                                     if ((RxBuff[10] & 0x04) != 0) result += 1024;
 
                                     if ((RxBuff[10] >> 3) > 0) result -= 2048;
-                                    result = (double)(result / 16.0);
+                                    result = result / 16.0;
                                 }
                                 else
                                 {
-                                    qwe = 304;
+                                    sensorerror = 304;
                                 }
                             }
                             object obj = 0;
@@ -532,7 +532,7 @@ namespace OneWire
                                 obj = errorval; //если не смогли считать - записываем значение ошибки
                             }
 
-                            if (qwe == 0)
+                            if (sensorerror == 0)
                             {
                                 // Scaling divides first and then adds. With div 10 and add -100, a
                                 // reading of 25.0625 is written as -97.49375. A div of 0 gives
@@ -542,7 +542,7 @@ namespace OneWire
 
                             // The tag is written only when the read succeeded or an error value is
                             // configured.
-                            if ((qwe == 0) || (enableerrorval == true))
+                            if ((sensorerror == 0) || (enableerrorval == true))
                             {
                                 int indexkey = 0;
                                 if (elem.INDEXTAG != "")
@@ -557,11 +557,11 @@ namespace OneWire
                                     indexkey = elem.INDEX;
                                 }
 
-                                TagBuffer.WriteValue(out ip_addr_buff, elem.NAME, obj, indexkey);
+                                TagBuffer.WriteValue(out writeerror, elem.NAME, obj, indexkey);
                             }
 
                             // A failed sensor's code goes to the error tag.
-                            if (qwe != 0) errorCode = qwe;
+                            if (sensorerror != 0) errorCode = sensorerror;
 
                             TxData = new byte[2]; //testing
                             TxData[0] = 0xe3; //reset
@@ -746,11 +746,11 @@ namespace OneWire
 
                     // A single Receive call that asks for at most rxlen bytes. It waits up to the
                     // receive timeout and can return a partial reply.
-                    int qwe = serialtransport ? comport.Read(bufferRX, 0, rxlen) : tcpClient.Receive(bufferRX, 0, rxlen, SocketFlags.None);
-                    if (qwe > 0)
+                    int rxcount = serialtransport ? comport.Read(bufferRX, 0, rxlen) : tcpClient.Receive(bufferRX, 0, rxlen, SocketFlags.None);
+                    if (rxcount > 0)
                     {
-                        rxbytes = new byte[qwe];
-                        Array.Copy(bufferRX, rxbytes, qwe);
+                        rxbytes = new byte[rxcount];
+                        Array.Copy(bufferRX, rxbytes, rxcount);
                     }
                 }
                 catch (SystemException)

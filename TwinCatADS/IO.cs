@@ -65,24 +65,24 @@ namespace TwinCatADS
         {
             Object tagValue = null;
             string tagType = null;
-            int tagInfo1 = 0, tagInfo2 = 0, tagInfo3 = 0;
+            int tagSize = 0, tagQuality = 0, tagAlrStatus = 0;
             DateTime tagTime = default;
             // Each ReadTag fills in the tag's slot index (execTagi, complTagi, errTagi), which
             // Exec uses later for direct indexed access. The starting exec value makes the first
             // cycle wait for a change, not run at startup.
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tagValue, out tagType, out execTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out tagValue, out tagType, out execTagi, out tagSize, out tagQuality, out tagAlrStatus, out tagTime);
             if (errorCode == 0)
                 exec = (int)tagValue;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tagValue, out tagType, out complTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out tagValue, out tagType, out complTagi, out tagSize, out tagQuality, out tagAlrStatus, out tagTime);
             if (errorCode == 0)
                 compl = (int)tagValue;
             // errorCode from this last read is not checked here; Exec overwrites it before any
             // use.
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tagValue, out tagType, out errTagi, out tagInfo1, out tagInfo2, out tagInfo3, out tagTime);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out tagValue, out tagType, out errTagi, out tagSize, out tagQuality, out tagAlrStatus, out tagTime);
 
             Console.WriteLine("Init TwinCatADS");
             XmlElement xRoot = Parameters.DocumentElement;
-            string ParName = "";
+            string ParValue = "";
             if (xRoot != null)
             {
                 XmlNode childnode = xRoot.SelectSingleNode("name");
@@ -119,12 +119,12 @@ namespace TwinCatADS
                 childnode = xRoot.SelectSingleNode("ipaddress");
                 if (childnode != null)
                 {
-                    ParName = childnode.InnerText;
+                    ParValue = childnode.InnerText;
                     // A value with '$' names a buffer tag that holds the address; it is read again
                     // before each cycle in Exec. A plain value is used as given.
-                    if (ParName.Contains("$"))
+                    if (ParValue.Contains("$"))
                     {
-                        string[] ipAddress = ParName.Split(('['));
+                        string[] ipAddress = ParValue.Split(('['));
                         IPTag = ipAddress[0].Replace("$", "");
                         if (ipAddress.Length > 1)
                         {
@@ -141,7 +141,7 @@ namespace TwinCatADS
                     }
                     else
                     {
-                        ip = ParName;
+                        ip = ParValue;
                     }
                 }
                 else
@@ -153,10 +153,10 @@ namespace TwinCatADS
                 childnode = xRoot.SelectSingleNode("amsaddress");
                 if (childnode != null)
                 {
-                    ParName = childnode.InnerText;
-                    if (ParName.Contains("$"))
+                    ParValue = childnode.InnerText;
+                    if (ParValue.Contains("$"))
                     {
-                        string[] amsAddress = ParName.Split(('['));
+                        string[] amsAddress = ParValue.Split(('['));
                         AMSAddressTag = amsAddress[0].Replace("$", "");
                         if (amsAddress.Length > 1)
                         {
@@ -173,7 +173,7 @@ namespace TwinCatADS
                     }
                     else
                     {
-                        AMSAddress = ParName;
+                        AMSAddress = ParValue;
                     }
                 }
                 else
@@ -185,10 +185,10 @@ namespace TwinCatADS
                 childnode = xRoot.SelectSingleNode("locamsaddress");
                 if (childnode != null)
                 {
-                    ParName = childnode.InnerText;
-                    if (ParName.Contains("$"))
+                    ParValue = childnode.InnerText;
+                    if (ParValue.Contains("$"))
                     {
-                        string[] locamsAddress = ParName.Split(('['));
+                        string[] locamsAddress = ParValue.Split(('['));
                         LocAMSAddressTag = locamsAddress[0].Replace("$", "");
                         if (locamsAddress.Length > 1)
                         {
@@ -205,7 +205,7 @@ namespace TwinCatADS
                     }
                     else
                     {
-                        LocAMSAddress = ParName;
+                        LocAMSAddress = ParValue;
                     }
                 }
                 else
@@ -292,7 +292,7 @@ namespace TwinCatADS
                             add = 0;
                     }
                     TagBuffer.ReadTag(out _, name, myIndex, out _, out tagType, out _, out _, out _, out _, out _);
-                    myTags tagList = new myTags
+                    myTags newTag = new myTags
                     {
                         NAME = name,
                         INDEX = myIndex,
@@ -302,14 +302,14 @@ namespace TwinCatADS
                         ADD = add,
                         TAGTYPE = tagType
                     };
-                    TagList.Add(tagList);
+                    TagList.Add(newTag);
                 }
             }
             else
             {
                 TaskError = 100;
             }
-            int ErrorTagIndex = 0;
+            int err = 0;
             // Exec never returns, so on success Init does not return to its caller either; the
             // error tag is written only on a configuration error.
             if (TaskError == 0)
@@ -319,7 +319,7 @@ namespace TwinCatADS
             }
             else
             {
-                TagBuffer.WriteValue(out ErrorTagIndex, ErrorTagName, TaskError, 0);
+                TagBuffer.WriteValue(out err, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName + " ОШИБКА" + TaskError.ToString());
             }
         }
@@ -370,10 +370,10 @@ namespace TwinCatADS
                             if (errorCode == 0)
                                 AMSAddressTagindex = (int)myIndex;
                         }
-                        Object myipAddress = null;
-                        TagBuffer.ReadValue(out errorCode, AMSAddressTag, AMSAddressTagindex, out myipAddress);
+                        Object myAmsAddress = null;
+                        TagBuffer.ReadValue(out errorCode, AMSAddressTag, AMSAddressTagindex, out myAmsAddress);
                         if (errorCode == 0)
-                            AMSAddress = (string)myipAddress;
+                            AMSAddress = (string)myAmsAddress;
                     }
                     if (LocAMSAddressTag != "")
                     {
@@ -384,10 +384,10 @@ namespace TwinCatADS
                             if (errorCode == 0)
                                 LocAMSAddressTagindex = (int)myIndex;
                         }
-                        Object myipAddress = null;
-                        TagBuffer.ReadValue(out errorCode, LocAMSAddressTag, LocAMSAddressTagindex, out myipAddress);
+                        Object myAmsAddress = null;
+                        TagBuffer.ReadValue(out errorCode, LocAMSAddressTag, LocAMSAddressTagindex, out myAmsAddress);
                         if (errorCode == 0)
-                            LocAMSAddress = (string)myipAddress;
+                            LocAMSAddress = (string)myAmsAddress;
                     }
                     try
                     {
@@ -432,7 +432,7 @@ namespace TwinCatADS
                             }
 
                             errorCode = 11;
-                            uint handle = await client.GetSymhandleByNameAsync(Name.ToString());
+                            uint handle = await client.GetSymhandleByNameAsync(Name);
                             if (action == write)
                             {
                                 errorCode = 12;
@@ -494,9 +494,8 @@ namespace TwinCatADS
                             {
 
                                 errorCode = 13;
-                                String myType = tagType;
                                 int error = 0;
-                                switch (myType)
+                                switch (tagType)
                                 {
                                     case "bool":
                                         bool rec1 = await client.ReadAsync<bool>(handle);

@@ -65,22 +65,22 @@ namespace TxRx
 
         public void Init(string ComplTagName, string ExecTagName, string ErrorTagName, System.Xml.XmlDocument Parameters)
         {
-            object value = null;
-            string timestr = null;
-            int TagIndex = 0, BitIndex = 0, AccessLevel = 0;
+            object execvalue = null;
+            string tagtype = null;
+            int size = 0, quality = 0, alrstatus = 0;
             DateTime timestamp = default;
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out timestr, out execTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out execvalue, out tagtype, out execTagi, out size, out quality, out alrstatus, out timestamp);
             // The trigger's current value is kept so that a value already present at startup does
             // not start an exchange.
-            if (errorCode == 0) exec = (int)value; // текущее значение таг запуска
+            if (errorCode == 0) exec = (int)execvalue; // текущее значение таг запуска
 
-            object value1 = null;
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value1, out timestr, out complTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
+            object complvalue = null;
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out complvalue, out tagtype, out complTagi, out size, out quality, out alrstatus, out timestamp);
             // Counting continues from the completion tag's stored value.
-            if (errorCode == 0) compl = (int)value1; // текущее значение таг выполнения
+            if (errorCode == 0) compl = (int)complvalue; // текущее значение таг выполнения
 
-            object value2 = null;
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value2, out timestr, out errTagi, out TagIndex, out BitIndex, out AccessLevel, out timestamp);
+            object errvalue = null;
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out errvalue, out tagtype, out errTagi, out size, out quality, out alrstatus, out timestamp);
 
             Console.WriteLine("Init TxRx");
             XmlElement root = Parameters.DocumentElement;
@@ -166,11 +166,11 @@ namespace TxRx
                             sstopbits = Convert.ToInt32(s[3]);
                             // The first letter picks the parity, so "n" and "none" both give None.
                             // Values 0 to 4 line up with the Parity enum: None, Odd, Even, Mark, Space.
-                            if (s[2].ToLower().Trim().StartsWith('n')) sparity = 0;
-                            if (s[2].ToLower().Trim().StartsWith('o')) sparity = 1;
-                            if (s[2].ToLower().Trim().StartsWith('e')) sparity = 2;
-                            if (s[2].ToLower().Trim().StartsWith('m')) sparity = 3;
-                            if (s[2].ToLower().Trim().StartsWith('s')) sparity = 4;
+                            if (s[2].ToLower().Trim().StartsWith('n')) sparity = (int)Parity.None;
+                            if (s[2].ToLower().Trim().StartsWith('o')) sparity = (int)Parity.Odd;
+                            if (s[2].ToLower().Trim().StartsWith('e')) sparity = (int)Parity.Even;
+                            if (s[2].ToLower().Trim().StartsWith('m')) sparity = (int)Parity.Mark;
+                            if (s[2].ToLower().Trim().StartsWith('s')) sparity = (int)Parity.Space;
                         }
 
                     }
@@ -277,10 +277,10 @@ namespace TxRx
         {
             object exectag = null;
             string s;
-            object value1 = null;
-            object value2 = null;
-            object value3 = null;
-            object value4 = null;
+            object txvalue = null;
+            object ipvalue = null;
+            object txindexvalue = null;
+            object indexvalue = null;
             while (true)
             {
                 Thread.Sleep(100);
@@ -299,35 +299,35 @@ namespace TxRx
                         {
                             // The index tag is read on every trigger, so the target address can
                             // change between exchanges.
-                            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out value4);
+                            TagBuffer.ReadValue(out errorCode, IPTagindexTag, 0, out indexvalue);
                             if (errorCode == 0)
                             {
-                                IPTagindex = (int)value4;
+                                IPTagindex = (int)indexvalue;
                             }
                         }
-                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out value2);
+                        TagBuffer.ReadValue(out errorCode, IPTag, IPTagindex, out ipvalue);
                         if (errorCode == 0)
                         {
-                            ip = (string)value2;
+                            ip = (string)ipvalue;
                         }
                     }
 
                     if (txtagindextag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, txtagindextag, 0, out value3);
+                        TagBuffer.ReadValue(out errorCode, txtagindextag, 0, out txindexvalue);
                         if (errorCode == 0)
                         {
-                            txtagindex = (int)value3;
+                            txtagindex = (int)txindexvalue;
                         }
                     }
 
-                    TagBuffer.ReadValue(out errorCode, txtagname, txtagindex, out value1);
+                    TagBuffer.ReadValue(out errorCode, txtagname, txtagindex, out txvalue);
 
                     if (errorCode == 0)
                     {
                         if (txformat == "ascii")
                         {
-                            byte[] b = System.Text.Encoding.ASCII.GetBytes(value1.ToString());
+                            byte[] b = System.Text.Encoding.ASCII.GetBytes(txvalue.ToString());
                             Txbuff = b;
                             TxLen = b.Length;
                         }
@@ -336,7 +336,7 @@ namespace TxRx
                             // Hex text is split on spaces and each token is parsed in base 16. For
                             // example, "01 03 0A" gives the three bytes 0x01, 0x03 and 0x0A.
                             // Repeated spaces produce empty tokens, which are skipped.
-                            string[] cmd = value1.ToString().Split(' ');
+                            string[] cmd = txvalue.ToString().Split(' ');
                             Txbuff = new byte[cmd.Length];
                             int k = 0;
                             foreach (string s1 in cmd)
@@ -404,10 +404,10 @@ namespace TxRx
                         // before the reply is written.
                         if (rxtagindextag != "")
                         {
-                            TagBuffer.ReadValue(out errorCode, rxtagindextag, 0, out value4);
+                            TagBuffer.ReadValue(out errorCode, rxtagindextag, 0, out indexvalue);
                             if (errorCode == 0)
                             {
-                                rxtagindex = (int)value4;
+                                rxtagindex = (int)indexvalue;
                             }
                         }
                         TagBuffer.WriteValue(out errorCode, rxtagname, s, rxtagindex);
@@ -443,8 +443,8 @@ namespace TxRx
                 tcpClient.Connect(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ip), port));
                 // The timeouts are set after Connect, so they do not limit the connect attempt
                 // itself.
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, (int)timeout);
-                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, (int)timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
+                tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
                 tcpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, 1);
             }
             catch
