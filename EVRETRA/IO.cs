@@ -88,18 +88,18 @@ namespace EVRETRA
         {
             //Инициализация работы тегов COMPL,EXEC,ERROR
             object tagValue = null;
-            string IsCrd = "";
-            int read_quality = 0, write_quality = 0, tag_mode = 0;
-            System.DateTime w_d_tm = default(System.DateTime);
+            string tagType = "";
+            int tagSize = 0, quality = 0, alrStatus = 0;
+            System.DateTime timestamp = default(System.DateTime);
 
             // The returned handle execTagi is kept for the fast indexed reads in Exec. The initial
             // value becomes the baseline, so only a later change of the exec tag starts a run.
-            TagBuffer.ReadTag(out this.errorCode, ExecTagName, 0, out tagValue, out IsCrd, out execTagi, out read_quality, out write_quality, out tag_mode, out w_d_tm);
+            TagBuffer.ReadTag(out this.errorCode, ExecTagName, 0, out tagValue, out tagType, out execTagi, out tagSize, out quality, out alrStatus, out timestamp);
 
             if (this.errorCode == 0) this.exec = (int)tagValue;
 
             tagValue = null;
-            TagBuffer.ReadTag(out this.errorCode, ComplTagName, 0, out tagValue, out IsCrd, out complTagi, out read_quality, out write_quality, out tag_mode, out w_d_tm);
+            TagBuffer.ReadTag(out this.errorCode, ComplTagName, 0, out tagValue, out tagType, out complTagi, out tagSize, out quality, out alrStatus, out timestamp);
 
             // The counter continues from the tag's current value instead of restarting at zero.
             if (this.errorCode == 0) this.compl = (int)tagValue;
@@ -107,7 +107,7 @@ namespace EVRETRA
 
             tagValue = null;
             // Only the handle errTagi is needed here. The value read is not kept.
-            TagBuffer.ReadTag(out this.errorCode, ErrorTagName, 0, out tagValue, out IsCrd, out errTagi, out read_quality, out write_quality, out tag_mode, out w_d_tm);
+            TagBuffer.ReadTag(out this.errorCode, ErrorTagName, 0, out tagValue, out tagType, out errTagi, out tagSize, out quality, out alrStatus, out timestamp);
 
 
             //Обработка задачи: считывание задачи, проверка ее готовности и запуск
