@@ -441,8 +441,8 @@ namespace EVRETRA
             }
             else
             {
-                int q_d = 0;
-                TagBuffer.WriteValue(out q_d, ErrorTagName, TaskError, 0);
+                int errTagCode = 0;
+                TagBuffer.WriteValue(out errTagCode, ErrorTagName, TaskError, 0);
                 Console.WriteLine(TaskName+" ОШИБКА" + TaskError);
             }
 
