@@ -335,7 +335,7 @@ namespace EVRETRA
                 }
 
                 //Адреса SMS
-                string msum = "";
+                string msgText = "";
                 string adrnum="";
                 string msgTag = "";
                 int msgTagIndex = 0;
@@ -359,7 +359,7 @@ namespace EVRETRA
                         {
                             // Clearing the literal and index fields here stops one data element's
                             // settings from leaking into the next when the kind of value changes.
-                            msum = "";
+                            msgText = "";
                             string[] subs = temp.Split('[');
                             msgTag = subs[0].Replace("$", "");
                             msgTagIndex = 0;
@@ -379,7 +379,7 @@ namespace EVRETRA
                         }
                         else
                         {
-                            msum = temp;
+                            msgText = temp;
                             msgTag = "";
                         }
                     }
@@ -420,7 +420,7 @@ namespace EVRETRA
                         NUMBERTAG = adrTag,
                         NUMBERTAGINDEXTAG = adrTagIndeTag,
                         NUMBERTAGINDEX = adrTagIndex,
-                        MESSAGE = msum,
+                        MESSAGE = msgText,
                         MESSAGETAG = msgTag,
                         MESSAGETAGINDEX = msgTagIndex,
                         MESSAGETAGINDEXTAG = msgTagIndeTag
