@@ -31,19 +31,19 @@ namespace SOAPClient
         {
             object value = null;
             string type = null;
-            int index = 0, status = 0, status2 = 0;
+            int size = 0, quality = 0, alrStatus = 0;
             DateTime time = default(DateTime);
 
 
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out type, out execTagi, out index, out status, out status2, out time);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out type, out execTagi, out size, out quality, out alrStatus, out time);
             // This takes the exec tag's current value as the baseline, so a value already present
             // at startup does not trigger a run until it changes.
             if (errorCode == 0) exec = (int)value;
 
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value, out type, out complTagi, out index, out status, out status2, out time);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value, out type, out complTagi, out size, out quality, out alrStatus, out time);
             if (errorCode == 0) compl = (int)value;
 
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value, out type, out errTagi, out index, out status, out status2, out time);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value, out type, out errTagi, out size, out quality, out alrStatus, out time);
             Console.WriteLine("Init SOAP client");
 
             XmlElement settings = Parameters.DocumentElement;
