@@ -136,8 +136,7 @@ namespace SOAPClient
                 if (p != null)
                 {
                     int tmp = 0;
-                    bool tr = int.TryParse(p.InnerText, out tmp);
-                    if (tr)
+                    if (int.TryParse(p.InnerText, out tmp))
                     {
                         // Non-numeric tls text leaves TLS handling off. Any non-zero number forces
                         // TLS 1.2.
