@@ -330,14 +330,14 @@ namespace SOAPClient
         {
             object run = null;
             int index;
-            object b1 = null;
-            object b2 = null;
-            object b3 = null;
-            object b4 = null;
-            object b5 = null;
-            object b6 = null;
-            object b7 = null;
-            object b8 = null;
+            object indexValue = null;
+            object urlValue = null;
+            object usernameValue = null;
+            object userpassValue = null;
+            object xmlrequestIndexValue = null;
+            object xmlrequestValue = null;
+            object soapactionIndexValue = null;
+            object soapactionValue = null;
             string resp;
             while (true)
             {
@@ -354,47 +354,47 @@ namespace SOAPClient
                     index = urlTagIndex;
                     if (urlTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, urlTagIndexTag, 0, out b1);
-                        if (errorCode == 0) index = (int)b1;
+                        TagBuffer.ReadValue(out errorCode, urlTagIndexTag, 0, out indexValue);
+                        if (errorCode == 0) index = (int)indexValue;
                     }
                     if (urlTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, urlTag, index, out b2);
-                        if (errorCode == 0) url = b2.ToString();
+                        TagBuffer.ReadValue(out errorCode, urlTag, index, out urlValue);
+                        if (errorCode == 0) url = urlValue.ToString();
                     }
                     if (usernameTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, usernameTag, index, out b3);
-                        if (errorCode == 0) username = b3.ToString();
+                        TagBuffer.ReadValue(out errorCode, usernameTag, index, out usernameValue);
+                        if (errorCode == 0) username = usernameValue.ToString();
                     }
                     if (userpassTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, userpassTag, index, out b4);
-                        if (errorCode == 0) userpass = b4.ToString();
+                        TagBuffer.ReadValue(out errorCode, userpassTag, index, out userpassValue);
+                        if (errorCode == 0) userpass = userpassValue.ToString();
                     }
 
                     index = xmlrequestTagIndex;
                     if (xmlrequestTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, xmlrequestTagIndexTag, 0, out b5);
-                        if (errorCode == 0) index = (int)b5;
+                        TagBuffer.ReadValue(out errorCode, xmlrequestTagIndexTag, 0, out xmlrequestIndexValue);
+                        if (errorCode == 0) index = (int)xmlrequestIndexValue;
                     }
                     if (xmlrequestTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, xmlrequestTag, index, out b6);
-                        if (errorCode == 0) xmlrequest = b6.ToString();
+                        TagBuffer.ReadValue(out errorCode, xmlrequestTag, index, out xmlrequestValue);
+                        if (errorCode == 0) xmlrequest = xmlrequestValue.ToString();
                     }
 
                     index = soapactionTagIndex;
                     if (soapactionTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, soapactionTagIndexTag, 0, out b7);
-                        if (errorCode == 0) index = (int)b7;
+                        TagBuffer.ReadValue(out errorCode, soapactionTagIndexTag, 0, out soapactionIndexValue);
+                        if (errorCode == 0) index = (int)soapactionIndexValue;
                     }
                     if (soapactionTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, soapactionTag, index, out b8);
-                        if (errorCode == 0) soapaction = b8.ToString();
+                        TagBuffer.ReadValue(out errorCode, soapactionTag, index, out soapactionValue);
+                        if (errorCode == 0) soapaction = soapactionValue.ToString();
                     }
 
                     // The call is made only when both a URL and a request body are available.
@@ -440,8 +440,8 @@ namespace SOAPClient
                                         // the previous entry.
                                         if (TagList[i].INDEXTAG != "")
                                         {
-                                            TagBuffer.ReadValue(out errorCode, TagList[i].INDEXTAG, 0, out b1);
-                                            if (errorCode == 0) index = (int)b1;
+                                            TagBuffer.ReadValue(out errorCode, TagList[i].INDEXTAG, 0, out indexValue);
+                                            if (errorCode == 0) index = (int)indexValue;
                                         }
                                         else
                                         {
@@ -467,8 +467,8 @@ namespace SOAPClient
                     index = xmlresponseTagIndex;
                     if (xmlresponseTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out int indexError, xmlresponseTagIndexTag, 0, out b1);
-                        if (indexError == 0) index = (int)b1;
+                        TagBuffer.ReadValue(out int indexError, xmlresponseTagIndexTag, 0, out indexValue);
+                        if (indexError == 0) index = (int)indexValue;
                     }
                     if (xmlresponseTag != "")
                     {
