@@ -31,19 +31,19 @@ namespace SOAPClient
         {
             object value = null;
             string type = null;
-            int index = 0, status = 0, status2 = 0;
+            int size = 0, quality = 0, alrStatus = 0;
             DateTime time = default(DateTime);
 
 
-            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out type, out execTagi, out index, out status, out status2, out time);
+            TagBuffer.ReadTag(out errorCode, ExecTagName, 0, out value, out type, out execTagi, out size, out quality, out alrStatus, out time);
             // This takes the exec tag's current value as the baseline, so a value already present
             // at startup does not trigger a run until it changes.
             if (errorCode == 0) exec = (int)value;
 
-            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value, out type, out complTagi, out index, out status, out status2, out time);
+            TagBuffer.ReadTag(out errorCode, ComplTagName, 0, out value, out type, out complTagi, out size, out quality, out alrStatus, out time);
             if (errorCode == 0) compl = (int)value;
 
-            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value, out type, out errTagi, out index, out status, out status2, out time);
+            TagBuffer.ReadTag(out errorCode, ErrorTagName, 0, out value, out type, out errTagi, out size, out quality, out alrStatus, out time);
             Console.WriteLine("Init SOAP client");
 
             XmlElement settings = Parameters.DocumentElement;
@@ -136,8 +136,7 @@ namespace SOAPClient
                 if (p != null)
                 {
                     int tmp = 0;
-                    bool tr = int.TryParse(p.InnerText, out tmp);
-                    if (tr)
+                    if (int.TryParse(p.InnerText, out tmp))
                     {
                         // Non-numeric tls text leaves TLS handling off. Any non-zero number forces
                         // TLS 1.2.
@@ -331,14 +330,14 @@ namespace SOAPClient
         {
             object run = null;
             int index;
-            object b1 = null;
-            object b2 = null;
-            object b3 = null;
-            object b4 = null;
-            object b5 = null;
-            object b6 = null;
-            object b7 = null;
-            object b8 = null;
+            object indexValue = null;
+            object urlValue = null;
+            object usernameValue = null;
+            object userpassValue = null;
+            object xmlrequestIndexValue = null;
+            object xmlrequestValue = null;
+            object soapactionIndexValue = null;
+            object soapactionValue = null;
             string resp;
             while (true)
             {
@@ -355,47 +354,47 @@ namespace SOAPClient
                     index = urlTagIndex;
                     if (urlTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, urlTagIndexTag, 0, out b1);
-                        if (errorCode == 0) index = (int)b1;
+                        TagBuffer.ReadValue(out errorCode, urlTagIndexTag, 0, out indexValue);
+                        if (errorCode == 0) index = (int)indexValue;
                     }
                     if (urlTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, urlTag, index, out b2);
-                        if (errorCode == 0) url = b2.ToString();
+                        TagBuffer.ReadValue(out errorCode, urlTag, index, out urlValue);
+                        if (errorCode == 0) url = urlValue.ToString();
                     }
                     if (usernameTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, usernameTag, index, out b3);
-                        if (errorCode == 0) username = b3.ToString();
+                        TagBuffer.ReadValue(out errorCode, usernameTag, index, out usernameValue);
+                        if (errorCode == 0) username = usernameValue.ToString();
                     }
                     if (userpassTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, userpassTag, index, out b4);
-                        if (errorCode == 0) userpass = b4.ToString();
+                        TagBuffer.ReadValue(out errorCode, userpassTag, index, out userpassValue);
+                        if (errorCode == 0) userpass = userpassValue.ToString();
                     }
 
                     index = xmlrequestTagIndex;
                     if (xmlrequestTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, xmlrequestTagIndexTag, 0, out b5);
-                        if (errorCode == 0) index = (int)b5;
+                        TagBuffer.ReadValue(out errorCode, xmlrequestTagIndexTag, 0, out xmlrequestIndexValue);
+                        if (errorCode == 0) index = (int)xmlrequestIndexValue;
                     }
                     if (xmlrequestTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, xmlrequestTag, index, out b6);
-                        if (errorCode == 0) xmlrequest = b6.ToString();
+                        TagBuffer.ReadValue(out errorCode, xmlrequestTag, index, out xmlrequestValue);
+                        if (errorCode == 0) xmlrequest = xmlrequestValue.ToString();
                     }
 
                     index = soapactionTagIndex;
                     if (soapactionTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, soapactionTagIndexTag, 0, out b7);
-                        if (errorCode == 0) index = (int)b7;
+                        TagBuffer.ReadValue(out errorCode, soapactionTagIndexTag, 0, out soapactionIndexValue);
+                        if (errorCode == 0) index = (int)soapactionIndexValue;
                     }
                     if (soapactionTag != "")
                     {
-                        TagBuffer.ReadValue(out errorCode, soapactionTag, index, out b8);
-                        if (errorCode == 0) soapaction = b8.ToString();
+                        TagBuffer.ReadValue(out errorCode, soapactionTag, index, out soapactionValue);
+                        if (errorCode == 0) soapaction = soapactionValue.ToString();
                     }
 
                     // The call is made only when both a URL and a request body are available.
@@ -441,8 +440,8 @@ namespace SOAPClient
                                         // the previous entry.
                                         if (TagList[i].INDEXTAG != "")
                                         {
-                                            TagBuffer.ReadValue(out errorCode, TagList[i].INDEXTAG, 0, out b1);
-                                            if (errorCode == 0) index = (int)b1;
+                                            TagBuffer.ReadValue(out errorCode, TagList[i].INDEXTAG, 0, out indexValue);
+                                            if (errorCode == 0) index = (int)indexValue;
                                         }
                                         else
                                         {
@@ -468,8 +467,8 @@ namespace SOAPClient
                     index = xmlresponseTagIndex;
                     if (xmlresponseTagIndexTag != "")
                     {
-                        TagBuffer.ReadValue(out int indexError, xmlresponseTagIndexTag, 0, out b1);
-                        if (indexError == 0) index = (int)b1;
+                        TagBuffer.ReadValue(out int indexError, xmlresponseTagIndexTag, 0, out indexValue);
+                        if (indexError == 0) index = (int)indexValue;
                     }
                     if (xmlresponseTag != "")
                     {
