@@ -42,7 +42,7 @@ namespace EMailClient {
     private static int SSLen = 0;
     private static String ErrorTagName = "";
     private static int ErrorTagIndex = 0;
-    private static String ErrorTagIngexTag = "";
+    private static String ErrorTagIndexTag = "";
     private static int Authen = 1;
     private static String From = "";
 
@@ -79,13 +79,13 @@ namespace EMailClient {
       }
     }
     public void Init(string ErrTagName, string Parameters) {
-      string p0 = "";
-      string p1 = "";
-      string p2 = "";
-      string p3 = "";
-      string p4 = "";
-      string p5 = "";
-      string p6 = "";
+      string serverParam = "";
+      string portParam = "";
+      string userNameParam = "";
+      string passwordParam = "";
+      string sslParam = "";
+      string fromParam = "";
+      string resetParam = "";
 
       // Error Tag($) parsing.
       if (ErrTagName != "") {
@@ -95,8 +95,8 @@ namespace EMailClient {
         ErrorTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           if (sp[1].Contains('$')) {
-            ErrorTagIngexTag = sp[1].Replace("]", "");
-            ErrorTagIngexTag = ErrorTagIngexTag.Replace("$", "");
+            ErrorTagIndexTag = sp[1].Replace("]", "");
+            ErrorTagIndexTag = ErrorTagIndexTag.Replace("$", "");
           } else {
             ErrorTagIndex = Convert.ToInt32(sp[1].Replace("]", ""));
           }
@@ -110,17 +110,17 @@ namespace EMailClient {
         if (sp.Length == 9) {
           // Server[DataTag+Index]/Port[DataTag+Index]/UserName[DataTag+Index]/Password[DataTag+Index]/...
           // 1        2        3                 4               5           6           7       8       9
-          p0 = sp[0];
-          p1 = sp[1];
+          serverParam = sp[0];
+          portParam = sp[1];
           Authen = Convert.ToInt32(sp[2]);
-          p2 = sp[3];
-          p3 = sp[4];
-          p4 = sp[5];
-          p5 = sp[6];
+          userNameParam = sp[3];
+          passwordParam = sp[4];
+          sslParam = sp[5];
+          fromParam = sp[6];
           // A non-numeric field makes Convert.ToInt32 throw out of Init before the send loop
           // starts.
           timeout = Convert.ToInt32(sp[7]);
-          p6 = sp[8];
+          resetParam = sp[8];
         } else {
           EMError = 2;
         }
@@ -129,10 +129,10 @@ namespace EMailClient {
       }
 
       // Server TagIndex parsing.
-      if (p0.Contains('$')) {
+      if (serverParam.Contains('$')) {
         // A field containing $ names a tag: "$Srv[3]" reads element 3 of tag Srv, while
         // "$Srv[$Idx]" takes the index from element 0 of tag Idx, read once here.
-        string[] sp = p0.Split('[');
+        string[] sp = serverParam.Split('[');
         ServerTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           if (sp[1].Contains('$')) {
@@ -152,10 +152,10 @@ namespace EMailClient {
           }
         }
       } else
-        Server = p0;
+        Server = serverParam;
       // Port TagIndex parsing.
-      if (p1.Contains('$')) {
-        string[] sp = p1.Split('[');
+      if (portParam.Contains('$')) {
+        string[] sp = portParam.Split('[');
         PortTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           if (sp[1].Contains('$')) {
@@ -172,11 +172,11 @@ namespace EMailClient {
             PortTagIndex = Convert.ToInt32(sp[1].Replace("]", ""));
           }
         }
-      } else if (p1 != "")
-        Port = Convert.ToInt32(p1);
+      } else if (portParam != "")
+        Port = Convert.ToInt32(portParam);
       // UserName TagIndex parsing.
-      if (p2.Contains('$')) {
-        string[] sp = p2.Split('[');
+      if (userNameParam.Contains('$')) {
+        string[] sp = userNameParam.Split('[');
         UsernameTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           if (sp[1].Contains('$')) {
@@ -194,10 +194,10 @@ namespace EMailClient {
           }
         }
       } else
-        UserName = p2;
+        UserName = userNameParam;
       // Password TagIndex parsing.
-      if (p3.Contains('$')) {
-        string[] sp = p3.Split('[');
+      if (passwordParam.Contains('$')) {
+        string[] sp = passwordParam.Split('[');
         PasswordTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           if (sp[1].Contains('$')) {
@@ -215,10 +215,10 @@ namespace EMailClient {
           }
         }
       } else
-        Password = p3;
+        Password = passwordParam;
       // SSLen TagIndex parsing.
-      if (p4.Contains('$')) {
-        string[] sp = p4.Split('[');
+      if (sslParam.Contains('$')) {
+        string[] sp = sslParam.Split('[');
         SSLenTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           if (sp[1].Contains('$')) {
@@ -235,11 +235,11 @@ namespace EMailClient {
             SSLenTagIndex = Convert.ToInt32(sp[1].Replace("]", ""));
           }
         }
-      } else if (p4 != "")
-        SSLen = Convert.ToInt32(p4);
+      } else if (sslParam != "")
+        SSLen = Convert.ToInt32(sslParam);
       // From TagIndex parsing.
-      if (p5.Contains('$')) {
-        string[] sp = p5.Split('[');
+      if (fromParam.Contains('$')) {
+        string[] sp = fromParam.Split('[');
         FromTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           if (sp[1].Contains('$')) {
@@ -257,10 +257,10 @@ namespace EMailClient {
           }
         }
       } else
-        From = p5;
+        From = fromParam;
       // Reset TagIndex prasing.
-      if (p6.Contains('$')) {
-        string[] sp = p6.Split('[');
+      if (resetParam.Contains('$')) {
+        string[] sp = resetParam.Split('[');
         ResetTagName = sp[0].Replace("$", "");
         if (sp.Length > 1) {
           // The reset tag accepts only a literal index, not an index tag.
@@ -343,8 +343,8 @@ namespace EMailClient {
       {
         int error;
         object val;
-        if (ErrorTagIngexTag != "") {
-          TagBuffer.ReadValue(out error, ErrorTagIngexTag, 0, out val);
+        if (ErrorTagIndexTag != "") {
+          TagBuffer.ReadValue(out error, ErrorTagIndexTag, 0, out val);
           ErrorTagIndex = (Int32)val;
         }
 
@@ -396,10 +396,10 @@ namespace EMailClient {
           // The message is dropped whatever the result, so a failed send is not retried, and the
           // status tag holds only the code of the latest attempt.
           lock (EMsgList) EMsgList.RemoveAt(0);
-          if (ErrorTagIngexTag != "") {
+          if (ErrorTagIndexTag != "") {
             int result;
             object val;
-            TagBuffer.ReadValue(out result, ErrorTagIngexTag, 0, out val);
+            TagBuffer.ReadValue(out result, ErrorTagIndexTag, 0, out val);
             ErrorTagIndex = (Int32)val;
           }
 
